@@ -1,0 +1,9 @@
+namespace MelroVan.Framework.Core.Cache.Interception
+{
+    public enum CacheProfile
+    {
+        Short,
+        Long,
+        Custom
+    }
+}

@@ -1,0 +1,7 @@
+namespace MelroVan.Framework.Core.Cache.Key
+{
+    public interface ICacheKeyProvider
+    {
+        string GetCacheKey();
+    }
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace MelroVan.Framework.Core.Cache.Services
+{
+    public interface IOnlineUsersCachingService
+    {
+        IEnumerable<string> GetByPrefix(string cacheKeyPrefix = null);
+    }
+}

@@ -1,0 +1,9 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+namespace MelroVan.Migrations
+{
+    public partial class IdentityServer
+        : Migration
+    {
+    }
+}

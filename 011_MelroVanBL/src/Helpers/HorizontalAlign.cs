@@ -1,0 +1,14 @@
+namespace MelroVan.BL.Helpers
+{
+    /// <summary>
+    /// Horizontal alignment options; NotSet is the default value.
+    /// </summary>
+    public enum HorizontalAlign
+    {
+        NotSet,
+        Left,
+        Center,
+        Right,
+        Justify
+    }
+}
