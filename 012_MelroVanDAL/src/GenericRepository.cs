@@ -40,9 +40,7 @@ namespace MelroVan.DAL
         {
             TEntity entity = _dbContext.Set<TEntity>().Find(id);
 
-            // Entry(entity) throws when Find returned null, so a missing id fails here while
-            // reload is true.
-            if (reload) _dbContext.Entry(entity).Reload();
+            if (reload && entity != null) _dbContext.Entry(entity).Reload();
 
             return entity;
         }

@@ -27,9 +27,9 @@ namespace MelroVan.DAL
 
             using (var context = new ConfigurationContext(builder.Options))
             {
-                // Replaces all loaded data at once; a duplicate Key makes ToDictionary throw and
-                // the load fails.
-                Data = context.Setting.ToDictionary(c => c.Key, c => c.Value);
+                // Replaces all loaded data at once; a tenant's copy of a setting is keyed
+                // "Key:tenantId", as GetSetting reads it.
+                Data = context.Setting.ToDictionary(c => c.TenantId == null ? c.Key : c.Key + ":" + c.TenantId, c => c.Value);
             }
         }
     }

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data.Common;
 using System.IO;
-using System.Data.SQLite.Linq;
+
 using System.Data.SQLite;
 
 namespace MelroVan.DAL
@@ -14,7 +14,7 @@ namespace MelroVan.DAL
         /// </summary>
         public SqliteScriptExecutor() { OrdinalIndexShift = 1; }
 
-        protected override DbProviderFactory GetFactory() { return new SQLiteProviderFactory(); }
+        protected override DbProviderFactory GetFactory() { return SQLiteFactory.Instance; }
 
         public override Dictionary<string, string> ParseConnectionString(string connectionString)
         {

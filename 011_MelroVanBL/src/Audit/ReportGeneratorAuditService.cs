@@ -34,7 +34,7 @@ namespace MelroVan.BL.Audit
         {
             var user = "";
 
-            if (currentUser == null && httpContextAccessor.HttpContext.User == null)
+            if (currentUser == null && httpContextAccessor.HttpContext?.User != null)
             {
                 user = httpContextAccessor.HttpContext.User.Identity.Name;
             }

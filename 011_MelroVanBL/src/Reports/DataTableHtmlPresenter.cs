@@ -16,7 +16,6 @@ using MelroVan.BL.Helpers;
 using MelroVan.BL.Security;
 using MelroVan.BL.Services;
 using MelroVan.DAL.Models;
-using System.Collections.Async;
 using MelroVan.Interfaces;
 
 namespace MelroVan.BL.Reports
@@ -56,16 +55,16 @@ namespace MelroVan.BL.Reports
             // sub-reports are assumed to share the report id taken from the first one.
             long reportId = reportData.First().ReportId;
             var userSubReports = (await userSubReportService.GetUserSubReportsAsync(reportId, user.Name)).ToList();
-            // Sub-reports render in parallel, so results go into a thread-safe bag. The bag has no
-            // order, which is why the return sorts by DisplayOrder.
+            // Sub-reports render one after another (they share the request's database context);
+            // the bag has no order, which is why the return sorts by DisplayOrder.
             var result = new ConcurrentBag<SubReportOutput>();
-            // The input is materialised once, so Count and the parallel loop do not enumerate a
-            // lazy sequence twice.
+            // The input is materialised once, so Count and the loop do not enumerate a lazy
+            // sequence twice.
             var reportDataList = reportData as IList<SubReportData> ?? reportData.ToList();
             // With more than one sub-report the page shows tabs. This flag is passed on to the
             // table renderer.
             var multiTabs = reportDataList.Count() > 1;
-            await reportDataList.ParallelForEachAsync(async subReportData =>
+            foreach (var subReportData in reportDataList)
             {
                 var subReportOutput = new SubReportOutput
                 {
@@ -110,7 +109,7 @@ namespace MelroVan.BL.Reports
                     // An error tab has no columns to hide, so it counts as fully visible.
                     subReportOutput.AllColumnsVisible = true;
                 }
-            });
+            }
             return result.OrderBy(x => x.DisplayOrder);
         }
 

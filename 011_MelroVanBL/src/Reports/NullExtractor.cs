@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using MelroVan.BL.Security;
@@ -10,9 +11,7 @@ namespace MelroVan.BL.Reports
 	{
 		public Task<IEnumerable<SubReportData>> ExtractData(IEnumerable<IReportParameterForGeneration> parameters, Report report)
 		{
-			// Returns a null task rather than a completed one, so a caller that awaits this result
-			// directly will throw.
-			return null;
+			return Task.FromResult(Enumerable.Empty<SubReportData>());
 		}
 	}
 }

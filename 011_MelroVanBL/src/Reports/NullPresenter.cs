@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using MelroVan.DAL.Models;
@@ -12,9 +13,7 @@ namespace MelroVan.BL.Reports
 																	IEnumerable<UserColumn> userColumnPeference,
 																	bool allowDataInsert, bool allowDataEdit, bool allowDelete, IUser user)
 		{
-			// Like NullExtractor, this returns a null task, so awaiting it directly throws instead
-			// of yielding an empty list.
-			return null;
+			return Task.FromResult(Enumerable.Empty<SubReportOutput>());
 		}
 	}
 }

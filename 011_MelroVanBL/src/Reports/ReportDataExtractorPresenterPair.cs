@@ -13,7 +13,7 @@ namespace MelroVan.BL.Reports
         /// Lookup keyed by parameter name, since one name may map to several DbParameters for
         /// multi-valued input.
         /// </summary>
-        ILookup<string,System.Data.Common.DbParameter> CreateDbParameters(Interfaces.ISqlScriptExecutor executor, IEnumerable<IReportParameterForGeneration> parameters, System.Data.CommandType commandType);
+        ILookup<string,System.Data.Common.DbParameter> CreateDbParameters(MelroVan.Interfaces.ISqlScriptExecutor executor, IEnumerable<IReportParameterForGeneration> parameters, System.Data.CommandType commandType);
     }
 
     /// <summary>

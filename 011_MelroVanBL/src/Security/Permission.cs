@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Security.Principal;
 using System.ComponentModel;
@@ -60,6 +61,7 @@ namespace MelroVan.BL.Security
     public interface IUser : IPrincipal, IIdentity
     {
         string Email { get; }
+        IEnumerable<string> Roles { get; }
         bool IsAdministrator { get; }
         bool IsAuthorizedFor(GlobalPermission globalPermission);
         /// <summary>

@@ -48,6 +48,8 @@ namespace MelroVan.BL.Security
 
         public string Email => _email;
 
+        public IEnumerable<string> Roles => _roles;
+
         #endregion
 
         #region IIdentity

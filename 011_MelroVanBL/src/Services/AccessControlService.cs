@@ -35,11 +35,11 @@ namespace MelroVan.BL.Services {
                     return new AuthorizationResult(true, null);
 
                 // Each global permission grants only its matching report permission. ManageData
-                // covers data maintenance and both schedule kinds.
+                // covers the data permissions (edit, insert, remove, import).
                 if (user.IsAuthorizedFor(GlobalPermission.ReportRun) && _requestedPermission == ReportPermission.Run || 
                     user.IsAuthorizedFor(GlobalPermission.ReportView) && _requestedPermission == ReportPermission.View ||
                     user.IsAuthorizedFor(GlobalPermission.ManageData) && 
-                    (_requestedPermission == ReportPermission.DataMaintainer || _requestedPermission == ReportPermission.ScheduleWithVault || _requestedPermission == ReportPermission.ScheduleWithoutVault ))
+                    (_requestedPermission == ReportPermission.DataEdit || _requestedPermission == ReportPermission.DataInsert || _requestedPermission == ReportPermission.DataRemove || _requestedPermission == ReportPermission.DataImport ))
                     return new AuthorizationResult(true, null);
 
                 // An entry counts only when it names this user directly and its permission text
@@ -68,7 +68,7 @@ namespace MelroVan.BL.Services {
             IEnumerable<string>          roles       = await GetUserRoles(identity.Name);
             IEnumerable<GlobalPermission> permissions = roles.SelectMany(RolePermissionMap.GetRolePermissions);
 
-            return new User(identity.Name, email, roles, permissions);
+            return new MelroVan.BL.Security.User(identity.Name, email, roles, permissions);
         }
 
         public async Task<IUser> GetUser(string name) {
@@ -76,7 +76,7 @@ namespace MelroVan.BL.Services {
             var                     roles       = await GetUserRoles(name);
             IEnumerable<GlobalPermission> permissions = roles.SelectMany(RolePermissionMap.GetRolePermissions);
 
-            return new User(name, email, roles, permissions);
+            return new MelroVan.BL.Security.User(name, email, roles, permissions);
         }
 
         public async Task<IEnumerable<long>> GetAccessibleReportIds(string userName, ReportPermission permission) {
@@ -127,10 +127,11 @@ namespace MelroVan.BL.Services {
         }
 
         public async Task<ReportAcl> GetReportAcl(long reportId) {
-            // Entries are expanded concurrently, and every expansion calls the user and role
-            // managers.
-            IEnumerable<IEnumerable<ReportAce>> results  = await Task.WhenAll(_uow.Repository.Get<ReportAce>(ace => ace.ReportId == reportId)
-                                                                                             .Select(ExpandRole));
+            // Entries are expanded one after another: every expansion calls the user and role
+            // managers, which share the request's database context.
+            var results = new List<IEnumerable<ReportAce>>();
+            foreach (var entry in _uow.Repository.Get<ReportAce>(ace => ace.ReportId == reportId))
+                results.Add(await ExpandRole(entry));
 
             return new ReportAcl(results.SelectMany(nr => nr), _userManager);
         }

@@ -58,7 +58,7 @@ namespace MelroVan.BL.Services
 
                 // Files that start with the ZIP signature are read as OpenXml workbooks. Anything
                 // else, including a stream shorter than four bytes, falls back to CSV.
-                var fileDataProviderType = signature.SequenceEqual(new byte[]{80, 75, 3, 4}) ? FileDataProviderType.OpenXml : FileDataProviderType.Csv;
+                var fileDataProviderType = signature.SequenceEqual(new byte[]{80, 75, 3, 4}) ? FileDataProviderType.Excel : FileDataProviderType.Csv;
                 var fileDataProvider = _fileDataProviderFactory.GetFileDataProvider(fileDataProviderType);
         
                 var rowIndex = 0;
@@ -92,7 +92,7 @@ namespace MelroVan.BL.Services
                             string value = cell == null ? String.Empty : cell.ToString();
                             
                             //If the value matches a pattern for dates, times, and datetimes, perform some parsing and reformat them
-                            string dateTimeFormat = fileDataProviderType == FileDataProviderType.OpenXml ? key.OutputFormatExcel : key.OutputFormat;
+                            string dateTimeFormat = fileDataProviderType == FileDataProviderType.Excel ? key.OutputFormatExcel : key.OutputFormat;
                             // Only formats that contain both a year and a month marker are treated
                             // as dates. Time-only formats pass through unchanged. In OpenXml mode
                             // the cell is expected to hold a serial number such as 45292.5, which
@@ -103,7 +103,7 @@ namespace MelroVan.BL.Services
                                 dateTimeFormat.Contains("M") &&
                                 !String.IsNullOrWhiteSpace(value))
                             {
-                                if (fileDataProviderType == FileDataProviderType.OpenXml)
+                                if (fileDataProviderType == FileDataProviderType.Excel)
                                 {
                                     //Convert from an Excel serial date
                                     value = DateTime.FromOADate(Double.Parse(value)).ToString("yyyy-MM-dd HH:mm:ss.fff");

@@ -10,7 +10,7 @@ namespace MelroVan.BL.Services
         /// <summary>
         /// submittedParameters, when given, supplies values in place of stored ones.
         /// </summary>
-        Task<Report> LoadReportAsync(long reportId, bool loadValues, ParameterCollection<ReportParameterViewModel> submittedParameters = null);
+        Task<Report> LoadReportAsync(long reportId, bool loadValues = false, ParameterCollection<ReportParameterViewModel> submittedParameters = null);
         Task<Report> SaveReportAsync(long reportId, long generatorId, string title, IEnumerable<ReportParameter> parameters, string creator, string fileName);
         Task<bool> SetReportTitleAsync(long reportId, string title);
         Task<List<string>> DeleteSavedReportAsync(long savedReportId);

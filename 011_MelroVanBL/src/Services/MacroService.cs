@@ -145,55 +145,55 @@ namespace MelroVan.BL.Services
 
                 // start of . current period
                 case"thisweek":
-                    return DateTimeHelper.StartOfWeek(DateTime.Today, DayOfWeek.Monday);
+                    return DateTimeExtensions.StartOfWeek(DateTime.Today, DayOfWeek.Monday);
 
                 // start of previous period
                 case "previousweek":
                     // Weeks start on Monday; the previous week starts on the Monday of the week
                     // containing the date seven days ago.
-                    return DateTimeHelper.StartOfWeek(DateTime.Today.AddDays(-7), DayOfWeek.Monday);
+                    return DateTimeExtensions.StartOfWeek(DateTime.Today.AddDays(-7), DayOfWeek.Monday);
 
                 // end of previous period
                 case "previousweekend":
-                    return DateTimeHelper.StartOfWeek(DateTime.Today, DayOfWeek.Monday).AddTicks(-1);
+                    return DateTimeExtensions.StartOfWeek(DateTime.Today, DayOfWeek.Monday).AddTicks(-1);
 
                 // start of . current period
                 case "thismonth":
-                    return DateTimeHelper.StartOfMonth(DateTime.Today);
+                    return DateTimeExtensions.StartOfMonth(DateTime.Today);
 
                 // start of previous period
                 case "previousmonth":
-                    return DateTimeHelper.StartOfMonth(DateTime.Today.AddMonths(-1));
+                    return DateTimeExtensions.StartOfMonth(DateTime.Today.AddMonths(-1));
 
                 // end of previous period
                 case "previousmonthend":
-                    return DateTimeHelper.StartOfMonth(DateTime.Today).AddTicks(-1);
+                    return DateTimeExtensions.StartOfMonth(DateTime.Today).AddTicks(-1);
 
                 // start of . current period
                 case "thisquarter":
-                    return DateTimeHelper.StartOfQuarter(DateTime.Today);
+                    return DateTimeExtensions.StartOfQuarter(DateTime.Today);
 
                 // start of previous period
                 case "previousquarter":
                     // The previous quarter starts at the quarter that contains the date three
                     // months back.
-                    return DateTimeHelper.StartOfQuarter(DateTime.Today.AddMonths(-3));
+                    return DateTimeExtensions.StartOfQuarter(DateTime.Today.AddMonths(-3));
 
                 // end of previous period
                 case "previousquarterend":
-                    return DateTimeHelper.StartOfQuarter(DateTime.Today).AddTicks(-1);
+                    return DateTimeExtensions.StartOfQuarter(DateTime.Today).AddTicks(-1);
 
                 // start of . current period
                 case "thisyear":
-                    return DateTimeHelper.StartOfYear(DateTime.Today);
+                    return DateTimeExtensions.StartOfYear(DateTime.Today);
 
                 // start of previous period
                 case "previousyear":
-                    return DateTimeHelper.StartOfYear(DateTime.Today.AddYears(-1));
+                    return DateTimeExtensions.StartOfYear(DateTime.Today.AddYears(-1));
 
                 // end of previous period
                 case "previousyearend":
-                    return DateTimeHelper.StartOfYear(DateTime.Today).AddTicks(-1);
+                    return DateTimeExtensions.StartOfYear(DateTime.Today).AddTicks(-1);
 
                 default:
                     return "${" + name + '}';

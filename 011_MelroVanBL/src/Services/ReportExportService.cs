@@ -83,8 +83,8 @@ namespace MelroVan.BL.Services
         private int CreateCsv(SubReportData subReportData, Stream outputStream, IEnumerable<UserColumn> userColumns) {
             // Write the file as UTF8
             var streamWriter = new StreamWriter(outputStream, System.Text.Encoding.UTF8);
-            var csv = new CsvWriter(streamWriter, new Configuration() {
-                Delimiter = configuration.GetSetting(Interfaces.SettingKeys.CsvDelimiter) ?? ","
+            var csv = new CsvWriter(streamWriter, new CsvHelper.Configuration.Configuration() {
+                Delimiter = configuration.GetSetting(SettingKeys.CsvDelimiter) ?? ","
             });
 
             var csvUserColumns = userColumns?.Where(x => x.SubReportId == subReportData.Id);

@@ -57,9 +57,9 @@ namespace MelroVan.BL.Services
             // All three permission checks finish, one after another, before the presenter is
             // called.
             return await presenter.RenderReportData(extractedData, userColumnPeference,
-                isAllowedToView: await user.IsAuthorizedFor(accessControlService.CreateReportAccessRequest(report.Id, ReportPermission.View)),
-                isAllowedToExport: await user.IsAuthorizedFor(accessControlService.CreateReportAccessRequest(report.Id, ReportPermission.Export)),
-                isAllowedToComment: await user.IsAuthorizedFor(accessControlService.CreateReportAccessRequest(report.Id, ReportPermission.Comment)),
+                allowDataInsert: await user.IsAuthorizedFor(accessControlService.CreateReportAccessRequest(report.Id, ReportPermission.DataInsert)),
+                allowDataEdit: await user.IsAuthorizedFor(accessControlService.CreateReportAccessRequest(report.Id, ReportPermission.DataEdit)),
+                allowDelete: await user.IsAuthorizedFor(accessControlService.CreateReportAccessRequest(report.Id, ReportPermission.DataRemove)),
                 user: user);
         }
 

@@ -1,7 +1,6 @@
 using AutoMapper;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Caching.Memory;
-using MelroVan.BL.Interfaces;
 using MelroVan.BL.Reports.ExceptionChecking;
 using MelroVan.DAL;
 using MelroVan.DAL.Models;
@@ -338,7 +337,7 @@ namespace MelroVan.BL.Services
             var possibleValues = Reports.PossibleValues.FromJson(possibleValuesJson);
 
             // A non-static kind with no ConnectionStringId is handled like a static list.
-            if (possibleValues.Kind != ReportParamPossibleValuesKind.Static && possibleValues.ConnectionStringId != null)
+            if (possibleValues.Kind != PossibleValuesKind.Static && possibleValues.ConnectionStringId != null)
             {
                 sqlComment = "Load possible values, " + sqlComment;
 
@@ -352,7 +351,7 @@ namespace MelroVan.BL.Services
                 // создаем исполнитель SQL скрипта
                 var executor = executorFactory.GetSqlScriptExecutor(connection.Provider);
 
-                var parameterCollection = dataExtractor.CreateDbParameters(executor, parameters);
+                var parameterCollection = dataExtractor.CreateDbParameters(executor, parameters, System.Data.CommandType.Text);
 
                 // готовим SQL запрос и параметры из запроса
                 var requestData = executor.PrepareScript(protectorService.UnprotectConnectionStringValue(connection), possibleValues.SqlQuery, parameterCollection, sqlComment);

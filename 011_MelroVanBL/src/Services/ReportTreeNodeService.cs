@@ -4,7 +4,6 @@ using System.Linq.Expressions;
 using System.Security.Principal;
 using System.Threading.Tasks;
 using MelroVan.BL.Helpers;
-using MelroVan.BL.Interfaces.Managers;
 using MelroVan.BL.Security;
 using MelroVan.DAL;
 using MelroVan.DAL.Models;
@@ -23,7 +22,7 @@ namespace MelroVan.BL.Services
         }
 
         public async Task<ReportTreeNode> GetFolder(IIdentity identity,
-            ReportPermission permission = ReportPermission.Read, bool includeSavedReports = false,
+            ReportPermission permission = ReportPermission.Run, bool includeSavedReports = false,
             int? startNodeId = null)
         {
             var user = await _accessControlService.CreateUserFromIdentity(identity);
@@ -31,7 +30,7 @@ namespace MelroVan.BL.Services
             
             // Admins, and users with the global permission matching the requested level, see the
             // whole tree. The empty folders are kept in that case.
-            if (user.IsInRole("__admin") || (user.IsAuthorizedFor(GlobalPermission.ReportRun) && permission == ReportPermission.Read)
+            if (user.IsInRole("__admin") || (user.IsAuthorizedFor(GlobalPermission.ReportRun) && permission == ReportPermission.Run)
                 || (user.IsAuthorizedFor(GlobalPermission.ReportView) && permission == ReportPermission.View))
             {
                 // no need for permission restriction if user has permission
@@ -83,12 +82,12 @@ namespace MelroVan.BL.Services
         }
 
         public async Task<ReportTreeNode> GetReportTree(IIdentity identity,
-            ReportPermission permission = ReportPermission.Read, bool includeSavedReports = false)
+            ReportPermission permission = ReportPermission.Run, bool includeSavedReports = false)
         {
             var user = await _accessControlService.CreateUserFromIdentity(identity);
             // There is no admin shortcut here, unlike GetFolder. Only the global permissions skip
             // the access-list filter.
-            if (user.IsAuthorizedFor(GlobalPermission.ReportRun) && permission == ReportPermission.Read
+            if (user.IsAuthorizedFor(GlobalPermission.ReportRun) && permission == ReportPermission.Run
                 || user.IsAuthorizedFor(GlobalPermission.ReportView) && permission == ReportPermission.View)
             {
                 Expression<System.Func<ReportTreeNode, bool>> filter;
@@ -220,12 +219,12 @@ namespace MelroVan.BL.Services
             // are walked recursively instead.
             if (nodeId > 0)
             {
-                _accessControlService.UpdateAclForReport(nodeId, newResourceGroups, currentResourceGroups, ReportPermission.Read);
+                _accessControlService.UpdateAclForReport(nodeId, newResourceGroups, currentResourceGroups, ReportPermission.Run);
             }
             else
             {
                 // update acl for all child reports.
-                UpdateChildReportAcl(node, newResourceGroups, currentResourceGroups, ReportPermission.Read);
+                UpdateChildReportAcl(node, newResourceGroups, currentResourceGroups, ReportPermission.Run);
             }
 
             // if all ok
@@ -250,7 +249,7 @@ namespace MelroVan.BL.Services
                 {
                     // Read permission is always applied here, whatever the permission parameter
                     // holds.
-                    _accessControlService.UpdateAclForReport(childNode.ReportId.Value, addPrincipals, removePrincipals, ReportPermission.Read);
+                    _accessControlService.UpdateAclForReport(childNode.ReportId.Value, addPrincipals, removePrincipals, ReportPermission.Run);
                 }
                 else
                 {

@@ -55,7 +55,7 @@ namespace MelroVan.BL.Services
       // passed in.
       ISchedulerService schedulerService = (ISchedulerService)MelroVan.Configuration.DependencyResolver.Current.GetService(typeof(ISchedulerService));
 
-      schedulerService.ExecuteSchedule(scheduleId, appEnv.ApplicationBasePath);
+      schedulerService.ExecuteScheduleAsync(scheduleId, appEnv.ApplicationBasePath).GetAwaiter().GetResult();
     }
   }
 }

@@ -9,9 +9,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using AutoMapper;
-using DocumentFormat.OpenXml;
-using DocumentFormat.OpenXml.Packaging;
-using DocumentFormat.OpenXml.Spreadsheet;
 using Hangfire;
 using Humanizer;
 using log4net;
@@ -23,7 +20,6 @@ using Microsoft.Win32.TaskScheduler;
 using Newtonsoft.Json;
 using PreMailer.Net;
 using MelroVan.Configuration;
-using MelroVan.BL.Extensions;
 using MelroVan.BL.Helpers;
 using MelroVan.BL.Reports;
 using MelroVan.BL.Security;
@@ -323,7 +319,7 @@ namespace MelroVan.BL.Services
                     }
                     recipients = string.Join(", ", eligibleAddresses.Select(x => $"{x.Item1} <{ x.Item2 }>"));
                     break;
-                case ReportScheduleKind.ScheduledShell:
+                case ReportScheduleKind.CustomCommand:
                     var prepared = await PrepareReportFile(schedule, report, Enumerable.Empty<ReportParameterForGeneration>(), "admin");
                     exitCode = ExecuteCustomCommands(prepared, schedule.Id, appPath);
                     sent = true;
@@ -439,7 +435,7 @@ namespace MelroVan.BL.Services
             }
 
             System.Enum.TryParse<ReportFormat>(schedule.Format, true, out var attachmentFormat);
-            if (attachmentFormat == ReportFormat.ViewHtml)
+            if (attachmentFormat == ReportFormat.InlineHtml)
             {
                 var user = await _accessControlService.GetUser(userName);
                 result.ReportOutput = await _generatorService.GenerateReport(reportToRun, parameters, user, userColumns);
@@ -455,7 +451,7 @@ namespace MelroVan.BL.Services
                     result.MediaType = "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet";
                     result.FileExtension = "xlsx";
                     break;
-                case ReportFormat.Csv:
+                case ReportFormat.CSV:
                     func = _exportService.ExportToCsv;
                     result.MediaType = reportToRun.SubReports.Count > 1 ? "application/zip" : "text/csv";
                     result.FileExtension = reportToRun.SubReports.Count > 1 ? "zip" : "csv";
@@ -490,14 +486,14 @@ namespace MelroVan.BL.Services
             if (preparedReport.Error != null)
             {
                 bodyTemplate = emailBodyError;
-                emailBody = _macroService.GetName(bodyTemplate, preparedReport);
+                emailBody = _macroService.GetName(bodyTemplate, preparedReport, Enumerable.Empty<IReportParameterForGeneration>());
                 EmailReport(addresses, preparedReport.ReportTitle, emailBody);
                 return ErrorExitCode;
             }
 
             Attachment attachment = null;
             bodyTemplate = emailBodySuccess;
-            emailBody = _macroService.GetName(bodyTemplate, preparedReport);
+            emailBody = _macroService.GetName(bodyTemplate, preparedReport, Enumerable.Empty<IReportParameterForGeneration>());
             emailBody += $"<p>{preparedReport.Description}</p>";
 
             if (!string.IsNullOrEmpty(preparedReport.TempFileName))
@@ -667,7 +663,7 @@ namespace MelroVan.BL.Services
                 if (membershipUser != null)
                 {
                     var eligibleReportIdsForUser =
-                        (await _accessControlService.GetAccessibleReportIds(userName)).ToList();
+                        (await _accessControlService.GetAccessibleReportIds(userName, ReportPermission.Run)).ToList();
                     if (membershipUser != null && eligibleReportIdsForUser.Contains(reportId) &&
                         !string.IsNullOrWhiteSpace(membershipUser.Email))
                     {

@@ -304,7 +304,7 @@ namespace MelroVan.DAL.Models
         [System.ComponentModel.DataAnnotations.Schema.Column(TypeName="bit")]
         public bool IsDeleted { get; set; }
         [System.ComponentModel.DataAnnotations.Schema.Column(TypeName="nvarchar (100)")]
-        public string ResourceGroup { get; set; }
+        public string? ResourceGroup { get; set; }
         /// <summary>
         /// This is a self-reference, with ChildNodes pairing to ParentNode. Through the metadata,
         /// ParentNode is left out of JSON, but ChildNodes is not, so serializing walks down the
@@ -320,6 +320,7 @@ namespace MelroVan.DAL.Models
         public virtual Report? Report { get; set; }
     }
 }
+#nullable disable
 
 namespace MelroVan.DAL.Models
 {
@@ -687,6 +688,14 @@ namespace MelroVan.DAL.Models
         public DateTime LastActivityDate { get; set; }
     
         public virtual UserMembership aspnet_Membership { get; set; }
+    }
+
+    /// <summary>
+    /// Membership row of the legacy <see cref="User"/> entity.
+    /// </summary>
+    public class UserMembership
+    {
+        public Guid UserId { get; set; }
     }
 }
 
