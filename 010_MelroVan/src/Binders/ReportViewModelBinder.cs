@@ -1,7 +1,6 @@
 using Microsoft.Extensions.Logging;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.ModelBinding;
-using MelroVan.BL.Managers;
 
 namespace MelroVan.Binders
 {

@@ -159,7 +159,7 @@ namespace MelroVan.Controllers
 			}
 
 			var user = await accessControlService.CreateUserFromIdentity(HttpContext.User.Identity);
-			await user.EnsureAuthorizedFor(accessControlService.CreateReportAccessRequest(report.Id, ReportPermission.Edit));
+			await user.EnsureAuthorizedFor(accessControlService.CreateReportAccessRequest(report.Id, ReportPermission.DataEdit));
 
 			dataUpdateService.DeleteRow(subReport.Id, pkName, key);
 
@@ -195,7 +195,7 @@ namespace MelroVan.Controllers
 			}
 
 			var user = await accessControlService.CreateUserFromIdentity(HttpContext.User.Identity);
-			await user.EnsureAuthorizedFor(accessControlService.CreateReportAccessRequest(report.Id, ReportPermission.Edit));
+			await user.EnsureAuthorizedFor(accessControlService.CreateReportAccessRequest(report.Id, ReportPermission.DataEdit));
 
 			var pairs = resource.ToObject<Dictionary<string, string>>();
 			var values = new Dictionary<string, string>();

@@ -15,7 +15,7 @@ using System;
 using IdentityServer4.EntityFramework.DbContexts;
 using IdentityServer4.Models;
 using IdentityServer4.Validation;
-using IdentityServer4.EntityFramework.Stores;
+using IdentityServer4.Stores;
 using Microsoft.Extensions.Logging;
 
 namespace MelroVan.Controllers
@@ -41,7 +41,9 @@ namespace MelroVan.Controllers
     public async Task<IActionResult> AccessToken(string userName, [FromBody] Dictionary<string, string> parameters,
     [FromServices] ITokenService TS,
     [FromServices] IUserClaimsPrincipalFactory<ApplicationUser> principalFactory,
-    [FromServices] IdentityServerOptions options)
+    [FromServices] IdentityServerOptions options,
+    [FromServices] IClientStore CStore,
+    [FromServices] IResourceStore RStore)
     {
       TokenCreationRequest Request = new TokenCreationRequest();
       var User = await userManager.FindByNameAsync(userName);
@@ -55,9 +57,6 @@ namespace MelroVan.Controllers
       Request.IncludeAllIdentityClaims = true;
       Request.ValidatedRequest = new ValidatedRequest();
       Request.ValidatedRequest.Subject = Request.Subject;
-
-      var CStore = new ClientStore(dbContext, new FakeLogger<ClientStore>());
-      var RStore = new ResourceStore(dbContext, new FakeLogger<ResourceStore>());
 
       Request.ValidatedRequest.SetClient(await CStore.FindClientByIdAsync("melrovan"), null);
       Request.Resources = new Resources(await RStore.GetAllResourcesAsync());

@@ -7,11 +7,9 @@ using MelroVan.BL;
 using MelroVan.BL.Helpers;
 using MelroVan.BL.Reports;
 using MelroVan.BL.Services;
-using MelroVan.BL.Validation;
 using MelroVan.Infrastructure;
 using MelroVan.Interfaces;
 using MelroVan.Models;
-using MelroVan.ViewModels.DesignerViewModels;
 using System;
 using System.Linq;
 using System.Threading.Tasks;
@@ -94,7 +92,7 @@ namespace MelroVan.Controllers
 
             // Modify permission on the report lets a user edit even when the section does not
             // allow chart changes.
-            var isAdmin = await currentUser.IsAuthorizedFor(accessControlService.CreateReportAccessRequest(reportId, MelroVan.DAL.Models.ReportPermission.Modify));
+            var isAdmin = await currentUser.IsAuthorizedFor(accessControlService.CreateReportAccessRequest(reportId, MelroVan.DAL.Models.ReportPermission.Design));
             var canModify = isAdmin || subReport.AllowModifyChart;
             // hasUserChart is false when a user row exists but its ChartData is null, matching the
             // fallback above.
@@ -107,7 +105,7 @@ namespace MelroVan.Controllers
         {
             var currentUser = await accessControlService.CreateUserFromIdentity(HttpContext.User.Identity);
             // Saving the shared layout needs Modify permission, not just access to the report.
-            await currentUser.EnsureAuthorizedFor(accessControlService.CreateReportAccessRequest(reportId, MelroVan.DAL.Models.ReportPermission.Modify));
+            await currentUser.EnsureAuthorizedFor(accessControlService.CreateReportAccessRequest(reportId, MelroVan.DAL.Models.ReportPermission.Design));
             userSubReportService.SaveSubReport(reportId, subReportId, chartData);
             // The editor's own layout is removed after the shared save; otherwise it would keep
             // overriding the new shared layout for that editor.

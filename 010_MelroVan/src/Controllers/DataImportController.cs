@@ -4,11 +4,9 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json;
 using MelroVan.BL.Services;
-using MelroVan.BL.Validation;
 using MelroVan.DAL;
 using MelroVan.DAL.Models;
 using MelroVan.Interfaces;
-using MelroVan.Services.SchemaInfo;
 using MelroVan.Models;
 using System;
 using System.Threading.Tasks;
@@ -40,7 +38,7 @@ namespace MelroVan.Controllers
         public async Task<ActionResult> GetImportFields(int reportId)
         {
             var currentUser = await _accessControlService.CreateUserFromIdentity(HttpContext.User.Identity);
-            await currentUser.EnsureAuthorizedFor(_accessControlService.CreateReportAccessRequest(reportId, ReportPermission.Import));
+            await currentUser.EnsureAuthorizedFor(_accessControlService.CreateReportAccessRequest(reportId, ReportPermission.DataImport));
             var importFields = _dataImportService.GetImportFields(reportId);
             return new AllowedGetJsonResult(importFields);
         }
@@ -51,7 +49,7 @@ namespace MelroVan.Controllers
         public async Task<ActionResult> ImportData(int reportId)
         {
             var currentUser = await _accessControlService.CreateUserFromIdentity(HttpContext.User.Identity);
-            await currentUser.EnsureAuthorizedFor(_accessControlService.CreateReportAccessRequest(reportId, ReportPermission.Import));
+            await currentUser.EnsureAuthorizedFor(_accessControlService.CreateReportAccessRequest(reportId, ReportPermission.DataImport));
 
             // The form values are parsed directly, so a missing or malformed field throws and the
             // handler reports a failure.

@@ -13,7 +13,6 @@ using MelroVan.DAL.Models;
 using MelroVan.Infrastructure;
 using MelroVan.Interfaces;
 using MelroVan.Models;
-using MelroVan.Services.SchemaInfo;
 using MelroVan.ViewModels.AdminViewModels;
 
 namespace MelroVan.Controllers

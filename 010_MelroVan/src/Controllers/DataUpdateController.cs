@@ -56,7 +56,7 @@ namespace MelroVan.Controllers
             // An empty or whitespace key means a new row, which needs Insert; any other key
             // updates an existing row and needs Modify.
             await user.EnsureAuthorizedFor(accessControlService.CreateReportAccessRequest(reportId,
-                string.IsNullOrWhiteSpace(pkValue) ? ReportPermission.Insert : ReportPermission.Modify));
+                string.IsNullOrWhiteSpace(pkValue) ? ReportPermission.DataInsert : ReportPermission.DataEdit));
 
             try
             {
@@ -127,7 +127,7 @@ namespace MelroVan.Controllers
         public async Task<ActionResult> UpdateColumnValue(int reportId, int subReportId, string name, string pk, string newValue)
         {
             var user = await accessControlService.CreateUserFromIdentity(this.HttpContext.User.Identity);
-            await user.EnsureAuthorizedFor(accessControlService.CreateReportAccessRequest(reportId, ReportPermission.Modify));
+            await user.EnsureAuthorizedFor(accessControlService.CreateReportAccessRequest(reportId, ReportPermission.DataEdit));
 
             try
             {
@@ -182,7 +182,7 @@ namespace MelroVan.Controllers
         public async Task<ActionResult> DeleteRow(int reportId, int subReportId, string name, string pkValue)
         {
             var user = await accessControlService.CreateUserFromIdentity(this.HttpContext.User.Identity);
-            await user.EnsureAuthorizedFor(accessControlService.CreateReportAccessRequest(reportId, ReportPermission.Delete));
+            await user.EnsureAuthorizedFor(accessControlService.CreateReportAccessRequest(reportId, ReportPermission.DataRemove));
 
             try
             {
@@ -219,7 +219,7 @@ namespace MelroVan.Controllers
         {
             var user = await accessControlService.CreateUserFromIdentity(this.HttpContext.User.Identity);
             await user.EnsureAuthorizedFor(accessControlService.CreateReportAccessRequest(reportId,
-                ReportPermission.Insert));
+                ReportPermission.DataInsert));
 
             try
             {

@@ -79,7 +79,7 @@ namespace MelroVan.Controllers
                 {
                     licenseService.SaveLicenseSetting(SettingKeys.SubscriptionEmail, subscription.Email);
                     licenseService.SaveLicenseSetting(SettingKeys.SubscriptionKey, subscription.SubscriptionKey);
-                    licenseService.SaveLicenseSetting(SettingKeys.SubscriptionPassword, subscription.SubscriptionPassword, isSecret: true);
+                    licenseService.SaveLicenseSetting(SettingKeys.SubscriptionPassword, subscription.SubscriptionPassword, isEncrypted: true);
                 }
                 return response;
             }

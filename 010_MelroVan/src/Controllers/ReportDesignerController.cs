@@ -25,7 +25,6 @@ using MelroVan.DAL.Services;
 using MelroVan.Infrastructure;
 using MelroVan.ViewModels;
 using MelroVan.ViewModels.ReportDesigner;
-using Unity.Interception.Utilities;
 
 namespace MelroVan.Controllers
 {
@@ -68,7 +67,7 @@ namespace MelroVan.Controllers
         {
             var user = await accessControlService.CreateUserFromIdentity(HttpContext.User.Identity);
 
-            if (!await accessControlService.CheckAccess(reportId, user, ReportPermission.CanEdit))
+            if (!await accessControlService.CheckAccess(reportId, user, ReportPermission.Design))
             {
                 return new StatusCodeResult(403);
             }
@@ -132,15 +131,15 @@ namespace MelroVan.Controllers
 
             model.TreeNodeId = report.ReportTreeNode?.Id ?? 0;
 
-            model.CanRun = await accessControlService.CheckAccess(report.Id, user, ReportPermission.CanView);
-            model.CanGrant = await accessControlService.CheckAccess(report.Id, user, ReportPermission.CanGrant)
+            model.CanRun = await accessControlService.CheckAccess(report.Id, user, ReportPermission.Run);
+            model.CanGrant = await accessControlService.CheckAccess(report.Id, user, ReportPermission.Grant)
                              || (report.Creator == user.Name);
 
             var viewOnly = report.Id > 0;
             if (viewOnly)
             {
                 var userAcl = await accessControlService.GetReportAclForUser(report.Id, user.Name);
-                viewOnly = !await userAcl.HasPermission(report.Id, user.Name, ReportPermission.CanEdit);
+                viewOnly = !await userAcl.HasPermission(report.Id, user.Name, ReportPermission.Design);
             }
 
             model.ViewOnly = viewOnly;
@@ -272,7 +271,7 @@ namespace MelroVan.Controllers
             var fileStreamResult = await Task.Run(() =>
             {
                 var logEntry =
-                    uow.Repository.GetById<ReportDefinitionAuditLog>(reportDefinitionAuditId, asNoTracking: true);
+                    uow.Repository.GetById<ReportDefinitionAuditLog>(reportDefinitionAuditId, reload: true);
                 var bytes = Encoding.UTF8.GetBytes(logEntry.ReportDefinition);
                 var result = new FileStreamResult(new MemoryStream(bytes), "application/json")
                 {
@@ -294,12 +293,12 @@ namespace MelroVan.Controllers
                 new ReportAcl(report.Id, "__admin",
                     ReportAcl.GetPermissionList().ToArray()).ToList().ForEach(ace => { report.ReportAces.Add(ace); });
 
-                new ReportAcl(report.Id, report.Creator, ReportPermission.CanView, ReportPermission.CanEdit).ToList()
+                new ReportAcl(report.Id, report.Creator, ReportPermission.Run, ReportPermission.Design).ToList()
                     .ForEach(ace => { report.ReportAces.Add(ace); });
 
                 // Add ACLs from the parent node
                 reportTreeNodeService.GetResourceGroupsForNode(model.ParentTreeNodeId)
-                    .ForEach(rg => new ReportAcl(report.Id, rg, ReportPermission.CanView).ForEach(ace => { report.ReportAces.Add(ace); }));
+                    .ForEach(rg => new ReportAcl(report.Id, rg, ReportPermission.Run).ForEach(ace => { report.ReportAces.Add(ace); }));
 
                 report.ReportParams.ForEach(x => x.Id = 0);
                 report.SubReports.ForEach(x => x.Id = 0);

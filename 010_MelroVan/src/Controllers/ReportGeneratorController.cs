@@ -160,7 +160,7 @@ namespace MelroVan.Controllers
             ViewBag.DemoMode = demoMode;
             ViewBag.TenantId = tenant?.Id;
 
-            var licenseId = uow.Repository.Get<Setting>(filter: x => x.Key == SettingKeys.SubscriptionKey && x.Section == "System").SingleOrDefault()?.Value;
+            var licenseId = uow.Repository.Get<Setting>(x => x.Key == SettingKeys.SubscriptionKey && x.Section == "System").SingleOrDefault()?.Value;
             ViewBag.LicenseId = licenseId;
 
             var license = licenseService.GetCurrentLicense();
@@ -208,7 +208,7 @@ namespace MelroVan.Controllers
             parametersViewModel.IsAdmin = user.IsInRole("__admin");
             parametersViewModel.CurrentUserAcl = await accessControlService
                 .GetReportAclForUser(parametersViewModel.RootReportId ?? reportId, user.Name);
-            parametersViewModel.ViewAny = user.IsAuthorizedFor(GlobalPermission.ViewAnyReport);
+            parametersViewModel.ViewAny = user.IsAuthorizedFor(GlobalPermission.ReportView);
             parametersViewModel.AllowDataImport = uow.Repository.GetReport(reportId).SubReports!.Any(x => x.AllowDataImport == true);
             
             if (parametersViewModel.RootReportId != null)
@@ -256,9 +256,9 @@ namespace MelroVan.Controllers
         {
             var user = await accessControlService.CreateUserFromIdentity(HttpContext.User.Identity);
             var root = await treeService.GetFolder(HttpContext.User.Identity, ReportPermission.Run,
-                includeFolders: true, folderId: folderId);
+                true, folderId);
             var accessibleReportIds = await accessControlService.GetAccessibleReportIds(
-                HttpContext.User.Identity.Name, ReportPermission.Edit);
+                HttpContext.User.Identity.Name, ReportPermission.Design);
             var model = ReportTreeNodeViewModel.ConvertToReportTreeNodeViewModel(root, user, accessibleReportIds);
             return PartialView("Folder", model);
         }
@@ -274,7 +274,7 @@ namespace MelroVan.Controllers
 
             ReportResultViewModel result;
 
-            if (!ModelState.IsValid && model.GeneratorId != (long)ReportGeneratorId.ApiSwagger)
+            if (!ModelState.IsValid && model.GeneratorId != (long)ReportGeneratorId.SqlApiGenerator)
             {
                 var errors = ModelState.Where(m => m.Value.Errors.Count > 0)
                     .ToDictionary<KeyValuePair<string, ModelStateEntry>, string, IEnumerable<string>>(
@@ -285,7 +285,7 @@ namespace MelroVan.Controllers
                 return Json(errors);
             }
 
-            if (model.GeneratorId == (long)ReportGeneratorId.ApiSwagger)
+            if (model.GeneratorId == (long)ReportGeneratorId.SqlApiGenerator)
             {
                 result = await GetApiHelpResultViewModelAsync(model);
             }
@@ -306,7 +306,7 @@ namespace MelroVan.Controllers
             {
                 ReportId = model.ReportId,
                 UserOrRootReportId = model.ReportId,
-                Generator = ReportGeneratorId.Html.ToString(),
+                Generator = ReportGeneratorId.IFrameReportGenerator.ToString(),
                 RunInIframe = true,
                 Report = new List<SubReportOutput>
                 {
@@ -612,7 +612,7 @@ namespace MelroVan.Controllers
         [TypeFilter(typeof(CheckLicenseFilter))]
         public async Task<ActionResult> SaveUserTable(int subReportId, string tableData)
         {
-            SubReport subReport = uow.Repository.GetById<SubReport>(subReportId, doNotTrack: true);
+            SubReport subReport = uow.Repository.GetById<SubReport>(subReportId, reload: true);
             IUser user = await accessControlService.CreateUserFromIdentity(HttpContext.User.Identity);
             await user.EnsureAuthorizedFor(accessControlService.CreateReportAccessRequest(subReport.ReportId, ReportPermission.Run));
             userSubReportService.SaveUserSubReport(subReport.ReportId, subReportId, user.Name, null, tableData);
@@ -626,7 +626,7 @@ namespace MelroVan.Controllers
         [TypeFilter(typeof(CheckLicenseFilter))]
         public async Task<ActionResult> SaveUserLayout(int subReportId, string layoutData)
         {
-            SubReport subReport = uow.Repository.GetById<SubReport>(subReportId, doNotTrack: true);
+            SubReport subReport = uow.Repository.GetById<SubReport>(subReportId, reload: true);
             IUser user = await accessControlService.CreateUserFromIdentity(HttpContext.User.Identity);
             await user.EnsureAuthorizedFor(accessControlService.CreateReportAccessRequest(subReport.ReportId, ReportPermission.Run));
             userReportService.SaveUserReport(subReport.ReportId, user.Name, layoutData);
@@ -641,7 +641,7 @@ namespace MelroVan.Controllers
         public async Task<IActionResult> GetUserTable(int subReportId)
         {
             IUser user = await accessControlService.CreateUserFromIdentity(HttpContext.User.Identity);
-            SubReport subReport = uow.Repository.GetById<SubReport>(subReportId, doNotTrack: true);
+            SubReport subReport = uow.Repository.GetById<SubReport>(subReportId, reload: true);
             await user.EnsureAuthorizedFor(accessControlService.CreateReportAccessRequest(subReport.ReportId, ReportPermission.Run));
             var userSubReport = (await userSubReportService.GetUserSubReportsAsync(subReport.ReportId, user.Name))
                 .FirstOrDefault(x => x.SubReportId == subReportId);
@@ -654,7 +654,7 @@ namespace MelroVan.Controllers
         public async Task<IActionResult> GetUserLayout(int subReportId)
         {
             IUser user = await accessControlService.CreateUserFromIdentity(HttpContext.User.Identity);
-            SubReport subReport = uow.Repository.GetById<SubReport>(subReportId, doNotTrack: true);
+            SubReport subReport = uow.Repository.GetById<SubReport>(subReportId, reload: true);
             await user.EnsureAuthorizedFor(accessControlService.CreateReportAccessRequest(subReport.ReportId, ReportPermission.Run));
             var userSubReport = userReportService.GetUserReport(subReport.ReportId, user.Name).FirstOrDefault();
 
@@ -666,10 +666,10 @@ namespace MelroVan.Controllers
         {
             MelroVan.BL.Security.IUser user = await accessControlService.CreateUserFromIdentity(HttpContext.User.Identity);
             Report report = await reportService.LoadReportAsync(reportId, true, submittedParameters);
-            bool scheduled = uow.Repository.Get<ReportSchedule>(filter: x => x.ReportId == report.Id).Any();
+            bool scheduled = uow.Repository.Get<ReportSchedule>(x => x.ReportId == report.Id).Any();
             var paramValues = new Dictionary<long, ReportParamValue>();
             string reportTitle = report.Title;
-            var reportType = TreeNodeType.SavedReport;
+            var reportType = TreeNodeType.Report;
             string reportFileName = report.FileName;
             long? rootReportId = report.RootReportId;
 
@@ -677,9 +677,9 @@ namespace MelroVan.Controllers
             {
                 paramValues = paramService.LoadParamValues(report.Id)!;
                 report = await reportService.LoadReportAsync((long)report.RootReportId, true, submittedParameters);
-                reportType = TreeNodeType.PublishedReport;
+                reportType = TreeNodeType.SavedReport;
             }
-            var creator = uow.Repository.Get<ApplicationUser>(filter: x => x.UserName == report.Creator).FirstOrDefault();
+            var creator = uow.Repository.Get<ApplicationUser>(x => x.UserName == report.Creator).FirstOrDefault();
             var parent = report.ReportTreeNode!.ParentNode!;
             var model = new ReportParametersViewModel
             {
@@ -727,7 +727,7 @@ namespace MelroVan.Controllers
                     {
                         paramValue = protectorService.ProtectParameter(paramValue);
                     }
-                    parameter.Value = (parameter.Type == InputControlType.MultiSelect || parameter.Type == InputControlType.TagBox)
+                    parameter.Value = (parameter.Type == InputControlType.CheckBoxList || parameter.Type == InputControlType.Lookup)
                         ? Regex.Split(paramValue, splitMultivalueRegex).Where(s => !string.IsNullOrEmpty(s)).ToArray()
                         : new string[] { paramValue };
 

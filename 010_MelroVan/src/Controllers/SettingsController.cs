@@ -24,9 +24,8 @@ using Microsoft.AspNetCore.Identity;
 using MelroVan.ViewModels.AdminViewModels;
 using MelroVan.Interfaces;
 using MelroVan.Configuration;
-using Scrutor;
 using Microsoft.AspNetCore.Server.Kestrel.Core;
-using Unity.Interception.Utilities;
+using MelroVan.Configuration.Helpers;
 
 namespace MelroVan.Controllers
 {

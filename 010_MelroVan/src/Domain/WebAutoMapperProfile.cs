@@ -10,9 +10,9 @@ namespace MelroVan.Domain
     {
         public WebAutoMapperProfile()
         {
-            // Types with no explicit CreateMap here are still mapped by matching property names,
-            // so only members that differ or must be skipped need configuring below.
-            CreateMissingTypeMaps = true;
+            // Each map matches property names, so only members that differ or must be skipped
+            // are configured below.
+            CreateMap<ApplicationUser, UserViewModel>().ReverseMap();
 
             //Datasource properties
             CreateMap<DatasourceViewModel, ConnectionString>()

@@ -3,7 +3,8 @@ using Microsoft.AspNetCore.Html;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.ModelBinding;
 using Microsoft.AspNetCore.Mvc.Rendering;
-using Microsoft.AspNetCore.Mvc.ViewFeatures.Internal;
+using Microsoft.AspNetCore.Mvc.ViewFeatures;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Primitives;
 using MelroVan.BL;
 using MelroVan.Helpers;
@@ -28,21 +29,21 @@ namespace MelroVan.Extensions {
 						   this IHtmlHelper<TModel> htmlHelper,
 						   Expression<Func<TModel, TProperty>> expression, InputControlType type, bool isOptional, object htmlAttributes, IEnumerable<TextValuePair<object>> possibleValues = null) {
 						switch(type) {
-								case InputControlType.Password:
-								case InputControlType.Text:
-								case InputControlType.Date:
-								case InputControlType.Upload:
+								case InputControlType.String:
+								case InputControlType.Number:
+								case InputControlType.DatePicker:
+								case InputControlType.DateTimePicker:
 										return htmlHelper.TextBoxFor(expression, "", htmlAttributes);
 								case InputControlType.TextArea:
 										return htmlHelper.TextAreaFor(expression, 3, 80, htmlAttributes);
 								case InputControlType.CheckBox:
 										return CreateCheckBox(htmlHelper, expression, htmlAttributes);
-								case InputControlType.Select:
+								case InputControlType.DropDown:
 										return CreateDropDownList(htmlHelper, expression, htmlAttributes, possibleValues);
-								case InputControlType.GroupedSelect:
-								case InputControlType.MultipleSelect:
+								case InputControlType.Lookup:
+								case InputControlType.CheckBoxList:
 										return CreateDropDownList(htmlHelper, expression, htmlAttributes, possibleValues, true);
-								case InputControlType.RadioButtons:
+								case InputControlType.RadioButton:
 										return CreateRadioButtons(htmlHelper, expression, possibleValues, htmlAttributes, isOptional);
 								default:
 										return htmlHelper.TextBoxFor(expression, "", htmlAttributes);
@@ -52,15 +53,14 @@ namespace MelroVan.Extensions {
 
 				private static IHtmlContent CreateCheckBox<TModel, TProperty>(IHtmlHelper<TModel> htmlHelper, Expression<Func<TModel, TProperty>> expression,
 						object htmlAttributes) {
-						var modelExplorer = Microsoft.AspNetCore.Mvc.ViewFeatures.Internal.ExpressionMetadataProvider
-								.FromLambdaExpression(expression, htmlHelper.ViewData, htmlHelper.MetadataProvider);
+						var modelExplorer = ExpressionProvider(htmlHelper).CreateModelExpression(htmlHelper.ViewData, expression).ModelExplorer;
 
 						bool isChecked = false;
 						// The box is checked only when the model's text parses as a boolean true,
 						// such as "True". Null or unparsable values leave it unchecked.
 						if(modelExplorer.Model != null && Boolean.TryParse(modelExplorer.Model.ToString(), out bool checkedValue)) isChecked = checkedValue;
 
-						return htmlHelper.CheckBox(ExpressionHelper.GetExpressionText(expression),
+						return htmlHelper.CheckBox(ExpressionProvider(htmlHelper).GetExpressionText(expression),
 								isChecked, htmlAttributes);
 				}
 
@@ -70,10 +70,9 @@ namespace MelroVan.Extensions {
 
 						// With no possible values, no list is rendered and null is returned.
 						if(possibleValues != null) {
-								string expressionText = ExpressionHelper.GetExpressionText(expression);
+								string expressionText = ExpressionProvider(htmlHelper).GetExpressionText(expression);
 								string htmlFieldName = htmlHelper.ViewContext.ViewData.TemplateInfo.GetFullHtmlFieldName(expressionText);
-								var modelExplorer = Microsoft.AspNetCore.Mvc.ViewFeatures.Internal.ExpressionMetadataProvider
-								.FromLambdaExpression(expression, htmlHelper.ViewData, htmlHelper.MetadataProvider);
+								var modelExplorer = ExpressionProvider(htmlHelper).CreateModelExpression(htmlHelper.ViewData, expression).ModelExplorer;
 
 								if(isMultiple) {
 										// Entries whose value is null or empty are left out of
@@ -161,6 +160,10 @@ namespace MelroVan.Extensions {
 						}
 
 						return result;
+				}
+
+				private static ModelExpressionProvider ExpressionProvider(IHtmlHelper htmlHelper) {
+						return htmlHelper.ViewContext.HttpContext.RequestServices.GetRequiredService<ModelExpressionProvider>();
 				}
 
 				private static IDictionary<string, object> MergeHtmlAttributes(object attributes1, object attributes2) {

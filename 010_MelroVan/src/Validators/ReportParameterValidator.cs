@@ -27,56 +27,56 @@ namespace MelroVan.Validators
 			RuleFor(model => model.Id).NotEmpty();
 			RuleFor(model => model.Name).NotEmpty();
 
-			When(model => model.Type == InputControlType.SingleLineString || model.Type == InputControlType.MultiLineString, () =>
+			When(model => model.Type == InputControlType.String || model.Type == InputControlType.TextArea, () =>
 			{
 				RuleFor(parameter => parameter.Value)
 					.Must(Be.NotEmptyUnlessOptional).WithMessage(model => string.Format(ParameterIsRequiredMeesage, model.DisplayName))
 					.Must(Be.ConvertibleToString).WithMessage(model => string.Format(InvalidValueMessage, model.GetValues(), model.DisplayName));
 			});
 
-			When(model => model.Type == InputControlType.SingleLineNumber, () =>
+			When(model => model.Type == InputControlType.Number, () =>
 			{
 				RuleFor(parameter => parameter.Value)
 					.Must(Be.NotEmptyUnlessOptional).WithMessage(model => string.Format(ParameterIsRequiredMeesage, model.DisplayName))
 					.Must(Be.ConvertibleToNumber).WithMessage(model => string.Format(InvalidValueMessage, model.GetValues(), model.DisplayName));
 			});
 
-			When(model => model.Type == InputControlType.SingleLineDate || model.Type == InputControlType.SingleLineDateTime, () =>
+			When(model => model.Type == InputControlType.DatePicker || model.Type == InputControlType.DateTimePicker, () =>
 			{
 				RuleFor(parameter => parameter.Value)
 					.Must(Be.NotEmptyUnlessOptional).WithMessage(model => string.Format(ParameterIsRequiredMeesage, model.DisplayName))
 					.Must(Be.ConvertibleToDateTime).WithMessage(model => string.Format(InvalidValueMessage, model.GetValues(), model.DisplayName));
 			});
 
-			When(model => model.Type == InputControlType.Boolean, () =>
+			When(model => model.Type == InputControlType.CheckBox, () =>
 			{
 				RuleFor(parameter => parameter.Value)
 					.Must(Be.NotEmptyUnlessOptional).WithMessage(model => string.Format(ParameterIsRequiredMeesage, model.DisplayName))
 					.Must(Be.ConvertibleToBoolean).WithMessage(model => string.Format(InvalidValueMessage, model.GetValues(), model.DisplayName));
 			});
 
-			When(model => model.Type == InputControlType.SingleSelectList, () =>
+			When(model => model.Type == InputControlType.DropDown, () =>
 			{
 				RuleFor(parameter => parameter.Value)
 					.Must(Be.NotEmptyUnlessOptional).WithMessage(model => string.Format(ParameterIsRequiredMeesage, model.DisplayName))
 					.Must(Be.ConvertibleToList).WithMessage(model => string.Format(InvalidValueMessage, model.GetValues(), model.DisplayName));
 			});
 
-			When(model => model.Type == InputControlType.MultiSelectList, () =>
+			When(model => model.Type == InputControlType.Lookup, () =>
 			{
 				RuleFor(parameter => parameter.Value)
 					.Must(Be.NotEmptyUnlessOptional).WithMessage(model => string.Format(ParameterIsRequiredMeesage, model.DisplayName))
 					.Must(Be.ConvertibleToList).WithMessage(model => string.Format(InvalidValueMessage, model.GetValues(), model.DisplayName));
 			});
 
-			When(model => model.Type == InputControlType.SingleSelectRadio, () =>
+			When(model => model.Type == InputControlType.RadioButton, () =>
 			{
 				RuleFor(parameter => parameter.Value)
 					.Must(Be.NotEmptyUnlessOptional).WithMessage(model => string.Format(ParameterIsRequiredMeesage, model.DisplayName))
 					.Must(Be.ConvertibleToString).WithMessage(model => string.Format(InvalidValueMessage, model.GetValues(), model.DisplayName));
 			});
 
-			When(model => model.Type == InputControlType.MultiSelectCheckbox, () =>
+			When(model => model.Type == InputControlType.CheckBoxList, () =>
 			{
 				RuleFor(parameter => parameter.Value)
 					.Must(Be.NotEmptyUnlessOptional).WithMessage(model => string.Format(ParameterIsRequiredMeesage, model.DisplayName))

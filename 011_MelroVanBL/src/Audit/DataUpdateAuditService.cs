@@ -9,7 +9,7 @@ namespace MelroVan.BL.Audit
 {
     public interface IDataUpdateAuditService
     {
-        void Audit(string user, int subReportId, string eventType, string editField, string pkValue, string newValue, IFormCollection formData, Dictionary<string, string> fieldData, long? rowsAffected, Exception exception);
+        void Audit(string user, int subReportId, string eventType, string editField, string pkValue, string newValue, IFormCollection formData, Dictionary<string, string> fieldData, long? rowsAffected, Exception exception = null);
     }
 
     public class DataUpdateAuditService : IDataUpdateAuditService

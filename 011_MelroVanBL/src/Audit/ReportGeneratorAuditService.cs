@@ -13,7 +13,7 @@ namespace MelroVan.BL.Audit
 {
     public interface IReportGeneratorAuditService
     {
-        void Audit(Report reportId, IUser user, IEnumerable<IReportParameterForGeneration> reportParameters, DateTime startTime, TimeSpan elapsed, Exception exception);
+        void Audit(Report reportId, IUser user, IEnumerable<IReportParameterForGeneration> reportParameters, DateTime startTime, TimeSpan elapsed, Exception exception = null);
     }
 
     public class ReportGeneratorAuditService : IReportGeneratorAuditService

@@ -13,7 +13,7 @@ namespace MelroVan.BL.Services
     {
         Task<IUser> CreateUserFromIdentity(IIdentity identity);
         Task<IUser> GetUser(string name);
-        IAuthorizationRequest CreateReportAccessRequest(long reportId, ReportPermission requestedPermission);
+        IAuthorizationRequest CreateReportAccessRequest(long reportId, ReportPermission requestedPermission = ReportPermission.Run);
         Task<IEnumerable<long>> GetAccessibleReportIds(string userName, ReportPermission permission);
         Task<ReportAcl> GetReportAcl(long reportId);
         /// <summary>

@@ -36,5 +36,39 @@ namespace MelroVan.Models
         public DbSet<UserColumn> UserColumn { get; set; }
         public DbSet<UserReport> UserReport { get; set; }
         public DbSet<UserSubReport> UserSubReport { get; set; }
+
+        /// <summary>
+        /// The token service's client secrets, read and changed by the settings; their tables belong
+        /// to the token service's configuration store and are not created here.
+        /// </summary>
+        public DbSet<ClientSecrets> ClientSecrets { get; set; }
+
+        protected override void OnModelCreating(ModelBuilder builder)
+        {
+            base.OnModelCreating(builder);
+            builder.Entity<ClientSecrets>().ToTable("ClientSecrets", t => t.ExcludeFromMigrations());
+            builder.Entity<Client>().ToTable("Clients", t => t.ExcludeFromMigrations());
+        }
+    }
+
+    /// <summary>
+    /// A secret of a token-service client (table ClientSecrets).
+    /// </summary>
+    public class ClientSecrets
+    {
+        public int Id { get; set; }
+        public int ClientId { get; set; }
+        public string Type { get; set; }
+        public string Value { get; set; }
+        public Client Client { get; set; }
+    }
+
+    /// <summary>
+    /// A token-service client (table Clients), with the columns the secrets are found by.
+    /// </summary>
+    public class Client
+    {
+        public int Id { get; set; }
+        public string ClientId { get; set; }
     }
 }

@@ -1,0 +1,46 @@
+using System.Net;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace MelroVan.Tests
+{
+    [Collection("Server")]
+    public class StartTests
+    {
+        private readonly ServerFixture server;
+
+        public StartTests(ServerFixture server)
+        {
+            this.server = server;
+        }
+
+        [Fact]
+        public async Task AnonymousMainPageIsSentToLogin()
+        {
+            var response = await server.CreateBrowser().GetAsync("/");
+
+            Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
+            Assert.StartsWith("/Identity/Account/Login", response.Headers.Location.PathAndQuery);
+        }
+
+        [Fact]
+        public async Task AdminSignsInAndGetsMainPage()
+        {
+            var browser = await server.SignInAsync();
+
+            var page = await browser.GetStringAsync("/");
+
+            Assert.Contains("Signed in as admin", page);
+            Assert.Contains("id=\"report-tree\"", page);
+        }
+
+        [Fact]
+        public async Task WrongPasswordIsRefused()
+        {
+            var response = await ServerFixture.PostLoginAsync(server.CreateBrowser(), "admin", "wrong");
+
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            Assert.Contains("Invalid user name or password.", await response.Content.ReadAsStringAsync());
+        }
+    }
+}
