@@ -192,7 +192,7 @@ namespace Korzh.EasyQuery {
 
             // Forces the result, and with it the param list, to exist before params are added.
             var _ = GetResult(); //we always need that to create a structure to store params
-            if (_isParamMode || (exprOptions & ScalarExprOptions.UseAsParam) > 0 ) {
+            if (_isParamMode || (exprOptions & ScalarExprOptions.Parameterized) > 0 ) {
                 string suffix;
                 // Param ids come from condFieldName; a repeated name gets a counter suffix, e.g.
                 // "Price", then "Price2", and the same suffix goes on the caption.
@@ -213,7 +213,7 @@ namespace Korzh.EasyQuery {
             
             // Lower-case wrapping is applied last, so it wraps the param placeholder or the quoted
             // literal alike.
-            if ((exprOptions & ScalarExprOptions.LowerCase) > 0) {
+            if ((exprOptions & ScalarExprOptions.CaseInsensative) > 0) {
                 resultExpr = Formats.LowerFuncName + "(" + resultExpr + ")";
             }
             return resultExpr;

@@ -70,6 +70,18 @@ namespace Korzh.EasyQuery
     public class EntityAttrList : System.Collections.ObjectModel.Collection<EntityAttr>
     {
         /// <summary>
+        /// The entity whose list this is; attributes added to it get it as their Entity.
+        /// </summary>
+        internal Entity Owner;
+
+        protected override void InsertItem(int index, EntityAttr item)
+        {
+            base.InsertItem(index, item);
+            if (Owner != null)
+                item.Entity = Owner;
+        }
+
+        /// <summary>
         /// Uses EntityAttr's own comparison; the cast holds because the default Collection&lt;T&gt;
         /// stores items in a List&lt;T&gt;.
         /// </summary>

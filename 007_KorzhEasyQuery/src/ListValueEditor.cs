@@ -24,5 +24,49 @@ namespace Korzh.EasyQuery
         /// </summary>
         /// <param name="id">The identifier.</param>
         public ListValueEditor(string id) : base(id) { }
+
+        protected override void LoadAttribute(string name, string value)
+        {
+            if (name.TextEq("ctrl"))
+                ControlType = value;
+            else if (name.TextEq("multi"))
+                Multiselect = value.SafeParseBool();
+            else
+                base.LoadAttribute(name, value);
+        }
+
+        protected override void SaveAttributes(System.Xml.XmlWriter writer)
+        {
+            writer.WriteAttributeString("ctrl", ControlType);
+            if (Multiselect)
+                writer.WriteAttributeString("multi", "true");
+        }
+
+        protected override void SaveToJsonDictCore(JsonDict dict)
+        {
+            dict["ctrl"] = ControlType;
+            dict["multi"] = Multiselect;
+        }
+
+        protected override async System.Threading.Tasks.Task WritePropertiesToJsonAsync(Newtonsoft.Json.JsonWriter writer)
+        {
+            await writer.WritePropertyNameAsync("ctrl").ConfigureAwait(false);
+            await writer.WriteValueAsync(ControlType).ConfigureAwait(false);
+            if (Multiselect)
+            {
+                await writer.WritePropertyNameAsync("multi").ConfigureAwait(false);
+                await writer.WriteValueAsync(true).ConfigureAwait(false);
+            }
+        }
+
+        protected override async System.Threading.Tasks.Task ReadOnePropFromJsonAsync(Newtonsoft.Json.JsonReader reader, string propName)
+        {
+            if (propName == "ctrl")
+                ControlType = await reader.ReadAsStringAsync().ConfigureAwait(false);
+            else if (propName == "multi")
+                Multiselect = (await reader.ReadAsBooleanAsync().ConfigureAwait(false)) ?? false;
+            else
+                await base.ReadOnePropFromJsonAsync(reader, propName).ConfigureAwait(false);
+        }
     }
 }

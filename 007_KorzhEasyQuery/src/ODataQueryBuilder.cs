@@ -89,9 +89,9 @@ namespace Korzh.EasyQuery {
                 }
             }
 
-            // "not (...)" is applied for All and NotAll alike, which also join with "and".
-            if (group.Linking == Condition.LinkType.All ||
-                group.Linking == Condition.LinkType.NotAll) {
+            // "not (...)" is applied for NotAll and NotAny.
+            if (group.Linking == Condition.LinkType.NotAll ||
+                group.Linking == Condition.LinkType.NotAny) {
                 result = string.Format("not ({0})", result);
             }
 

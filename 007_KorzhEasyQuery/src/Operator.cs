@@ -664,9 +664,9 @@ namespace Korzh.EasyQuery
                             await DefaultOperand.ReadFromJsonAsync(reader);
                             break;
 
-                        // Types are appended to the existing list, which the constructor or a
-                        // Group has already filled, so entries can be duplicated. Newtonsoft
-                        // returns integer tokens as Int64, hence the double cast.
+                        // The list read replaces the types that the constructor or a Group has
+                        // filled in. Newtonsoft returns integer tokens as Int64, hence the double
+                        // cast.
                         case "dtypes":
 
                             await reader.ReadAsync();
@@ -675,6 +675,7 @@ namespace Korzh.EasyQuery
                                 throw new BadJsonFormatException(reader.Path);
                             }
 
+                            AppliedTypes.Clear();
                             while(await reader.ReadAsync() && reader.TokenType != JsonToken.EndArray)
                             {
                                 if(reader.TokenType == JsonToken.Integer)
@@ -787,7 +788,7 @@ namespace Korzh.EasyQuery
 
             if (!String.IsNullOrEmpty(DefaultOperand.DefaultValue))
             {
-                await writer.WritePropertyNameAsync("val");
+                await writer.WritePropertyNameAsync("defVal");
                 await writer.WriteValueAsync(DefaultOperand.DefaultValue);
             }
 

@@ -55,7 +55,7 @@ namespace Korzh.EasyQuery
 
         private Query _parent;
 
-        private Utils.TextStorage _texts;
+        private Korzh.Utils.TextStorage _texts;
 
         private Condition _extraConditions;
 
@@ -180,7 +180,7 @@ namespace Korzh.EasyQuery
             set { extraColumns = value; }
         }
 
-        public Utils.TextStorage Texts { get { return _texts; } }
+        public Korzh.Utils.TextStorage Texts { get { return _texts; } }
 
         public virtual Column CreateColumn() {
             return new Column() { Model = this.Model };
@@ -264,7 +264,7 @@ namespace Korzh.EasyQuery
 
             // Value expressions are numbered from 1, and position 1 is the operator's first
             // operand. Each constant takes its operand's data type, or the attribute's type when
-            // the operand gives DataType.None. For example, a Date attribute with an untyped
+            // the operand gives DataType.Unknown. For example, a Date attribute with an untyped
             // operand yields a Date constant. With no values, the condition holds only the
             // attribute and the operator.
             int idx = 1;
@@ -272,9 +272,9 @@ namespace Korzh.EasyQuery
                 var operand = op.GetOperand(idx);
                 // get DataType (for constExpr) from the operand or from the attribitue
                 var dataType = operand.DataType;
-                if (dataType == DataType.None) dataType = attr.DataType;
+                if (dataType == DataType.Unknown) dataType = attr.DataType;
 
-                var expr = new ConstExpr(Model, dataType: dataType, kind: operand.Kind, value: constVal);
+                var expr = new ConstExpr(Model, dataType: dataType, aKind: operand.Kind, val: constVal);
                 pred.SetValueExpr(idx, expr);
                 idx++;
             }
@@ -1440,7 +1440,7 @@ namespace Korzh.EasyQuery
             // Input that is not positioned on an object start is rejected, and the reader path is
             // reported.
             if (reader.TokenType != JsonToken.StartObject) {
-                throw new BadImageFormatException(reader.Path);
+                throw new BadJsonFormatException(reader.Path);
             }
 
             // Each pass starts on a PropertyName token. ReadOnePropFromJsonAsync must consume the

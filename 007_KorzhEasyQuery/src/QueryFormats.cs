@@ -431,6 +431,10 @@ namespace Korzh.EasyQuery
         this.OrderByStyle = (OrderByStyles)System.Enum.Parse(typeof(OrderByStyles), nodeValue, true);
       else if (Utils.TextEq(nodeName, "UseColumnAliases"))
         this.UseColumnAliases = (ColumnAliasesUsage)System.Enum.Parse(typeof(ColumnAliasesUsage), nodeValue, true);
+      else if (Utils.TextEq(nodeName, "FilterMode"))
+        this.FilterMode = bool.Parse(nodeValue);
+      else if (Utils.TextEq(nodeName, "QuoteColumnAlias"))
+        this.QuoteColumnAlias = bool.Parse(nodeValue);
     }
 
     #endregion

@@ -395,7 +395,9 @@ namespace Korzh.EasyQuery {
         public async Task WriteToJsonAsync(JsonWriter writer) {
             await writer.WriteStartArrayAsync();
             foreach (var prm in this) {
+                await writer.WriteStartObjectAsync();
                 await prm.WriteToJsonAsync(writer);
+                await writer.WriteEndObjectAsync();
             }
             await writer.WriteEndArrayAsync();
         }

@@ -62,7 +62,12 @@ namespace Korzh.EasyQuery.Services
                     throw new ArgumentNullException("Сaching service not registered. Use method UseSessionCache() of EasyQueryServicesBuilder or other appropriate method to do so.");
             }
 
-            Paging = options.Paging;
+            // Each manager pages on its own copy of the options' settings.
+            Paging = new PagingSettings(options.Paging.PageSize) { Enabled = options.Paging.Enabled };
+
+            ModelLoader = options.ModelLoaderResolver?.Invoke(services);
+            QueryStore = options.QueryStoreResolver?.Invoke(services);
+            DefaultModelId = options.DefaultModelId;
 
             SaveNewQueryToStore = options.SaveNewQuery;
             ModelTuner = options.ModelTuner;
@@ -422,6 +427,9 @@ namespace Korzh.EasyQuery.Services
         public async Task InitQueryAsync()
         {
             await InitQueryCoreAsync();
+            if (Query != null && string.IsNullOrEmpty(Query.ID)) {
+                Query.ID = GenerateQueryId(Query.Name);
+            }
             // Saving runs after InitQueryCoreAsync. If that left Query null, CheckQuery throws
             // NoNullAllowedException.
             if(SaveNewQueryToStore) {
@@ -576,7 +584,7 @@ namespace Korzh.EasyQuery.Services
             // The body must start with an object, otherwise BadJsonFormatException reports the
             // reader path. The loop expects each property handler to consume the whole value so
             // the next read lands on the following name or the closing brace.
-            if (reader.Read() && reader.TokenType == JsonToken.StartObject) {
+            if (await reader.ReadAsync() && reader.TokenType == JsonToken.StartObject) {
                 while (await reader.ReadAsync()) {
                     if (reader.TokenType == JsonToken.PropertyName) {
                         var prop = reader.Value.ToString();

@@ -39,11 +39,14 @@ namespace Korzh.Utils
         public TextStorage GetStorage(string storageId = null)
         {
             if (storageId == null) storageId = GetDefaultStorageId(); 
-            TryGetValue(storageId, out TextStorage storage);
-            // An unknown id gets a new storage, so this never returns null.
-            if (storage == null)
-                storage = CreateTextStorage(storageId);
-            return storage;
+            // Request threads come here at once, so the map is locked.
+            lock (this) {
+                TryGetValue(storageId, out TextStorage storage);
+                // An unknown id gets a new storage, so this never returns null.
+                if (storage == null)
+                    storage = CreateTextStorage(storageId);
+                return storage;
+            }
         }
 
         public void ReloadNativeResources(string storageId = null)
