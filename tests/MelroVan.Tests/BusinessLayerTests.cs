@@ -1,11 +1,9 @@
 using System.IO;
 using System.Linq;
-using System.Security.Claims;
 using System.Text;
 using System.Threading.Tasks;
 using MelroVan.BL.Reports;
 using MelroVan.BL.Services;
-using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
@@ -27,25 +25,18 @@ namespace MelroVan.Tests
 
         private static IReportParameterForGeneration[] Region(string region)
         {
-            return new IReportParameterForGeneration[] { new ReportParameterForGeneration { Name = "Region", Value = new object[] { region } } };
-        }
-
-        private static IServiceScope AdminRequest(ServerFixture server)
-        {
-            var scope = server.Services.CreateScope();
-            scope.ServiceProvider.GetRequiredService<IHttpContextAccessor>().HttpContext = new DefaultHttpContext
+            return new IReportParameterForGeneration[]
             {
-                RequestServices = scope.ServiceProvider,
-                User = new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim(ClaimTypes.Name, "admin") }, "test"))
+                new ReportParameterForGeneration { Name = "Region", Value = new object[] { region } },
+                new ReportParameterForGeneration { Name = "MinAmount", Value = new object[] { null } }
             };
-            return scope;
         }
 
         [Fact]
         public async Task ReportRunsToHtmlTableOfMatchingRows()
         {
-            var reportId = TestData.CreateSalesReport(server.Services);
-            using (var scope = AdminRequest(server))
+            var reportId = await ReportSetup.CreateSalesReportAsync(await server.SignInAsync());
+            using (var scope = server.CreateAdminRequestScope())
             {
                 var services = scope.ServiceProvider;
                 var report = await services.GetRequiredService<IReportService>().LoadReportAsync(reportId);
@@ -64,8 +55,8 @@ namespace MelroVan.Tests
         [Fact]
         public async Task ReportExportsToCsv()
         {
-            var reportId = TestData.CreateSalesReport(server.Services);
-            using (var scope = AdminRequest(server))
+            var reportId = await ReportSetup.CreateSalesReportAsync(await server.SignInAsync());
+            using (var scope = server.CreateAdminRequestScope())
             {
                 var services = scope.ServiceProvider;
                 var report = await services.GetRequiredService<IReportService>().LoadReportAsync(reportId);

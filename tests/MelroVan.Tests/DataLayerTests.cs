@@ -7,7 +7,6 @@ using MelroVan.DAL;
 using MelroVan.DAL.Models;
 using MelroVan.Models;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace MelroVan.Tests
@@ -60,7 +59,7 @@ namespace MelroVan.Tests
     }
 
     /// <summary>
-    /// A SQLite data source with a Sales table, and a report on it, made for each test.
+    /// A SQLite data source with a Sales table, made for each test.
     /// </summary>
     public static class TestData
     {
@@ -76,31 +75,6 @@ namespace MelroVan.Tests
                 command.ExecuteNonQuery();
             }
             return connectionString;
-        }
-
-        /// <summary>
-        /// A report "Sales by region" in the root folder: one sub-report selecting the Sales rows of
-        /// the $Region parameter, which is a text input.
-        /// </summary>
-        public static long CreateSalesReport(IServiceProvider services)
-        {
-            using (var scope = services.CreateScope())
-            {
-                var uow = scope.ServiceProvider.GetRequiredService<IUnitOfWork>();
-                var root = uow.Repository.Get<ReportTreeNode>(n => n.ParentNodeId == null).Single();
-                var report = new Report { Title = "Sales by region", Creator = "admin", GeneratorId = 1 };
-                report.ReportParams.Add(new ReportParam { Name = "Region", DisplayName = "Region", Type = "String", PossibleValues = "{}" });
-                report.SubReports.Add(new SubReport
-                {
-                    Title = "Sales",
-                    SqlQuery = "select Region, Amount from Sales where Region = $Region order by Amount",
-                    ConnectionString = new ConnectionString { Name = "Sales " + Guid.NewGuid(), Provider = "Sqlite", Value = CreateSalesDatabase() }
-                });
-                report.ReportTreeNode = new ReportTreeNode { Title = report.Title, Type = "Report", ParentNodeId = root.Id };
-                uow.Repository.Add(report);
-                uow.Commit();
-                return report.Id;
-            }
         }
     }
 }

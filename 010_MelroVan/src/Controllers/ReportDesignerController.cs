@@ -195,7 +195,7 @@ namespace MelroVan.Controllers
 
             uow.Repository.Add(new ReportDefinitionAuditLog
             {
-                ReportId = report.Id,
+                Report = report,
                 ReportDefinition = definition,
                 User = User.Identity.Name,
                 Ts = DateTime.UtcNow
@@ -309,7 +309,7 @@ namespace MelroVan.Controllers
                 {
                     Title = report.Title,
                     Type = "Report",
-                    ReportId = report.Id,
+                    Report = report,
                     ParentNodeId = model.ParentTreeNodeId
                 });
 

@@ -58,6 +58,7 @@ namespace MelroVan.BL.Audit
             var auditLog = new AuditLog
             {
                 Ts = startTime,
+                EventType = "GenerateReport",
                 Duration = (int)elapsed.TotalMilliseconds,
                 User = user,
                 ReportId = report?.Id,
