@@ -106,6 +106,8 @@ services.AddIdentityServer()
     .AddClientStore<ClientStore>()
     .AddResourceStore<ResourceStore>();
 services.AddConfigurationDbContext(options => options.ConfigureDbContext = UseAppDatabase);
+// The token service marks the sign-in cookie SameSite=None, which browsers drop over plain HTTP.
+services.ConfigureApplicationCookie(options => options.Cookie.SameSite = SameSiteMode.Lax);
 services.AddLocalApiAuthentication();
 services.AddAuthentication(options =>
     {

@@ -26,9 +26,13 @@ namespace MelroVan.Tests
         [Fact]
         public async Task AdminSignsInAndGetsMainPage()
         {
-            var browser = await server.SignInAsync();
+            var browser = server.CreateBrowser();
+            var signIn = await ServerFixture.PostLoginAsync(browser, "admin", ServerFixture.AdminPassword);
 
             var page = await browser.GetStringAsync("/");
+
+            // A browser drops a SameSite=None cookie that comes over plain HTTP.
+            Assert.DoesNotContain(signIn.Headers.GetValues("Set-Cookie"), cookie => cookie.StartsWith(".AspNetCore.Identity.Application=") && cookie.Contains("samesite=none"));
 
             Assert.Contains("Signed in as admin", page);
             Assert.Contains("id=\"report-tree\"", page);
