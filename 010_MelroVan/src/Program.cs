@@ -39,6 +39,7 @@ using Microsoft.Extensions.Options;
 var builder = WebApplication.CreateBuilder(args);
 var contentRoot = builder.Environment.ContentRootPath;
 var appData = Path.Combine(contentRoot, "App_Data");
+Directory.CreateDirectory(appData);
 Directory.CreateDirectory(Path.Combine(contentRoot, "wwwroot", "uploads"));
 
 // The application database: SQLite (a file under the content root unless the path is absolute),
