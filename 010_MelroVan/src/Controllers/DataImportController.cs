@@ -39,7 +39,7 @@ namespace MelroVan.Controllers
         {
             var currentUser = await _accessControlService.CreateUserFromIdentity(HttpContext.User.Identity);
             await currentUser.EnsureAuthorizedFor(_accessControlService.CreateReportAccessRequest(reportId, ReportPermission.DataImport));
-            var importFields = _dataImportService.GetImportFields(reportId);
+            var importFields = await _dataImportService.GetImportFields(reportId);
             return new AllowedGetJsonResult(importFields);
         }
         
@@ -65,9 +65,9 @@ namespace MelroVan.Controllers
 
             // The import is synchronous, so it runs on a pool thread instead of blocking the
             // request thread.
-            return await Task.Run(() => 
+            return await Task.Run(async () => 
             {
-                var result = _dataImportService.ImportData(reportId, subreportId, insertOnly, continueOnError, postedFile.OpenReadStream());
+                var result = await _dataImportService.ImportData(reportId, subreportId, insertOnly, continueOnError, postedFile.OpenReadStream());
                 return Json(result);
             });
         }

@@ -11,7 +11,7 @@ namespace MelroVan.Controllers
     {
         [HttpPost]
 		[ExcludeFromCodeCoverage]
-        public ActionResult Index(FormCollection formData)
+        public ActionResult Index(IFormCollection formData)
         {
             return View(formData);
         }
