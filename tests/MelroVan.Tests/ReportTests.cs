@@ -62,6 +62,23 @@ namespace MelroVan.Tests
         }
 
         [Fact]
+        public async Task PostedParameterFormKeepsTheSubmittedValues()
+        {
+            var admin = await server.SignInAsync();
+            var reportId = await ReportSetup.CreateSalesReportAsync(admin);
+            var south = await RegionOptionAsync(admin, reportId, "South");
+
+            var response = await admin.PostAsync("/ReportGenerator/GetReportParameters", new FormUrlEncodedContent(new Dictionary<string, string>
+            {
+                ["ReportId"] = reportId.ToString(), ["Parameters[Region].value"] = south, ["Parameters[MinAmount].value"] = "12"
+            }));
+
+            var form = await response.Content.ReadAsStringAsync();
+            Assert.Matches("<option selected=\"selected\" value=\"[^\"]+\">South</option>", form);
+            Assert.Contains("name=\"Parameters[MinAmount].value\" type=\"text\" value=\"12\"", form);
+        }
+
+        [Fact]
         public async Task GetReportIsRefusedByTheLicenceFilter()
         {
             var admin = await server.SignInAsync();
