@@ -8,24 +8,32 @@ using MelroVan.DAL.Models;
 namespace MelroVan.ViewModels.ReportDesigner
 {
     /// <summary>
-    /// A report as the designer shows it.
+    /// The head fields of a report in the designer.
     /// </summary>
-    public class ReportDesignerViewModel
+    public abstract class ReportDesignerModelBase
     {
         public long ReportId { get; set; }
         public long GeneratorId { get; set; }
-        public long? ParentTreeNodeId { get; set; }
         public long? TreeNodeId { get; set; }
+        [Required]
         public string ReportTitle { get; set; }
         public string Description { get; set; }
         public string ReportFileName { get; set; }
         public bool RunImmediately { get; set; }
         public bool AllowScheduling { get; set; }
         public bool RunInIframe { get; set; }
+        public long? RefreshInterval { get; set; }
+    }
+
+    /// <summary>
+    /// A report as the designer shows it.
+    /// </summary>
+    public class ReportDesignerViewModel : ReportDesignerModelBase
+    {
+        public long? ParentTreeNodeId { get; set; }
         public bool CanRun { get; set; }
         public bool CanGrant { get; set; }
         public bool ViewOnly { get; set; }
-        public long? RefreshInterval { get; set; }
         public ReportGenerator Generator { get; set; }
         /// <summary>
         /// Sorted by display order after mapping.
@@ -39,20 +47,9 @@ namespace MelroVan.ViewModels.ReportDesigner
     /// <summary>
     /// A report as the designer posts it back to be saved.
     /// </summary>
-    public class ReportDesignerEditModel
+    public class ReportDesignerEditModel : ReportDesignerModelBase
     {
-        public long ReportId { get; set; }
-        public long GeneratorId { get; set; }
         public long ParentTreeNodeId { get; set; }
-        public long? TreeNodeId { get; set; }
-        [Required]
-        public string ReportTitle { get; set; }
-        public string Description { get; set; }
-        public string ReportFileName { get; set; }
-        public bool RunImmediately { get; set; }
-        public bool AllowScheduling { get; set; }
-        public bool RunInIframe { get; set; }
-        public long? RefreshInterval { get; set; }
         public List<ReportParameterEditModel> Parameters { get; set; } = new List<ReportParameterEditModel>();
         [Required]
         public List<SubReportDesignerModel> SubReports { get; set; } = new List<SubReportDesignerModel>();
