@@ -147,7 +147,8 @@ namespace MelroVan.Services
             {
                 var licenseKey = this.uow.Repository.Get<Setting>(x => x.Key == SettingKeys.SubscriptionKey && x.Section == "System").SingleOrDefault()?.Value;
                 var email = this.uow.Repository.Get<Setting>(x => x.Key == SettingKeys.SubscriptionEmail && x.Section == "System").SingleOrDefault()?.Value;
-                var pass = this.uow.Repository.Get<Setting>(x => x.Key == SettingKeys.SubscriptionPassword && x.Section == "System").SingleOrDefault()?.Value;
+                var passSetting = this.uow.Repository.Get<Setting>(x => x.Key == SettingKeys.SubscriptionPassword && x.Section == "System").SingleOrDefault();
+                var pass = passSetting?.IsEncrypted == true ? protector.Unprotect(passSetting.Value) : passSetting?.Value;
 
                 if (string.IsNullOrWhiteSpace(licenseKey) || string.IsNullOrWhiteSpace(email) || string.IsNullOrWhiteSpace(pass))
                 {

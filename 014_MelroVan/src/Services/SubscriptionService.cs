@@ -1,3 +1,4 @@
+using Microsoft.Extensions.Configuration;
 using Newtonsoft.Json;
 using System;
 using System.IO;
@@ -10,6 +11,13 @@ namespace MelroVan.Services
     /// </summary>
     public class SubscriptionService : ISubscriptionService
     {
+        private readonly IConfigurationRoot configuration;
+
+        public SubscriptionService(IConfigurationRoot configuration)
+        {
+            this.configuration = configuration;
+        }
+
         public string RetrieveLicense(string subscriptionKey, string email, string subscriptionPassword, string hostName)
         {
             // Sets the protocol for the whole process, not just this request.
@@ -20,7 +28,8 @@ namespace MelroVan.Services
                 subscriptionPassword = System.Web.HttpUtility.UrlEncode(subscriptionPassword);
                 email = System.Web.HttpUtility.UrlEncode(email);
 
-                var url = "https://www.melrovan.example";
+                // The setting SubscriptionServiceUrl points the requests at another server.
+                var url = configuration["SubscriptionServiceUrl"] ?? "https://www.melrovan.example";
                 // The host name is not URL-encoded, unlike the other parameters.
                 url = url + "/api/Subscription/GetLicense?key=" + subscriptionKey + "&password=" + subscriptionPassword + "&email=" + email + "&hostname=" + hostName;
 
