@@ -44,7 +44,7 @@ namespace MelroVan.Tests
             await server.SignInAsync("user13", "User#2026");
             var id = (string)JArray.Parse(await admin.GetStringAsync("/api/Users")).Single(u => (string)u["userName"] == "user13")["id"];
 
-            var updated = await SendAsync(admin, HttpMethod.Put, "/api/Users", new { Id = id, FullName = "User Thirteen", Email = "user13@example.org", Password = "User#2027", PasswordConfirmation = "User#2027" });
+            var updated = await SendAsync(admin, HttpMethod.Put, "/api/Users", new { Id = id, FullName = "User Thirteen", Email = "user13@example.org", Password = "User#2027", PasswordConfirmation = "User#2027", IsDeveloper = true, Roles = new[] { "Sales" } });
             await server.SignInAsync("user13", "User#2027");
             var user = JObject.Parse(await admin.GetStringAsync("/api/Users/" + id));
             var deleted = await admin.DeleteAsync("/api/Users/" + id);
@@ -53,6 +53,8 @@ namespace MelroVan.Tests
             Assert.True((bool)updated["succeeded"]);
             Assert.Equal("User Thirteen", (string)user["fullName"]);
             Assert.False((bool)user["isAdmin"]);
+            Assert.True((bool)user["isDeveloper"]);
+            Assert.Equal(new[] { "Sales" }, user["roles"].Select(r => (string)r));
             Assert.Equal("true", await deleted.Content.ReadAsStringAsync());
             Assert.DoesNotContain(JArray.Parse(await admin.GetStringAsync("/api/Users")), u => (string)u["id"] == id);
         }

@@ -23,13 +23,15 @@ namespace MelroVan.Controllers
         private readonly IMapper _mapper;
         private readonly UserManager<ApplicationUser> _userManager;
         private readonly MelroVanDbContext _dbContext;
+        private readonly RoleManager<IdentityRole> _roleManager;
 
-        public UsersController(IUnitOfWork uow, IMapper mapper, UserManager<ApplicationUser> userManager, MelroVanDbContext dbContext)
+        public UsersController(IUnitOfWork uow, IMapper mapper, UserManager<ApplicationUser> userManager, MelroVanDbContext dbContext, RoleManager<IdentityRole> roleManager)
         {
             _uow = uow;
             _mapper = mapper;
             _userManager = userManager;
             _dbContext = dbContext;
+            _roleManager = roleManager;
         }
 
         [HttpGet]
@@ -107,6 +109,20 @@ namespace MelroVan.Controllers
                     return identityResult;
             }
 
+            // The roles as the view model carries them: the site roles of its flags, the others by name.
+            var flags = new Dictionary<string, bool> { ["__admin"] = user.IsAdmin, ["__demo"] = user.IsDemo, ["__developer"] = user.IsDeveloper, ["__view_any"] = user.IsViewAny, ["__run_any"] = user.IsRunAny };
+            var currentRoles = await _userManager.GetRolesAsync(appUser);
+            var roles = flags.Where(x => x.Value).Select(x => x.Key).Concat(user.Roles ?? currentRoles.Where(x => !x.StartsWith("__"))).Distinct().ToList();
+            foreach (var role in roles.Except(currentRoles))
+            {
+                if (!await _roleManager.RoleExistsAsync(role))
+                    await _roleManager.CreateAsync(new IdentityRole(role));
+            }
+            IdentityResult rolesResult = await _userManager.RemoveFromRolesAsync(appUser, currentRoles.Where(x => !roles.Contains(x) && (flags.ContainsKey(x) || !x.StartsWith("__"))));
+            if (rolesResult.Succeeded)
+                rolesResult = await _userManager.AddToRolesAsync(appUser, roles.Except(currentRoles));
+            if (!rolesResult.Succeeded)
+                return rolesResult;
 
             IdentityResult result = await _userManager.UpdateAsync(appUser);
 
