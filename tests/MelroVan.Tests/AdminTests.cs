@@ -66,11 +66,14 @@ namespace MelroVan.Tests
             await SendAsync(admin, HttpMethod.Post, "/api/Tenants", new { Name = "Tenant 13", HostnamePattern = "localhost" });
             var tenant = JArray.Parse(await admin.GetStringAsync("/api/Tenants")).Single(t => (string)t["name"] == "Tenant 13");
 
+            await SendAsync(admin, HttpMethod.Put, "/api/Tenants", new { Id = (long)tenant["id"], Name = "Tenant 13", HostnamePattern = "^localhost$" });
+            var stored = JObject.Parse(await admin.GetStringAsync("/api/Tenants/" + tenant["id"]));
             var current = await admin.GetAsync("/api/Tenants/current");
             var license = JObject.Parse(await admin.GetStringAsync("/api/License"));
             await admin.DeleteAsync("/api/Tenants/" + tenant["id"]);
 
             // The pattern matches the request's host name, but without a licence listing "Tenants" no tenant is chosen.
+            Assert.Equal("^localhost$", (string)stored["hostnamePattern"]);
             Assert.Equal(HttpStatusCode.NoContent, current.StatusCode);
             Assert.Equal(JTokenType.Null, license["license"].Type);
         }
