@@ -60,7 +60,7 @@ namespace Korzh.EasyQuery {
                 return ProcessSimpleCondition(condition);
             }
             else {
-                return ProcessConditionGroup(condition);
+                return string.Format("({0})", ProcessConditionGroup(condition));
             }
         }
 

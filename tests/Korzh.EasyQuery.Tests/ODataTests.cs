@@ -1,0 +1,39 @@
+using Korzh.EasyQuery;
+using Xunit;
+
+public class ODataTests
+{
+    class Book { public string Title { get; set; } public int Pages { get; set; } }
+    class Author { public string Surname { get; set; } public int Born { get; set; } }
+
+    [Fact]
+    public void NestedGroupKeepsItsParentheses()
+    {
+        var model = new DataModel { ID = "books", Name = "Books" };
+        model.AddDefaultOperators();
+        foreach (var (type, attrs) in new[] { (typeof(Book), new[] { ("Title", DataType.String), ("Pages", DataType.Int32) }),
+                                              (typeof(Author), new[] { ("Surname", DataType.String), ("Born", DataType.Int32) }) })
+        {
+            var ent = model.CreateEntity(model.EntityRoot);
+            ent.Name = type.Name;
+            ent.ObjType = type;
+            foreach (var (expr, dataType) in attrs)
+            {
+                var attr = model.CreateEntityAttr(ent);
+                attr.Expr = expr;
+                attr.DataType = dataType;
+                model.AssignEntityAttrID(attr);
+                attr.FillOperatorsWithDefaults(model);
+            }
+        }
+        var query = new Query(model);
+        query.Root.Conditions.Add(query.CreateSimpleCondition("Book.Pages", "GreaterThan", "300"));
+        var group = query.AddConditionGroup();
+        group.Linking = Condition.LinkType.Any;
+        group.Conditions.Add(query.CreateSimpleCondition("Author.Surname", "StartsWith", "Tol"));
+        group.Conditions.Add(query.CreateSimpleCondition("Author.Born", "Between", "1800", "1900"));
+
+        Assert.Equal("Pages gt 300 and ((Surname ge 'Tol') and (Surname lt 'Tom') or (Born ge 1800) and (Born le 1900))",
+            new ODataQueryBuilder(query).Build());
+    }
+}
