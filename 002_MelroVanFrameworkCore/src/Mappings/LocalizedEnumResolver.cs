@@ -1,5 +1,6 @@
 using System;
 using AutoMapper;
+using MelroVan.Framework.Core.Utils;
 
 namespace MelroVan.Framework.Core.Mappings
 {

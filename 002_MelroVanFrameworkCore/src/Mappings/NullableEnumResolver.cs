@@ -13,11 +13,11 @@ namespace MelroVan.Framework.Core.Mappings
     {
         public TDestinationEnum? Resolve(TSourceEnum? source, string destination, TDestinationEnum? destMember, ResolutionContext context)
         {
-            // Only a present value goes through the static Mapper, so a map between the two enum
+            // Only a present value goes through the context's mapper, so a map between the two enum
             // types must be configured there.
             return !source.HasValue ? 
                 default(TDestinationEnum?) : 
-                Mapper.Map<TDestinationEnum>(source.Value);
+                context.Mapper.Map<TDestinationEnum>(source.Value);
         }
     }
 }

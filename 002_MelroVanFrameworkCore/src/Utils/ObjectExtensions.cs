@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.Serialization;
-using Microsoft.Practices.ObjectBuilder2;
 
 namespace MelroVan.Framework.Core.Utils
 {
@@ -26,6 +25,17 @@ namespace MelroVan.Framework.Core.Utils
                 .ForEach(x => x.SetValue(obj, ObfuscateProperty(x.GetValue(obj))));
 
             return obj;
+        }
+
+        /// <summary>
+        /// Runs the action on each item of the sequence.
+        /// </summary>
+        public static void ForEach<T>(this IEnumerable<T> source, Action<T> action)
+        {
+            foreach (var item in source)
+            {
+                action(item);
+            }
         }
 
         /// <summary>
@@ -215,5 +225,16 @@ namespace MelroVan.Framework.Core.Utils
         {
             Name = name;
         }
+    }
+}
+
+namespace MelroVan.Framework.Core.Utils
+{
+    /// <summary>
+    /// Marks a property whose value Obfuscate masks.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Property, AllowMultiple = false)]
+    public class ObfuscateAttribute : Attribute
+    {
     }
 }
