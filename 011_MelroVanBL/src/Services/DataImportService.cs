@@ -142,8 +142,8 @@ namespace MelroVan.BL.Services
                             continue;
                         }
 
-                        //Load editor types for the output columns
-                        var editorTypes = subReport.OutputColumns.ToDictionary(k => (k.EditTableName != null ? k.EditTableName : subReport.ImportTableName) + ":" + (k.EditFieldName != null ? k.EditFieldName : k.Name), v => v.EditorType);
+                        //Load editor types for the output columns, keyed by column name as the row's fields are: the updater looks each field's type up by it
+                        var editorTypes = subReport.OutputColumns.ToDictionary(k => k.Name, v => v.EditorType);
 
                         // A blank or whitespace key means a new row. With insertOnly, keyed rows
                         // are skipped without reading the table.
