@@ -201,7 +201,8 @@ using (var scope = app.Services.CreateScope())
             Name = "melrovan",
             DisplayName = "MelroVan API",
             Enabled = true,
-            Scopes = new() { new() { Name = "melrovan", DisplayName = "MelroVan API" } },
+            // The local API scope is the one that the policy "IdentityServerAccessToken" asks for.
+            Scopes = new() { new() { Name = "melrovan", DisplayName = "MelroVan API" }, new() { Name = IdentityServer4.IdentityServerConstants.LocalApi.ScopeName } },
             UserClaims = new() { new() { Type = "name" }, new() { Type = "role" } }
         });
         configurationContext.Clients.Add(new IdentityServer4.EntityFramework.Entities.Client
@@ -211,7 +212,7 @@ using (var scope = app.Services.CreateScope())
             Enabled = true,
             AccessTokenLifetime = 3600,
             AllowedGrantTypes = new() { new() { GrantType = GrantType.ClientCredentials } },
-            AllowedScopes = new() { new() { Scope = "melrovan" } },
+            AllowedScopes = new() { new() { Scope = "melrovan" }, new() { Scope = IdentityServer4.IdentityServerConstants.LocalApi.ScopeName } },
             // The API secret is set in the settings; until then no secret is known.
             ClientSecrets = new() { new() { Type = "SharedSecret", Value = Guid.NewGuid().ToString().Sha256() } }
         });

@@ -30,17 +30,19 @@ namespace MelroVan.Controllers
     }
 
     [Authorize(AuthenticationSchemes="Bearer", Roles="__admin")]
+    [Route("api/Test")]
     public IActionResult Test()
     {
       return new JsonResult(User.Claims.Select(c => new { c.Type, c.Value }));
     }
     [Authorize]
+    [Route("api/Auth")]
     public RedirectResult Auth(string redirectUrl)
     {
       string dest = redirectUrl;
       if (string.IsNullOrWhiteSpace(dest))
       {
-        dest = Request.Headers["Referrer"].ToString();
+        dest = Request.Headers["Referer"].ToString();
       }
       if (!string.IsNullOrWhiteSpace(dest))
         return Redirect(dest);
@@ -58,7 +60,7 @@ namespace MelroVan.Controllers
       result = ServerVersion.CompareTo(CurrentVersion) > 0;
       return new JsonNetResult() { Data = new { result = result } };
     }
-    [HttpGet()]
+    [HttpGet("api/GetPermissions")]
     public async Task<ActionResult> GetPermissions(string reportName)
     {
       Report reportRecord = _uow.Repository.Get<Report>(

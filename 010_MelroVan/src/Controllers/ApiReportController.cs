@@ -161,7 +161,7 @@ namespace MelroVan.Controllers
 			var user = await accessControlService.CreateUserFromIdentity(HttpContext.User.Identity);
 			await user.EnsureAuthorizedFor(accessControlService.CreateReportAccessRequest(report.Id, ReportPermission.DataEdit));
 
-			dataUpdateService.DeleteRow(subReport.Id, pkName, key);
+			dataUpdateService.DeleteRow(subReport.Id, tableName + ":" + pkName, $"{tableName}:{pkName}:{key}");
 
 			return Ok();
 		}
@@ -212,12 +212,10 @@ namespace MelroVan.Controllers
 			
 			var pkValue = $"{tableName}:{pkName}:{pairs[pkName]}";
 			
-            values.Add("ReportId", report.Id.ToString());
-            values.Add("pkValue", pkValue);
-
 			var editorTypes = subReport.OutputColumns.ToDictionary(k => (k.EditTableName?? subReport.ImportTableName) + ":" + (k.EditFieldName ?? k.Name), v => v.EditorType);
 
-			dataUpdateService.UpsertRow(subReport.Id, primaryKey, values, editorTypes);
+			// The key goes to UpsertRow as "table:column:value"; without a key in the route the row is new.
+			dataUpdateService.UpsertRow(subReport.Id, primaryKey == null ? null : pkValue, values, editorTypes);
 			
 			return Ok();
 		}
