@@ -107,6 +107,18 @@ namespace MelroVan.Tests
         }
 
         [Fact]
+        public async Task EmbeddedViewerIsRefusedWithoutAnEmbedLicence()
+        {
+            var admin = await server.SignInAsync();
+            var embed = await ClientWithUserTokenAsync(admin, "admin");
+
+            var response = await embed.GetAsync("/EmbedReport/Index");
+
+            Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
+            Assert.Contains("does not support report embedding", await response.Content.ReadAsStringAsync());
+        }
+
+        [Fact]
         public async Task TestShowsTheTokenClaims()
         {
             var admin = await server.SignInAsync();
