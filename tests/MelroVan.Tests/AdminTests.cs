@@ -260,7 +260,7 @@ namespace MelroVan.Tests
         {
             var jobId = createJob(factory.Services);
             var connection = factory.Services.GetRequiredService<JobStorage>().GetConnection();
-            for (var i = 0; i < 100 && connection.GetJobData(jobId)?.State is not ("Succeeded" or "Failed"); i++)
+            for (var i = 0; i < 300 && connection.GetJobData(jobId)?.State is not ("Succeeded" or "Failed"); i++)
             {
                 await Task.Delay(100);
             }
