@@ -66,7 +66,7 @@ namespace MelroVan.Tests
         {
             var admin = await server.SignInAsync();
             var reportId = await ReportSetup.CreateSalesReportAsync(admin);
-            var south = await RegionOptionAsync(admin, reportId, "South");
+            var south = await ReportSetup.RegionOptionAsync(admin, reportId, "South");
 
             var response = await admin.PostAsync("/ReportGenerator/GetReportParameters", new FormUrlEncodedContent(new Dictionary<string, string>
             {
@@ -95,7 +95,7 @@ namespace MelroVan.Tests
         {
             var admin = await server.SignInAsync();
             var reportId = await ReportSetup.CreateSalesReportAsync(admin);
-            var north = await RegionOptionAsync(admin, reportId, "North");
+            var north = await ReportSetup.RegionOptionAsync(admin, reportId, "North");
 
             var (result, _) = await GetReportBehindLicenceFilterAsync(reportId, north, "15");
 
@@ -112,7 +112,7 @@ namespace MelroVan.Tests
         {
             var admin = await server.SignInAsync();
             var reportId = await ReportSetup.CreateSalesReportAsync(admin);
-            var north = await RegionOptionAsync(admin, reportId, "North");
+            var north = await ReportSetup.RegionOptionAsync(admin, reportId, "North");
 
             var (result, headers) = await GetReportBehindLicenceFilterAsync(reportId, north, "abc");
 
@@ -126,9 +126,7 @@ namespace MelroVan.Tests
         {
             var admin = await server.SignInAsync();
             var reportId = await ReportSetup.CreateSalesReportAsync(admin);
-            var user = new { UserName = "reader" + reportId, Email = $"reader{reportId}@example.org", Password = "Reader#2026" };
-            await admin.PostAsync("/api/Users", new StringContent(JsonConvert.SerializeObject(user), Encoding.UTF8, "application/json"));
-            var reader = await server.SignInAsync(user.UserName, user.Password);
+            var reader = await server.SignInNewUserAsync(admin, "reader" + reportId);
 
             var form = await reader.GetStringAsync("/ReportGenerator/GetReportParameters?reportId=" + reportId);
 
@@ -151,12 +149,6 @@ namespace MelroVan.Tests
             api.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer",
                 (string)Newtonsoft.Json.Linq.JObject.Parse(await token.Content.ReadAsStringAsync())["access_token"]);
             Assert.Equal(HttpStatusCode.OK, (await api.GetAsync("/EmbedReport/GetReportTree")).StatusCode);
-        }
-
-        private static async Task<string> RegionOptionAsync(HttpClient browser, long reportId, string region)
-        {
-            var form = await browser.GetStringAsync("/ReportGenerator/GetReportParameters?reportId=" + reportId);
-            return Regex.Match(form, $"<option value=\"([^\"]+)\">{region}</option>").Groups[1].Value;
         }
 
         /// <summary>

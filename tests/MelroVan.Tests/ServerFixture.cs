@@ -67,6 +67,16 @@ namespace MelroVan.Tests
             return browser;
         }
 
+        /// <summary>
+        /// Adds a user without roles through the admin API and signs it in.
+        /// </summary>
+        public async Task<HttpClient> SignInNewUserAsync(HttpClient admin, string userName)
+        {
+            var user = new { UserName = userName, Email = userName + "@example.org", Password = "User#2026" };
+            await admin.PostAsync("/api/Users", new StringContent(JsonConvert.SerializeObject(user), Encoding.UTF8, "application/json"));
+            return await SignInAsync(user.UserName, user.Password);
+        }
+
         public static async Task<HttpResponseMessage> PostLoginAsync(HttpClient browser, string userName, string password)
         {
             var form = await browser.GetStringAsync("/Identity/Account/Login");
@@ -85,9 +95,10 @@ namespace MelroVan.Tests
         /// <summary>
         /// As an administrator does it: adds a data source over a new Sales database and designs
         /// the report "Sales by region" in the root folder, with a drop-down Region filled by SQL
-        /// and an optional number MinAmount. Returns the report's id.
+        /// and an optional number MinAmount. Returns the report's id. Each further query makes one
+        /// more sub-report over the same data source.
         /// </summary>
-        public static async Task<long> CreateSalesReportAsync(HttpClient admin)
+        public static async Task<long> CreateSalesReportAsync(HttpClient admin, params string[] moreSubReportQueries)
         {
             var name = "Sales " + Guid.NewGuid();
             await Send(admin, "/api/DataSources", new { Name = name, Provider = "Sqlite", IsAdvancedMode = true, Value = TestData.CreateSalesDatabase() });
@@ -107,9 +118,18 @@ namespace MelroVan.Tests
                 SubReports = new[]
                 {
                     new { SubReportTitle = "Sales", ConnectionStringId = dataSourceId, SqlCommandType = "Text", SqlQuery = "select Region, Amount from Sales where Region = $Region and ($MinAmount is null or Amount >= $MinAmount) order by Amount" }
-                }
+                }.Concat(moreSubReportQueries.Select((sql, i) => new { SubReportTitle = "Sales " + (i + 2), ConnectionStringId = dataSourceId, SqlCommandType = "Text", SqlQuery = sql }))
             });
             return (long)saved["id"];
+        }
+
+        /// <summary>
+        /// The value of a region's option in the report's parameter form.
+        /// </summary>
+        public static async Task<string> RegionOptionAsync(HttpClient browser, long reportId, string region)
+        {
+            var form = await browser.GetStringAsync("/ReportGenerator/GetReportParameters?reportId=" + reportId);
+            return Regex.Match(form, $"<option value=\"([^\"]+)\">{region}</option>").Groups[1].Value;
         }
 
         private static async Task<JObject> Send(HttpClient client, string url, object body)
