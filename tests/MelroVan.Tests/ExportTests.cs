@@ -126,6 +126,21 @@ namespace MelroVan.Tests
         }
 
         [Fact]
+        public async Task SavedReportTakesTheUserHiddenColumns()
+        {
+            var admin = await server.SignInAsync();
+            var reportId = await ReportSetup.CreateSalesReportAsync(admin);
+            var north = await ReportSetup.RegionOptionAsync(admin, reportId, "North");
+            await admin.PostAsync("/ReportGenerator/HideColumn", Form(("reportId", reportId.ToString()), ("subReportId", SubReportId(reportId).ToString()), ("columnName", "Amount")));
+
+            var saved = await admin.PostAsync("/ReportGenerator/SaveReport", Form(reportId, north, "", ("ReportTitle", "North regions")));
+            var savedId = (long)JObject.Parse(await saved.Content.ReadAsStringAsync())["userReportId"];
+            var export = await admin.PostAsync("/ReportGenerator/ExportToCsv", Form(savedId, north));
+
+            Assert.Equal("Region\r\nNorth\r\nNorth\r\n", (await export.Content.ReadAsStringAsync()).TrimStart('\uFEFF'));
+        }
+
+        [Fact]
         public async Task UserTableAndLayoutAreReadBack()
         {
             var admin = await server.SignInAsync();

@@ -94,10 +94,8 @@ namespace MelroVan.BL.Services
                 var currentColumn = savedColumns.FirstOrDefault(e => e.Id == userColumn.Id);
                 if (currentColumn == null)
                 {
-                    // The incoming entity is itself reassigned and added, not a copy of it.
-                    userColumn.UserName = userName;
-                    userColumn.ReportId = reportId;
-                    _uow.Repository.Add(userColumn);
+                    // A new row under reportId: re-adding the tracked incoming row would insert its Id again.
+                    _uow.Repository.Add(new UserColumn { SubReportId = userColumn.SubReportId, ColumnName = userColumn.ColumnName, IsVisible = userColumn.IsVisible, UserName = userName, ReportId = reportId });
                 }
                 else
                 {
