@@ -176,6 +176,21 @@ namespace MelroVan.Tests
             Assert.False((bool)reportChart["hasUserChart"]);
         }
 
+        [Fact]
+        public async Task ReportChartShowsForAUserWhoKeptOnlyATableLayout()
+        {
+            var admin = await server.SignInAsync();
+            var reportId = await ReportSetup.CreateSalesReportAsync(admin);
+            var subReportId = SubReportId(reportId);
+
+            await admin.PostAsync("/Chart/SaveChart", Form(("reportId", reportId.ToString()), ("subReportId", subReportId.ToString()), ("chartData", "{\"type\":\"bar\"}")));
+            await admin.PostAsync("/ReportGenerator/SaveUserTable", Form(("subReportId", subReportId.ToString()), ("tableData", "{\"order\":[1]}")));
+            var chart = JObject.Parse(await admin.GetStringAsync($"/Chart/GetUserChart?reportId={reportId}&subReportId={subReportId}"));
+
+            Assert.Equal("{\"type\":\"bar\"}", (string)chart["chartData"]);
+            Assert.False((bool)chart["hasUserChart"]);
+        }
+
         private static FormUrlEncodedContent Form(params (string, string)[] fields)
         {
             return new FormUrlEncodedContent(fields.Select(f => new KeyValuePair<string, string>(f.Item1, f.Item2)));

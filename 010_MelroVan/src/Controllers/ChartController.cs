@@ -88,7 +88,7 @@ namespace MelroVan.Controllers
             var subReport = report.SubReports.Single(x => x.Id == subReportId);
             var userSubReport = (await userSubReportService.GetUserSubReportsAsync(reportId, currentUser.Name)).FirstOrDefault(x => x.SubReportId == subReportId);
             // A saved user layout wins; without one the report's shared layout is returned.
-            var chartData = userSubReport == null ? subReport.ChartData : userSubReport.ChartData;
+            var chartData = userSubReport?.ChartData ?? subReport.ChartData;
 
             // Modify permission on the report lets a user edit even when the section does not
             // allow chart changes.
