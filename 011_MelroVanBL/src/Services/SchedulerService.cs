@@ -193,9 +193,9 @@ namespace MelroVan.BL.Services
                     schedule.Id = 0;
                     schedule.ReportId = reportId;
                     schedule.SchedulerTaskId = Guid.NewGuid().ToString();
+                    SetScheduledCommands(schedule, schedule.ScheduledCommands);
                     _uow.Repository.Add(schedule);
                     SetSubscribers(schedule, schedule.EmailSubscribers);
-                    SetScheduledCommands(schedule, schedule.ScheduledCommands);
                 }
             }
 
