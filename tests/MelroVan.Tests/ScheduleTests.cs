@@ -8,6 +8,8 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Hangfire;
 using Hangfire.Storage;
+using MelroVan.DAL;
+using MelroVan.DAL.Models;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -80,6 +82,26 @@ namespace MelroVan.Tests
                 await Task.Delay(200);
             }
             Assert.Matches("South,20", File.ReadAllText(output));
+            using (var scope = server.Services.CreateScope())
+            {
+                Assert.Single(scope.ServiceProvider.GetRequiredService<IUnitOfWork>().Repository.Get<ScheduleHistory>(h => h.ReportId == reportId && h.ScheduleType == "CustomCommand"));
+            }
+        }
+
+        [Fact]
+        public async Task ScheduleLeftOutIsRemovedWithItsJob()
+        {
+            var admin = await server.SignInAsync();
+            var reportId = await ReportSetup.CreateSalesReportAsync(admin);
+            var scheduleId = await SaveScheduleAsync(admin, reportId, new { Kind = "Email", Format = "Excel", TriggerType = "Weekly", Time = "09:00", Days = new[] { "Tuesday" }, Subscribers = new[] { "admin" }, IsEnabled = true });
+
+            await admin.PostAsync("/ScheduleReport/SaveReportSchedules", Mail.Json(new { ReportId = reportId, Schedules = new object[0] }));
+
+            Assert.Empty(JObject.Parse(await admin.GetStringAsync("/ScheduleReport/GetReportSchedules?reportId=" + reportId))["Schedules"]);
+            using (var connection = server.Services.GetRequiredService<JobStorage>().GetConnection())
+            {
+                Assert.DoesNotContain(connection.GetRecurringJobs(), job => job.Id.EndsWith("-" + scheduleId));
+            }
         }
 
         private static async Task<long> SaveScheduleAsync(HttpClient admin, long reportId, object schedule)

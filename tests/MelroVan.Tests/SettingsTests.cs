@@ -6,6 +6,8 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Threading.Tasks;
+using Hangfire;
+using Hangfire.Storage;
 using MelroVan.DAL;
 using MelroVan.DAL.Models;
 using Microsoft.AspNetCore.Hosting;
@@ -35,7 +37,7 @@ namespace MelroVan.Tests
             var name = "Reports " + Guid.NewGuid();
 
             await admin.PostAsync("/api/settings?section=General", Mail.Json(new { WebsiteName = name }));
-            await admin.PostAsync("/api/settings?section=Email", Mail.Json(new { SmtpUsername = "mailer", SmtpPassword = "p4ss" }));
+            await admin.PostAsync("/api/settings?section=Email", Mail.Json(new { SmtpPassword = "p4ss" }));
 
             Assert.Equal(name, (string)JObject.Parse(await admin.GetStringAsync("/api/settings?section=General"))["WebsiteName"]);
             var email = JObject.Parse(await admin.GetStringAsync("/api/settings?section=Email"));
@@ -47,6 +49,19 @@ namespace MelroVan.Tests
                 Assert.True(stored.IsEncrypted);
                 Assert.NotEqual("p4ss", stored.Value);
             }
+        }
+
+        [Fact]
+        public async Task AuthSettingsScheduleTheLdapSync()
+        {
+            var admin = await server.SignInAsync();
+
+            await admin.PostAsync("/api/settings?section=Auth", Mail.Json(new { LdapServer = "127.0.0.1:1" }));
+            var scheduled = LdapJobExists();
+            await admin.PostAsync("/api/settings?section=Auth", Mail.Json(new { LdapServer = "" }));
+
+            Assert.True(scheduled);
+            Assert.False(LdapJobExists());
         }
 
         [Fact]
@@ -80,6 +95,14 @@ namespace MelroVan.Tests
             Assert.Contains("Test mail from MelroVan", await Mail.WaitForAsync("To: " + address));
             Assert.False((bool)failed["isSuccess"]);
             Assert.Equal("Failure sending mail.", (string)failed["errorMessage"]);
+        }
+
+        private bool LdapJobExists()
+        {
+            using (var connection = server.Services.GetRequiredService<JobStorage>().GetConnection())
+            {
+                return connection.GetRecurringJobs().Any(job => job.Id == "SyncLdap");
+            }
         }
     }
 }
