@@ -5,13 +5,19 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Threading;
 using System.Threading.Tasks;
 using Hangfire;
 using Hangfire.Storage;
+using MelroVan.Configuration;
+using MelroVan.Controllers;
 using MelroVan.DAL;
 using MelroVan.DAL.Models;
+using MelroVan.Infrastructure;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -65,6 +71,27 @@ namespace MelroVan.Tests
         }
 
         [Fact]
+        public async Task SystemSettingsAreWrittenToAppSettingsAndStopTheServer()
+        {
+            // The action behind its filters, on a copy of appsettings.json and a lifetime that records the stop:
+            // this test server goes on serving the other tests.
+            var file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".json");
+            File.Copy(Path.Combine(server.Services.GetRequiredService<IWebHostEnvironment>().ContentRootPath, "appsettings.json"), file);
+            var lifetime = new RecordedLifetime();
+            using (var scope = server.CreateAdminRequestScope())
+            {
+                var services = scope.ServiceProvider;
+                var options = new WritableOptions<SystemSettings>(services.GetRequiredService<IOptionsMonitor<SystemSettings>>(), services.GetRequiredService<IConfigurationRoot>(), "SystemSettings", file);
+                var controller = ActivatorUtilities.CreateInstance<SettingsController>(services, options, lifetime);
+
+                Assert.True((await controller.SaveSettingsAsync("System", new Dictionary<string, string> { ["ServerPort"] = "5999" })).IsSuccess);
+            }
+
+            Assert.Equal("5999", (string)JObject.Parse(File.ReadAllText(file))["SystemSettings"]["ServerPort"]);
+            Assert.True(lifetime.Stopped);
+        }
+
+        [Fact]
         public async Task UploadedLogoIsServed()
         {
             var admin = await server.SignInAsync();
@@ -95,6 +122,17 @@ namespace MelroVan.Tests
             Assert.Contains("Test mail from MelroVan", await Mail.WaitForAsync("To: " + address));
             Assert.False((bool)failed["isSuccess"]);
             Assert.Equal("Failure sending mail.", (string)failed["errorMessage"]);
+        }
+
+#pragma warning disable CS0618 // the controller asks for the obsolete IApplicationLifetime
+        private class RecordedLifetime : IApplicationLifetime
+#pragma warning restore CS0618
+        {
+            public bool Stopped { get; private set; }
+            public CancellationToken ApplicationStarted => CancellationToken.None;
+            public CancellationToken ApplicationStopping => CancellationToken.None;
+            public CancellationToken ApplicationStopped => CancellationToken.None;
+            public void StopApplication() => Stopped = true;
         }
 
         private bool LdapJobExists()
