@@ -57,8 +57,10 @@ namespace MelroVan.Tests
             var marker = Guid.NewGuid().ToString();
             var scheduleId = await SaveScheduleAsync(admin, reportId, new { Kind = "Email", Format = format, TriggerType = "Monthly", Time = "06:00", DaysOfMonth = new[] { "Last" }, Subscribers = new[] { "admin" }, IsEnabled = true, Description = marker });
 
-            Hangfire.RecurringJob.TriggerJob(RecurringJob(scheduleId).Id);
+            var job = RecurringJob(scheduleId);
+            Hangfire.RecurringJob.TriggerJob(job.Id);
 
+            Assert.Equal("0 6 L * *", job.Cron);
             var mail = await Mail.WaitForAsync(marker);
             Assert.Contains("To: " + address, mail);
             Assert.Matches("South(,|</td><td[^>]*>)20", mail.Substring(mail.IndexOf(part)));
