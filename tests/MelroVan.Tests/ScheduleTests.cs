@@ -91,6 +91,25 @@ namespace MelroVan.Tests
         }
 
         [Fact]
+        public async Task ResavedScheduleUpdatesItsJob()
+        {
+            var admin = await server.SignInAsync();
+            var reportId = await ReportSetup.CreateSalesReportAsync(admin);
+            var scheduleId = await SaveScheduleAsync(admin, reportId, new { Kind = "CustomCommand", Format = "CSV", TriggerType = "Weekly", Time = "08:30", Days = new[] { "Monday" }, IsEnabled = true, ScheduledCommands = new[] { new { CommandLine = "sh", CommandArgs = "a.sh" } } });
+            var schedule = JObject.Parse(await admin.GetStringAsync("/ScheduleReport/GetReportSchedules?reportId=" + reportId))["Schedules"].Single();
+
+            schedule["TriggerType"] = "Weekly";
+            schedule["Time"] = "10:15";
+            schedule["Days"] = new JArray("Wednesday");
+            schedule["IsEnabled"] = true;
+            Assert.Equal(scheduleId, await SaveScheduleAsync(admin, reportId, schedule));
+
+            var saved = JObject.Parse(await admin.GetStringAsync("/ScheduleReport/GetReportSchedules?reportId=" + reportId))["Schedules"].Single();
+            Assert.Equal("a.sh", (string)saved["ScheduledCommands"].Single()["CommandArgs"]);
+            Assert.Equal("15 10 * * Wed", RecurringJob(scheduleId).Cron);
+        }
+
+        [Fact]
         public async Task ScheduleLeftOutIsRemovedWithItsJob()
         {
             var admin = await server.SignInAsync();
