@@ -58,7 +58,7 @@ namespace MelroVan.Tests
             var scheduleId = await SaveScheduleAsync(admin, reportId, new { Kind = "Email", Format = format, TriggerType = "Monthly", Time = "06:00", DaysOfMonth = new[] { "Last" }, Subscribers = new[] { "admin" }, IsEnabled = true, Description = marker });
 
             var job = RecurringJob(scheduleId);
-            Hangfire.RecurringJob.TriggerJob(job.Id);
+            server.Services.GetRequiredService<IRecurringJobManagerV2>().TriggerJob(job.Id);
 
             Assert.Equal("0 6 L * *", job.Cron);
             var mail = await Mail.WaitForAsync(marker);
@@ -77,7 +77,7 @@ namespace MelroVan.Tests
             File.WriteAllText(Path.Combine(scripts, "copy.sh"), "eval cp \"$2\" \"$1\"\n");
             var scheduleId = await SaveScheduleAsync(admin, reportId, new { Kind = "CustomCommand", Format = "CSV", TriggerType = "Weekly", Time = "07:00", Days = new[] { "Sunday" }, IsEnabled = true, ScheduledCommands = new[] { new { CommandLine = "sh", CommandArgs = "copy.sh " + output } } });
 
-            Hangfire.RecurringJob.TriggerJob(RecurringJob(scheduleId).Id);
+            server.Services.GetRequiredService<IRecurringJobManagerV2>().TriggerJob(RecurringJob(scheduleId).Id);
 
             for (var i = 0; i < 100 && !File.Exists(output); i++)
             {
