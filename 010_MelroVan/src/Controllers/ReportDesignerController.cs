@@ -14,6 +14,7 @@ using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.Options;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
+using MelroVan.BL.Helpers;
 using MelroVan.BL.Reports;
 using MelroVan.BL.Security;
 using MelroVan.BL.Services;
@@ -59,7 +60,8 @@ namespace MelroVan.Controllers
                 Converters = new List<JsonConverter>
                 {
                     new StringEnumConverter()
-                }
+                },
+                ContractResolver = new ModelMetadataTypeAttributeContractResolver(false)
             };
         }
 
@@ -405,13 +407,14 @@ namespace MelroVan.Controllers
                     else
                     {
                         subReport.Id = 0;
+                        subReport.ReportId = report.Id;
                         uow.Repository.Add(subReport);
                     }
                 }
 
                 uow.Commit();
 
-                return report;
+                return existingReport;
             });
             return result;
         }

@@ -706,7 +706,7 @@ namespace MelroVan.Controllers
 
             foreach (var p in model.Parameters)
             {
-                p.IsReferenced = report.ReportParams.Any(x => x.PossibleValues.Contains("$" + p.Name));
+                p.IsReferenced = report.ReportParams.Any(x => x.PossibleValues?.Contains("$" + p.Name) == true);
             }
 
             SetSavedParameterValues(model.Parameters, paramValues, ",");

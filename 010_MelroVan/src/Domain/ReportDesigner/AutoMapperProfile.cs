@@ -102,7 +102,7 @@ namespace MelroVan.Domain.ReportDesigner
             CreateMap<ReportParameterEditModel, ReportParam>()
                 .ForMember(d => d.Type, o => { o.MapFrom(s => s.Type.ToString()); })
                 .ForMember(d => d.ReportId, o => { o.Ignore(); })
-                .ForMember(d => d.PossibleValues, o => { o.MapFrom(s => JsonConvert.SerializeObject(s.PossibleValues));})
+                .ForMember(d => d.PossibleValues, o => { o.MapFrom(s => s.PossibleValues == null ? null : JsonConvert.SerializeObject(s.PossibleValues));})
                 .ForMember(d => d.DisplayName, o => { o.MapFrom(s => s.DisplayName); })
                 .ForMember(d => d.DisplayOrder, o => { o.MapFrom(s => s.DisplayOrder); })
                 .ForMember(d => d.IsOptional, o => { o.MapFrom(s => s.IsOptional); })

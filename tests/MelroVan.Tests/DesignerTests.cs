@@ -1,0 +1,98 @@
+using System.Linq;
+using System.Net.Http;
+using System.Text;
+using System.Threading.Tasks;
+using MelroVan.DAL;
+using MelroVan.DAL.Models;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace MelroVan.Tests
+{
+    /// <summary>
+    /// Designing reports and arranging the report tree, as a signed-in administrator.
+    /// </summary>
+    [Collection("Server")]
+    public class DesignerTests
+    {
+        private readonly ServerFixture server;
+
+        public DesignerTests(ServerFixture server)
+        {
+            this.server = server;
+        }
+
+        [Fact]
+        public async Task ReportIsSavedReadDownloadedUploadedAndVersioned()
+        {
+            var admin = await server.SignInAsync();
+            var reportId = await ReportSetup.CreateSalesReportAsync(admin);
+            var config = JObject.Parse(await Get(admin, "/ReportDesigner/GetReportConfiguration?reportId=" + reportId));
+            var sales = (JObject)config["SubReports"][0];
+            sales["OutputColumns"] = new JArray(JObject.FromObject(new { Name = "Amount", DisplayName = "Sum" }));
+            var totals = JObject.FromObject(new { SubReportTitle = "Totals", ConnectionStringId = (long)sales["ConnectionStringId"], SqlCommandType = "Text", SqlQuery = "select sum(Amount) as Total from Sales" });
+            config["SubReports"] = new JArray(sales, totals);
+            await Post(admin, "/ReportDesigner/SaveReport", config);
+
+            var saved = JObject.Parse(await Get(admin, "/ReportDesigner/GetReportConfiguration?reportId=" + reportId));
+            Assert.Equal(new[] { "Sales", "Totals" }, saved["SubReports"].Select(s => (string)s["SubReportTitle"]));
+            Assert.Equal("Sum", (string)saved["SubReports"][0]["OutputColumns"][0]["DisplayName"]);
+            Assert.Equal(new[] { "Region", "MinAmount" }, saved["Parameters"].Select(p => (string)p["Name"]));
+            Assert.Contains("Sales by region", await Get(admin, "/ReportDesigner/GetReportDesigner?reportId=" + reportId));
+
+            var file = await admin.GetByteArrayAsync("/ReportDesigner/DownloadReport?reportId=" + reportId);
+            var upload = new MultipartFormDataContent { { new ByteArrayContent(file), "file", "report.json" } };
+            var uploaded = JObject.Parse(await (await admin.PostAsync("/ReportDesigner/UploadReport", upload)).Content.ReadAsStringAsync());
+            uploaded["ReportId"] = 0;
+            uploaded["ReportTitle"] = "Uploaded sales";
+            var copyId = (long)(await Post(admin, "/ReportDesigner/SaveReport", uploaded))["id"];
+            var copy = JObject.Parse(await Get(admin, "/ReportDesigner/GetReportConfiguration?reportId=" + copyId));
+            Assert.Equal(new[] { "Sales", "Totals" }, copy["SubReports"].Select(s => (string)s["SubReportTitle"]));
+
+            var versions = VersionIds(reportId);
+            var first = await Get(admin, "/ReportDesigner/DownloadReportVersion?reportDefinitionAuditId=" + versions[0]);
+            Assert.Single(JObject.Parse(first)["Report"]["SubReports"]);
+        }
+
+        [Fact]
+        public async Task NumberParameterWithoutPossibleValuesGetsItsInput()
+        {
+            var admin = await server.SignInAsync();
+            var config = JObject.Parse(await Get(admin, "/ReportDesigner/GetReportConfiguration?reportId=" + await ReportSetup.CreateSalesReportAsync(admin)));
+            config["ReportId"] = 0;
+            config["Parameters"] = JArray.FromObject(new[] { new { Name = "Limit", Type = "Number" } });
+            var reportId = (long)(await Post(admin, "/ReportDesigner/SaveReport", config))["id"];
+
+            var form = await Get(admin, "/ReportGenerator/GetReportParameters?reportId=" + reportId);
+
+            Assert.Contains("name=\"Parameters[Limit].value\"", form);
+        }
+
+        private long[] VersionIds(long reportId)
+        {
+            using (var scope = server.Services.CreateScope())
+            {
+                return scope.ServiceProvider.GetRequiredService<IUnitOfWork>().Repository.Get<ReportDefinitionAuditLog>(x => x.ReportId == reportId)
+                    .OrderBy(x => x.Id).Select(x => x.Id).ToArray();
+            }
+        }
+
+        private static async Task<string> Get(HttpClient client, string url)
+        {
+            var response = await client.GetAsync(url);
+            var text = await response.Content.ReadAsStringAsync();
+            Assert.True(response.IsSuccessStatusCode, text);
+            return text;
+        }
+
+        private static async Task<JObject> Post(HttpClient client, string url, JToken body)
+        {
+            var response = await client.PostAsync(url, new StringContent(body.ToString(), Encoding.UTF8, "application/json"));
+            var text = await response.Content.ReadAsStringAsync();
+            Assert.True(response.IsSuccessStatusCode, text);
+            return JObject.Parse(text);
+        }
+    }
+}
