@@ -42,9 +42,17 @@ namespace MelroVan.Tests
             Assert.Equal(new[] { "Region", "MinAmount" }, saved["Parameters"].Select(p => (string)p["Name"]));
             Assert.Contains("Sales by region", await Get(admin, "/ReportDesigner/GetReportDesigner?reportId=" + reportId));
 
-            var file = await admin.GetByteArrayAsync("/ReportDesigner/DownloadReport?reportId=" + reportId);
-            var upload = new MultipartFormDataContent { { new ByteArrayContent(file), "file", "report.json" } };
+            // The file as another server exports it, where the data source has another id.
+            var definition = JObject.Parse(await Get(admin, "/ReportDesigner/DownloadReport?reportId=" + reportId));
+            var dataSourceId = (long)definition["Connections"][0]["Id"];
+            definition["Connections"][0]["Id"] = 99999;
+            foreach (var subReport in definition["Report"]["SubReports"]) subReport["ConnectionStringId"] = 99999;
+            var region = definition["Report"]["ReportParams"][0];
+            region["PossibleValues"] = ((string)region["PossibleValues"]).Replace("\"ConnectionStringId\":" + dataSourceId, "\"ConnectionStringId\":99999");
+            var upload = new MultipartFormDataContent { { new StringContent(definition.ToString()), "file", "report.json" } };
             var uploaded = JObject.Parse(await (await admin.PostAsync("/ReportDesigner/UploadReport", upload)).Content.ReadAsStringAsync());
+            Assert.Equal(dataSourceId, (long)uploaded["Parameters"][0]["PossibleValues"]["ConnectionStringId"]);
+            Assert.All(uploaded["SubReports"], s => Assert.Equal(dataSourceId, (long)s["ConnectionStringId"]));
             uploaded["ReportId"] = 0;
             uploaded["ReportTitle"] = "Uploaded sales";
             var copyId = (long)(await Post(admin, "/ReportDesigner/SaveReport", uploaded))["id"];

@@ -107,6 +107,7 @@ namespace MelroVan.BL.Services
             }
             var possibleValue = PossibleValues.FromJson(param.PossibleValues);
             possibleValue.ConnectionStringId = GetConnectionStringId(possibleValue.ConnectionStringId, connectionMapping);
+            param.PossibleValues = possibleValue.ToJson();
         }
 
         private static long? GetConnectionStringId(long? id, IDictionary<long, long> connectionMapping)
