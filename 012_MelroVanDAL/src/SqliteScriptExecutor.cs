@@ -52,7 +52,8 @@ namespace MelroVan.DAL
             return new SQLiteConnectionStringBuilder()
             {
                 DataSource = parsedValues["server"],
-                Password = parsedValues["password"]
+                // An empty password would make the library open the file as an encrypted database.
+                Password = string.IsNullOrEmpty(parsedValues["password"]) ? null : parsedValues["password"]
             }.ConnectionString;
         }
 

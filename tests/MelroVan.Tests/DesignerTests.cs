@@ -78,6 +78,28 @@ namespace MelroVan.Tests
             Assert.Contains("name=\"Parameters[Limit].value\"", form);
         }
 
+        [Fact]
+        public async Task TreeNodesAreCreatedRenamedMovedAndDeleted()
+        {
+            var admin = await server.SignInAsync();
+            var reportId = await ReportSetup.CreateSalesReportAsync(admin);
+            var root = JObject.Parse(await Get(admin, "/ReportTree/GetReportTree?permission=Run&includeSavedReports=false"));
+            var folderId = -(long)(await PostForm(admin, "/ReportTree/CreateNode", ("parentNodeId", root["Id"]), ("title", "Quarterly")))["id"];
+
+            await PostForm(admin, "/ReportTree/RenameNode", ("nodeId", folderId), ("newName", "Yearly " + reportId));
+            Assert.True((bool)(await PostForm(admin, "/ReportTree/MoveNode", ("nodeId", reportId), ("parentId", -folderId)))["success"]);
+            var folder = JObject.Parse(await Get(admin, "/ReportTree/GetReportTree?permission=Run&includeSavedReports=false"))["Children"]
+                .Single(n => (long)n["Id"] == folderId);
+            Assert.Equal("Yearly " + reportId, (string)folder["Title"]);
+            Assert.Equal(reportId, (long)folder["Children"].Single()["ReportId"]);
+
+            await PostForm(admin, "/ReportTree/DeleteNodeByReportId", ("reportId", reportId));
+            await PostForm(admin, "/ReportTree/DeleteNodeById", ("nodeId", folderId));
+            var tree = await Get(admin, "/ReportTree/GetReportTree?permission=Run&includeSavedReports=false");
+            Assert.DoesNotContain("Yearly " + reportId, tree);
+            Assert.DoesNotContain("\"ReportId\":" + reportId + ",", tree);
+        }
+
         private long[] VersionIds(long reportId)
         {
             using (var scope = server.Services.CreateScope())
@@ -93,6 +115,14 @@ namespace MelroVan.Tests
             var text = await response.Content.ReadAsStringAsync();
             Assert.True(response.IsSuccessStatusCode, text);
             return text;
+        }
+
+        private static async Task<JObject> PostForm(HttpClient client, string url, params (string, object)[] fields)
+        {
+            var response = await client.PostAsync(url, new FormUrlEncodedContent(fields.ToDictionary(f => f.Item1, f => f.Item2.ToString())));
+            var text = await response.Content.ReadAsStringAsync();
+            Assert.True(response.IsSuccessStatusCode, text);
+            return JObject.Parse(text);
         }
 
         private static async Task<JObject> Post(HttpClient client, string url, JToken body)

@@ -153,7 +153,7 @@ namespace MelroVan.Tests
             Assert.Equal(HttpStatusCode.OK, (await api.GetAsync("/EmbedReport/GetReportTree")).StatusCode);
         }
 
-        private static async Task<string> RegionOptionAsync(HttpClient browser, long reportId, string region)
+        internal static async Task<string> RegionOptionAsync(HttpClient browser, long reportId, string region)
         {
             var form = await browser.GetStringAsync("/ReportGenerator/GetReportParameters?reportId=" + reportId);
             return Regex.Match(form, $"<option value=\"([^\"]+)\">{region}</option>").Groups[1].Value;
@@ -163,7 +163,7 @@ namespace MelroVan.Tests
         /// Runs the GetReport action of the signed-in "admin" as the server does after the licence
         /// filter: the form is bound by the report's binder, then the action runs.
         /// </summary>
-        private async Task<(IActionResult, IHeaderDictionary)> GetReportBehindLicenceFilterAsync(long reportId, string region, string minAmount)
+        internal async Task<(IActionResult, IHeaderDictionary)> GetReportBehindLicenceFilterAsync(long reportId, string region, string minAmount)
         {
             using (var scope = server.CreateAdminRequestScope())
             {
