@@ -89,8 +89,9 @@ namespace MelroVan.DAL
                     item["ColumnName"].ToString() : $"Column{item["ColumnOrdinal"]}";
                 dynamic column = new ExpandoObject();
                 column.ResultType = item["DataType"];
-                // Ordinal is the reader's zero-based ordinal plus the provider shift.
-                column.Ordinal = (int)item["ColumnOrdinal"] + this.OrdinalIndexShift;
+                // Ordinal is the column's zero-based position plus the provider shift (MySql.Data
+                // counts ColumnOrdinal from 1, the other providers from 0).
+                column.Ordinal = dataTable.Rows.IndexOf(item) + this.OrdinalIndexShift;
                 if (dataTable.Columns.Contains("BaseCatalogName"))
                 {
                     // Empty catalog and schema parts leave leading dots, which are trimmed, so

@@ -74,6 +74,42 @@ namespace MelroVan.Tests
             Assert.DoesNotContain(JArray.Parse(await admin.GetStringAsync("/api/DataSources")), d => (long)d["id"] == id);
         }
 
+        [Theory]
+        [InlineData("PostgreSQL", "\"")]
+        [InlineData("MySql", "`")]
+        public async Task ReportListsAndRunsTheRowsOfTheDatabase(string provider, string quote)
+        {
+            var table = "sales_" + Guid.NewGuid().ToString("N").Substring(0, 12);
+            var connectionString = provider == "PostgreSQL" ? Postgres : MariaDb;
+            using (var connection = provider == "PostgreSQL" ? (DbConnection)new NpgsqlConnection(connectionString) : new MySqlConnection(connectionString))
+            {
+                connection.Open();
+                var command = connection.CreateCommand();
+                command.CommandText = $"create table {table} (region varchar(20), amount integer); insert into {table} values ('North', 30), ('South', 20), ('North', 10)";
+                command.ExecuteNonQuery();
+            }
+            var admin = await server.SignInAsync();
+            var reportId = await ReportSetup.CreateSalesReportAsync(admin);
+            await Send(admin, HttpMethod.Post, "/api/DataSources", new { Name = table, Provider = provider, IsAdvancedMode = true, Value = connectionString });
+            var dataSourceId = (long)JArray.Parse(await admin.GetStringAsync("/api/DataSources")).Single(d => (string)d["name"] == table)["id"];
+            // The designer points the report and its drop-down at the database.
+            var config = JObject.Parse(await admin.GetStringAsync("/ReportDesigner/GetReportConfiguration?reportId=" + reportId));
+            config["SubReports"][0]["ConnectionStringId"] = dataSourceId;
+            config["SubReports"][0]["SqlQuery"] = $"select region, amount from {table} where region = $Region and ($MinAmount is null or amount >= $MinAmount) order by amount";
+            config["Parameters"][0]["PossibleValues"]["ConnectionStringId"] = dataSourceId;
+            config["Parameters"][0]["PossibleValues"]["SqlQuery"] = $"select distinct region as {quote}Text{quote}, region as {quote}Value{quote} from {table} order by region";
+            await Send(admin, HttpMethod.Post, "/ReportDesigner/SaveReport", config);
+
+            var form = await admin.GetStringAsync("/ReportGenerator/GetReportParameters?reportId=" + reportId);
+            Assert.Equal(new[] { "North", "South" }, Regex.Matches(form, "<option value=\"[^\"]+\">(\\w+)</option>").Select(m => m.Groups[1].Value));
+            var north = await ReportTests.RegionOptionAsync(admin, reportId, "North");
+            var (result, _) = await new ReportTests(server).GetReportBehindLicenceFilterAsync(reportId, north, "15");
+
+            var html = Assert.Single(((ReportResultViewModel)Assert.IsType<JsonNetResult>(result).Data).Report).Html;
+            Assert.Contains(">30<", html);
+            Assert.DoesNotContain(">10<", html);
+        }
+
         private static async Task<JObject> Send(HttpClient client, HttpMethod method, string url, object body)
         {
             var request = new HttpRequestMessage(method, url) { Content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json") };
