@@ -41,6 +41,7 @@ namespace MelroVan.Tests
             Assert.Equal("Sum", (string)saved["SubReports"][0]["OutputColumns"][0]["DisplayName"]);
             Assert.Equal(new[] { "Region", "MinAmount" }, saved["Parameters"].Select(p => (string)p["Name"]));
             Assert.Contains("Sales by region", await Get(admin, "/ReportDesigner/GetReportDesigner?reportId=" + reportId));
+            Assert.Contains("New Report", await Get(admin, "/ReportDesigner/CreateReport?parentTreeNodeId=" + saved["ParentTreeNodeId"]));
 
             // The file as another server exports it, where the data source has another id.
             var definition = JObject.Parse(await Get(admin, "/ReportDesigner/DownloadReport?reportId=" + reportId));
