@@ -102,7 +102,7 @@ namespace MelroVan.Tests
 
             var form = await admin.GetStringAsync("/ReportGenerator/GetReportParameters?reportId=" + reportId);
             Assert.Equal(new[] { "North", "South" }, Regex.Matches(form, "<option value=\"[^\"]+\">(\\w+)</option>").Select(m => m.Groups[1].Value));
-            var north = await ReportTests.RegionOptionAsync(admin, reportId, "North");
+            var north = await ReportSetup.RegionOptionAsync(admin, reportId, "North");
             var (result, _) = await new ReportTests(server).GetReportBehindLicenceFilterAsync(reportId, north, "15");
 
             var html = Assert.Single(((ReportResultViewModel)Assert.IsType<JsonNetResult>(result).Data).Report).Html;
