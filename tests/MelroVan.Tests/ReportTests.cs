@@ -155,7 +155,7 @@ namespace MelroVan.Tests
         /// Runs the GetReport action of the signed-in "admin" as the server does after the licence
         /// filter: the form is bound by the report's binder, then the action runs.
         /// </summary>
-        private async Task<(IActionResult, IHeaderDictionary)> GetReportBehindLicenceFilterAsync(long reportId, string region, string minAmount)
+        internal async Task<(IActionResult, IHeaderDictionary)> GetReportBehindLicenceFilterAsync(long reportId, string region, string minAmount)
         {
             using (var scope = server.CreateAdminRequestScope())
             {
