@@ -377,7 +377,7 @@ namespace Korzh.EasyQuery.DbGates
                         if (field.Size > 65535)
                             field.Size = 0;
                     }
-                    val = row["DataType"];
+                    val = row["DataTypeName"];
                     if (val != null)
                     {
                         var strVal = val.ToString();

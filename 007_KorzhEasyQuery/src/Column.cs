@@ -27,7 +27,7 @@ namespace Korzh.EasyQuery
 
         private DataModel model = null;
         private string _alias;
-        protected bool needAliasRegeneration = false;
+        protected internal bool _needAliasRegeneration = false;
 
         public QueryParamList Params = new QueryParamList();
 
@@ -55,7 +55,7 @@ namespace Korzh.EasyQuery
                 // Attaching to a store marks the alias stale; detaching leaves the flag as it was.
                 parent = value;
                 if (parent != null)
-                    needAliasRegeneration = true;
+                    _needAliasRegeneration = true;
             }
         }
 
@@ -76,6 +76,16 @@ namespace Korzh.EasyQuery
                 }
             }
         }
+
+        /// <summary>
+        /// A disabled column stays in the query but out of its SQL and result.
+        /// </summary>
+        public bool IsEnabled { get; set; } = true;
+
+        /// <summary>
+        /// A hidden column is not shown (nor selected) but may still sort the result.
+        /// </summary>
+        public bool IsHidden { get; set; }
 
         public virtual bool IsAggregate
         {
@@ -285,7 +295,7 @@ namespace Korzh.EasyQuery
             {
                 _alias = value;
                 // Any later column change marks the alias stale again.
-                needAliasRegeneration = false;
+                _needAliasRegeneration = false;
             }
         }
 
@@ -308,7 +318,7 @@ namespace Korzh.EasyQuery
         {
             // Runs before the checks below, so the alias is marked stale even when notifications
             // are suppressed.
-            needAliasRegeneration = true;
+            _needAliasRegeneration = true;
 
             // A new expression that forbids sorting clears the sort direction.
             if (!this.AllowSorting)

@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using System.Xml;
 using Newtonsoft.Json;
@@ -22,7 +23,11 @@ namespace Korzh.EasyQuery
             All = 0,
             Any = 1,
             NotAll = 2,
-            NotAny = 3
+            NotAny = 3,
+            And = All,
+            Or = Any,
+            AndNot = NotAll,
+            OrNot = NotAny
         }
 
         internal bool _isSilent;
@@ -94,6 +99,47 @@ namespace Korzh.EasyQuery
         }
 
         public EntityAttr BaseAttr => (BaseExpr as EntityAttrExpr)?.Attribute;
+
+        public bool IsEnabled => Enabled;
+
+        /// <summary>
+        /// A condition on an aggregate goes to HAVING.
+        /// </summary>
+        public bool IsHaving => !IsGroup && BaseExpr != null && BaseExpr.IsAggregate;
+
+        /// <summary>
+        /// Put the condition into the JOIN of its table instead of WHERE.
+        /// </summary>
+        public bool IsInJoin { get; set; }
+
+        /// <summary>
+        /// An enabled condition, or a group with an enabled condition inside.
+        /// </summary>
+        public bool HasEnabled => Enabled && (!IsGroup || Conditions.Any(c => c.HasEnabled));
+
+        public Operand DefaultOperand => Operator?.DefaultOperand;
+
+        /// <summary>
+        /// The entities of the attributes the condition (and its sub-conditions) use.
+        /// </summary>
+        public List<Entity> GetUsedEntities()
+        {
+            var entities = new List<Entity>();
+            if (IsGroup)
+            {
+                foreach (var cond in Conditions)
+                    entities.AddRange(cond.GetUsedEntities());
+            }
+            else
+            {
+                foreach (var expr in Expressions)
+                {
+                    if (expr?.Attribute?.Entity != null)
+                        entities.Add(expr.Attribute.Entity);
+                }
+            }
+            return entities;
+        }
 
         public bool Enabled
         {

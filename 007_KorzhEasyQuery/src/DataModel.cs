@@ -83,6 +83,29 @@ namespace Korzh.EasyQuery
 
         public string Name { get; set; } = "";
 
+        /// <summary>
+        /// Reads and writes the parts of the model's XML that a model type adds to the core ones.
+        /// </summary>
+        public DataModelXmlSerializer XmlSerializer { get; protected set; } = new DataModelXmlSerializer();
+
+        /// <summary>
+        /// The version of the XML format the parts are read in (older formats stored some values otherwise).
+        /// </summary>
+        public int FormatVersionXml { get; set; } = 14;
+
+        public int FormatVersionJson { get; set; } = 14;
+
+        public System.Threading.SynchronizationContext MainSyncContext { get; set; }
+
+        /// <summary>
+        /// Replaces the macros every model knows: ${true} and ${false} (quoted when booleans are).
+        /// </summary>
+        public virtual void ProcessDefaultMacros(StringBuilder sb, bool quoteBool, string falseValue, string trueValue)
+        {
+            var quote = quoteBool ? "'" : "";
+            sb.Replace("${true}", quote + trueValue + quote).Replace("${false}", quote + falseValue + quote);
+        }
+
         public string Description { get; set; } = "";
 
         /// <summary>
@@ -182,6 +205,24 @@ namespace Korzh.EasyQuery
             var attr = CreateEntityAttrCore(entity, isVirtual ? EntAttrKind.Virtual : EntAttrKind.Data);
             entity?.Attributes.Add(attr);
             return attr;
+        }
+
+        /// <summary>
+        /// Creates an attribute as the descriptor describes it; the caller adds it to its entity.
+        /// </summary>
+        public EntityAttr CreateEntityAttr(EntityAttrDescriptor desc)
+        {
+            var attr = CreateEntityAttrCore(desc.Parent, desc.Kind);
+            if (desc.Expression != null) attr.Expr = desc.Expression;
+            if (desc.Caption != null) attr.Caption = desc.Caption;
+            attr.DataType = desc.DataType;
+            return attr;
+        }
+
+        protected virtual void ValidateEntityAttrDesc(EntityAttrDescriptor desc)
+        {
+            if (desc.Parent == null)
+                throw new Error("No entity defined for the new attribute: " + desc.Caption);
         }
 
         public int GetNextEntityAttrId()
@@ -341,8 +382,11 @@ namespace Korzh.EasyQuery
                 Clear();
             reader.MoveToContent();
             while (reader.MoveToNextAttribute())
+            {
                 LoadAttribute(reader.Name, reader.Value);
-            reader.ReadChildElements(r => LoadNode(r, options));
+                XmlSerializer.LoadModelAttribute(this, reader);
+            }
+            reader.ReadChildElements(r => { LoadNode(r, options); XmlSerializer.LoadModelNode(this, r, options); });
             OnModelLoaded();
         }
 
@@ -421,6 +465,8 @@ namespace Korzh.EasyQuery
         {
             writer.WriteStartElement("DataModel");
             SaveAttributes(writer, options);
+            XmlSerializer.SaveModelAttributes(this, writer, options);
+            XmlSerializer.SaveModelNodes(this, writer, options);
             SaveNodes(writer, options);
             writer.WriteEndElement();
         }

@@ -33,6 +33,13 @@ namespace Korzh.EasyQuery
 
         public bool UseInSorting { get; set; } = true;
 
+        public void Hide()
+        {
+            UseInConditions = false;
+            UseInResult = false;
+            UseInSorting = false;
+        }
+
         /// <summary>
         /// The class behind the entity, when the model is made from classes (OData).
         /// </summary>

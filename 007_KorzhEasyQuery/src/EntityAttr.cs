@@ -228,13 +228,16 @@ namespace Korzh.EasyQuery
         /// </summary>
         public void LoadFromXmlReader(XmlReader reader)
         {
+            var part = Model?.XmlSerializer.ResolvePart(this);
             while (reader.MoveToNextAttribute())
             {
                 LoadAttribute(reader.Name, reader.Value);
+                part?.LoadPartAttribute(this, reader.Name, reader.Value);
             }
             reader.MoveToElement();
             if (!reader.IsEmptyElement)
                 LoadNodes(reader);
+            part?.LoadPartNodes(this, reader);
             if (Kind == EntAttrKind.Virtual)
                 ProcessVirtualExpr();
         }
@@ -277,6 +280,7 @@ namespace Korzh.EasyQuery
         {
             writer.WriteStartElement("Attribute");
             SaveAttributes(writer);
+            Model?.XmlSerializer.ResolvePart(this)?.SavePartAttributes(this, writer);
             SaveNodes(writer);
             writer.WriteEndElement();
         }

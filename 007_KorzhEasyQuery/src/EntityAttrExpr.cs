@@ -24,7 +24,7 @@ namespace Korzh.EasyQuery
 
         public override int Tag => ExprTag.EntityAttribute;
 
-        public virtual EntityAttr Attribute
+        public override EntityAttr Attribute
         {
             get { return _attribute; }
             set

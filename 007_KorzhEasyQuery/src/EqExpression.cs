@@ -50,6 +50,20 @@ namespace Korzh.EasyQuery
         public virtual bool IsAggregate => false;
 
         /// <summary>
+        /// The model attribute the expression refers to (none in the base class).
+        /// </summary>
+        public virtual EntityAttr Attribute
+        {
+            get { return null; }
+            set { }
+        }
+
+        /// <summary>
+        /// Whether the expression holds a sub-query.
+        /// </summary>
+        public virtual bool HasSubQuery => false;
+
+        /// <summary>
         /// Setting a different value raises ContentChange.
         /// </summary>
         public virtual string Value

@@ -50,7 +50,9 @@ namespace Korzh.EasyQuery
         Const = 1,
         Attribute = 2,
         List = 4,
-        Query = 5
+        Query = 5,
+        Value = Scalar,
+        SvList = List
     }
 
     public delegate void MacroRequestEventHandler(object sender, MacroRequestEventArgs e);

@@ -7,6 +7,16 @@ namespace Korzh.EasyQuery
     public abstract class ListValueEditor : ValueEditor
     {
         /// <summary>
+        /// Extra parameters of the list: a column name and the attribute whose value filters it.
+        /// </summary>
+        public System.Collections.Generic.IDictionary<string, string> ExtraParams { get; } = new System.Collections.Generic.Dictionary<string, string>();
+
+        /// <summary>
+        /// The ID of the attribute whose value filters this list.
+        /// </summary>
+        public string DependsOnAttrId { get; set; }
+
+        /// <summary>
         /// Inidicates if list is Multi-select
         /// </summary>
         public bool Multiselect { get; set; } = false;

@@ -275,6 +275,7 @@ namespace Korzh.EasyQuery
             writer.WriteStartElement("Operator");
 
             SaveAttributes(writer);
+            Model?.XmlSerializer.ResolvePart(this)?.SavePartAttributes(this, writer);
 
             SaveNodes(writer);
 
@@ -342,9 +343,11 @@ namespace Korzh.EasyQuery
             // Attributes are applied in document order, so an attribute that depends on another,
             // such as "mainText" (which edits DisplayFormat) or "group" (whose fallback looks at
             // ID), only sees values that were read before it.
+            var part = Model?.XmlSerializer.ResolvePart(this);
             while (reader.MoveToNextAttribute())
             {
                 LoadAttribute(reader.Name, reader.Value);
+                part?.LoadPartAttribute(this, reader.Name, reader.Value);
             }
             
             //move back to the element with the attributes that we've read from

@@ -53,6 +53,8 @@ namespace Korzh.EasyQuery
         /// <summary>
         /// Create flexible data model by adding extra links to the query on the run 
         /// </summary>
-        FlexibleModel
+        FlexibleModel,
+        Exception = ThrowException,
+        AddCrossJoins = CartesianProduct
     }
 }

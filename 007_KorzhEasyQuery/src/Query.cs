@@ -186,6 +186,37 @@ namespace Korzh.EasyQuery
             return new Column() { Model = this.Model };
         }
 
+        protected virtual Column CreateColumnCore() {
+            return CreateColumn();
+        }
+
+        /// <summary>
+        /// Creates a column from its description: the given expression, or the attribute, inside
+        /// the aggregate function when one is named.
+        /// </summary>
+        public virtual Column CreateColumn(in IColumnDescriptor desc) {
+            var col = CreateColumnCore();
+            EqExpression expr = desc.Expr;
+            if (expr == null && !string.IsNullOrEmpty(desc.AttrId)) {
+                expr = CreateEntityAttrExpr(desc.AttrId);
+                if (!string.IsNullOrEmpty(desc.FuncId))
+                    expr = CreateAggrFuncExpr(desc.FuncId, expr);
+            }
+            col.Expr = expr;
+            if (desc.Caption != null)
+                col.Caption = desc.Caption;
+            col.Sorting = desc.Sorting;
+            col.IsHidden = desc.IsHidden;
+            return col;
+        }
+
+        /// <summary>
+        /// Gives a query type the chance to replace an expression read into a condition or column.
+        /// </summary>
+        protected internal virtual EqExpression PostProcessExpr(EqExpression expr) {
+            return expr;
+        }
+
         public virtual Column CreateColumn(EntityAttr attr) {
             Column col = CreateColumn();
             col.Expr = CreateEntityAttrExpr(attr);
@@ -514,6 +545,8 @@ namespace Korzh.EasyQuery
         }
 
         public string ID {get; set;}
+
+        public System.Threading.SynchronizationContext MainSyncContext { get; set; }
 
         public QueryFormats GetFormats() {
             // Created on first use; override CreateFormats to supply another QueryFormats.

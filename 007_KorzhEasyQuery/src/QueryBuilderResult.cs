@@ -4,7 +4,7 @@ namespace Korzh.EasyQuery {
     /// </summary>
     public abstract class QueryBuilderResult {
 
-        public QueryParamList Params { get; private set; }
+        public QueryParamList Params { get; set; }
 
         public string Statement => GetStatement();
 

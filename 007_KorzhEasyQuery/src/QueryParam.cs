@@ -263,6 +263,13 @@ namespace Korzh.EasyQuery {
             _lastParamNum = 0;
         }
 
+        /// <summary>
+        /// The ID of the number-th value of a list parameter (0 = a single value).
+        /// </summary>
+        public string GenNextParamId(string paramIdBase, int number, out string suffix) {
+            return GenNextParamId(number > 0 ? paramIdBase + "_" + number : paramIdBase, out suffix);
+        }
+
         public string GenNextParamId(string paramIdBase, out string suffix) {
 
             // Without a base name, ids "Param0", "Param1"... come from a counter that only

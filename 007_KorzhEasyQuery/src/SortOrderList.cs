@@ -23,6 +23,8 @@ namespace Korzh.EasyQuery
         Numbers = 0,
         Names = 1,
         Aliases = 2,
+        PreferOrdinals = Numbers,
+        PreferNames = Names,
     }
 
     public delegate void SortOrderChangedEventHandler(object sender, SortOrderChangedEventArgs e);

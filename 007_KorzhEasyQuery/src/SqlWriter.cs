@@ -15,6 +15,18 @@ namespace Korzh.EasyQuery
         Oracle,
         /// <summary>Uses Entity Framework 4.0 syntax (EntitySQL)</summary>
         EntitySQL,
+        /// <summary>ANSI SQL with JOIN clauses (the database layer's default).</summary>
+        Ansi,
+        /// <summary>ANSI SQL-92.</summary>
+        Ansi92,
+        /// <summary>Names quoted as the dialect quotes them (Oracle).</summary>
+        Backquote,
+        /// <summary>JSON paths instead of table names.</summary>
+        Json,
+        /// <summary>OData filters.</summary>
+        OData,
+        Entity = EntitySQL,
+        EntitySql = EntitySQL,
     }
 
     /// <summary>

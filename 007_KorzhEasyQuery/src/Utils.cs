@@ -307,6 +307,38 @@ namespace Korzh.EasyQuery
         /// <summary>
         /// "true", "1", "yes" and "on" (any case) are true; anything else is false.
         /// </summary>
+        /// <summary>
+        /// The string without the given characters.
+        /// </summary>
+        public static string RemoveSymbols(this string value, params char[] symbols)
+        {
+            if (string.IsNullOrEmpty(value)) return value;
+            var sb = new StringBuilder(value.Length);
+            foreach (var c in value)
+            {
+                if (Array.IndexOf(symbols, c) < 0) sb.Append(c);
+            }
+            return sb.ToString();
+        }
+
+        public static bool SafeParseBool(this string value, bool defaultValue)
+        {
+            return string.IsNullOrEmpty(value) ? defaultValue : value.SafeParseBool();
+        }
+
+        /// <summary>
+        /// The later form: the data type is changed only when the name is a special date.
+        /// </summary>
+        public static bool TryGetSpecialDate(string name, bool useUtc, out DateTime result, ref DataType dataType, out string dateName)
+        {
+            DataType specialType;
+            dateName = name;
+            if (!TryGetSpecialDate(name, useUtc, out result, out specialType))
+                return false;
+            dataType = specialType;
+            return true;
+        }
+
         public static bool SafeParseBool(this string value)
         {
             if (string.IsNullOrEmpty(value)) return false;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
+using System.Linq;
 using Korzh.EasyQuery.Db;
 using Microsoft.Data.Sqlite;
 
@@ -51,6 +52,19 @@ namespace Korzh.EasyQuery.DbGates
             return connection;
         }
 
+        public static Type ConnectionType => typeof(SqliteConnection);
+
+        protected override void SetConnection(DbConnection connection)
+        {
+            if (connection is SqliteConnection sqliteConnection)
+            {
+                this.connection = sqliteConnection;
+                ConnectionString = sqliteConnection.ConnectionString;
+            }
+            else
+                throw new DbGateException($"The connection must be of type {typeof(SqliteConnection)}");
+        }
+
         protected override bool GetConnected()
         {
             return (Connection.State == ConnectionState.Open);
@@ -84,7 +98,7 @@ namespace Korzh.EasyQuery.DbGates
                         // from the open connection. The dbName and schemaName arguments are not
                         // used.
                         tables.Add(
-                            new DbTableInfo("", Connection.Database, tableName, type == "view")
+                            new DbTableInfo(Connection.Database, "", tableName, type == "view")
                             );
                     }
                 }
@@ -301,13 +315,13 @@ namespace Korzh.EasyQuery.DbGates
         /// <summary>
         /// Matches by substring, so declared types with sizes or extra words still map. For
         /// example, "NVARCHAR(100)" lowered contains "char", "varchar" and "nvarchar", and all of
-        /// these map to String. The first matching key in enumeration order wins. A null sqlType
+        /// these map to String. The longest matching key wins ("datetime2" before "date"). A null sqlType
         /// throws before the try block.
         /// </summary>
         protected DataType GetDataTypeBySqlType(string sqlType)
         {
             string value = sqlType.ToLower();
-            foreach (string key in typeMap.Keys)
+            foreach (string key in typeMap.Keys.OrderByDescending(k => k.Length))
             {
                 if (value.Contains(key))
                 {

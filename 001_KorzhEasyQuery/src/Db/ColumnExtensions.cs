@@ -12,7 +12,7 @@ namespace Korzh.EasyQuery.Db
         /// <param name="column"></param>
         /// <param name="formats"></param>
         /// <returns>True if alias should be used otherwise false</returns>
-        public static bool UseAlias(this QueryColumn column, SqlFormats formats)
+        public static bool UseAlias(this Column column, SqlFormats formats)
         {
             // An attribute-level UseAlias of false overrides the format settings.
             bool result = true;
@@ -40,7 +40,7 @@ namespace Korzh.EasyQuery.Db
             return false;
         }
 
-        public static string GetAlias(this QueryColumn column, SqlFormats formats)
+        public static string GetAlias(this Column column, SqlFormats formats)
         {
             // The alias is regenerated lazily, only when the column has marked it as needing it.
             if (column._needAliasRegeneration)
@@ -92,7 +92,7 @@ namespace Korzh.EasyQuery.Db
         /// Builds a unique alias from the caption, or "Col" if the caption is empty. Quote
         /// characters are turned into '_' so the alias cannot end the quoting around it.
         /// </summary>
-        private static void RegenerateAlias(QueryColumn column, SqlFormats formats)
+        private static void RegenerateAlias(Column column, SqlFormats formats)
         {
             // Cleared first, so reading the alias later does not trigger another regeneration.
             column._needAliasRegeneration = false;

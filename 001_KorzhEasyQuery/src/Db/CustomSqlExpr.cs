@@ -193,49 +193,49 @@ namespace Korzh.EasyQuery.Db
             // Left out when there is no base attribute, so a missing "baseAttrId" on load leaves
             // _baseAttr as it was.
             if (_baseAttr != null)
-                writer.WriteAttributeString("baseAttrId", _baseAttr.Id);
+                writer.WriteAttributeString("baseAttrId", _baseAttr.ID);
             writer.WriteEndElement();
         }
 
         #endregion
 
         #region Json I/O
-        protected override async Task WritePropertiesToJsonAsync(JsonWriter writer, CancellationToken ct)
+        protected override async Task WritePropertiesToJsonAsync(JsonWriter writer)
         {
-            await writer.WritePropertyNameAsync("sql", ct).ConfigureAwait(false);
-            await writer.WriteValueAsync(_sqlExpr, ct).ConfigureAwait(false);
-            await writer.WritePropertyNameAsync("text", ct).ConfigureAwait(false);
-            await writer.WriteValueAsync(_text, ct).ConfigureAwait(false);
+            await writer.WritePropertyNameAsync("sql").ConfigureAwait(false);
+            await writer.WriteValueAsync(_sqlExpr).ConfigureAwait(false);
+            await writer.WritePropertyNameAsync("text").ConfigureAwait(false);
+            await writer.WriteValueAsync(_text).ConfigureAwait(false);
             if (Attribute != null)
             {
-                await writer.WritePropertyNameAsync("baseAttrId", ct).ConfigureAwait(false);
-                await writer.WriteValueAsync(Attribute.Id, ct).ConfigureAwait(false);
+                await writer.WritePropertyNameAsync("baseAttrId").ConfigureAwait(false);
+                await writer.WriteValueAsync(Attribute.ID).ConfigureAwait(false);
             }
         }
 
-        protected override async Task ReadOnePropFromJsonAsync(JsonReader reader, string propName, CancellationToken ct)
+        protected override async Task ReadOnePropFromJsonAsync(JsonReader reader, string propName)
         {
             switch (propName)
             {
                 case "sql":
                     // Unlike the XML loader, this uses SetContentSilent, so reading JSON raises no
                     // content-change event.
-                    var vsql = await reader.ReadAsStringAsync(ct);
+                    var vsql = await reader.ReadAsStringAsync();
                     SetContentSilent(vsql, null);
                     break;
                 case "text":
-                    var vtxt = await reader.ReadAsStringAsync(ct);
+                    var vtxt = await reader.ReadAsStringAsync();
                     SetContentSilent(null, vtxt);
                     break;
 
                 case "baseAttrId":
                     var baseAttrRoot = Model.EntityRoot;
-                    var baseAttrId = await reader.ReadAsStringAsync(ct).ConfigureAwait(false);
+                    var baseAttrId = await reader.ReadAsStringAsync().ConfigureAwait(false);
                     _baseAttr = baseAttrRoot.FindAttributeById(baseAttrId);
                     break;
                 default:
                     // All other properties are left to the base class.
-                    await base.ReadOnePropFromJsonAsync(reader, propName, ct).ConfigureAwait(false);
+                    await base.ReadOnePropFromJsonAsync(reader, propName).ConfigureAwait(false);
                     break;
             }
         }

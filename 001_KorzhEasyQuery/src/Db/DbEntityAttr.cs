@@ -27,7 +27,7 @@ namespace Korzh.EasyQuery.Db
             Tables = new TableList();    
         }
 
-        protected internal DbEntityAttr(Entity parentEntity, EntityAttrKind kind) : base(parentEntity, kind)
+        protected internal DbEntityAttr(Entity parentEntity, EntAttrKind kind) : base(parentEntity, kind)
         {
             Tables = new TableList();
         }
@@ -96,7 +96,7 @@ namespace Korzh.EasyQuery.Db
 
         public override string GetParamIdBase()
         {
-            return (Kind == EntityAttrKind.Data ? Expr : Id).RemoveSymbols('"', '\'', '[', ']', '`');
+            return (Kind == EntAttrKind.Data ? Expr : ID).RemoveSymbols('"', '\'', '[', ']', '`');
         }
 
         public virtual string GetSqlExpr(SqlFormats formats)
@@ -111,7 +111,7 @@ namespace Korzh.EasyQuery.Db
         public virtual string GetSqlExprWithoutCustomFunc(SqlFormats formats)
         {
             // JSON syntax refers to attributes by Id rather than by a SQL expression.
-            if (formats.SqlSyntax == SqlSyntax.Json) return Id;
+            if (formats.SqlSyntax == SqlSyntax.Json) return ID;
 
             string result;
             if (!IsVirtual)
@@ -213,67 +213,67 @@ namespace Korzh.EasyQuery.Db
 
         #region JSON support
 
-        protected override async Task WritePropertiesToJsonAsync(JsonWriter writer, BitOptions rwOptions, CancellationToken ct)
+        protected override async Task WritePropertiesToJsonAsync(JsonWriter writer, ModelReadWriteOptions rwOptions)
         {
-            await base.WritePropertiesToJsonAsync(writer, rwOptions, ct).ConfigureAwait(false);
+            await base.WritePropertiesToJsonAsync(writer, rwOptions).ConfigureAwait(false);
             // The compact form stores flags and table aliases so the attribute can be rebuilt. The
             // full form stores only the rendered SQL name.
-            if (rwOptions.Contains(BitOptions.OptimizeSize))
+            if (!rwOptions.HasFlag(ModelReadWriteOptions.ClientSide))
             {
-                await writer.WritePropertyNameAsync("qtd", ct).ConfigureAwait(false);
-                await writer.WriteValueAsync(IsQuoted, ct);
-                await writer.WritePropertyNameAsync("ual", ct).ConfigureAwait(false);
-                await writer.WriteValueAsync(UseAlias, ct).ConfigureAwait(false);
+                await writer.WritePropertyNameAsync("qtd").ConfigureAwait(false);
+                await writer.WriteValueAsync(IsQuoted);
+                await writer.WritePropertyNameAsync("ual").ConfigureAwait(false);
+                await writer.WriteValueAsync(UseAlias).ConfigureAwait(false);
                 // Written only when it differs from its default value of true.
                 if (!UseCustomFuncInOrderBy)
                 {
-                    await writer.WritePropertyNameAsync("ucfiob", ct).ConfigureAwait(false);
-                    await writer.WriteValueAsync(UseCustomFuncInOrderBy, ct).ConfigureAwait(false);
+                    await writer.WritePropertyNameAsync("ucfiob").ConfigureAwait(false);
+                    await writer.WriteValueAsync(UseCustomFuncInOrderBy).ConfigureAwait(false);
                 }
-                await writer.WritePropertyNameAsync("aggr", ct).ConfigureAwait(false);
-                await writer.WriteValueAsync(IsAggregate, ct).ConfigureAwait(false);
+                await writer.WritePropertyNameAsync("aggr").ConfigureAwait(false);
+                await writer.WriteValueAsync(IsAggregate).ConfigureAwait(false);
 
-                await writer.WritePropertyNameAsync("tbls", ct).ConfigureAwait(false);
-                await writer.WriteStartArrayAsync(ct).ConfigureAwait(false);
+                await writer.WritePropertyNameAsync("tbls").ConfigureAwait(false);
+                await writer.WriteStartArrayAsync().ConfigureAwait(false);
                 foreach (var table in Tables)
                 {
-                    await writer.WriteValueAsync(table.Alias, ct).ConfigureAwait(false);
+                    await writer.WriteValueAsync(table.Alias).ConfigureAwait(false);
                 }
-                await writer.WriteEndArrayAsync(ct).ConfigureAwait(false);
+                await writer.WriteEndArrayAsync().ConfigureAwait(false);
             }
             else
             {
-                await writer.WritePropertyNameAsync("sql", ct).ConfigureAwait(false);
-                await writer.WriteValueAsync(GetSqlName(SqlFormats.Default, true), ct).ConfigureAwait(false);
+                await writer.WritePropertyNameAsync("sql").ConfigureAwait(false);
+                await writer.WriteValueAsync(GetSqlName(SqlFormats.Default, true)).ConfigureAwait(false);
             }
         }
 
-        protected override async Task ReadPropertyFromJsonAsync(JsonReader reader, string propName, CancellationToken ct = default)
+        protected override async Task ReadPropertyFromJsonAsync(JsonReader reader, string propName)
         {
             switch (propName)
             {
                 case "qtd":
                     // A JSON null here throws, because .Value is read from an empty nullable.
-                    IsQuoted = (await reader.ReadAsBooleanAsync(ct).ConfigureAwait(false)).Value;
+                    IsQuoted = (await reader.ReadAsBooleanAsync().ConfigureAwait(false)).Value;
                     break;
                 case "ual":
-                    UseAlias = (await reader.ReadAsBooleanAsync(ct).ConfigureAwait(false)).Value;
+                    UseAlias = (await reader.ReadAsBooleanAsync().ConfigureAwait(false)).Value;
                     break;
                 case "ucfiob":
-                    UseCustomFuncInOrderBy = (await reader.ReadAsBooleanAsync(ct).ConfigureAwait(false)).Value;
+                    UseCustomFuncInOrderBy = (await reader.ReadAsBooleanAsync().ConfigureAwait(false)).Value;
                     break;
                 case "aggr":
-                    IsAggregate = (await reader.ReadAsBooleanAsync(ct).ConfigureAwait(false)).Value;
+                    IsAggregate = (await reader.ReadAsBooleanAsync().ConfigureAwait(false)).Value;
                     break;
                 case "tbls":
                     // Moves from the property name to the array start. Anything other than an
                     // array is rejected.
-                    await reader.ReadAsync(ct);
+                    await reader.ReadAsync();
                     if (reader.TokenType != JsonToken.StartArray)
                     {
                         throw new BadJsonFormatException(reader.Path);
                     }
-                    while (await reader.ReadAsync(ct).ConfigureAwait(false))
+                    while (await reader.ReadAsync().ConfigureAwait(false))
                     {
                         if (reader.TokenType == JsonToken.EndArray) break;
                         var aliasName = reader.Value.ToString();
@@ -287,7 +287,7 @@ namespace Korzh.EasyQuery.Db
                     }
                     break;
                 default:
-                    await base.ReadPropertyFromJsonAsync(reader, propName, ct).ConfigureAwait(false);
+                    await base.ReadPropertyFromJsonAsync(reader, propName).ConfigureAwait(false);
                     break;
             }
         }

@@ -34,7 +34,7 @@ namespace Korzh.EasyQuery.Db
                 Tables.Add(table);
         }
 
-        public DbEntityAttrDescriptor(Entity parentEntity, EntityAttrKind kind, string expr, Table table) 
+        public DbEntityAttrDescriptor(Entity parentEntity, EntAttrKind kind, string expr, Table table) 
         {
             Parent = parentEntity;
             Kind = kind;

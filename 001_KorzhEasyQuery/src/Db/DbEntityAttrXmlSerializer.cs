@@ -70,9 +70,9 @@ namespace Korzh.EasyQuery.Db
             {
                 var dbAttr = attr as DbEntityAttr;
                 base.LoadNodes(attr, reader);
-                if(string.IsNullOrEmpty(dbAttr.Id))
+                if(string.IsNullOrEmpty(dbAttr.ID))
                 {
-                    dbAttr.Id = DbEntityAttr.GetNextId().ToString();
+                    dbAttr.ID = DbEntityAttr.GetNextId().ToString();
                     dbAttr.FillOperatorsWithDefaults(dbAttr.Model);
                 }
             }

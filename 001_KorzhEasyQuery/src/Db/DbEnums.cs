@@ -35,29 +35,13 @@ namespace Korzh.EasyQuery.Db
         /// <summary>
         /// SqLite databases with any version.
         /// </summary>
-        Sqlite = 5
+        Sqlite = 5,
+        /// <summary>
+        /// Any database through a generic driver (ODBC): plain SQL without paging.
+        /// </summary>
+        Universal = 6
     }
     
-    /// <summary>
-    /// Describes how to order output values in <c>ORDER BY</c> clause. 
-    /// </summary>
-    public enum OrderByStyles
-    {
-        /// <summary>
-        /// All values will be ordered by column position number.
-        /// This could be not supported by all SQL flavours 
-        /// </summary>
-        Numbers,
-        /// <summary>
-        /// All values will be ordered by column names.
-        /// </summary>
-        Names,
-        /// <summary>
-        /// All values will be ordered by column aliases.
-        /// Could be not supported by all SQL flavours.
-        /// </summary>
-        Aliases
-    }
 
     /// <summary>
     /// Describes how tables and their join conditions should be written
@@ -84,47 +68,6 @@ namespace Korzh.EasyQuery.Db
         TablePriority
     }
 
-    /// <summary>
-    /// Describes which column aliases should be used in SELECT clause.
-    /// </summary>
-    public enum ColumnAliasesUsage
-    {
-        /// <summary>
-        /// No custom aliases will be used. When a custom name is given for an attribute 
-        /// it will be ignored and for calculated columns method <see cref="EasyDataSqlGenerator.SqlStatement.GetLabel(int)"/> would return null
-        /// </summary>
-        Never,
-        /// <summary>
-        /// Attribute aliases will be used only if <see cref="AttrList.AliasesUsage"/> is set to NecessaryOnly.
-        /// </summary>
-        IfNecessary,
-        /// <summary>
-        /// Attribute aliases will be always used in SQL.
-        /// </summary>
-        Always
-    }
 
-    /// <summary>
-    /// Specifies what should be added to the end of each line in generated SQL.
-    /// </summary>
-    public enum EOLSymbol
-    {
-        /// <summary>
-        /// Nothing will be added
-        /// </summary>
-        None,
-        /// <summary>
-        /// Adds a pair CR-LF ( or  "\r\n" in C# )
-        /// </summary>
-        CRLF,
-        /// <summary>
-        /// Adds only LF (or '\n' in C#)
-        /// </summary>
-        LF,
-        /// <summary>
-        /// Adds only CR (or '\r' in C#)
-        /// </summary>
-        CR
-    }
 
 }

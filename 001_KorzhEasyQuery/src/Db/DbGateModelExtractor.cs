@@ -112,7 +112,7 @@ namespace Korzh.EasyQuery.Db
                         {
                             Table1 = dbTable1,
                             Table2 = dbTable2,
-                            LinkType = nullableField ? TableLinkType.LeftOuter : TableLinkType.Inner
+                            LinkType = nullableField ? TableLinkType.Left : TableLinkType.Inner
                         };
 
                         var tlco = new TableLink.Condition(newLink)

@@ -109,7 +109,7 @@ namespace Korzh.EasyQuery.Db
         /// "{Orders}.{Id}2", "{Orders}.{Id}3". Virtual attributes get "VEA_" plus the next counter
         /// value.
         /// </summary>
-        public override void AssignEntityAttrID(MetaEntityAttr attr) {
+        public override void AssignEntityAttrID(EntityAttr attr) {
             var sqlFormat = new SqlFormats();
             sqlFormat.SqlQuote1 = '{';
             sqlFormat.SqlQuote2 = '}';
@@ -130,7 +130,7 @@ namespace Korzh.EasyQuery.Db
                 }
             }
 
-            attr.Id = id;
+            attr.ID = id;
         }
 
         /// <summary>
@@ -208,7 +208,7 @@ namespace Korzh.EasyQuery.Db
             => new DbOperator(this);
 
 
-        protected override MetaEntityAttr CreateEntityAttrCore(MetaEntity entity, EntityAttrKind kind) 
+        protected override EntityAttr CreateEntityAttrCore(Entity entity, EntAttrKind kind) 
             => new DbEntityAttr((Entity)entity, kind);
 
         public override Operator CreateNullOperator()
@@ -261,7 +261,7 @@ namespace Korzh.EasyQuery.Db
             return attr;
         }
 
-        protected override void ValidateEntityAttrDesc(MetaEntityAttrDescriptor desc)
+        protected override void ValidateEntityAttrDesc(EntityAttrDescriptor desc)
         {
             base.ValidateEntityAttrDesc(desc);
 
@@ -270,7 +270,7 @@ namespace Korzh.EasyQuery.Db
 
             // Only data attributes require a table. Other kinds may be created with an empty table
             // list.
-            if (dbDesc.Kind == EntityAttrKind.Data && dbDesc.Tables.Count == 0)
+            if (dbDesc.Kind == EntAttrKind.Data && dbDesc.Tables.Count == 0)
                 throw new InvalidOperationException("No tables defined for the new attribute: " + desc.Caption);
         }
 
@@ -280,58 +280,58 @@ namespace Korzh.EasyQuery.Db
         /// Tables and links are written together under one flag, because links refer to tables.
         /// Base content is written after them.
         /// </summary>
-        protected override async Task WriteContentToJsonAsync(JsonWriter writer, BitOptions rwOptions, CancellationToken ct)
+        protected override async Task WriteContentToJsonAsync(JsonWriter writer, ModelReadWriteOptions rwOptions)
         {
-            if (rwOptions.Contains(BitOptions.JsonModelDbParams))
+            if (rwOptions.HasFlag(ModelReadWriteOptions.DbParams))
             {
-                await writer.WritePropertyNameAsync("dbparams", ct).ConfigureAwait(false);
-                await WriteDbParamsToJsonAsync(writer, ct).ConfigureAwait(false);
+                await writer.WritePropertyNameAsync("dbparams").ConfigureAwait(false);
+                await WriteDbParamsToJsonAsync(writer).ConfigureAwait(false);
             }
 
-            if (rwOptions.Contains(BitOptions.JsonModelTable))
+            if (rwOptions.HasFlag(ModelReadWriteOptions.DbInfo))
             {
-                await writer.WritePropertyNameAsync("tables", ct).ConfigureAwait(false);
-                await Tables.WriteToJsonAsync(writer, ct).ConfigureAwait(false);
+                await writer.WritePropertyNameAsync("tables").ConfigureAwait(false);
+                await Tables.WriteToJsonAsync(writer).ConfigureAwait(false);
 
                 await writer.WritePropertyNameAsync("links").ConfigureAwait(false);
-                await Links.WriteToJsonAsync(writer, ct).ConfigureAwait(false);
+                await Links.WriteToJsonAsync(writer).ConfigureAwait(false);
             }
 
-            await base.WriteContentToJsonAsync(writer, rwOptions, ct).ConfigureAwait(false);
+            await base.WriteContentToJsonAsync(writer, rwOptions).ConfigureAwait(false);
         }
 
 
-        private async Task WriteDbParamsToJsonAsync(JsonWriter writer, CancellationToken ct)
+        private async Task WriteDbParamsToJsonAsync(JsonWriter writer)
         {
-            await writer.WriteStartObjectAsync(ct).ConfigureAwait(false);
+            await writer.WriteStartObjectAsync().ConfigureAwait(false);
             foreach (var param in DbParams)
             {
-                await writer.WritePropertyNameAsync(param.Name, ct).ConfigureAwait(false);
-                await writer.WriteValueAsync(param.Value, ct).ConfigureAwait(false);
+                await writer.WritePropertyNameAsync(param.Name).ConfigureAwait(false);
+                await writer.WriteValueAsync(param.Value).ConfigureAwait(false);
             }
-            await writer.WriteEndObjectAsync(ct).ConfigureAwait(false);
+            await writer.WriteEndObjectAsync().ConfigureAwait(false);
         }
 
-        protected override async Task ReadOneModelPropFromJsonAsync(JsonReader reader, string propName, CancellationToken ct)
+        protected override async Task ReadOneModelPropFromJsonAsync(JsonReader reader, string propName)
         {
             switch (propName)
             {
                 // Each case first moves the reader from the property name to its value token
                 // before the store reads it.
                 case "dbparams":
-                    await reader.ReadAsync(ct).ConfigureAwait(false);
-                    await ReadDbParamsFromJsonAsync(reader, ct).ConfigureAwait(false);
+                    await reader.ReadAsync().ConfigureAwait(false);
+                    await ReadDbParamsFromJsonAsync(reader).ConfigureAwait(false);
                     break;
                 case "tables":
-                    await reader.ReadAsync(ct);
-                    await Tables.ReadFromJsonAsync(reader, ct).ConfigureAwait(false);
+                    await reader.ReadAsync();
+                    await Tables.ReadFromJsonAsync(reader).ConfigureAwait(false);
                     break;
                 case "links":
-                    await reader.ReadAsync(ct).ConfigureAwait(false);
-                    await Links.ReadFromJsonAsync(reader, ct).ConfigureAwait(false);
+                    await reader.ReadAsync().ConfigureAwait(false);
+                    await Links.ReadFromJsonAsync(reader).ConfigureAwait(false);
                     break;
                 default:
-                    await base.ReadOneModelPropFromJsonAsync(reader, propName, ct).ConfigureAwait(false);
+                    await base.ReadOneModelPropFromJsonAsync(reader, propName).ConfigureAwait(false);
                     break;
             }
         }
@@ -341,16 +341,16 @@ namespace Korzh.EasyQuery.Db
         /// leaves the list empty. A flat object of name/string pairs is expected, e.g.
         /// {"a":"1","b":"2"}.
         /// </summary>
-        private async Task ReadDbParamsFromJsonAsync(JsonReader reader, CancellationToken ct)
+        private async Task ReadDbParamsFromJsonAsync(JsonReader reader)
         {
             DbParams.Clear();
             if (reader.TokenType != JsonToken.StartObject)
                 throw new BadJsonFormatException(reader.Path);
 
-            while (await reader.ReadAsync(ct).ConfigureAwait(false) && reader.TokenType != JsonToken.EndObject)
+            while (await reader.ReadAsync().ConfigureAwait(false) && reader.TokenType != JsonToken.EndObject)
             {
                 string name = reader.Value.ToString();
-                string value = await reader.ReadAsStringAsync(ct).ConfigureAwait(false);
+                string value = await reader.ReadAsStringAsync().ConfigureAwait(false);
                 DbParams.Add(new DbParam() {
                     Name = name,
                     Value = value

@@ -31,7 +31,7 @@ namespace Korzh.EasyQuery.Db
             }
         }
 
-        protected override void LoadNode(DataModel model, XmlReader reader, BitOptions options)
+        protected override void LoadNode(DataModel model, XmlReader reader, ModelReadWriteOptions options)
         {
             base.LoadNode(model, reader, options);
 
@@ -39,15 +39,15 @@ namespace Korzh.EasyQuery.Db
             var dbModel = model as DbModel;
             if(dbModel != null)
             {
-                if (Utils.TextEq(reader.Name, "DBParams") && options.Contains(BitOptions.IncludeDbParams))
+                if (Utils.TextEq(reader.Name, "DBParams") && options.HasFlag(ModelReadWriteOptions.DbParams))
                 {
                     LoadDbParamsFromReader(dbModel, reader);
                 }
-                else if (Utils.TextEq(reader.Name, "tables") && options.Contains(BitOptions.IncludeTables))
+                else if (Utils.TextEq(reader.Name, "tables") && options.HasFlag(ModelReadWriteOptions.DbInfo))
                 {
                     LoadTablesFromReader(dbModel, reader);
                 }
-                else if (Utils.TextEq(reader.Name, "links") && options.Contains(BitOptions.IncludeTables))
+                else if (Utils.TextEq(reader.Name, "links") && options.HasFlag(ModelReadWriteOptions.DbInfo))
                 {
                     LoadLinksFromReader(dbModel, reader);
                 }
@@ -168,7 +168,7 @@ namespace Korzh.EasyQuery.Db
         #endregion
 
         #region save methods
-        protected override void SaveAttributes(DataModel model, XmlWriter writer, BitOptions options)
+        protected override void SaveAttributes(DataModel model, XmlWriter writer, ModelReadWriteOptions options)
         {
             base.SaveAttributes(model, writer, options);
             if (model is DbModel dbModel)
@@ -178,7 +178,7 @@ namespace Korzh.EasyQuery.Db
             }
         }
 
-        protected override void SaveNodes(DataModel model, XmlWriter writer, BitOptions options)
+        protected override void SaveNodes(DataModel model, XmlWriter writer, ModelReadWriteOptions options)
         {
             if (model is DbModel dbModel)
             {

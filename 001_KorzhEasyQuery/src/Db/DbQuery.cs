@@ -112,10 +112,10 @@ namespace Korzh.EasyQuery.Db
         /// The Options node is read only when options are requested or stored with the query.
         /// Otherwise the base class gets the node.
         /// </summary>
-        protected override void LoadNode(System.Xml.XmlReader reader, BitOptions rwOptions)
+        protected override void LoadNode(System.Xml.XmlReader reader, QueryReadWriteOptions rwOptions)
         {
             if (reader.Name.TextEq("Options")
-                && (rwOptions.Contains(BitOptions.XmlQueryOptions) || StoreOptions))
+                && (rwOptions.HasFlag(QueryReadWriteOptions.Options) || StoreOptions))
             {
                 _sqlOptions.LoadOptionsFromXmlReader(reader);
             }
@@ -125,44 +125,44 @@ namespace Korzh.EasyQuery.Db
             }
         }
 
-        protected override void SaveNodes(XmlWriter writer, BitOptions rwOptions)
+        protected override void SaveNodes(XmlWriter writer, QueryReadWriteOptions rwOptions)
         {
-            if (rwOptions.Contains(BitOptions.XmlQueryOptions) || StoreOptions)
+            if (rwOptions.HasFlag(QueryReadWriteOptions.Options) || StoreOptions)
             {
                 _sqlOptions.SaveToXmlWriter(writer, "Options");
             }
         }
 
-        protected override async Task ReadOnePropFromJsonAsync(JsonReader reader, string propName, BitOptions rwOptions, CancellationToken ct)
+        protected override async Task ReadOnePropFromJsonAsync(JsonReader reader, string propName, QueryReadWriteOptions rwOptions)
         {
             if (propName == "options")
             {
-                if (rwOptions.Contains(BitOptions.JsonQueryOptions) || StoreOptions)
+                if (rwOptions.HasFlag(QueryReadWriteOptions.Options) || StoreOptions)
                 {
-                    await reader.ReadAsync(ct).ConfigureAwait(false);
-                    await _sqlOptions.ReadFromJsonAsync(reader, ct).ConfigureAwait(false);
+                    await reader.ReadAsync().ConfigureAwait(false);
+                    await _sqlOptions.ReadFromJsonAsync(reader).ConfigureAwait(false);
                 }
                 else
                 {
                     // Unwanted options are skipped as a whole, so the reader stays positioned for
                     // the next property.
-                    await reader.SkipAsync(ct).ConfigureAwait(false);
+                    await reader.SkipAsync().ConfigureAwait(false);
                 }
             }
             else
             {
-                await base.ReadOnePropFromJsonAsync(reader, propName, rwOptions, ct).ConfigureAwait(false);
+                await base.ReadOnePropFromJsonAsync(reader, propName, rwOptions).ConfigureAwait(false);
             }
         }
 
-        protected override async Task WritePropertiesToJsonAsync(JsonWriter writer, BitOptions rwOptions, CancellationToken ct)
+        protected override async Task WritePropertiesToJsonAsync(JsonWriter writer, QueryReadWriteOptions rwOptions)
         {
-            await base.WritePropertiesToJsonAsync(writer, rwOptions, ct).ConfigureAwait(false);
+            await base.WritePropertiesToJsonAsync(writer, rwOptions).ConfigureAwait(false);
 
-            if (rwOptions.Contains(BitOptions.JsonQueryOptions) || StoreOptions)
+            if (rwOptions.HasFlag(QueryReadWriteOptions.Options) || StoreOptions)
             {
-                await writer.WritePropertyNameAsync("options", ct).ConfigureAwait(false);
-                await _sqlOptions.WriteToJsonAsync(writer, ct).ConfigureAwait(false);
+                await writer.WritePropertyNameAsync("options").ConfigureAwait(false);
+                await _sqlOptions.WriteToJsonAsync(writer).ConfigureAwait(false);
             }
         }
 
@@ -190,13 +190,13 @@ namespace Korzh.EasyQuery.Db
 
                 ExtraConditions.CollectUsedTables(_usedTables);
 
-                _rootGroup.CollectUsedTables(_usedTables);
+                _rootCondition.CollectUsedTables(_usedTables);
 
                 AddUsedTables(_extraTables);
             }
         }
 
-        private TableList GetUsedTablesForColumn(QueryColumn column)
+        private TableList GetUsedTablesForColumn(Column column)
         {
             TableList tableList = new TableList();
             column.Expr.ExtractUsedTables(tableList);
@@ -335,7 +335,7 @@ namespace Korzh.EasyQuery.Db
         /// <summary>
         /// A custom SQL descriptor with empty Sql gives a column with no expression.
         /// </summary>
-        public override QueryColumn CreateColumn(in IColumnDescriptor desc)
+        public override Column CreateColumn(in IColumnDescriptor desc)
         {
             if (desc is CustomSqlColumnDescriptor sqlDesc)
             {

@@ -76,7 +76,7 @@ namespace Korzh.EasyQuery.Db
         #region Model 
         public DbModel Model
         {
-            get { return Query.Model; }
+            get { return (DbModel)Query.Model; }
         }
         #endregion
 
@@ -84,10 +84,14 @@ namespace Korzh.EasyQuery.Db
 
         #region IQueryBuilder Members
 
-        IQueryStatement IQueryBuilder.Result
+        QueryBuilderResult IQueryBuilder.GetResult()
         {
-            get { return Result; }
+            return Result;
         }
+
+        IQueryFormats IQueryBuilder.Formats => Formats;
+
+        Type IQueryBuilder.ResultType => StatementType;
 
         // PARAMETERS MODE: if true all expressions (eg. for conditions) will be created as sql parameters
 
@@ -316,7 +320,7 @@ namespace Korzh.EasyQuery.Db
 
         #region generateExpressions_withFormats
         public SqlExtras Extras { get { return _extras; } }
-        public string GetGroupByExpr(QueryColumn column, SqlFormats formats)
+        public string GetGroupByExpr(Column column, SqlFormats formats)
         {
             DbEntityAttr DbAttr = column.Expr.Attribute as DbEntityAttr; //NOTE: Cast could return nothing for CustomSqlExpression
             bool isCustomExpr = column.Expr is CustomSqlExpr;
@@ -350,7 +354,7 @@ namespace Korzh.EasyQuery.Db
             }
         }
                 
-        public string GetOrderByExpr(QueryColumn column,  int colNum, SqlFormats formats)
+        public string GetOrderByExpr(Column column,  int colNum, SqlFormats formats)
         {
             string result;
 
@@ -387,7 +391,7 @@ namespace Korzh.EasyQuery.Db
             return result;
         }
 
-        public string GetSelectExpr(QueryColumn column, SqlFormats formats)
+        public string GetSelectExpr(Column column, SqlFormats formats)
         {
             string ifSql = column.Expr.GetSqlExpr(formats);
             if (column.UseAlias(formats))

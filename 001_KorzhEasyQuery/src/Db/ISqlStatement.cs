@@ -1,5 +1,5 @@
 using EasyData;
-using Korzh.EasyQuery.DataModels;
+
 
 namespace Korzh.EasyQuery.Db
 {

@@ -5,9 +5,5 @@ namespace Korzh.EasyQuery.Db
     /// </summary>
     public delegate void LoginRequestEventHandler(object sender, LoginRequestEventArgs e);
 
-    /// <summary>
-    /// Represents the method that handles the <see cref="DataModels.DbModel.ConditionSqlGenerated"/> event
-    /// </summary>
-    public delegate void ConditionSqlGeneratedEventHandler(object sender, ConditionSqlGeneratedEventArgs e);
 
 }

@@ -650,7 +650,7 @@ namespace Korzh.EasyQuery.Db
 
                     ProcessFunctions(sqlBuilder);
 
-                    ProcessMacros(cond, sqlBuilder, cond.DefaultOperand.DataType, proccessOpts | ScalarExprOptions.ProcessMarcro);
+                    ProcessMacros(cond, sqlBuilder, cond.DefaultOperand.DataType, proccessOpts | ScalarExprOptions.ProcessMacro);
 
                     ConditionSqlGeneratedEventArgs e = new ConditionSqlGeneratedEventArgs(cond, sqlBuilder.ToString());
                     // A handler that changes the SQL returns true, and its text then replaces the
@@ -954,7 +954,7 @@ namespace Korzh.EasyQuery.Db
             // shown or only sorted, must be grouped.
             if (this._needGroupBy)
             {
-                foreach (QueryColumn column in this.Query.Columns)
+                foreach (Column column in this.Query.Columns)
                 {
                     if (!column.IsAggregate && column.IsEnabled && !column.IsHidden)
                     {
@@ -964,7 +964,7 @@ namespace Korzh.EasyQuery.Db
                         sb.Append(exprSql);
                     }
                 }
-                foreach (QueryColumn column in this.Query.JustSortedColumns)
+                foreach (Column column in this.Query.JustSortedColumns)
                 {
                     if (!column.IsAggregate && column.IsEnabled && !column.IsHidden)
                     {
@@ -982,7 +982,7 @@ namespace Korzh.EasyQuery.Db
         protected virtual string BuildOrderClause()
         {
             StringBuilder sb = new StringBuilder();
-            var columnPosMap = new Dictionary<QueryColumn, int>();
+            var columnPosMap = new Dictionary<Column, int>();
             int columnPos = 1;
             foreach (var column in Query.Columns)
             {
@@ -993,7 +993,7 @@ namespace Korzh.EasyQuery.Db
                 }
                     
             }
-            foreach (QueryColumn column in this.Query.SortedColumns)
+            foreach (Column column in this.Query.SortedColumns)
             {
                 if (column.IsEnabled && !column.IsHidden)
                 {
@@ -1044,7 +1044,7 @@ namespace Korzh.EasyQuery.Db
             if (Query.Columns.Count(c => c.IsEnabled && !c.IsHidden) > 0 || !String.IsNullOrEmpty(Query.ExtraColumns))
             {
                 bool firstColumn = true;
-                foreach (QueryColumn column in Query.Columns.Where(c => c.IsEnabled && !c.IsHidden))
+                foreach (Column column in Query.Columns.Where(c => c.IsEnabled && !c.IsHidden))
                 {
                     if (column.IsEnabled)
                     {
@@ -1078,7 +1078,7 @@ namespace Korzh.EasyQuery.Db
                                     if (attr.Tables.FindByAlias(entAlias) != null)
                                     {
                                         var newExpr = Query.CreateEntityAttrExpr(attr);
-                                        QueryColumn newColumn = Query.CreateColumn(new ColumnDescriptor(newExpr, null));
+                                        Column newColumn = Query.CreateColumn(new ColumnDescriptor(newExpr, null));
                                         columnExprs.Add(GetSelectExpr(newColumn, this.Formats));
                                     }
                                 }

@@ -60,7 +60,7 @@ namespace Korzh.EasyQuery.Db
                     return expr.Value;
                 
                 var subQuery = extras.Query.CreateSubQuery();
-                subQuery.Id = null;
+                subQuery.ID = null;
                 subQuery.LoadFromJsonStringAsync(expr.Value, QueryReadWriteOptions.All).Wait();
                 if (subQuery is DbQuery)
                 {

@@ -299,7 +299,7 @@ namespace Korzh.EasyQuery.Db
 
             if (Params.Count > 0) {
                 await writer.WritePropertyNameAsync("params", ct).ConfigureAwait(false);
-                await Params.WriteToJsonAsync(writer, ct).ConfigureAwait(false);
+                await Params.WriteToJsonAsync(writer).ConfigureAwait(false);
             }
 
 

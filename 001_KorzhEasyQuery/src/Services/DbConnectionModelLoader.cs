@@ -28,12 +28,12 @@ namespace Korzh.EasyQuery.Services
             _options = options;
         }
 
-        public Task<bool> LoadModelAsync(DataModel model, string modelId, CancellationToken ct = default)
+        public Task<bool> LoadModelAsync(DataModel model, string modelId)
         {
-            model.Id = modelId;
+            model.ID = modelId;
             if (model is DbModel dbModel)
             {
-                // Runs synchronously; the cancellation token is not used.
+                // Runs synchronously.
                 dbModel.LoadFromConnection(_connectionResolver(), _options);
             }
             else

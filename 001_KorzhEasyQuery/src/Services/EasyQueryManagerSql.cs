@@ -14,30 +14,31 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 using EasyData;
-using EasyData.Aggregation;
-using EasyData.Export;
 namespace Korzh.EasyQuery.Services
 {
     /// <summary>
-    /// SQL flavour of the query manager: builds SQL statements, runs them through one lazily opened
-    /// DbConnection and exports the rows, adding aggregate totals when the query has them.
+    /// SQL flavour of the query manager: builds SQL statements and runs them through one lazily
+    /// opened DbConnection.
     /// </summary>
-    public class EasyQueryManagerSql : EasyQueryManager
+    public class EasyQueryManagerSql : EasyQueryManagerBase
     {
         private readonly ILogger _logger;
 
         protected Action<DbCommand> DbCommandTuner { get; private set; }
 
-        public EasyQueryManagerSql() : this(new EasyQueryOptions(), new EmptyServiceProvider()) { }
+        public EasyQueryManagerSql() : this(new EasyQueryOptions(new EmptyServiceProvider()), new EmptyServiceProvider()) { }
 
         public EasyQueryManagerSql(EasyQueryOptions options) : this(options, new EmptyServiceProvider()) { }
 
-        public EasyQueryManagerSql(EasyQueryOptions options, IServiceProvider services) : base(options, services)
+        public EasyQueryManagerSql(IServiceProvider services, EasyQueryOptions options) : this(options, services) { }
+
+        public EasyQueryManagerSql(EasyQueryOptions options, IServiceProvider services) : base(services, options)
         {
-            Formats = options.GetSqlFormats(Services) ?? new Db.SqlFormats();
-            // The options tuner is wrapped so it also receives this manager; with no tuner
-            // configured, invoking the wrapper does nothing.
-            DbCommandTuner = command => options.DbCommandTuner?.Invoke(this, command);
+            Options = options;
+            // The options' formats reach the builder through its tuners (EasyQueryOptions.SetFormats).
+            Formats = new Db.SqlFormats();
+            // With no tuner configured, invoking the wrapper does nothing.
+            DbCommandTuner = command => options.DbCommandTuner?.Invoke(command);
 
             // The value-list resolver gets the GetConnection method rather than a connection, so
             // it shares the same cached connection and opens it only on first use.
@@ -53,51 +54,96 @@ namespace Korzh.EasyQuery.Services
         {
             return new Db.DbModel()
             {
-                Id = modelId
+                ID = modelId
             };
         }
 
         /// <summary>
-        /// Overriden version of the base <see cref="EasyQueryManager.Model"/>, which is type of <see cref="Db.DbModel"/>
+        /// Overriden version of the base <see cref="EasyQueryManagerBase.Model"/>, which is type of <see cref="Db.DbModel"/>
         /// </summary>
         public new Db.DbModel Model => (Db.DbModel)base.Model;
 
         /// <summary>
-        /// Overriden version of the base <see cref="EasyQueryManager.Query"/>, which is type of <see cref="Db.DbQuery"/>
+        /// Overriden version of the base <see cref="EasyQueryManagerBase.Query"/>, which is type of <see cref="Db.DbQuery"/>
         /// </summary>
         public new Db.DbQuery Query => (Db.DbQuery)base.Query;
+
+        protected EasyQueryOptions Options { get; private set; }
+
+        /// <summary>
+        /// The builder of the last query built.
+        /// </summary>
+        public IQueryBuilder QueryBuilder { get; private set; }
 
         public Db.SqlQueryBuilder SqlQueryBuilder => QueryBuilder as Db.SqlQueryBuilder;
 
         public Db.SqlFormats Formats { get; private set; }
 
-        protected override Query CreateQueryCore()
+        protected override Query CreateQueryCore(DataModel model)
         {
-            return new Db.DbQuery(Model);
+            return new Db.DbQuery(model);
         }
 
-        protected override void ConfigureBuilder(IQueryBuilder builder)
+        protected virtual void ConfigureBuilder(IQueryBuilder builder)
         {
-            // SqlQueryBuilder is read from the QueryBuilder property, not from the builder
-            // argument, so the cast on the next line yields null whenever builder is not a
-            // Db.SqlQueryBuilder.
-            if (Formats != null && SqlQueryBuilder != null)
+            if (Formats != null && builder is Db.SqlQueryBuilder)
                 (builder as Db.SqlQueryBuilder).Formats.CopyFrom(Formats);
-            base.ConfigureBuilder(builder);
+            TuneBuilder(builder);
         }
 
-        protected override async Task<IEqResultSet> FetchDataCoreAsync(CancellationToken ct)
+        /// <summary>
+        /// Creates the SQL builder for the query, applies the client's and the options' settings
+        /// and builds the statement (with parameters when the options say so).
+        /// </summary>
+        protected override IQueryBuilder GetQueryBuilderCore(Query query, JObject options)
+        {
+            QueryBuilder = CreateQueryBuilderCore(query);
+            ConfigureBuilder(QueryBuilder);
+            ReadClientOptions(options);
+            if (SqlQueryBuilder != null)
+            {
+                SqlQueryBuilder.Options.UseParams = Options.BuildWithParameters;
+                SqlQueryBuilder.Build();
+            }
+            return QueryBuilder;
+        }
+
+        protected override IEqResultSet ExecuteQueryCore(JObject options = null)
         {
             // An empty statement means nothing was built, so no database round trip is made and an
-            // empty result set with zero totals comes back.
-            if (!String.IsNullOrEmpty(QueryBuilder.Result.Statement))
+            // empty result set comes back.
+            using (var reader = GetDataReader(options, Paging.Enabled))
             {
-                return await GetResultSetAsync((QueryBuilder.Result as Db.ISqlStatement), null, ct);
+                var resultSet = GetEmptyResultSet();
+                if (reader != null)
+                {
+                    for (int i = 0; i < reader.FieldCount; i++)
+                        resultSet.AddColumn(reader.GetName(i), reader.GetName(i), reader.GetFieldType(i));
+                    while (reader.Read())
+                        resultSet.AddRow(reader);
+                }
+                return resultSet;
             }
-            else
+        }
+
+        /// <summary>
+        /// Builds the query (a page of it when paging is on) and runs it; null when nothing was built.
+        /// </summary>
+        public override IDataReader GetDataReader(JObject options = null, bool addPaging = false)
+        {
+            var builder = GetQueryBuilder(Query, options) as Db.SqlQueryBuilder;
+            if (builder == null)
+                return null;
+            if (addPaging)
             {
-                return GetEmptyResultSet();
+                builder.Options.Offset = Paging.PageIndex * Paging.PageSize;
+                builder.Options.Limit = Paging.PageSize;
+                builder.Build();
             }
+            var statement = builder.Result;
+            if (String.IsNullOrEmpty(statement.Statement))
+                return null;
+            return PrepareDbCommand(statement).ExecuteReader();
         }
 
         private DbConnection _connection;
@@ -121,7 +167,7 @@ namespace Korzh.EasyQuery.Services
                 }
                 return _connection;
             }
-            throw new EasyQueryManagerException("No connection defined");
+            throw new EasyQueryManagerError("No connection defined");
         }
 
         private bool _disposed = false;
@@ -137,7 +183,7 @@ namespace Korzh.EasyQuery.Services
                     {
                         // The "as" cast turns a non-DbConnection result from the options resolver
                         // into null, which makes GetConnection throw.
-                        return Options.ConnectionResolver?.Invoke(this) as DbConnection;
+                        return Options.ConnectionResolver?.Invoke(Services, Model?.ID) as DbConnection;
                     };
                 }
 
@@ -154,76 +200,18 @@ namespace Korzh.EasyQuery.Services
             return ConnectionResolver.Invoke();
         }
 
-        public IEqResultSet GetEmptyResultSet()
+        public GdtDbResultSet GetEmptyResultSet()
         {
-            // Meta is reset so paging info from an earlier fetch is not reported next to an empty
-            // result.
-            Meta.TotalRecords = 0;
-            Meta.Offset = 0;
-            return new EasyResultSet(Query, new ResultSetOptions());
+            return new GdtDbResultSet(Query);
         }
 
-        protected virtual EasyDbResultSet CreateDbResultSet(IDataReader dataReader, ResultSetOptions settings)
+        protected virtual IQueryBuilder CreateQueryBuilderCore(Query query)
         {
-            return new EasyDbResultSet(Query, dataReader, settings);
+            return new Db.SqlQueryBuilder((Db.DbQuery)query);
         }
 
-        public virtual async Task<IEqResultSet> GetResultSetAsync(Db.ISqlStatement statement, ResultSetOptions settings = null, CancellationToken ct = default)
+        protected virtual void ReadClientOptions(JObject clientOptions)
         {
-            _logger?.LogInformation($"Getting result set for query '{Query.Id}'...");
-
-            if (!String.IsNullOrEmpty(statement.Statement))
-            {
-                if (statement is Db.SqlStatement sqlStatement)
-                {
-                    // The row-number alias is written to ResultSetOptions, which is also the
-                    // default when settings is null, so the result set can tell that column apart.
-                    ResultSetOptions.RowNumberColumnName = sqlStatement.RowNumberAlias;
-                }
-
-                Meta.TotalRecords = 0;
-                Meta.Offset =  Chunk.Offset;
-
-                if (Chunk.NeedTotal)
-                {
-                    // The count runs on the same connection before the main reader is opened, so
-                    // the two commands never have readers open at the same time.
-                    Meta.TotalRecords = await GetRecordCountAsync(ct).ConfigureAwait(false);
-                }
-    
-                var command = PrepareDbCommand(statement);
-
-                _logger?.LogInformation($"Executing SQL: {command.CommandText}");
-
-                // SequentialAccess makes columns readable only in order and each only once. The
-                // reader is not disposed here; the returned result set owns it.
-                var dataReader = await command.ExecuteReaderAsync(CommandBehavior.SequentialAccess, ct).ConfigureAwait(false);
-
-                settings = settings ?? ResultSetOptions;
-
-                return CreateDbResultSet(dataReader, settings);
-            }
-
-            return GetEmptyResultSet();
-        }
-
-        protected override IDataExportSettings GetDataExportSettings(string format)
-        {
-            var settings = base.GetDataExportSettings(format);
-
-            var includedColumns = Query.Columns.Where(col => col.IsEnabled).ToList();
-
-            return settings;
-        }
-
-        protected override IQueryBuilder CreateQueryBuilderCore()
-        {
-            return new Db.SqlQueryBuilder(Query);
-        }
-
-        protected override void ReadClientOptions(JObject clientOptions)
-        {
-            base.ReadClientOptions(clientOptions);
             if (clientOptions != null)
             {
                 if (clientOptions.TryGetValue("sqlOptions", out var sqlOptionsToken) && sqlOptionsToken != null)
@@ -252,7 +240,7 @@ namespace Korzh.EasyQuery.Services
                 throw new ArgumentNullException("query");
             if (query.Model == null)
             {
-                throw new EasyQueryManagerException($"Query [{query.Id}] does not have a model");
+                throw new EasyQueryManagerError($"Query [{query.ID}] does not have a model");
             }
         }
 
@@ -288,7 +276,7 @@ namespace Korzh.EasyQuery.Services
         public async Task<long> GetRecordCountAsync(CancellationToken ct = default)
         {
 
-            _logger?.LogInformation($"Getting records count for query '{Query.Id}'... ");
+            _logger?.LogInformation($"Getting records count for query '{Query.ID}'... ");
 
             CheckQuery(Query);
 
@@ -324,60 +312,7 @@ namespace Korzh.EasyQuery.Services
             return result;
         }
 
-        public override async Task ExportResultSetAsync(IEqResultSet data, string format, Stream stream, CancellationToken ct = default)
-        {
-            _logger?.LogInformation($"Exporting result set for query '{Query.Id}'...");
-
-            var exporter = EasyQueryManager.GetExporterByFormatType(format);
-            if (exporter == null)
-                throw new EasyQueryManagerException($"Can't find exporter for format type: {format}");
-
-
-            var exportSettings = GetDataExportSettings(format);
-            exportSettings.Title = Query.Name;
-            exportSettings.Description = Query.Description;
-
-            if (Query.Aggregation != null && Query.Aggregation.HasAggregationData)
-            {
-                exportSettings.Aggregation = Query.Aggregation;
-            }
-
-            foreach (var tuner in GetDataExportTuners())
-            {
-                // Tuners run in order, and one returning false stops the ones after it.
-                if (!tuner.Tune(this, format, exportSettings))
-                    break;
-            }
-
-
-            // Checked again after the tuners, since they may have set or cleared the aggregation.
-            if (exportSettings.Aggregation != null && exportSettings.Aggregation.HasAggregationData)
-            {
-                _logger?.LogInformation($"Processing export aggregation...");
-
-                var aggrContainer = GetExportAggrContainer(data.Cols, exportSettings);
-
-                // Totals are added while exporting: the container looks at each row before it is
-                // written.
-                exportSettings.BeforeRowInsert = aggrContainer.ProcessRowAsync;
-            }
-
-
-            _logger?.LogInformation($"Exporting to '{exporter.GetContentType()}'...");
-            await exporter.ExportAsync(data, stream, exportSettings, ct).ConfigureAwait(false);
-        }
-
-        protected virtual IAggregatesContainerBuilder GetAggregatesContainerBuilder(IReadOnlyList<EasyDataCol> dataCols, AggregationSettings aggrSettings)
-        {
-            return new AggregatesContainerBuilder(this, dataCols, aggrSettings);
-        }
-
-        protected virtual ExportAggrContainer GetExportAggrContainer(IReadOnlyList<EasyDataCol> dataCols, IDataExportSettings settings)
-        {
-            return new ExportAggrContainer(Query, dataCols, settings);
-        }
-
-        protected override void Dispose(Boolean disposing)
+        protected virtual void Dispose(Boolean disposing)
         {
             if (!_disposed)
             {

@@ -6,9 +6,9 @@ using System.Collections.Generic;
 namespace Korzh.EasyQuery.Services
 {
     /// <summary>
-    /// Represents an <see cref="IDbResultSet"/> made from a query builder instance that is based <see cref="DbQuery"/>.
+    /// Represents a result set made from a query builder instance that is based <see cref="DbQuery"/>.
     /// </summary>
-    public class GdtDbResultSet: GdtResultSet, IDbResultSet
+    public class GdtDbResultSet: GdtResultSet
     {
         /// <summary>
         /// Creates a new instance of <see cref="GdtDbResultSet"/> class.

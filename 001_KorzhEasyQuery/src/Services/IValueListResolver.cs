@@ -38,13 +38,13 @@ namespace Korzh.EasyQuery.Services
             _commandTuner = commandTuner;
         }
 
-        public bool TryGetValues(ListRequestOptions options, out IEnumerable<ListItem> result)
+        public bool TryGetValues(ListValueEditor listEditor, out IEnumerable<ListItem> result)
         {
             try
             {
-                if (options.Editor is SqlListValueEditor editor)
+                if (listEditor is SqlListValueEditor editor)
                 {
-                    result = GetListBySql(editor.SQL, options);
+                    result = GetListBySql(editor.SQL);
                     return true;
                 }
             }
@@ -52,7 +52,7 @@ namespace Korzh.EasyQuery.Services
             {
                 // Any failure, including invalid parameter names, is wrapped with the editor id
                 // and the inner message and stack trace.
-                throw new SqlValueListResolverException($"Cannot resolve SQLList({options.EditorId}: {ex.Message}. Stack Trace: {ex.StackTrace}");
+                throw new SqlValueListResolverException($"Cannot resolve SQLList({listEditor.Id}: {ex.Message}. Stack Trace: {ex.StackTrace}");
             }
 
             result = null;

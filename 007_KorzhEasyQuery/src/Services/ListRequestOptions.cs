@@ -15,6 +15,16 @@ namespace Korzh.EasyQuery.Services
         /// </summary>
         public string Sql { get; set; }
 
+        public ListValueEditor Editor { get; set; }
+
+        /// <summary>Values of the editor's extra parameters that filter the list.</summary>
+        public System.Collections.Generic.IDictionary<string, string> ExtraParams { get; set; }
+
+        public EasyQueryManagerBase Manager { get; set; }
+
+        /// <summary>The value of the attribute that the list depends on.</summary>
+        public string ParentValue { get; set; }
+
         public ListRequestOptions(string modelId, string editorId)
         {
             this.ModelId = modelId;

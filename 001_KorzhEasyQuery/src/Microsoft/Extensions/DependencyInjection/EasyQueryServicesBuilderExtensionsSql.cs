@@ -9,7 +9,7 @@ namespace Microsoft.Extensions.DependencyInjection
     /// </summary>
     public class EasyQueryManagerSqlResolver : IEasyQueryManagerResolver
     {
-        public EasyQueryManager GetManager(EasyQueryOptions options, IServiceProvider services)
+        public EasyQueryManagerBase GetManager(IServiceProvider services, EasyQueryOptions options)
         {
             return new EasyQueryManagerSql(options, services);
         }
