@@ -52,6 +52,15 @@ namespace Korzh.EasyQuery
         public bool IsDistinct => Distinct;
 
         /// <summary>
+        /// The attribute that the function aggregates.
+        /// </summary>
+        public override EntityAttr Attribute
+        {
+            get { return Argument?.Attribute; }
+            set { }
+        }
+
+        /// <summary>
         /// Counts are Int64; other functions take the argument's type.
         /// </summary>
         public override DataType DataType

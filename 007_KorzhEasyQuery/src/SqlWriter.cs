@@ -15,10 +15,9 @@ namespace Korzh.EasyQuery
         Oracle,
         /// <summary>Uses Entity Framework 4.0 syntax (EntitySQL)</summary>
         EntitySQL,
-        /// <summary>ANSI SQL with JOIN clauses (the database layer's default).</summary>
+        /// <summary>ANSI SQL-92 with JOIN clauses (the database layer's default).</summary>
         Ansi,
-        /// <summary>ANSI SQL-92.</summary>
-        Ansi92,
+        Ansi92 = Ansi,
         /// <summary>Names quoted as the dialect quotes them (Oracle).</summary>
         Backquote,
         /// <summary>JSON paths instead of table names.</summary>

@@ -1,0 +1,190 @@
+using System;
+using System.Collections.Generic;
+using System.Data.Common;
+using System.Data.Odbc;
+using System.IO;
+using System.Linq;
+using Korzh.EasyQuery;
+using Korzh.EasyQuery.Db;
+using Korzh.EasyQuery.DbGates;
+using Korzh.EasyQuery.Services;
+using Microsoft.Data.Sqlite;
+using MySql.Data.MySqlClient;
+using Npgsql;
+using Xunit;
+
+public class DbTests
+{
+    static DbTests()
+    {
+        foreach (var gate in new[] { typeof(SqLiteGate), typeof(NpgSqlGate), typeof(MySqlGate), typeof(OdbcGate), typeof(SqlServerGate) })
+            DbGate.Register(gate);
+    }
+
+    static readonly string[] Schema =
+    {
+        "CREATE TABLE {0}customers (id INTEGER NOT NULL PRIMARY KEY, name VARCHAR(50) NOT NULL, country VARCHAR(20) NOT NULL)",
+        "CREATE TABLE {0}orders (id INTEGER NOT NULL PRIMARY KEY, customer_id INTEGER NOT NULL, amount DECIMAL(10,2) NOT NULL, " +
+            "FOREIGN KEY (customer_id) REFERENCES {0}customers (id))",
+        "INSERT INTO {0}customers VALUES (1, 'Ann', 'UK'), (2, 'Bob', 'UK'), (3, 'Cid', 'US')",
+        "INSERT INTO {0}orders VALUES (1, 1, 10), (2, 1, 15.5), (3, 2, 7), (4, 3, 100)",
+    };
+
+    static void Exec(DbConnection connection, string sql)
+    {
+        using (var command = connection.CreateCommand())
+        {
+            command.CommandText = sql;
+            command.ExecuteNonQuery();
+        }
+    }
+
+    static DbModel LoadModel(DbConnection connection, string prefix, params string[] schemas)
+    {
+        if (connection.State != System.Data.ConnectionState.Open) connection.Open();
+        foreach (var sql in Schema)
+            Exec(connection, string.Format(sql, prefix));
+        var model = new DbModel();
+        var options = new DbConnectionModelLoaderOptions();
+        if (schemas.Length > 0) options.UseSchemas(schemas);
+        model.LoadFromConnection(connection, options);
+        return model;
+    }
+
+    /// <summary>
+    /// UK customers' order sums by name: a condition, a column of the linked table, a sum per group, a sort.
+    /// </summary>
+    static DbQuery MakeQuery(DbModel model)
+    {
+        var query = (DbQuery)model.CreateQuery();
+        var country = AttrByCaption(model, "Country");
+        var name = AttrByCaption(model, "Name");
+        var amount = AttrByCaption(model, "Amount");
+        query.Root.Conditions.Add(query.CreateSimpleCondition(country.ID, "Equal", "UK"));
+        query.AddSimpleColumn(name.ID, "Name", SortDirection.Ascending);
+        var sum = query.CreateColumn();
+        sum.Expr = query.CreateAggrFuncExpr("SUM", query.CreateEntityAttrExpr(amount.ID));
+        sum.Caption = "Total";
+        query.Columns.Add(sum);
+        return query;
+    }
+
+    static EntityAttr AttrByCaption(DataModel model, string caption)
+    {
+        return model.EntityRoot.FindAttribute(attr => attr.Caption == caption);
+    }
+
+    static List<string> Run(DbConnection connection, DbQuery query)
+    {
+        var builder = new SqlQueryBuilder(query);
+        builder.Formats.SetDefaultFormats(DbGateFormat(connection));
+        Assert.True(builder.BuildSQL());
+        var rows = new List<string>();
+        using (var command = connection.CreateCommand())
+        {
+            command.CommandText = builder.Result.SQL;
+            using (var reader = command.ExecuteReader())
+                while (reader.Read())
+                    rows.Add(reader.GetValue(0) + "=" + Convert.ToDecimal(reader.GetValue(1)).ToString("0.0", System.Globalization.CultureInfo.InvariantCulture));
+        }
+        return rows;
+    }
+
+    static FormatType DbGateFormat(DbConnection connection)
+    {
+        if (connection is NpgsqlConnection) return FormatType.PostgreSql;
+        if (connection is OdbcConnection) return FormatType.Universal;
+        return FormatType.MySql;
+    }
+
+    static void CheckModelAndQuery(DbConnection connection, string prefix, params string[] schemas)
+    {
+        var model = LoadModel(connection, prefix, schemas);
+        model.ID = "shop";
+        Assert.Equal(new[] { "Customer", "Order" }, model.EntityRoot.SubEntities.Select(e => e.Name).OrderBy(n => n).ToArray());
+        Assert.Single(model.Links);
+        Assert.NotNull(AttrByCaption(model, "Amount"));
+
+        // the model file keeps its DBParams, tables and links
+        model.DbParams.ConnectionString = "cs";
+        model.DbParams.GateClass = "gate";
+        var xml = model.SaveToXmlString();
+        var fromXml = new DbModel();
+        fromXml.LoadFromXmlString(xml);
+        Assert.Equal("cs", fromXml.DbParams.ConnectionString);
+        Assert.Equal(2, fromXml.Tables.Count);
+        Assert.Single(fromXml.Links);
+        Assert.Equal(xml, fromXml.SaveToXmlString());
+
+        Assert.Equal(new[] { "Ann=25.5", "Bob=7.0" }, Run(connection, MakeQuery(fromXml)));
+    }
+
+    [Fact]
+    public void SqliteModelAndQuery()
+    {
+        var file = System.IO.Path.GetTempFileName();
+        try
+        {
+            using (var connection = new SqliteConnection("Data Source=" + file))
+                CheckModelAndQuery(connection, "");
+        }
+        finally
+        {
+            SqliteConnection.ClearAllPools();
+            File.Delete(file);
+        }
+    }
+
+    static string Env(string name, string fallback)
+    {
+        return Environment.GetEnvironmentVariable(name) ?? fallback;
+    }
+
+    /// <summary>
+    /// A fresh database "eq14" on the server of the given connection string, and a connection to it.
+    /// </summary>
+    static T FreshDatabase<T>(string connectionString, Func<string, T> create) where T : DbConnection
+    {
+        using (var admin = create(connectionString))
+        {
+            admin.Open();
+            Exec(admin, "DROP DATABASE IF EXISTS eq14");
+            Exec(admin, "CREATE DATABASE eq14");
+        }
+        var builder = new DbConnectionStringBuilder { ConnectionString = connectionString };
+        builder["Database"] = "eq14";
+        return create(builder.ConnectionString);
+    }
+
+    [Fact]
+    public void PostgresModelAndQuery()
+    {
+        var cs = Env("TEST_POSTGRES", "Host=127.0.0.1;Port=55432;Username=postgres;Database=test");
+        using (var connection = FreshDatabase(cs, c => new NpgsqlConnection(c)))
+            CheckModelAndQuery(connection, "");
+        NpgsqlConnection.ClearAllPools();
+    }
+
+    [Fact]
+    public void MariaDbModelAndQuery()
+    {
+        var cs = Env("TEST_MARIADB", "Server=127.0.0.1;Port=53306;Uid=test;Pwd=test;Database=test");
+        using (var connection = FreshDatabase(cs, c => new MySqlConnection(c)))
+            CheckModelAndQuery(connection, "");
+    }
+
+    [Fact]
+    public void OdbcModelAndQuery()
+    {
+        var file = System.IO.Path.GetTempFileName();
+        try
+        {
+            using (var connection = new OdbcConnection("Driver=SQLite3;Database=" + file))
+                CheckModelAndQuery(connection, "");
+        }
+        finally
+        {
+            File.Delete(file);
+        }
+    }
+}
