@@ -187,4 +187,80 @@ public class DbTests
             File.Delete(file);
         }
     }
+
+    static string SqliteFile()
+    {
+        var file = System.IO.Path.GetTempFileName();
+        using (var connection = new SqliteConnection("Data Source=" + file))
+        {
+            connection.Open();
+            foreach (var sql in Schema)
+                Exec(connection, string.Format(sql, ""));
+        }
+        SqliteConnection.ClearAllPools();
+        return file;
+    }
+
+    [Fact]
+    public void SqlServerAndOracleDialects()
+    {
+        var model = new DbModel();
+        using (var connection = new SqliteConnection("Data Source=:memory:"))
+            model = LoadModel(connection, "");
+        var expected = new Dictionary<FormatType, string>
+        {
+            [FormatType.MsSqlServer] = "SELECT [customers].[name] AS Name, SUM([orders].[amount]) AS Total FROM ([customers] AS [customers] " +
+                "INNER JOIN [orders] AS [orders] ON ([orders].[customer_id] = [customers].[id] )) WHERE ( [customers].[country] = 'UK' ) " +
+                "GROUP BY [customers].[name] ORDER BY [customers].[name] OFFSET 10 ROWS FETCH NEXT 5 ROWS ONLY",
+            [FormatType.Oracle] = "SELECT \"customers\".\"name\" AS Name, SUM(\"orders\".\"amount\") AS Total FROM \"customers\" \"customers\", " +
+                "\"orders\" \"orders\" WHERE (\"orders\".\"customer_id\" = \"customers\".\"id\" ) AND ( \"customers\".\"country\" = 'UK' ) " +
+                "GROUP BY \"customers\".\"name\" ORDER BY \"customers\".\"name\"",
+        };
+        foreach (var pair in expected)
+        {
+            var builder = new SqlQueryBuilder(MakeQuery(model));
+            builder.Formats.SetDefaultFormats(pair.Key);
+            builder.Formats.AlwaysQuote = true;
+            builder.Options.Offset = 10;
+            builder.Options.Limit = 5;
+            Assert.True(builder.Build());
+            Assert.Equal(pair.Value, System.Text.RegularExpressions.Regex.Replace(builder.Result.SQL, @"\s+", " ").Trim());
+        }
+    }
+
+    [Fact]
+    public void RefusedSqlServerAndOracleConnections()
+    {
+        var sqlServer = new SqlServerGate { ConnectionString = "Data Source=127.0.0.1,1;Initial Catalog=test;User ID=sa;Password=x;Connect Timeout=5" };
+        Assert.Throws<System.Data.SqlClient.SqlException>(() => sqlServer.GetDatabases());
+        var oracle = new OdpCoreGate { ConnectionString = "Data Source=127.0.0.1:1/test;User Id=test;Password=x;Connection Timeout=5" };
+        Assert.Throws<Oracle.ManagedDataAccess.Client.OracleException>(() => oracle.GetDatabases());
+    }
+
+    [Fact]
+    public void ManagerRunsQueryAndListsValues()
+    {
+        var file = SqliteFile();
+        try
+        {
+            var options = new EasyQueryOptions(new EmptyServiceProvider());
+            Microsoft.AspNetCore.Builder.EasyQueryOptionsExtentionsDb.UseDbConnection<SqliteConnection>(options, "Data Source=" + file);
+            Microsoft.AspNetCore.Builder.EasyQueryOptionsExtentionsDb.UseDbConnectionModelLoader(options);
+            var manager = new EasyQueryManagerSql(options);
+            var query = manager.CreateQuery("shop");
+            query.LoadFromJsonString(MakeQuery(manager.Model).SaveToJsonString());
+            var result = (GdtDbResultSet)manager.ExecuteQuery();
+            Assert.Equal(2, result.RecordCount);
+            Assert.Equal(new object[] { "Ann", 25.5m }, new object[] { result.Rows[0].C[0].V, Convert.ToDecimal(result.Rows[0].C[1].V) });
+
+            manager.Model.Editors.Add(new SqlListValueEditor("countries", "SELECT DISTINCT country FROM customers ORDER BY 1"));
+            Assert.Equal(new[] { "UK", "US" }, manager.GetValueList("shop", "countries").Select(item => item.id).ToArray());
+            manager.GetConnection().Dispose();
+        }
+        finally
+        {
+            SqliteConnection.ClearAllPools();
+            File.Delete(file);
+        }
+    }
 }

@@ -166,13 +166,13 @@ namespace Korzh.EasyQuery.Db
         public DbInfoList GetDatabases()
         {
             var databases = new DbInfoList();
+            CheckConnection();
             CoreGetDatabases(databases);
             return databases;
         }
 
         protected virtual void CoreGetDatabases(DbInfoList databases)
         {
-            CheckConnection();
             databases.Add(new DbInfo(Connection.Database));
         }
 
