@@ -275,6 +275,12 @@ namespace Korzh.EasyQuery
 
         public virtual Operator CreateNullOperator()
         {
+            return CreateIsNullOperator();
+        }
+
+        // The default list's "is null" operator; a model type may give CreateNullOperator another meaning.
+        private Operator CreateIsNullOperator()
+        {
             var op = CreateOperator(OperatorID.IsNull, Texts.Get("opNullOperatorCaption"), "{expr1} IS NULL", Texts.Get("opNullOperatorFormat"));
             op.Group = CommonOperatorGroup;
             return op;
@@ -295,7 +301,7 @@ namespace Korzh.EasyQuery
                     op.DefaultOperand.Kind = DataKind.List;
                 Operators.Add(op);
                 if (def[0] == OperatorID.NotEqual)
-                    Operators.Add(CreateNullOperator());
+                    Operators.Add(CreateIsNullOperator());
             }
         }
 

@@ -163,6 +163,14 @@ public class DbTests
         using (var connection = FreshDatabase(cs, c => new NpgsqlConnection(c)))
             CheckModelAndQuery(connection, "");
         NpgsqlConnection.ClearAllPools();
+
+        // a model that asks for a login: the gate asks its handler for the user
+        var builder = new DbConnectionStringBuilder { ConnectionString = cs };
+        var user = builder["Username"].ToString();
+        builder.Remove("Username");
+        var gate = new NpgSqlGate { ConnectionString = builder.ConnectionString, LoginPrompt = true };
+        gate.LoginRequest += (sender, e) => e.UserID = user;
+        Assert.Contains(gate.GetDatabases(), db => db.Name == "eq14");
     }
 
     [Fact]
