@@ -98,7 +98,7 @@ namespace Korzh.EasyQuery
             set { SetValueExpr(0, value); }
         }
 
-        public EntityAttr BaseAttr => (BaseExpr as EntityAttrExpr)?.Attribute;
+        public EntityAttr BaseAttr => BaseExpr?.Attribute;
 
         public bool IsEnabled => Enabled;
 

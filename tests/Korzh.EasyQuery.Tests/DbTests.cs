@@ -254,12 +254,32 @@ public class DbTests
             var options = new EasyQueryOptions(new EmptyServiceProvider());
             Microsoft.AspNetCore.Builder.EasyQueryOptionsExtentionsDb.UseDbConnection<SqliteConnection>(options, "Data Source=" + file);
             Microsoft.AspNetCore.Builder.EasyQueryOptionsExtentionsDb.UseDbConnectionModelLoader(options);
+            Microsoft.AspNetCore.Builder.EasyQueryOptionsExtentionsDb.UseSqlFormats(options, formats =>
+            {
+                formats.SetDefaultFormats(FormatType.MySql);
+                formats.SupportPaging = true;
+            });
             var manager = new EasyQueryManagerSql(options);
             var query = manager.CreateQuery("shop");
             query.LoadFromJsonString(MakeQuery(manager.Model).SaveToJsonString());
             var result = (GdtDbResultSet)manager.ExecuteQuery();
             Assert.Equal(2, result.RecordCount);
             Assert.Equal(new object[] { "Ann", 25.5m }, new object[] { result.Rows[0].C[0].V, Convert.ToDecimal(result.Rows[0].C[1].V) });
+
+            // HAVING on the sum, built with parameters, one row a page, and the count
+            options.BuildWithParameters = true;
+            manager.Paging.Enabled = true;
+            manager.Paging.PageSize = 1;
+            var total = query.CreateSimpleCondition();
+            total.BaseExpr = query.CreateAggrFuncExpr("SUM", query.CreateEntityAttrExpr(AttrByCaption(manager.Model, "Amount")));
+            total.Operator = manager.Model.Operators.FindByID("GreaterThan");
+            total.SetValueExpr(1, new ConstExpr(manager.Model, DataType.Currency, DataKind.Scalar, "5"));
+            query.Root.Conditions.Add(total);
+            query.Root.Conditions[0].IsParameterized = true;
+            manager.Paging.PageIndex = 2;
+            result = (GdtDbResultSet)manager.ExecuteQuery();
+            Assert.Equal("Bob", Assert.Single(result.Rows).C[0].V);
+            Assert.Equal(2, manager.GetRecordCountAsync().Result);
 
             manager.Model.Editors.Add(new SqlListValueEditor("countries", "SELECT DISTINCT country FROM customers ORDER BY 1"));
             Assert.Equal(new[] { "UK", "US" }, manager.GetValueList("shop", "countries").Select(item => item.id).ToArray());

@@ -127,7 +127,8 @@ namespace Korzh.EasyQuery.Services
         }
 
         /// <summary>
-        /// Builds the query (a page of it when paging is on) and runs it; null when nothing was built.
+        /// Builds the query (a page of it when paging is on; PageIndex counts from 1) and runs it;
+        /// null when nothing was built.
         /// </summary>
         public override IDataReader GetDataReader(JObject options = null, bool addPaging = false)
         {
@@ -136,7 +137,7 @@ namespace Korzh.EasyQuery.Services
                 return null;
             if (addPaging)
             {
-                builder.Options.Offset = Paging.PageIndex * Paging.PageSize;
+                builder.Options.Offset = (Paging.PageIndex - 1) * Paging.PageSize;
                 builder.Options.Limit = Paging.PageSize;
                 builder.Build();
             }
