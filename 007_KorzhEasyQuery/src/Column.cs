@@ -558,6 +558,7 @@ namespace Korzh.EasyQuery
                     // Advances onto the expression's first token.
                     await reader.ReadAsync();
                     Expr = await EqExpression.ReadFromJsonAsync(model, reader);
+                    if (ParentQuery != null) Expr = ParentQuery.PostProcessExpr(Expr);
                     if(!string.IsNullOrEmpty(caption))
                         this.Caption = caption;
                     break;

@@ -102,6 +102,11 @@ namespace Korzh.EasyQuery
 
         public bool IsEnabled => Enabled;
 
+        private EqExpression PostProcess(EqExpression expr)
+        {
+            return Query != null ? Query.PostProcessExpr(expr) : expr;
+        }
+
         /// <summary>
         /// A condition on an aggregate goes to HAVING.
         /// </summary>
@@ -484,7 +489,7 @@ namespace Korzh.EasyQuery
                         while (await reader.ReadAsync().ConfigureAwait(false) && reader.TokenType != JsonToken.EndArray)
                         {
                             Expressions.Add(reader.TokenType == JsonToken.Null ? null
-                                : await EqExpression.ReadFromJsonAsync(Model, reader).ConfigureAwait(false));
+                                : PostProcess(await EqExpression.ReadFromJsonAsync(Model, reader).ConfigureAwait(false)));
                         }
                         break;
                     default:
