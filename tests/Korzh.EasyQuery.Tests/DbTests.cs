@@ -115,6 +115,10 @@ public class DbTests
         Assert.Equal(2, fromXml.Tables.Count);
         Assert.Single(fromXml.Links);
         Assert.Equal(xml, fromXml.SaveToXmlString());
+        var json = model.SaveToJsonStringAsync().Result;
+        var fromJson = new DbModel();
+        fromJson.LoadFromJsonStringAsync(json).Wait();
+        Assert.Equal(json, fromJson.SaveToJsonStringAsync().Result);
 
         Assert.Equal(new[] { "Ann=25.5", "Bob=7.0" }, Run(connection, MakeQuery(fromXml)));
     }

@@ -216,9 +216,9 @@ namespace Korzh.EasyQuery.Db
         protected override async Task WritePropertiesToJsonAsync(JsonWriter writer, ModelReadWriteOptions rwOptions)
         {
             await base.WritePropertiesToJsonAsync(writer, rwOptions).ConfigureAwait(false);
-            // The compact form stores flags and table aliases so the attribute can be rebuilt. The
-            // full form stores only the rendered SQL name.
-            if (!rwOptions.HasFlag(ModelReadWriteOptions.ClientSide))
+            // With the tables (model files) the attribute keeps its flags and table aliases so it can be
+            // rebuilt; without them (the client side) only the rendered SQL name is written.
+            if (rwOptions.HasFlag(ModelReadWriteOptions.DbInfo))
             {
                 await writer.WritePropertyNameAsync("qtd").ConfigureAwait(false);
                 await writer.WriteValueAsync(IsQuoted);
