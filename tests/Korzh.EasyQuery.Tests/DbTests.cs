@@ -283,7 +283,7 @@ public class DbTests
             manager.Paging.PageIndex = 2;
             result = (GdtDbResultSet)manager.ExecuteQuery();
             Assert.Equal("Bob", Assert.Single(result.Rows).C[0].V);
-            Assert.Equal(2, manager.GetRecordCountAsync().Result);
+            Assert.Equal(2, manager.Paging.TotalRecords);
 
             manager.Model.Editors.Add(new SqlListValueEditor("countries", "SELECT DISTINCT country FROM customers ORDER BY 1"));
             Assert.Equal(new[] { "UK", "US" }, manager.GetValueList("shop", "countries").Select(item => item.id).ToArray());

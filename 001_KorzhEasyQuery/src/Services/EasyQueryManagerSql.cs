@@ -112,6 +112,12 @@ namespace Korzh.EasyQuery.Services
         {
             // An empty statement means nothing was built, so no database round trip is made and an
             // empty result set comes back.
+            if (Paging.Enabled && QueryRecordCount)
+            {
+                // The count runs on the same connection before the main reader is opened, so
+                // the two commands never have readers open at the same time.
+                Paging.TotalRecords = GetRecordCountAsync().GetAwaiter().GetResult();
+            }
             using (var reader = GetDataReader(options, Paging.Enabled))
             {
                 var resultSet = GetEmptyResultSet();
