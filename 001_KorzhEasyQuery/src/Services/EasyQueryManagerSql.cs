@@ -110,14 +110,14 @@ namespace Korzh.EasyQuery.Services
 
         protected override IEqResultSet ExecuteQueryCore(JObject options = null)
         {
-            // An empty statement means nothing was built, so no database round trip is made and an
-            // empty result set comes back.
             if (Paging.Enabled && QueryRecordCount)
             {
                 // The count runs on the same connection before the main reader is opened, so
                 // the two commands never have readers open at the same time.
                 Paging.TotalRecords = GetRecordCountAsync().GetAwaiter().GetResult();
             }
+            // An empty statement means nothing was built, so no database round trip is made and an
+            // empty result set comes back.
             using (var reader = GetDataReader(options, Paging.Enabled))
             {
                 var resultSet = GetEmptyResultSet();
@@ -150,7 +150,9 @@ namespace Korzh.EasyQuery.Services
             var statement = builder.Result;
             if (String.IsNullOrEmpty(statement.Statement))
                 return null;
-            return PrepareDbCommand(statement).ExecuteReader();
+            var command = PrepareDbCommand(statement);
+            _logger?.LogInformation($"Executing SQL: {command.CommandText}");
+            return command.ExecuteReader();
         }
 
         private DbConnection _connection;
