@@ -144,19 +144,26 @@ public class DbTests
         return Environment.GetEnvironmentVariable(name) ?? fallback;
     }
 
+    // Each target gets its own database, as the two targets' tests may run at once.
+#if NETCOREAPP
+    const string DbName = "eq14";
+#else
+    const string DbName = "eq14_net48";
+#endif
+
     /// <summary>
-    /// A fresh database "eq14" on the server of the given connection string, and a connection to it.
+    /// A fresh database DbName on the server of the given connection string, and a connection to it.
     /// </summary>
     static T FreshDatabase<T>(string connectionString, Func<string, T> create) where T : DbConnection
     {
         using (var admin = create(connectionString))
         {
             admin.Open();
-            Exec(admin, "DROP DATABASE IF EXISTS eq14");
-            Exec(admin, "CREATE DATABASE eq14");
+            Exec(admin, "DROP DATABASE IF EXISTS " + DbName);
+            Exec(admin, "CREATE DATABASE " + DbName);
         }
         var builder = new DbConnectionStringBuilder { ConnectionString = connectionString };
-        builder["Database"] = "eq14";
+        builder["Database"] = DbName;
         return create(builder.ConnectionString);
     }
 
@@ -174,7 +181,7 @@ public class DbTests
         builder.Remove("Username");
         var gate = new NpgSqlGate { ConnectionString = builder.ConnectionString, LoginPrompt = true };
         gate.LoginRequest += (sender, e) => e.UserID = user;
-        Assert.Contains(gate.GetDatabases(), db => db.Name == "eq14");
+        Assert.Contains(gate.GetDatabases(), db => db.Name == DbName);
     }
 
     [Fact]
@@ -245,8 +252,10 @@ public class DbTests
     {
         var sqlServer = new SqlServerGate { ConnectionString = "Data Source=127.0.0.1,1;Initial Catalog=test;User ID=sa;Password=x;Connect Timeout=5" };
         Assert.Throws<System.Data.SqlClient.SqlException>(() => sqlServer.GetDatabases());
+#if NETCOREAPP
         var oracle = new OdpCoreGate { ConnectionString = "Data Source=127.0.0.1:1/test;User Id=test;Password=x;Connection Timeout=5" };
         Assert.Throws<Oracle.ManagedDataAccess.Client.OracleException>(() => oracle.GetDatabases());
+#endif
     }
 
     [Fact]
