@@ -104,6 +104,8 @@ public class DbTests
         Assert.Equal(new[] { "Customer", "Order" }, model.EntityRoot.SubEntities.Select(e => e.Name).OrderBy(n => n).ToArray());
         Assert.Single(model.Links);
         Assert.NotNull(AttrByCaption(model, "Amount"));
+        Assert.False(AttrByCaption(model, "Id").UseInResult);
+        Assert.IsType<SqlListValueEditor>(model.EntityRoot.FindAttribute(attr => attr.Expr == "customer_id").DefaultEditor);
 
         // the model file keeps its DBParams, tables and links
         model.DbParams.ConnectionString = "cs";
