@@ -21,8 +21,6 @@ namespace Korzh.EasyQuery.AspNetCore
         private readonly RequestDelegate _next;
         private readonly EasyQueryOptions _options;
 
-        private HttpContext _context;
-
         public EasyQueryMiddleware(RequestDelegate next, EasyQueryOptions options)
         {
             _next = next;
@@ -31,8 +29,6 @@ namespace Korzh.EasyQuery.AspNetCore
 
         public async Task InvokeAsync(HttpContext context)
         {
-            _context = context;
-
             // Only paths strictly below the endpoint are handled here; a request for the endpoint
             // path itself has an empty remainder and goes on to the next middleware.
             if (context.Request.Path.StartsWithSegments(_options.Endpoint, out var relative) && !string.IsNullOrEmpty(relative))
@@ -46,6 +42,10 @@ namespace Korzh.EasyQuery.AspNetCore
 
         async Task HandleEqRequestAsync(HttpContext context, PathString relativePath)
         {
+            // The JSON readers and writers below work on the body streams synchronously in part.
+            var bodyControl = context.Features.Get<IHttpBodyControlFeature>();
+            if (bodyControl != null) bodyControl.AllowSynchronousIO = true;
+
             if (_options.ManagerResolver == null) {
                 throw new EasyQueryManagerError(
                     "EasyQueryManagerResolver is not defined.\n" +

@@ -46,14 +46,11 @@ namespace Korzh.EasyQuery.AspNetCore
         }
 
         /// <summary>
-        /// The cast works only if the runtime helper is an
-        /// HtmlHelper&lt;IEnumerable&lt;TModel&gt;&gt;. Otherwise listHelper is null and the next
-        /// line throws.
+        /// The display name of a member of the list's item type.
         /// </summary>
         public static IHtmlContent DisplayNameFor<TModel, TValue>(this IHtmlHelper<IPagedList<TModel>> html, Expression<Func<TModel, TValue>> expression)
         {
-            var listHelper = (object)html as HtmlHelper<IEnumerable<TModel>>;
-            return new HtmlString(listHelper.DisplayNameFor(expression));
+            return new HtmlString(html.DisplayNameForInnerType(expression));
         }
     }
 }

@@ -1,6 +1,7 @@
 using System.Reflection;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json;
 
@@ -40,9 +41,11 @@ namespace Korzh.EasyQuery.AspNetCore
         {
             response.StatusCode = (int)System.Net.HttpStatusCode.OK;
             response.ContentType = "application/json";
+            var bodyControl = response.HttpContext.Features.Get<IHttpBodyControlFeature>();
+            if (bodyControl != null) bodyControl.AllowSynchronousIO = true;
 
             // Disposing the writers flushes them and also disposes the response body stream.
-            using (var streamWriter = new System.IO.StreamWriter(response.Body, System.Text.Encoding.UTF8))
+            using (var streamWriter = new System.IO.StreamWriter(response.Body, new System.Text.UTF8Encoding(false)))
             using (JsonWriter jsonWriter = new JsonTextWriter(streamWriter))
             {
                 await jsonWriter.WriteStartObjectAsync();
