@@ -15,6 +15,17 @@ namespace Korzh.EasyQuery
         Oracle,
         /// <summary>Uses Entity Framework 4.0 syntax (EntitySQL)</summary>
         EntitySQL,
+        /// <summary>ANSI SQL-92 with JOIN clauses (the database layer's default).</summary>
+        Ansi,
+        Ansi92 = Ansi,
+        /// <summary>Names quoted as the dialect quotes them (Oracle).</summary>
+        Backquote,
+        /// <summary>JSON paths instead of table names.</summary>
+        Json,
+        /// <summary>OData filters.</summary>
+        OData,
+        Entity = EntitySQL,
+        EntitySql = EntitySQL,
     }
 
     /// <summary>
