@@ -111,7 +111,10 @@ namespace Korzh.EasyQuery.Services
         protected override IEqResultSet ExecuteQueryCore(JObject options = null)
         {
             // An empty statement means nothing was built, so no database round trip is made and an
-            // empty result set comes back.
+            // empty result set comes back. The count runs before the page's reader is opened, so
+            // the two commands never have readers open at the same time.
+            if (Paging.Enabled && QueryRecordCount)
+                Paging.TotalRecords = GetRecordCountAsync().GetAwaiter().GetResult();
             using (var reader = GetDataReader(options, Paging.Enabled))
             {
                 var resultSet = GetEmptyResultSet();
@@ -136,7 +139,7 @@ namespace Korzh.EasyQuery.Services
                 return null;
             if (addPaging)
             {
-                builder.Options.Offset = Paging.PageIndex * Paging.PageSize;
+                builder.Options.Offset = (Paging.PageIndex - 1) * Paging.PageSize; // pages count from 1
                 builder.Options.Limit = Paging.PageSize;
                 builder.Build();
             }
