@@ -5,10 +5,14 @@ using System.Net;
 using System.Net.Http;
 using System.Security.Claims;
 using System.Threading.Tasks;
+using Korzh.EasyQuery.AspNetCore;
 using Korzh.EasyQuery.Services;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.Abstractions;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.AspNetCore.Routing;
 using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
@@ -132,7 +136,7 @@ public class MiddlewareTests : IClassFixture<MiddlewareTests.Host>
     {
         var builder = WebApplication.CreateBuilder();
         builder.WebHost.UseTestServer();
-        builder.Services.AddEasyQuery();
+        builder.Services.AddEasyQuery().UseSqlManager();
         await using var app = builder.Build();
         app.Use((context, next) =>
         {
@@ -141,7 +145,6 @@ public class MiddlewareTests : IClassFixture<MiddlewareTests.Host>
         });
         app.UseEasyQuery(options =>
         {
-            options.UseManager<EasyQueryManagerSql>();
             options.UseModelLoader(services => new FileModelLoader(Data));
             options.UseDefaultAuthProvider();
         });
@@ -150,5 +153,24 @@ public class MiddlewareTests : IClassFixture<MiddlewareTests.Host>
 
         Assert.Equal(HttpStatusCode.OK, (await client.GetAsync(Base)).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await client.PostAsync(Base + "/queries", new StringContent("{}"))).StatusCode);
+    }
+
+    [Fact]
+    public async Task EqOkWritesAWholeReplyOfAModel()
+    {
+        var builder = WebApplication.CreateBuilder();
+        builder.WebHost.UseTestServer();
+        await using var app = builder.Build();
+        var model = new Korzh.EasyQuery.Db.DbModel();
+        model.LoadFromXmlFile(Path.Combine(Data, "shop.xml"));
+        app.MapGet("/ok", context => new EqOkResult(new { Model = model, Count = 2 })
+            .ExecuteResultAsync(new ActionContext(context, new RouteData(), new ActionDescriptor())));
+        await app.StartAsync();
+
+        var body = await app.GetTestClient().GetByteArrayAsync("/ok");
+        Assert.Equal((byte)'{', body[0]);
+        var reply = JObject.Parse(System.Text.Encoding.UTF8.GetString(body));
+        Assert.Equal(2, (int)reply["count"]);
+        Assert.Equal("Shop", (string)reply["model"]["name"]);
     }
 }

@@ -49,7 +49,7 @@ namespace Korzh.EasyQuery.AspNetCore
             if (_options.ManagerResolver == null) {
                 throw new EasyQueryManagerError(
                     "EasyQueryManagerResolver is not defined.\n" +
-                    "You possibly forgot to add AddEasyQuery().AddSqlManager() at Startup.ConfigServices"
+                    "You possibly forgot to add AddEasyQuery().UseSqlManager() at Startup.ConfigServices"
                 );
             }
 
