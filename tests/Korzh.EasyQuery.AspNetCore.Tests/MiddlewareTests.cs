@@ -41,7 +41,7 @@ public class MiddlewareTests : IClassFixture<MiddlewareTests.Host>
         protected override void Dispose(bool disposing)
         {
             base.Dispose(disposing);
-            Directory.Delete(Root, true);
+            if (Directory.Exists(Root)) Directory.Delete(Root, true);
         }
     }
 
