@@ -111,10 +111,13 @@ namespace Korzh.EasyQuery.Services
         protected override IEqResultSet ExecuteQueryCore(JObject options = null)
         {
             // An empty statement means nothing was built, so no database round trip is made and an
-            // empty result set comes back. The count runs before the page's reader is opened, so
-            // the two commands never have readers open at the same time.
+            // empty result set comes back.
             if (Paging.Enabled && QueryRecordCount)
+            {
+                // The count runs on the same connection before the main reader is opened, so
+                // the two commands never have readers open at the same time.
                 Paging.TotalRecords = GetRecordCountAsync().GetAwaiter().GetResult();
+            }
             using (var reader = GetDataReader(options, Paging.Enabled))
             {
                 var resultSet = GetEmptyResultSet();
