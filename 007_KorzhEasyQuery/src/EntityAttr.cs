@@ -333,8 +333,9 @@ namespace Korzh.EasyQuery
             await WritePropAsync(writer, "id", ID).ConfigureAwait(false);
             await WritePropAsync(writer, "cptn", Caption).ConfigureAwait(false);
             await WritePropAsync(writer, "dtype", (int)DataType).ConfigureAwait(false);
-            // The expression is not sent to the client side.
-            if ((rwOptions & ModelReadWriteOptions.ClientSide) == 0)
+            // The expression is not sent to the client side; model files and caches, written with
+            // the model's DbInfo (All, which holds ClientSide too), keep it.
+            if ((rwOptions & ModelReadWriteOptions.ClientSide) == 0 || (rwOptions & ModelReadWriteOptions.DbInfo) != 0)
                 await WritePropAsync(writer, "expr", Expr).ConfigureAwait(false);
             if (!string.IsNullOrEmpty(Description)) await WritePropAsync(writer, "desc", Description).ConfigureAwait(false);
             if (Size != 0) await WritePropAsync(writer, "size", Size).ConfigureAwait(false);

@@ -16,7 +16,7 @@ app.UseEasyQuery(options =>
     options.UseDbConnection<SqliteConnection>("Data Source=" + Path.Combine(data, "shop.db"));
     options.UseSqlFormats(Korzh.EasyQuery.Db.FormatType.PostgreSql); // LIMIT/OFFSET paging, as SQLite reads it
     options.UseQueryStore(services => new FileQueryStore(data));
-    options.StoreQueryInCache = true;
+    options.StoreModelInCache = options.StoreQueryInCache = true;
     options.BuildQueryOnSync = true;
     options.UsePaging(10);
 });
