@@ -31,18 +31,23 @@ namespace DataModelEditor
         [STAThread]
         static void Main(string[] args)
         {
+#if NETCOREAPP
             Application.SetHighDpiMode(HighDpiMode.SystemAware);
+#else
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                SetProcessDPIAware();
+#endif
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
 
-            string configName = "ContosoDataModelEditor\\settings.json";
+            string configName = System.IO.Path.Combine("ContosoDataModelEditor", "settings.json");
             string configDir = System.Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-            string filePath = Path.Combine(configDir, configName);
+            string filePath = System.IO.Path.Combine(configDir, configName);
             // settings.json wins; the .ini file is read only when no JSON file exists. Saving
             // always writes settings.json, so after one run the .ini is no longer consulted.
             if (!File.Exists(filePath))
             {
-                filePath = Path.Combine(configDir, "ContosoDataModelEditor\\settings.ini");
+                filePath = System.IO.Path.Combine(configDir, "ContosoDataModelEditor", "settings.ini");
             }
 
             // A missing or unreadable file leaves these defaults in place.
@@ -52,7 +57,9 @@ namespace DataModelEditor
             // initialization of db gates;
             DbGate.Register(typeof(Korzh.EasyQuery.DbGates.SqlServerGate));
             DbGate.Register(typeof(Korzh.EasyQuery.DbGates.MySqlGate));
+#if NETCOREAPP
             DbGate.Register(typeof(Korzh.EasyQuery.DbGates.OdpCoreGate));
+#endif
             DbGate.Register(typeof(Korzh.EasyQuery.DbGates.NpgSqlGate));
             DbGate.Register(typeof(Korzh.EasyQuery.DbGates.OdbcGate));
 
@@ -99,7 +106,7 @@ namespace DataModelEditor
 
 
             // Reset to the JSON name so settings first read from the .ini are saved as JSON.
-            filePath = Path.Combine(configDir, configName);
+            filePath = System.IO.Path.Combine(configDir, configName);
             SaveConfigFile(filePath, config);
         }
 

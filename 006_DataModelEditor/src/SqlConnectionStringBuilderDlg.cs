@@ -11,7 +11,7 @@ namespace DataModelEditor
 	/// <summary>
 	/// Summary description for SqlConnectionStringBuilderDlg.
 	/// </summary>
-	public class SqlConnectionStringBuilderDlg : System.Windows.Forms.Form
+	public class SqlConnectionStringBuilderDlg : System.Windows.Forms.Form, IConnectionStringBuilderDlg
 	{
 		private System.ComponentModel.IContainer components;
 		private System.Windows.Forms.Label labelServerName;
@@ -290,6 +290,11 @@ namespace DataModelEditor
 			_dbGate = dbGate;
 			timer1.Enabled = true;
 			return (ShowDialog() == DialogResult.OK);
+		}
+
+		bool IConnectionStringBuilderDlg.RunDialog(DbGate dbGate, bool changeSourceControls)
+		{
+			return RunDialog(dbGate);
 		}
 
 		public string DBGateName

@@ -13,8 +13,8 @@ using Korzh.EasyQuery.Db;
 namespace Korzh.EasyQuery.DbGates
 {
     /// <summary>
-    /// Database Gate for any database with an ODBC driver. Tables, views and fields come from the
-    /// driver's schema; foreign keys from the ODBC catalog function SQLForeignKeys.
+    /// Database Gate for any database with an ODBC driver. Tables and views come from the ODBC
+    /// catalog function SQLTables, foreign keys from SQLForeignKeys, fields from the driver's schema.
     /// </summary>
     public class OdbcGate : DbGate
     {
@@ -80,17 +80,11 @@ namespace Korzh.EasyQuery.DbGates
             tables.Clear();
             CoreCheckConnection();
             LogInfo("Getting the list of tables for database: " + dbName);
-            AddTables(_connection.GetSchema("Tables"), "TABLE", false, tables);
-            AddTables(_connection.GetSchema("Views"), "VIEW", true, tables);
-        }
-
-        private static void AddTables(DataTable schemaTable, string tableType, bool isView, DbTableInfoList tables)
-        {
-            foreach (DataRow row in schemaTable.Rows)
+            // Through the catalog function: Mono's System.Data.Odbc has no GetSchema collections.
+            foreach (var row in OdbcNative.Tables(_connection.ConnectionString))
             {
-                if (row["TABLE_TYPE"].ToString() != tableType)
-                    continue;
-                tables.Add(new DbTableInfo(row["TABLE_CAT"].ToString(), row["TABLE_SCHEM"].ToString(), row["TABLE_NAME"].ToString(), isView));
+                if (row[3] == "TABLE" || row[3] == "VIEW")
+                    tables.Add(new DbTableInfo(row[0] ?? "", row[1] ?? "", row[2], row[3] == "VIEW"));
             }
         }
 
@@ -240,6 +234,10 @@ namespace Korzh.EasyQuery.DbGates
             string fkCatalog, short fkCatalogLength, string fkSchema, short fkSchemaLength, string fkTable, short fkTableLength);
 
         [DllImport(Lib, CharSet = CharSet.Unicode)]
+        private static extern short SQLTablesW(IntPtr stmt, string catalog, short catalogLength, string schema, short schemaLength,
+            string table, short tableLength, string tableType, short tableTypeLength);
+
+        [DllImport(Lib, CharSet = CharSet.Unicode)]
         private static extern short SQLGetInfoW(IntPtr dbc, ushort infoType, StringBuilder value, short bufferLength, out short length);
 
         [DllImport(Lib)]
@@ -310,6 +308,22 @@ namespace Korzh.EasyQuery.DbGates
         /// </summary>
         internal static List<string[]> ForeignKeys(string connectionString, string fkTable)
         {
+            return Catalog(connectionString, stmt => SQLForeignKeysW(stmt, null, 0, null, 0, null, 0, null, 0, null, 0, fkTable, (short)fkTable.Length), 3, 4, 7, 8);
+        }
+
+        /// <summary>
+        /// Rows of TABLE_CAT, TABLE_SCHEM, TABLE_NAME, TABLE_TYPE of all tables.
+        /// </summary>
+        internal static List<string[]> Tables(string connectionString)
+        {
+            return Catalog(connectionString, stmt => SQLTablesW(stmt, null, 0, null, 0, null, 0, null, 0), 1, 2, 3, 4);
+        }
+
+        /// <summary>
+        /// The given columns of each row a catalog function's call returns.
+        /// </summary>
+        private static List<string[]> Catalog(string connectionString, Func<IntPtr, short> query, params ushort[] columns)
+        {
             return WithConnection(connectionString, dbc =>
             {
                 var rows = new List<string[]>();
@@ -318,10 +332,10 @@ namespace Korzh.EasyQuery.DbGates
                     throw new DbGateException("ODBC: can't allocate a statement");
                 try
                 {
-                    if (Failed(SQLForeignKeysW(stmt, null, 0, null, 0, null, 0, null, 0, null, 0, fkTable, (short)fkTable.Length)))
+                    if (Failed(query(stmt)))
                         return rows;
                     while (!Failed(SQLFetch(stmt)))
-                        rows.Add(new[] { GetString(stmt, 3), GetString(stmt, 4), GetString(stmt, 7), GetString(stmt, 8) });
+                        rows.Add(Array.ConvertAll(columns, column => GetString(stmt, column)));
                 }
                 finally
                 {
