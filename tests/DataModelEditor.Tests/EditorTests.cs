@@ -90,12 +90,12 @@ namespace DataModelEditor.Tests
         }
 
         [Fact]
-        public void WrongConnectionStringShowsGateErrorAndSavesNothing()
+        public void WrongServerInSqlServerDialogShowsGateErrorAndSavesNothing()
         {
-            string output = Run("PostgreSQL (NpgSql)", "Host=127.0.0.1;Port=1;Database=none;Username=postgres;Password=x",
-                "--", "-workdir:" + Work, "-new");
+            // The SQL Server gate gets the program's own dialog (its server box), not the text box.
+            string output = Run("MS SQL Server (native)", "127.0.0.1,1", "--", "-workdir:" + Work, "-new");
 
-            Assert.Contains("Message: Failed to connect", output);
+            Assert.Contains("Message: Snix_Connect", output);
             Assert.Empty(Directory.GetFiles(Work));
         }
 
