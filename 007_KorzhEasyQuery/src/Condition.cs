@@ -98,9 +98,14 @@ namespace Korzh.EasyQuery
             set { SetValueExpr(0, value); }
         }
 
-        public EntityAttr BaseAttr => (BaseExpr as EntityAttrExpr)?.Attribute;
+        public EntityAttr BaseAttr => BaseExpr?.Attribute;
 
         public bool IsEnabled => Enabled;
+
+        private EqExpression PostProcess(EqExpression expr)
+        {
+            return Query != null ? Query.PostProcessExpr(expr) : expr;
+        }
 
         /// <summary>
         /// A condition on an aggregate goes to HAVING.
@@ -484,7 +489,7 @@ namespace Korzh.EasyQuery
                         while (await reader.ReadAsync().ConfigureAwait(false) && reader.TokenType != JsonToken.EndArray)
                         {
                             Expressions.Add(reader.TokenType == JsonToken.Null ? null
-                                : await EqExpression.ReadFromJsonAsync(Model, reader).ConfigureAwait(false));
+                                : PostProcess(await EqExpression.ReadFromJsonAsync(Model, reader).ConfigureAwait(false)));
                         }
                         break;
                     default:

@@ -112,6 +112,12 @@ namespace Korzh.EasyQuery.Services
         {
             // An empty statement means nothing was built, so no database round trip is made and an
             // empty result set comes back.
+            if (Paging.Enabled && QueryRecordCount)
+            {
+                // The count runs on the same connection before the main reader is opened, so
+                // the two commands never have readers open at the same time.
+                Paging.TotalRecords = GetRecordCountAsync().GetAwaiter().GetResult();
+            }
             using (var reader = GetDataReader(options, Paging.Enabled))
             {
                 var resultSet = GetEmptyResultSet();
@@ -127,7 +133,8 @@ namespace Korzh.EasyQuery.Services
         }
 
         /// <summary>
-        /// Builds the query (a page of it when paging is on) and runs it; null when nothing was built.
+        /// Builds the query (a page of it when paging is on; PageIndex counts from 1) and runs it;
+        /// null when nothing was built.
         /// </summary>
         public override IDataReader GetDataReader(JObject options = null, bool addPaging = false)
         {
@@ -136,7 +143,7 @@ namespace Korzh.EasyQuery.Services
                 return null;
             if (addPaging)
             {
-                builder.Options.Offset = Paging.PageIndex * Paging.PageSize;
+                builder.Options.Offset = (Paging.PageIndex - 1) * Paging.PageSize;
                 builder.Options.Limit = Paging.PageSize;
                 builder.Build();
             }
