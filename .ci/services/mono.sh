@@ -1,4 +1,5 @@
-# Sourced by .ci/run: the data-model editor (net48, Windows Forms) is tested under Mono on an X display.
+# Sourced by .ci/run: the data-model editor (net48, Windows Forms) and the query library's net48 tests run under Mono,
+# the editor on an X display.
 # Installs Mono (mono-devel holds the netstandard facade its libraries need; Windows Forms) and Xvfb when
 # absent, starts Xvfb on a free display and exports DISPLAY.
 need=()
