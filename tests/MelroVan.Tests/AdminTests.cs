@@ -12,6 +12,8 @@ using MelroVan.Interfaces;
 using MelroVan.Services;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -207,15 +209,17 @@ namespace MelroVan.Tests
         [Fact]
         public async Task RestartStopsTheApplication()
         {
+            // Over Kestrel's socket, as the program runs: the answer is written before the host stops.
             await OnOwnServerAsync(async own =>
             {
-                var admin = await own.SignInAsync();
+                var admin = new HttpClient { BaseAddress = own.ClientOptions.BaseAddress };
+                await ServerFixture.PostLoginAsync(admin, "admin", ServerFixture.AdminPassword);
 
                 var text = await admin.GetStringAsync("/App/Restart");
 
                 Assert.Equal("The service has been restarted.", text);
                 Assert.True(own.Services.GetRequiredService<IHostApplicationLifetime>().ApplicationStopping.IsCancellationRequested);
-            });
+            }, overKestrel: true);
         }
 
         private static async Task<JObject> SendAsync(HttpClient client, HttpMethod method, string url, object body)
@@ -271,11 +275,17 @@ namespace MelroVan.Tests
         /// A server of its own, as it runs outside development (with the error page); Hangfire's
         /// static storage and log go back to the shared server afterwards.
         /// </summary>
-        private async Task OnOwnServerAsync(Func<ServerFixture, Task> test)
+        private async Task OnOwnServerAsync(Func<ServerFixture, Task> test, bool overKestrel = false)
         {
             try
             {
                 using var own = new ProductionServer();
+                if (overKestrel)
+                {
+                    own.UseKestrel(0);
+                    own.StartServer();
+                    own.ClientOptions.BaseAddress = new Uri(own.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First());
+                }
                 await test(own);
             }
             finally
