@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -149,6 +150,34 @@ namespace MelroVan.Tests
             api.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer",
                 (string)Newtonsoft.Json.Linq.JObject.Parse(await token.Content.ReadAsStringAsync())["access_token"]);
             Assert.Equal(HttpStatusCode.OK, (await api.GetAsync("/EmbedReport/GetReportTree")).StatusCode);
+        }
+
+        [Fact]
+        public async Task EmbeddedViewerBehindItsLicenceCheckRendersTheEmbeddedPage()
+        {
+            using (var scope = server.CreateAdminRequestScope())
+            {
+                var services = scope.ServiceProvider;
+                var http = services.GetRequiredService<IHttpContextAccessor>().HttpContext;
+                http.Response.Body = new MemoryStream();
+                var route = new RouteData(new RouteValueDictionary { ["controller"] = "EmbedReport", ["action"] = "Index" });
+                var actionContext = new ActionContext(http, route, new Microsoft.AspNetCore.Mvc.Controllers.ControllerActionDescriptor
+                {
+                    ControllerName = "EmbedReport", ActionName = "Index", RouteValues = route.Values.ToDictionary(v => v.Key, v => (string)v.Value)
+                });
+                var controller = ActivatorUtilities.CreateInstance<EmbedReportController>(services);
+                controller.ControllerContext = new ControllerContext(actionContext);
+                // What EmbedReport's Index does once its licence check has passed: the embed flags, then the report server's Index.
+                controller.ViewBag.ContainerClass = "embed";
+                controller.ViewBag.IsEmbed = true;
+                var baseIndex = (System.Func<Task<ActionResult>>)System.Activator.CreateInstance(typeof(System.Func<Task<ActionResult>>), controller,
+                    typeof(ReportGeneratorController).GetMethod(nameof(ReportGeneratorController.Index)).MethodHandle.GetFunctionPointer());
+
+                await (await baseIndex()).ExecuteResultAsync(actionContext);
+
+                http.Response.Body.Position = 0;
+                Assert.Contains("<body class=\"embed\">", new StreamReader(http.Response.Body).ReadToEnd());
+            }
         }
 
         /// <summary>
