@@ -49,6 +49,12 @@ namespace MelroVan.DAL
             connection.Close();
         }
 
+        /// <summary>
+        /// The parameters to add to the command for the prepared SQL, which an override may rewrite.
+        /// </summary>
+        protected virtual DbParameter[] BindParameters(ref string sql, ILookup<string, DbParameter> parameters)
+            => parameters.SelectMany(x => parameters[x.Key]).ToArray();
+
         public abstract Dictionary<string, string> ParseConnectionString(string value);
 
         public abstract string BuidConnecionString(Dictionary<string, string> parsedValues);
@@ -72,9 +78,9 @@ namespace MelroVan.DAL
             string sqlToExecute = this.ScriptPreparer.InsertParameterValues(sqlScript, parameters, sqlComment);
             // add prepare wrap
             sqlToExecute = this.ScriptPreparer.WrapSql(sqlToExecute);
+            var bound = this.BindParameters(ref sqlToExecute, parameters);
             // COMMAND 1: prepare
-            DbCommand command1 = this.CreateCommand(connection, connectionString, sqlToExecute,
-                parameters.SelectMany(x => parameters[x.Key]).ToArray());
+            DbCommand command1 = this.CreateCommand(connection, connectionString, sqlToExecute, bound);
             // CloseConnection ties the connection's lifetime to the reader, so closing the reader
             // in GetData also closes the connection.
             reader = command1.ExecuteReader(CommandBehavior.CloseConnection);

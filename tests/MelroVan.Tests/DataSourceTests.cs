@@ -49,6 +49,7 @@ namespace MelroVan.Tests
             new object[] { "PostgreSQL", Postgres, null },
             new object[] { "MySql", MariaDb, null },
             new object[] { "ODBC", "Dsn=MelroVanSales;Uid=sales;Pwd=sales", null },
+            new object[] { "ODBC", "Dsn=MelroVanSales", null },
             new object[] { "MsSql", "Data Source=127.0.0.1,1;User ID=sa;Password=secret;Initial Catalog=test", "error: 40" },
             new object[] { "Oracle", "Data Source=127.0.0.1:1/test;User Id=test;Password=secret", "ORA-50201" }
         };

@@ -73,6 +73,34 @@ namespace MelroVan.Tests
         }
 
         [Fact]
+        public async Task CsvExportWithAnOptionalParameterNotPostedHasTheRowsOfNoValue()
+        {
+            var admin = await server.SignInAsync();
+            var reportId = await ReportSetup.CreateSalesReportAsync(admin);
+            var north = await ReportSetup.RegionOptionAsync(admin, reportId, "North");
+
+            var csv = await admin.PostAsync("/ReportGenerator/ExportToCsv", Form(("ReportId", reportId.ToString()), ("GeneratorId", "1"), ("Parameters[Region].value", north)));
+
+            Assert.Equal("Region,Amount\r\nNorth,10\r\nNorth,30\r\n", (await csv.Content.ReadAsStringAsync()).TrimStart('\uFEFF'));
+        }
+
+        [Fact]
+        public async Task CsvExportOfAReportOnAnOdbcDataSourceHasOnlyTheMatchingRows()
+        {
+            var admin = await server.SignInAsync();
+            var reportId = await ReportSetup.CreateSalesReportAsync(admin);
+            var name = "ODBC " + reportId;
+            await ReportSetup.Send(admin, "/api/DataSources", new { Name = name, Provider = "ODBC", IsAdvancedMode = true, Value = "Driver=SQLite3;Database=" + TestData.CreateSalesDatabase().Substring("Data Source=".Length) });
+            var config = JObject.Parse(await admin.GetStringAsync("/ReportDesigner/GetReportConfiguration?reportId=" + reportId));
+            config["SubReports"][0]["ConnectionStringId"] = JArray.Parse(await admin.GetStringAsync("/api/DataSources")).Single(d => (string)d["name"] == name)["id"];
+            await ReportSetup.Send(admin, "/ReportDesigner/SaveReport", config);
+
+            var csv = await PostFormAsync(admin, "/ReportGenerator/ExportToCsv", reportId, "North", "15");
+
+            Assert.Equal("Region,Amount\r\nNorth,30\r\n", (await csv.Content.ReadAsStringAsync()).TrimStart('\uFEFF'));
+        }
+
+        [Fact]
         public async Task ExportIsRefusedByTheLicenceFilterForAUserOtherThanAdmin()
         {
             var admin = await server.SignInAsync();

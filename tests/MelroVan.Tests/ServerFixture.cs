@@ -132,7 +132,7 @@ namespace MelroVan.Tests
             return Regex.Match(form, $"<option value=\"([^\"]+)\">{region}</option>").Groups[1].Value;
         }
 
-        private static async Task<JObject> Send(HttpClient client, string url, object body)
+        public static async Task<JObject> Send(HttpClient client, string url, object body)
         {
             var response = await client.PostAsync(url, new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json"));
             var result = JObject.Parse(await response.Content.ReadAsStringAsync());

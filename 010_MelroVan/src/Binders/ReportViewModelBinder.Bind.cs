@@ -51,7 +51,7 @@ namespace MelroVan.Binders
                     Type = type,
                     IsOptional = stored.IsOptional,
                     DisplayName = stored.DisplayName,
-                    Value = values.GetValue(key).Values
+                    Value = values.GetValue(key).Length == 0 ? null : (string[])values.GetValue(key).Values
                 };
                 model.Parameters.Add(parameter);
                 foreach (var error in validator.Validate(parameter).Errors)
