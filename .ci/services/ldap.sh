@@ -1,8 +1,8 @@
 # Sourced by .ci/run: installs slapd and ldap-utils when absent and starts a throwaway OpenLDAP server on
 # 127.0.0.1:53389 from a generated config under a temporary folder (not the system instance), with the
 # directory dc=example,dc=org (bind cn=admin,dc=example,dc=org / secret) holding two people under
-# ou=people. Tests read TEST_LDAP_SERVER, TEST_LDAP_BASEDN, TEST_LDAP_USER and TEST_LDAP_PASSWORD and
-# default to these same values.
+# ou=people, ldap.alice / Alice#2026 and ldap.bob / Bob#2026. Tests read TEST_LDAP_SERVER,
+# TEST_LDAP_BASEDN, TEST_LDAP_USER and TEST_LDAP_PASSWORD and default to these same values.
 if ! command -v slapd >/dev/null && [ ! -x /usr/sbin/slapd ] || ! command -v ldapsearch >/dev/null; then
     apt-get update -q && DEBIAN_FRONTEND=noninteractive apt-get install -y -q slapd ldap-utils
 fi
@@ -39,6 +39,7 @@ uid: ldap.alice
 cn: Alice Directory
 sn: Directory
 mail: alice@example.org
+userPassword: Alice#2026
 
 dn: uid=ldap.bob,ou=people,dc=example,dc=org
 objectClass: inetOrgPerson
@@ -46,6 +47,7 @@ uid: ldap.bob
 cn: Bob Directory
 sn: Directory
 mail: bob@example.org
+userPassword: Bob#2026
 LDIF
 /usr/sbin/slapadd -f "$ldaproot/slapd.conf" -l "$ldaproot/people.ldif" >/dev/null 2>&1
 /usr/sbin/slapd -f "$ldaproot/slapd.conf" -h ldap://127.0.0.1:53389/

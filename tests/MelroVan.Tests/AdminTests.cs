@@ -94,6 +94,29 @@ namespace MelroVan.Tests
         }
 
         [Fact]
+        public async Task LicenceStoredAsASettingGrantsNothing()
+        {
+            await OnOwnServerAsync(async own =>
+            {
+                var admin = await own.SignInAsync();
+                var key = "<License><Type>Standard</Type><Customer><Name>Made Up</Name></Customer><ProductFeatures><Feature name=\"Tenants\">true</Feature>"
+                    + "<Feature name=\"Customization\">true</Feature><Feature name=\"Api\">true</Feature></ProductFeatures></License>";
+                await SendAsync(admin, HttpMethod.Post, "/api/settings?section=Reports", new { License = key });
+                await SendAsync(admin, HttpMethod.Post, "/api/Tenants", new { Name = "Tenant 23", HostnamePattern = "localhost" });
+
+                var current = await admin.GetAsync("/api/Tenants/current");
+                var license = JObject.Parse(await admin.GetStringAsync("/api/License"));
+                var home = await admin.GetStringAsync("/");
+                await SendAsync(admin, HttpMethod.Post, "/api/settings?section=Reports", new { License = "not a licence" });
+
+                Assert.Equal(HttpStatusCode.NoContent, current.StatusCode);
+                Assert.Equal(JTokenType.Null, license["license"].Type);
+                Assert.DoesNotContain("Licensed to", home);
+                Assert.Equal(HttpStatusCode.OK, (await own.CreateBrowser().GetAsync("/Identity/Account/Login")).StatusCode);
+            });
+        }
+
+        [Fact]
         public async Task SubscriptionIsRefusedByTheSubscriptionServer()
         {
             var admin = await server.SignInAsync();
@@ -138,6 +161,19 @@ namespace MelroVan.Tests
             var users = JArray.Parse(await admin.GetStringAsync("/api/Users"));
             Assert.Contains(users, u => (string)u["userName"] == "ldap.alice" && (string)u["fullName"] == "Alice Directory" && (string)u["email"] == "alice@example.org");
             Assert.Contains(users, u => (string)u["userName"] == "ldap.bob");
+        }
+
+        [Fact]
+        public async Task SyncedLdapUserSignsInWithTheDirectoryPassword()
+        {
+            var admin = await server.SignInAsync();
+            await ConfigureLdapAsync(admin);
+            await admin.GetStringAsync("/Utils/SyncLDAP");
+
+            var wrong = await ServerFixture.PostLoginAsync(server.CreateBrowser(), "ldap.alice", "Wrong#2026");
+
+            Assert.Contains("Invalid user name or password.", await wrong.Content.ReadAsStringAsync());
+            await server.SignInAsync("ldap.alice", "Alice#2026");
         }
 
         [Fact]

@@ -13,7 +13,8 @@ namespace MelroVan.BL.Helpers
 {
     /// <summary>
     /// Reads users from an LDAP directory with the "Auth" settings LdapServer (host or host:port),
-    /// LdapBaseDn, LdapUsername and LdapPassword; does nothing while LdapServer is not set.
+    /// LdapBaseDn, LdapUsername and LdapPassword, and checks their passwords by binding with their DN;
+    /// does nothing while LdapServer is not set.
     /// </summary>
     public class LdapHelper : ILdapHelper
     {
@@ -43,12 +44,24 @@ namespace MelroVan.BL.Helpers
             }
             try
             {
-                using (Connect(new NetworkCredential(username, password)))
+                // A simple bind takes the person's DN, found with the service account (the name escaped for the filter).
+                string dn;
+                using (var service = ConnectAsService())
+                {
+                    var name = string.Concat(username.Select(c => "*()\\\0".IndexOf(c) >= 0 ? $"\\{(int)c:x2}" : c.ToString()));
+                    var request = new SearchRequest(configuration["LdapBaseDn"], $"(&(objectClass=person)(|(uid={name})(sAMAccountName={name})))", SearchScope.Subtree, "uid");
+                    dn = ((SearchResponse)service.SendRequest(request)).Entries.Cast<SearchResultEntry>().FirstOrDefault()?.DistinguishedName;
+                }
+                if (dn == null)
+                {
+                    return false;
+                }
+                using (Connect(new NetworkCredential(dn, password)))
                 {
                     return true;
                 }
             }
-            catch (LdapException)
+            catch (DirectoryException)
             {
                 return false;
             }
@@ -63,8 +76,7 @@ namespace MelroVan.BL.Helpers
             {
                 return "LDAP is not configured.";
             }
-            var password = configuration["LdapPassword"];
-            using (var connection = Connect(new NetworkCredential(configuration["LdapUsername"], string.IsNullOrEmpty(password) ? password : protector.Unprotect(password))))
+            using (var connection = ConnectAsService())
             {
                 var request = new SearchRequest(configuration["LdapBaseDn"], "(objectClass=person)", SearchScope.Subtree, "uid", "sAMAccountName", "cn", "mail");
                 var response = (SearchResponse)connection.SendRequest(request);
@@ -99,6 +111,12 @@ namespace MelroVan.BL.Helpers
             {
                 RecurringJob.RemoveIfExists(JobId);
             }
+        }
+
+        private LdapConnection ConnectAsService()
+        {
+            var password = configuration["LdapPassword"];
+            return Connect(new NetworkCredential(configuration["LdapUsername"], string.IsNullOrEmpty(password) ? password : protector.Unprotect(password)));
         }
 
         private LdapConnection Connect(NetworkCredential credential)

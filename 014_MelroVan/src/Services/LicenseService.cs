@@ -78,17 +78,17 @@ namespace MelroVan.Services
         }
 
         /// <summary>
-        /// Loads from configuration without validating and returns null when no licence is set; a
-        /// malformed value throws from Load.
+        /// Loads from configuration through GetLicense, validating; returns null when no licence is
+        /// set or when it fails validation or cannot be read.
         /// </summary>
         public License GetCurrentLicense()
         {
             if (!string.IsNullOrEmpty(this.configuration[SettingKeys.License]))
             {
-                var license = Portable.Licensing.License.Load(this.configuration[SettingKeys.License]);
+                var license = GetLicense(this.configuration[SettingKeys.License]);
                 // A trial unlocks every listed feature. Add throws if the feature is already
                 // present, so a trial that already names one of these features fails here.
-                if (license.Type == LicenseType.Trial && license.ProductFeatures != null)
+                if (license?.Type == LicenseType.Trial && license.ProductFeatures != null)
                 {
                     license.ProductFeatures.Add("Api".ToLower(), "true");
                     license.ProductFeatures.Add("Customization".ToLower(), "true");
