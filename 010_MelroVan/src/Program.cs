@@ -243,6 +243,9 @@ using (var scope = app.Services.CreateScope())
     provider.GetRequiredService<JobStorage>();
     provider.GetRequiredService<ILicenseService>().Schedule();
     provider.GetRequiredService<ILdapHelper>().Schedule();
+    // The job storage starts empty: the stored schedules get their jobs again; a trigger Hangfire refuses fails that job, not the start.
+    BackgroundJob.Enqueue<ISchedulerService>(scheduler => scheduler.RepopulateTaskSchedulerTasks(null, null));
+    RecurringJob.AddOrUpdate<ISchedulerService>("CleanupTemporaryFiles", scheduler => scheduler.CleanupTemporaryFiles(), Cron.Daily());
 }
 DependencyResolver.Current = app.Services;
 DependencyResolver.Configuration = builder.Configuration;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -8,10 +9,12 @@ using System.Threading.Tasks;
 using Hangfire;
 using Hangfire.Logging;
 using Hangfire.AspNetCore;
+using Hangfire.Storage;
 using MelroVan.Interfaces;
 using MelroVan.Services;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -156,6 +159,44 @@ namespace MelroVan.Tests
         }
 
         [Fact]
+        public async Task StoredSchedulesGetTheirJobsAgainAtStart()
+        {
+            var admin = await server.SignInAsync();
+            var reportId = await ReportSetup.CreateSalesReportAsync(admin);
+            // Hangfire refuses the second trigger ("0 6 1,15,L * *") when it is saved and again at the start.
+            await admin.PostAsync("/ScheduleReport/SaveReportSchedules", Mail.Json(new { ReportId = reportId, Schedules = new object[]
+            {
+                new { Kind = "Email", Format = "CSV", TriggerType = "Weekly", Time = "08:30", Days = new[] { "Monday" }, IsEnabled = true },
+                new { Kind = "Email", Format = "CSV", TriggerType = "Monthly", Time = "06:00", DaysOfMonth = new[] { "1", "15", "Last" }, IsEnabled = true }
+            } }));
+            var scheduleId = (long)JObject.Parse(await admin.GetStringAsync("/ScheduleReport/GetReportSchedules?reportId=" + reportId))["Schedules"].First["ScheduleId"];
+
+            await OnOwnServerAsync(server.WithWebHostBuilder(_ => { }), async restarted =>
+            {
+                using var connection = restarted.Services.GetRequiredService<JobStorage>().GetConnection();
+                for (var i = 0; i < 100 && !connection.GetRecurringJobs().Any(job => job.Id.EndsWith("-" + scheduleId)); i++)
+                {
+                    await Task.Delay(100);
+                }
+                Assert.Equal("30 8 * * Mon", connection.GetRecurringJobs().Single(job => job.Id.EndsWith("-" + scheduleId)).Cron);
+            });
+        }
+
+        [Fact]
+        public async Task DailyCleanupDeletesOnlyOldTemporaryFiles()
+        {
+            var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+            File.WriteAllText(Path.Combine(folder, "old.csv"), "");
+            File.WriteAllText(Path.Combine(folder, "new.csv"), "");
+            File.SetLastWriteTimeUtc(Path.Combine(folder, "old.csv"), DateTime.UtcNow.AddDays(-8));
+
+            await OnOwnServerAsync(server.WithWebHostBuilder(builder => builder.UseSetting("AppSettings:TempFolderLocation", folder)),
+                own => RunAsync(own, services => services.GetRequiredService<IRecurringJobManagerV2>().TriggerJob("CleanupTemporaryFiles")));
+
+            Assert.Equal(new[] { "new.csv" }, Directory.GetFiles(folder).Select(Path.GetFileName));
+        }
+
+        [Fact]
         public async Task DumpHoldsTheTablesAndRows()
         {
             var admin = await server.SignInAsync();
@@ -256,7 +297,7 @@ namespace MelroVan.Tests
         /// <summary>
         /// Creates a job through the server's own Hangfire services and waits until its server ran it.
         /// </summary>
-        private static async Task RunAsync(ServerFixture factory, Func<IServiceProvider, string> createJob)
+        private static async Task RunAsync(WebApplicationFactory<Program> factory, Func<IServiceProvider, string> createJob)
         {
             var jobId = createJob(factory.Services);
             var connection = factory.Services.GetRequiredService<JobStorage>().GetConnection();
@@ -268,14 +309,22 @@ namespace MelroVan.Tests
         }
 
         /// <summary>
-        /// A server of its own, as it runs outside development (with the error page); Hangfire's
-        /// static storage and log go back to the shared server afterwards.
+        /// A server of its own, as it runs outside development (with the error page).
         /// </summary>
-        private async Task OnOwnServerAsync(Func<ServerFixture, Task> test)
+        private Task OnOwnServerAsync(Func<ServerFixture, Task> test)
+        {
+            return OnOwnServerAsync(new ProductionServer(), test);
+        }
+
+        /// <summary>
+        /// Runs the test on the given server of its own; Hangfire's static storage and log go back to
+        /// the shared server afterwards.
+        /// </summary>
+        private async Task OnOwnServerAsync<T>(T own, Func<T, Task> test) where T : IDisposable
         {
             try
             {
-                using var own = new ProductionServer();
+                using var owned = own;
                 await test(own);
             }
             finally

@@ -26,9 +26,12 @@ namespace MelroVan.Tests
     {
         public const string AdminPassword = "Admin#2026";
 
+        // Kept, so that a server made by WithWebHostBuilder starts on the same application database.
+        private readonly string database = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db");
+
         protected override void ConfigureWebHost(IWebHostBuilder builder)
         {
-            builder.UseSetting("SystemSettings:DatabaseConnectionString", "Data Source=" + Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db"));
+            builder.UseSetting("SystemSettings:DatabaseConnectionString", "Data Source=" + database);
             // Bearer tokens are checked against the token service of this test server.
             builder.ConfigureTestServices(services => services.Configure<JwtBearerOptions>("Bearer", options =>
             {
