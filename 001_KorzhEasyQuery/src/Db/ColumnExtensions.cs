@@ -114,24 +114,27 @@ namespace Korzh.EasyQuery.Db
 
             string newAlias = proposedAlias;
 
-            int i = 1;
-
-            if (column.Parent != null)
-            {
-                // The numbering starts at 2: "Total", then "Total2", "Total3".
-                while (column.Parent.FindByAlias(newAlias) != null)
-                {
-                    ++i;
-                    newAlias = proposedAlias + i.ToString();
-                }
-            }
-
             // A MaxIdentLen of zero or less means no length limit.
             if (formats.MaxIdentLen > 0)
             {
                 if (newAlias.Length > formats.MaxIdentLen)
                 {
                     newAlias = newAlias.Substring(0, formats.MaxIdentLen);
+                }
+            }
+
+            int i = 1;
+
+            if (column.Parent != null)
+            {
+                // The numbering starts at 2: "Total", then "Total2", "Total3". The caption is cut
+                // so that the number stays within MaxIdentLen.
+                while (column.Parent.FindByAlias(newAlias) != null)
+                {
+                    ++i;
+                    string suffix = i.ToString();
+                    newAlias = (formats.MaxIdentLen > 0 && proposedAlias.Length + suffix.Length > formats.MaxIdentLen
+                        ? proposedAlias.Substring(0, Math.Max(0, formats.MaxIdentLen - suffix.Length)) : proposedAlias) + suffix;
                 }
             }
 

@@ -245,6 +245,10 @@ namespace Korzh.EasyQuery.Db
             // uniqueness search below.
             this.Alias = string.Empty;
             string catName = tmpName;
+            if (formats.MaxIdentLen > 0 && catName.Length > formats.MaxIdentLen)
+            {
+                catName = catName.Substring(0, formats.MaxIdentLen);
+            }
             var tmp = 1;
 
             // A numeric suffix starting at 2 is appended until the alias is unique among siblings.
@@ -254,12 +258,18 @@ namespace Korzh.EasyQuery.Db
                 while (((ColumnList)this.Parent).FindByAlias(catName) != null)
                 {
                     tmp++;
-                    catName = tmpName + tmp.ToString();
+                    string suffix = tmp.ToString();
+                    string baseName = tmpName;
+                    if (formats.MaxIdentLen > 0 && baseName.Length + suffix.Length > formats.MaxIdentLen)
+                    {
+                        baseName = baseName.Substring(0, System.Math.Max(0, formats.MaxIdentLen - suffix.Length));
+                    }
+                    catName = baseName + suffix;
                 }
             }
 
-            // Truncation happens after the uniqueness search, so a cut alias can collide with a
-            // sibling again.
+            // The base name is shortened before the suffix is added, so the suffix is kept within
+            // the maximum identifier length.
             if (formats.MaxIdentLen > 0 && catName.Length > formats.MaxIdentLen)
             {
                 catName = catName.Substring(0, formats.MaxIdentLen);
