@@ -220,7 +220,12 @@ namespace Korzh.EasyQuery.Db
             set
             {
                 dbGate = FindByName(dbGateName,"");
+                int index = dbGate != null ? IndexOf(dbGate) : -1;
                 dbGate = value;
+                if (index >= 0)
+                    this[index] = value;
+                else
+                    Add(value);
             }
         }
 
