@@ -182,9 +182,13 @@ namespace Korzh.EasyQuery.Db
         {
             if (model is DbModel dbModel)
             {
-                SaveDbParamsNode(dbModel, writer);
-                SaveTablesNode(dbModel, writer);
-                SaveLinksNode(dbModel, writer);
+                if (options.HasFlag(ModelReadWriteOptions.DbParams))
+                    SaveDbParamsNode(dbModel, writer);
+                if (options.HasFlag(ModelReadWriteOptions.DbInfo))
+                {
+                    SaveTablesNode(dbModel, writer);
+                    SaveLinksNode(dbModel, writer);
+                }
             }
             base.SaveNodes(model, writer, options);
         }
