@@ -111,8 +111,10 @@ namespace Korzh.EasyQuery.Db
 
         protected virtual void ProcessFunctions(StringBuilder sb)
         {
-            foreach (Match m in Utils.FunctionRegex.Matches(sb.ToString()))
+            MatchCollection funcMatches = Utils.FunctionRegex.Matches(sb.ToString());
+            for (int mi = funcMatches.Count - 1; mi >= 0; mi--)
             {
+                Match m = funcMatches[mi];
                 string funcName = m.Groups[1].Value;
                 string funcDef;
                 if (Formats.SqlFunctions.TryGetValue(funcName, out funcDef))
@@ -131,8 +133,8 @@ namespace Korzh.EasyQuery.Db
                         }
                     }
 
-                    // Replacing by m.Index assumes earlier matches kept their length. Matches are
-                    // taken from a snapshot taken before any edit.
+                    // Matches are replaced from the last one back, so m.Index of the snapshot
+                    // still points at this match.
                     sb.Remove(m.Index, m.Length);
                     sb.Insert(m.Index, funcDef);
                 }
