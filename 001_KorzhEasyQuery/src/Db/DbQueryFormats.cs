@@ -86,7 +86,7 @@ namespace Korzh.EasyQuery.Db
             // An unknown format type records the type but leaves every other setting unchanged.
             FormatType = formatType;
             // Each branch returns early, so a call only assigns the properties it lists; unlisted
-            // ones (for example PrefixUnicodeConsts or ParameterPrefix) keep values from earlier
+            // ones (for example PrefixUnicodeConsts) keep values from earlier
             // calls.
             if (formatType == FormatType.Universal)
             {
@@ -137,6 +137,8 @@ namespace Korzh.EasyQuery.Db
                 GroupByCalcColumns = true;
                 SupportPaging = true;
                 PrefixUnicodeConsts = true;
+                ParameterPrefix = "@";
+                MaxIdentLen = 0;
                 return;
             }
             if (formatType == FormatType.Oracle)
@@ -190,6 +192,8 @@ namespace Korzh.EasyQuery.Db
                 OrderByStyle = OrderByStyles.PreferOrdinals;
                 GroupByCalcColumns = true;
                 SupportPaging = false;
+                ParameterPrefix = "@";
+                MaxIdentLen = 0;
                 return;
             }
             if (formatType == FormatType.PostgreSql)
@@ -212,6 +216,8 @@ namespace Korzh.EasyQuery.Db
                 OrderByStyle = OrderByStyles.PreferNames;
                 GroupByCalcColumns = true;
                 SupportPaging = true;
+                ParameterPrefix = "@";
+                MaxIdentLen = 0;
                 return;
             }
         }
@@ -224,13 +230,15 @@ namespace Korzh.EasyQuery.Db
         {
             base.SaveNodes(writer);
 
-            // IdentQuote1 and IdentQuote2 are not written to XML, so they return to their defaults
-            // when loaded from XML.
+            // IdentQuote1 and IdentQuote2 are written to XML, so they are restored when loaded
+            // from XML.
             writer.WriteElementString("BracketJoins", bracketJoins.ToString());
 
             writer.WriteElementString("DefaultSchemaName", defaultSchemaName);
 
             writer.WriteElementString("GroupByCalcColumns", GroupByCalcColumns.ToString());
+            writer.WriteElementString("IdentQuote1", IdentQuote1.ToString());
+            writer.WriteElementString("IdentQuote2", IdentQuote2.ToString());
 
             writer.WriteElementString("LimitClauseTemplate", LimitClauseTemplate);
             writer.WriteElementString("ParameterPrefix", ParameterPrefix.ToString());
@@ -335,8 +343,7 @@ namespace Korzh.EasyQuery.Db
         /// <returns>A hash code for the current QueryFormats.</returns>
         public override int GetHashCode()
         {
-            // XOR of bool hashes cancels in pairs, and UseAsInFrom is XORed twice so it never
-            // affects the result; a null DefaultSchemaName or template throws here.
+            // XOR of bool hashes cancels in pairs; a null DefaultSchemaName or template throws here.
             return
                 base.GetHashCode() ^
                 bracketJoins.GetHashCode() ^
@@ -352,7 +359,7 @@ namespace Korzh.EasyQuery.Db
                 useDbName.GetHashCode() ^
                 UseEntityContainerName.GetHashCode() ^
                 useSchema.GetHashCode() ^
-                UseAsInFrom.GetHashCode();
+                UseTableAlias.GetHashCode();
 
         }
 
@@ -366,9 +373,25 @@ namespace Korzh.EasyQuery.Db
             var objFormats = obj as DbQueryFormats;
             if (objFormats == null)
                 return false;
-            // Equality rests on hash codes alone, so different formats whose hashes collide
-            // compare as equal.
-            return GetHashCode() == objFormats.GetHashCode();
+            // The base settings and then the Db-specific ones are compared one by one.
+            return base.Equals(obj)
+                && bracketJoins == objFormats.bracketJoins
+                && string.Equals(defaultSchemaName, objFormats.defaultSchemaName)
+                && string.Equals(ParameterPrefix, objFormats.ParameterPrefix)
+                && PrefixUnicodeConsts == objFormats.PrefixUnicodeConsts
+                && GroupByCalcColumns == objFormats.GroupByCalcColumns
+                && sqlQuote1 == objFormats.sqlQuote1
+                && sqlQuote2 == objFormats.sqlQuote2
+                && identQuote1 == objFormats.identQuote1
+                && identQuote2 == objFormats.identQuote2
+                && sqlSyntax == objFormats.sqlSyntax
+                && string.Equals(LimitClauseTemplate, objFormats.LimitClauseTemplate)
+                && string.Equals(RecordCountTemplate, objFormats.RecordCountTemplate)
+                && UseAsInFrom == objFormats.UseAsInFrom
+                && useDbName == objFormats.useDbName
+                && UseEntityContainerName == objFormats.UseEntityContainerName
+                && useSchema == objFormats.useSchema
+                && UseTableAlias == objFormats.UseTableAlias;
         }
 
         /// <summary>
