@@ -297,7 +297,7 @@ namespace Korzh.EasyQuery.DbGates
 
             typeMap.Add("date", DataType.Date);
             typeMap.Add("datetime", DataType.DateTime);
-            typeMap.Add("datetimeoffset", DataType.Int32);
+            typeMap.Add("datetimeoffset", DataType.DateTime);
             typeMap.Add("datetime2", DataType.DateTime);
             typeMap.Add("smalldatetime", DataType.DateTime);
             typeMap.Add("timestamp", DataType.DateTime);

@@ -60,8 +60,8 @@ namespace Korzh.EasyQuery.Db
 
             //datetime
             sqlTypeMap.Add("date", DataType.Date);
-            // Datetimeoffset is mapped to Int32 rather than to a date type.
-            sqlTypeMap.Add("datetimeoffset", DataType.Int32);
+            // Datetimeoffset is mapped to a date-time type.
+            sqlTypeMap.Add("datetimeoffset", DataType.DateTime);
             sqlTypeMap.Add("datetime", DataType.DateTime);
             sqlTypeMap.Add("datetime2", DataType.DateTime);
             sqlTypeMap.Add("smalldatetime", DataType.DateTime);
