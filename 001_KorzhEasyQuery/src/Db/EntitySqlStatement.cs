@@ -207,7 +207,8 @@ namespace Korzh.EasyQuery.Db
             }
 
             if (link != null && ExtraClauses.LazyJoins && sql1Syntax) { // adding Joins Last in the chain
-                sb.Append(" ON " + link.GetSqlExpr(Formats));
+                if (link.LnkType != TableLinkType.Cross && link.LnkType != TableLinkType.CrossApply)
+                    sb.Append(" ON " + link.GetSqlExpr(Formats));
                 if (Formats.BracketJoins && leftBrackets != null)
                 {
                     leftBrackets.Append("(");

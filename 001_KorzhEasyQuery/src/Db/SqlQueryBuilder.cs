@@ -925,12 +925,16 @@ namespace Korzh.EasyQuery.Db
             // Check if we have to put parent link conditions here
             if (hasPrevTables && Extras.LazyJoins && ansiJoin)
             {
-                sb.Append(" ON ");
-                for (int i = 0; i < linksToParents.Count; i++)
+                var joinType = linksToParents.First().LinkType;
+                if (joinType != TableLinkType.Cross && joinType != TableLinkType.CrossApply)
                 {
-                    if (i > 0)
-                        sb.Append(" AND ");
-                    sb.Append(linksToParents[i].GetSqlExpr(Formats));
+                    sb.Append(" ON ");
+                    for (int i = 0; i < linksToParents.Count; i++)
+                    {
+                        if (i > 0)
+                            sb.Append(" AND ");
+                        sb.Append(linksToParents[i].GetSqlExpr(Formats));
+                    }
                 }
                 // and one more bracket
                 if (Formats.BracketJoins && leftBrackets != null)
