@@ -176,7 +176,7 @@ namespace Korzh.EasyQuery.Db {
             } else { 
                 string sqlexpr = expression.GetSqlExpr(_formats, null);
 
-                if (cnd.Operator.CaseInsensitive == false ) {
+                if (cnd.Operator.CaseInsensitive) {
                     strResult = _formats.LowerFuncName + "(" + sqlexpr + ")";
                 }
             }
