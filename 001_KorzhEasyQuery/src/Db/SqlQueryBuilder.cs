@@ -1059,9 +1059,8 @@ namespace Korzh.EasyQuery.Db
                 }
                 if (!String.IsNullOrEmpty(Query.ExtraColumns))
                 {
-                    // This checks all columns, not just the visible ones. If every column is
-                    // hidden, the text starts with ", ".
-                    if (Query.Columns.Count > 0) sb.Append(", ");
+                    // A separator is written only when a visible column was already added.
+                    if (!firstColumn) sb.Append(", ");
                     sb.Append(Query.ExtraColumns);
                 }
             }
@@ -1154,14 +1153,17 @@ namespace Korzh.EasyQuery.Db
                 if (sb.Length > 0)
                     sb.Append(" AND ");
 
+                bool firstLink = true;
                 foreach (TableLink link in node.LinksToParents)
                 {
+                    if (!firstLink) sb.Append(" AND ");
                     sb.Append("    " + link.GetSqlExpr(Formats) + eol);
-                    var linkConditions = AddSql1LinkConditions(node);
-                    if (linkConditions != "")
-                    {
-                        sb.Append("AND " + linkConditions + eol);
-                    }
+                    firstLink = false;
+                }
+                var linkConditions = AddSql1LinkConditions(node);
+                if (linkConditions != "")
+                {
+                    sb.Append("AND " + linkConditions + eol);
                 }
             }
             return sb.ToString();
