@@ -59,7 +59,7 @@ namespace Korzh.EasyQuery.Db
                 if (subExpr.IsPlainSql)
                     return expr.Value;
                 
-                var subQuery = extras.Query.CreateSubQuery();
+                var subQuery = extras != null ? extras.Query.CreateSubQuery() : expr.Model.CreateQuery();
                 subQuery.ID = null;
                 subQuery.LoadFromJsonStringAsync(expr.Value, QueryReadWriteOptions.All).Wait();
                 if (subQuery is DbQuery)
