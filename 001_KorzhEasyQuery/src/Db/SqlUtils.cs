@@ -334,7 +334,7 @@ namespace Korzh.EasyQuery.Db
             _sqlTypeMap.Add("float", DataType.Float);
             _sqlTypeMap.Add("real", DataType.Float);
             _sqlTypeMap.Add("date", DataType.Date);
-            _sqlTypeMap.Add("datetimeoffset", DataType.Int32);
+            _sqlTypeMap.Add("datetimeoffset", DataType.DateTime);
             _sqlTypeMap.Add("datetime", DataType.DateTime);
             _sqlTypeMap.Add("datetime2", DataType.DateTime);
             _sqlTypeMap.Add("smalldatetime", DataType.DateTime);
