@@ -205,7 +205,7 @@ namespace Korzh.EasyQuery.Db
             // Since 3.2.8 priority direction has been changed. For accurate parsing old format 
             // we need to know what format version we are dealing with
             // This also correctly handles old queries as they had version 0
-            IsOldPriority = Store != null ? Store.Model.FormatVersionJson < 3 || Store.Model.FormatVersionXml < 14 : false; 
+            IsOldPriority = Store != null ? Store.Model.FormatVersionJson < 3 && Store.Model.FormatVersionXml < 14 : false; 
         }
 
         ///Importance of a table in joining path
