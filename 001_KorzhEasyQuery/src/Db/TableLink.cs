@@ -284,6 +284,9 @@ namespace Korzh.EasyQuery.Db
             Table tmp = Table2;
             Table2 = Table1;
             Table1 = tmp;
+            if (_linkStore != null) {
+                EnsureExistenceInTables();
+            }
             if (changeLinkTypeAccordingly) {
                 if (LinkType == TableLinkType.Left)
                     LinkType = TableLinkType.Right;
@@ -468,7 +471,9 @@ namespace Korzh.EasyQuery.Db
                     // is rewritten, not only table qualifiers.
                     condExpr = condExpr.Replace(tableName + ".", composedAlias + ".");
                 }
-                condExpr = condExpr.Replace(alias + ".", composedAlias + ".");
+                if (!String.IsNullOrEmpty(alias)) {
+                    condExpr = condExpr.Replace(alias + ".", composedAlias + ".");
+                }
             }
             return condExpr;
         }
