@@ -40,7 +40,7 @@ namespace Korzh.EasyQuery.Db
                     // after their join column with the "ID" removed.
                     if (processedAliases.Any(pt => pt.Table == link.Table2))
                     {
-                        var similarLink = FindSimilar(processedAliases, link);
+                        var similarLink = FindSimilar(processedAliases.Where(pt => groupLinks.Contains(pt.Link)).ToList(), link);
                         if (similarLink != null)
                         {
                             link.Table2 = similarLink;
@@ -60,7 +60,7 @@ namespace Korzh.EasyQuery.Db
                         link.Table2.Alias = _model.Tables.GetUniqueAlias(DbModelExtractorUtils.RemoveID(firstLink.Conditions[0].Expr1));
                     }
 
-                    processedAliases.Add(new TableLinkPair(firstLink.Table2, firstLink));
+                    processedAliases.Add(new TableLinkPair(link.Table2, link));
                 }
             }
         }
@@ -75,7 +75,7 @@ namespace Korzh.EasyQuery.Db
             var condition = link.Conditions.FirstOrDefault();
             if (condition != null)
             {
-                var suitablePairs = processedAliases.Where(alp => alp.Link.Table1 == link.Table1 && alp.Link.Table2 == link.Table2);
+                var suitablePairs = processedAliases.Where(alp => alp.Link.Table1 == link.Table1);
                 foreach (var pair in suitablePairs)
                 {
                     var pairCondition = pair.Link.Conditions.FirstOrDefault();
