@@ -187,8 +187,8 @@ namespace Korzh.EasyQuery.Services
             if (_aggrSettings.HasRecordCount)
             {
                 // valueByCol is only assigned when the lookup above succeeds, so a missing key
-                // together with record counts on fails here.
-                var count = valueByCol[RecCountColumnId];
+                // gives "#ERR" as the count.
+                var count = valueByCol != null ? valueByCol[RecCountColumnId] : (object)"#ERR";
                 additional["GroupCount"] = count;
                 // groupParamIndex is the last column of the group; its value gets the count
                 // appended, e.g. "London (12)", unless the column has a footer template.
