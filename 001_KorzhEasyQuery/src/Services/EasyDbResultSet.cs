@@ -14,8 +14,7 @@ namespace Korzh.EasyQuery.Services
         protected IDataReader DataReader;
 
         /// <summary>
-        /// Nothing assigns this array here, so Contains below throws when it is still null and a
-        /// column is reached.
+        /// Nothing assigns this array here; while it is null no data type is treated as delicate.
         /// </summary>
         private static DataType[] delicateDataTypes;
 
@@ -78,7 +77,7 @@ namespace Korzh.EasyQuery.Services
                     }
 
                     // sometimes we need to cast bits to booleans and the same points
-                    if (delicateDataTypes.Contains(queryCol.DataType) && !knownDataType)
+                    if (delicateDataTypes != null && delicateDataTypes.Contains(queryCol.DataType) && !knownDataType)
                     {
                         dataType = queryCol.DataType; 
                     }
@@ -154,10 +153,9 @@ namespace Korzh.EasyQuery.Services
         {
             var rowData = new EasyDataRow();
 
-            for (var i = 0; i < dataReader.FieldCount; i++)
+            for (var i = 0; i < Math.Min(dataReader.FieldCount, Columns.Count); i++)
             {
-                // This assumes column i lines up with reader field i; a skipped or rejected column
-                // shifts that alignment.
+                // Each column reads the reader field at its own Index, so skipped fields are not read.
                 var col = Columns[i];
                 var ind = col.Index;
                 var fieldSysType = dataReader.GetFieldType(ind);
