@@ -271,9 +271,13 @@ namespace Korzh.EasyQuery.Services
                 if (gValues.ContainsKey(aggrName))
                 {
                     var i = _colIdIndex[aggrName];
-                    // Written as-is, so an AVG column here shows the raw sum rather than a mean,
-                    // unlike in subtotals.
+                    // AVG columns hold a running sum, so they are divided by the row count as in
+                    // subtotals.
                     mergedData[i] = gValues[aggrName];
+                    if (_aggrSettings.Aggregates.First(a => a.ColId == aggrName).FuncId == "AVG")
+                    {
+                        mergedData[i] = Convert.ToDecimal(gValues[aggrName]) / _grandLevel.Count;
+                    }
                     gValues[aggrName] = 0;
                 }
             }
@@ -342,7 +346,7 @@ namespace Korzh.EasyQuery.Services
                             if (!(val is IComparable valMin))
                                 continue;
                             var prevValMin = prevVal as IComparable;
-                            if (level.Count <= 1 || valMin.CompareTo(prevValMin) < 0)
+                            if (level.Count <= 1 || prevValMin == null || valMin.CompareTo(prevValMin) < 0)
                                 level.Values[aggr.ColId] = valMin;
                             break;
 
