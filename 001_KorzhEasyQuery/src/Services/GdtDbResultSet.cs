@@ -56,7 +56,7 @@ namespace Korzh.EasyQuery.Services
 
                     cell_value = "Date(" + value + ")";
                 }
-                else if (Cols[i].Type == "timeofday")
+                else if (Cols[i].Type == "timeofday" && !(cell_value is DBNull))
                 {
                     // A "timeofday" column must hold TimeSpan values, or this cast throws;
                     // 1:02:03.004 becomes [1, 2, 3, 4].
