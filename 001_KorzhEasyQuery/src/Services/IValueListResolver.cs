@@ -223,6 +223,8 @@ namespace Korzh.EasyQuery.Services
             finally
             {
                 System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+                reader.Dispose();
+                command.Dispose();
             }
 
             return list;
