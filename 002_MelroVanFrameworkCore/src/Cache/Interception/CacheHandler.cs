@@ -88,6 +88,8 @@ namespace MelroVan.Framework.Core.Cache.Interception
                 // For Task<T> the cache holds the unwrapped T, not the task, so a cached result
                 // can be rewrapped on every hit.
                 var result = cacheManager.Get(returnType, cacheKeyContainer.CacheKeyFull, () => ExecuteHandlerForTask(input, getNext), TimeSpan.FromSeconds(cacheTime));
+                if (result == null)
+                    return input.CreateMethodReturn(typeof(Task).GetMethod("FromResult").MakeGenericMethod(returnType.GenericTypeArguments[0]).Invoke(null, new object[] { null }));
                 // Only an exact type match is accepted; a cached subtype of T is rejected.
                 if (result.GetType() != returnType.GenericTypeArguments[0])
                     throw new NotSupportedException($"Casting from Task<{result.GetType().Name}> to Task<{returnType.GenericTypeArguments[0].Name}> is not allowed");
@@ -128,8 +130,8 @@ namespace MelroVan.Framework.Core.Cache.Interception
         private static async Task<object> UnwrapAnExecuteTaskAsync(Task<IMethodReturn> task)
         {
             var result = await task.ConfigureAwait(false);
-            if (task.Exception != null)
-                throw task.Exception;
+            if (result.Exception != null)
+                throw result.Exception;
 
             // The inner method returns a Task; its result is read through dynamic, which blocks
             // until it completes.
