@@ -1,4 +1,6 @@
 using System;
+using System.Security.Cryptography;
+using System.Text;
 using Microsoft.Practices.Unity.InterceptionExtension;
 
 namespace MelroVan.Framework.Core.Cache.Key
@@ -23,11 +25,14 @@ namespace MelroVan.Framework.Core.Cache.Key
                 .JoinColelction(parameters)
                 .ToString();
 
-            // Keys longer than 1000 characters are cut, so calls that differ only past that point
-            // collide.
+            // Keys longer than 1000 characters are cut and end with a hash of the full key.
             if (cacheKey.Length > MaxKeySize)
             {
-                cacheKey = cacheKey.Substring(0, MaxKeySize);
+                using (var sha = SHA256.Create())
+                {
+                    var hash = BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(cacheKey))).Replace("-", string.Empty);
+                    cacheKey = cacheKey.Substring(0, MaxKeySize - hash.Length) + hash;
+                }
             }
 
             return new CacheKeyContainer(cacheKeyBase, cacheKey);
