@@ -21,9 +21,10 @@ namespace MelroVan.Framework.Core.Cache.Services
         public ActiveUserRegistryService(ICacheManagerService cacheManagerService, ISettingsManager settingsManager)
         {
             this.cacheManagerService = cacheManagerService;
-            // The value is in milliseconds; a missing setting becomes 0, because
-            // Convert.ToInt32(null) returns 0.
-            this.timeToLive = TimeSpan.FromMilliseconds(Convert.ToInt32(settingsManager.GetSetting("Cache.Redis.Database.OnlineUsers.Expiry")));
+            // The value is in milliseconds; a missing or empty setting falls back to
+            // 10 minutes.
+            var expiry = Convert.ToString(settingsManager.GetSetting("Cache.Redis.Database.OnlineUsers.Expiry"));
+            this.timeToLive = string.IsNullOrEmpty(expiry) ? TimeSpan.FromMinutes(10) : TimeSpan.FromMilliseconds(Convert.ToInt32(expiry));
         }
 
         private TimeSpan ConfigureExpiry()
