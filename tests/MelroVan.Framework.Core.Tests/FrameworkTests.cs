@@ -27,10 +27,10 @@ public class FrameworkTests
         Assert.Null(cache.Get<string>("fw:a"));
         Assert.Equal("v2", cache.Get("fw:a", load, expiry));
 
-        // A null result is not kept; Set does not overwrite a held key; removal by prefix.
+        // A null result is not kept; Set overwrites a held key; removal by prefix.
         Assert.Null(cache.Get<string>("fw:null", () => null));
         cache.Set("fw:a", "other");
-        Assert.Equal("v2", cache.Get<string>("fw:a"));
+        Assert.Equal("other", cache.Get<string>("fw:a"));
         cache.Set("fx:b", "b", TimeSpan.FromMinutes(1));
         cache.RemoveByPrefix("fw:");
         Assert.Null(cache.Get<string>("fw:a"));

@@ -116,9 +116,9 @@ namespace MelroVan.Framework.Core.Cache.Services
                 return;
             }
 
-            // Add does not overwrite an existing key. The expiry is absolute, so with the default
+            // Set overwrites an existing key. The expiry is absolute, so with the default
             // an entry lives one second after insertion.
-            MemoryCache.Default.Add(
+            MemoryCache.Default.Set(
                 cacheKey,
                 obj,
                 CachePolicy.New().SetAbsoluteExpiration(new DateTimeOffset(DateTime.Now.Add(expiry ?? defaultExpiry))));
