@@ -55,7 +55,7 @@ namespace MelroVan.Framework.Core.Security
             if (claim != null)
             {
                 //remove the value and add fresh
-                claim.Claims.Where(c => c.Type.Equals("cache:personalization_id")).ForEach(x => identityClaims.RemoveClaim(x));
+                claim.Claims.Where(c => c.Type.Equals("cache:personalization_id")).ToList().ForEach(x => identityClaims.RemoveClaim(x));
             }
 
             // Identities that are not claims-based are left unchanged; a null identity throws in
