@@ -99,8 +99,7 @@ namespace Korzh.EasyQuery.DbGates {
                 throw new DbGateException("Connection is null");
             }
 
-            // This only checks that a connection object exists. The connection is not opened or
-            // tested against the server.
+            // Setting Connected opens the connection if it is not open yet.
             this.Connected = true;
         }
 
@@ -165,15 +164,14 @@ namespace Korzh.EasyQuery.DbGates {
             foreach (DataRow dr in _connection.GetSchema("Tables", restrs).Rows) {
                 var fldName = (string)dr["table_name"];
                 var fldType = ((string)dr["table_type"]).ToLowerInvariant();
-                // Rows are kept only if their table type is a base table or a view. System views
-                // and other kinds are skipped.
-                if (fldType == "base table" || fldType == "view") {
-                    tables.Add(new DbTableInfo(dbName, "", fldName, fldType == "view"));
+                // Rows are kept only if their table type is a base table. Views are read in the
+                // pass below, and system views and other kinds are skipped.
+                if (fldType == "base table") {
+                    tables.Add(new DbTableInfo(dbName, "", fldName, false));
                 }
             }
-            // Views are read a second time through the "Views" collection after the "Tables" pass,
-            // which may also return them. The list is not de-duplicated, so a view can appear
-            // twice.
+            // Views are read through the "Views" collection after the "Tables" pass, which skips
+            // them, so each view appears once.
             foreach (DataRow dr in _connection.GetSchema("Views", restrs).Rows) {
                 string fldName = (string)dr["table_name"];
                 tables.Add(new DbTableInfo(dbName, "", fldName, true));
@@ -341,10 +339,9 @@ namespace Korzh.EasyQuery.DbGates {
 
             using (MySqlCommand cmd = _connection.CreateCommand()) {
                 cmd.CommandText = sqlFKColumns;
-                // The parameter is bound to the connection's own database and not to dbName, so
-                // links always come from the connected database even when another name was passed
-                // in.
-                cmd.Parameters.AddWithValue("@dbName", Connection.Database ?? "");
+                // The parameter is bound to dbName, which falls back to the connection's own
+                // database when no name was passed in.
+                cmd.Parameters.AddWithValue("@dbName", dbName ?? "");
 
                 LogDebug("SQL: " + cmd.CommandText);
 
