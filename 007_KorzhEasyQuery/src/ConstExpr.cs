@@ -85,6 +85,19 @@ namespace Korzh.EasyQuery
                 }
             }
 
+            if (_kind == DataKind.Query)
+            {
+                reader.MoveToElement();
+                if (!reader.IsEmptyElement)
+                {
+                    reader.Read();
+                    if (reader.NodeType == XmlNodeType.CDATA || reader.NodeType == XmlNodeType.Text)
+                    {
+                        Value = reader.Value;
+                    }
+                }
+            }
+
             // This runs after every attribute has been read, so the final DataType applies
             // whatever the attribute order. A date that contains "/" is taken to be in the old
             // format and is rewritten in the internal format.
