@@ -66,10 +66,11 @@ namespace Korzh.EasyQuery
             }
             else
             {
-                // In the reverse case the properties are overwritten, but the entry's outer and
-                // inner types stay in their original orientation.
-                edgeInfo.OuterProperty = outerPropertyName;
-                edgeInfo.InnerProperty = innerPropertyName;
+                // In the reverse case the properties are swapped to match the entry's outer and
+                // inner types, which stay in their original orientation.
+                var sameOrder = edgeInfo.OuterType.Equals(outerEntityType) && edgeInfo.InnerType.Equals(innerEntityType);
+                edgeInfo.OuterProperty = sameOrder ? outerPropertyName : innerPropertyName;
+                edgeInfo.InnerProperty = sameOrder ? innerPropertyName : outerPropertyName;
             }
         }
 
