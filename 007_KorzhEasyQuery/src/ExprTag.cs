@@ -46,6 +46,7 @@ namespace Korzh.EasyQuery
                         return ExprTag.EntityAttribute;
                     case "AGGRFUNC":
                         return ExprTag.AggregateFunction;
+                    case "PARENTENTATTR":
                     case "PARENTENTITYATTR":
                         return ExprTag.ParentEntityAttribute;
                     case "QUERY":
