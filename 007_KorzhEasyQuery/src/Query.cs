@@ -847,7 +847,7 @@ namespace Korzh.EasyQuery
             if (Utils.TextEq(reader.Name, "Description") && (rwOptions & QueryReadWriteOptions.Description) == QueryReadWriteOptions.Description) {
                 Description = Utils.GetElementContentAsString(reader);
             }
-            else if (Utils.TextEq(reader.Name, "Model")) {
+            else if (Utils.TextEq(reader.Name, "Model") || Utils.TextEq(reader.Name, "DataModel")) {
                 if (StoreModelPath) {
                     LoadModelFromXmlReader(reader);
                 }
@@ -1099,6 +1099,7 @@ namespace Korzh.EasyQuery
             } 
             catch(Exception e) {
                 Console.WriteLine(e.Message);
+                throw;
             }
             finally {
                 if ((rwOptions & QueryReadWriteOptions.Conditions) == QueryReadWriteOptions.Conditions) {
