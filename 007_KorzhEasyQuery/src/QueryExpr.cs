@@ -126,11 +126,15 @@ namespace Korzh.EasyQuery
                     if (Utils.TextEq(reader.Name, "query"))
                     {
                         metaDataStr = reader.ReadOuterXml();
+                        if (reader.NodeType == XmlNodeType.EndElement)
+                            break;
                         continue;
                     } 
                     if (Utils.TextEq(reader.Name, "SQL"))
                     {
                         sqlText = reader.ReadInnerXml();
+                        if (reader.NodeType == XmlNodeType.EndElement)
+                            break;
                         continue;
                     }
                  } 
