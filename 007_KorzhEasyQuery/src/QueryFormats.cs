@@ -351,7 +351,22 @@ namespace Korzh.EasyQuery
       var target = obj as QueryFormats;
       if (target == null) return false;
 
-      return this.GetHashCode() == target.GetHashCode();
+      return AlphaAlias == target.AlphaAlias
+        && dateFormat == target.dateFormat
+        && dateTimeFormat == target.dateTimeFormat
+        && falseValue == target.falseValue
+        && FilterMode == target.FilterMode
+        && lowerFuncName == target.lowerFuncName
+        && MaxIdentLen == target.MaxIdentLen
+        && MoneySuffix == target.MoneySuffix
+        && orderByStyle == target.orderByStyle
+        && QuoteBool == target.QuoteBool
+        && QuoteColumnAlias == target.QuoteColumnAlias
+        && QuoteTime == target.QuoteTime
+        && quotedTypes.CommaText == target.quotedTypes.CommaText
+        && timeFormat == target.timeFormat
+        && trueValue == target.trueValue
+        && useColumnAliases == target.useColumnAliases;
     }
 
     /// <summary>
