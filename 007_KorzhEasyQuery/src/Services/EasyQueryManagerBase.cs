@@ -239,7 +239,7 @@ namespace Korzh.EasyQuery.Services
         protected virtual void SaveQueryInCache(Query query)
         {
             // Stored under "Query-" plus the query ID, which must be set before this call.
-            var queryJson = query.SaveToJsonStringAsync(QueryReadWriteOptions.Content).GetAwaiter().GetResult();
+            var queryJson = query.SaveToJsonStringAsync(QueryReadWriteOptions.All).GetAwaiter().GetResult();
             SaveValueInCache("Query-" + query.ID, queryJson);
         }
 
