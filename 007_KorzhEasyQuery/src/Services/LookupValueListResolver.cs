@@ -91,14 +91,14 @@ public class LookupValueListResolver : IValueListResolver
                   Thread.CurrentThread.CurrentCulture = new CultureInfo("en-US");
 
                   foreach (var r in list) {
-                      result.Add(new ListItem(r.ToString()));
+                      if (r != null) result.Add(new ListItem(r.ToString()));
                   }
               } finally {
                   // The thread culture is always restored, even when enumeration throws.
                   Thread.CurrentThread.CurrentCulture = originalCulture;
               }
 
-          // Null property values throw in ToString above. Duplicates are removed and the result is
+          // Null property values are skipped above. Duplicates are removed and the result is
           // sorted by text.
           return result.Distinct(new ListItemComparer()).OrderBy(l => l.text);
         }
