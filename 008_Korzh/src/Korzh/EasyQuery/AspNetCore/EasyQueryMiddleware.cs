@@ -303,10 +303,10 @@ namespace Korzh.EasyQuery.AspNetCore
         private static readonly Endpoint[] _routing = new Endpoint[]
         {
             new Endpoint("GetModel", @"^/models/([\w-.]*)/?$", "GET"),
-            new Endpoint("GetQuery", @"^/models/([\w-.]*)/queries/([\w-.]*)/?$", "GET"),
+            new Endpoint("GetQuery", @"^/models/([\w-.]*)/queries/([\w-.]+)/?$", "GET"),
             new Endpoint("SaveQuery", @"^/models/([\w-.]*)/queries/([\w-.]*)/?$", "PUT"),
             new Endpoint("NewQuery", @"^/models/([\w-.]*)/queries/?$", "POST"),
-            new Endpoint("RemoveQuery", @"^/models/([\w-.]*)/queries/([\w-.]*)/?$", "DELETE"),
+            new Endpoint("RemoveQuery", @"^/models/([\w-.]*)/queries/([\w-.]+)/?$", "DELETE"),
             new Endpoint("GetQueryList", @"^/models/([\w-.]*)/queries/?$", "GET"),
             new Endpoint("SyncQuery", @"^/models/([\w-.]*)/queries/([\w-.]*)/sync/?$", "POST"),
             new Endpoint("ExecuteQuery", @"^/models/([\w-.]*)/queries/([\w-.]*)/execute/?$", "POST"),
