@@ -44,9 +44,16 @@ namespace MelroVan.Controllers
       {
         dest = Request.Headers["Referer"].ToString();
       }
-      if (!string.IsNullOrWhiteSpace(dest))
+      if (!string.IsNullOrWhiteSpace(dest) && (Url.IsLocalUrl(dest) || IsSameHostUrl(dest)))
         return Redirect(dest);
       return null;
+    }
+
+    private bool IsSameHostUrl(string url)
+    {
+      return Uri.TryCreate(url, UriKind.Absolute, out Uri uri)
+        && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps)
+        && string.Equals(uri.Authority, Request.Host.Value, StringComparison.OrdinalIgnoreCase);
     }
 
     [HttpGet("api/CompareVersions/{serverVersion}")]
