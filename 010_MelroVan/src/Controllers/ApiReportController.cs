@@ -48,6 +48,7 @@ namespace MelroVan.Controllers
 				var reportId = await reportService.GetReportIdByResourceNameAsync(resourceName);
 				if (!reportId.HasValue)
 				{
+					cacheEntry.AbsoluteExpiration = DateTimeOffset.UtcNow;
 					return null;
 				}
 				return await reportService.LoadReportAsync(reportId.Value);
@@ -207,10 +208,10 @@ namespace MelroVan.Controllers
 				{
 					throw new ApplicationException("Editable field " + key + " not found in the API specification");
 				}
-				values.Add((di.EditTableName ?? tableName) + ":" + key, pairs[key].ToString());
+				values.Add((di.EditTableName ?? tableName) + ":" + key, pairs[key]?.ToString());
 			}
 			
-			var pkValue = $"{tableName}:{pkName}:{pairs[pkName]}";
+			var pkValue = $"{tableName}:{pkName}:{(pairs.TryGetValue(pkName, out var pkField) ? pkField : primaryKey)}";
 			
 			var editorTypes = subReport.OutputColumns.ToDictionary(k => (k.EditTableName?? subReport.ImportTableName) + ":" + (k.EditFieldName ?? k.Name), v => v.EditorType);
 
