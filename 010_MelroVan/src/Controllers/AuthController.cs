@@ -47,6 +47,11 @@ namespace MelroVan.Controllers
     {
       TokenCreationRequest Request = new TokenCreationRequest();
       var User = await userManager.FindByNameAsync(userName);
+      var callerId = userManager.GetUserId(HttpContext.User);
+      if (User == null || (callerId != null && callerId != User.Id.ToString() && !HttpContext.User.IsInRole("__admin")))
+      {
+        return Forbid("Bearer");
+      }
       var principal = await principalFactory.CreateAsync(User);
       var IdentityUser = new IdentityServerUser(User.Id.ToString());
       IdentityUser.AdditionalClaims = principal.Claims.ToList();
