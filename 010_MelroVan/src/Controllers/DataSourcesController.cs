@@ -104,7 +104,7 @@ namespace MelroVan.Controllers
             // key-folder message is returned.
             var entity = _dbContext.ConnectionString.SingleOrDefault(x => x.Id == id);
 
-            var result = _mapper.Map<DatasourceViewModel>(entity);
+            var result = _mapper.Map<DatasourceViewModel>(entity) ?? new DatasourceViewModel();
 
             try
             {
@@ -210,9 +210,9 @@ namespace MelroVan.Controllers
         {
             var subreports = _uow.Repository.Get<SubReport>(x => x.ConnectionStringId == id);
             // Parameters and editable columns keep the connection id inside JSON text, so use is
-            // found by matching the "ConnectionStringId":id fragment.
-            var reports = _uow.Repository.Get<ReportParam>(x => x.PossibleValues.Contains($"\"ConnectionStringId\":{id}"));
-            var outputColumns = _uow.Repository.Get<SubReportOutputColumn>(x => x.EditPossibleValues.Contains($"\"ConnectionStringId\":{id}"));
+            // found by matching the "ConnectionStringId":id fragment followed by a comma or closing brace.
+            var reports = _uow.Repository.Get<ReportParam>(x => x.PossibleValues.Contains($"\"ConnectionStringId\":{id},") || x.PossibleValues.Contains($"\"ConnectionStringId\":{id}}}"));
+            var outputColumns = _uow.Repository.Get<SubReportOutputColumn>(x => x.EditPossibleValues.Contains($"\"ConnectionStringId\":{id},") || x.EditPossibleValues.Contains($"\"ConnectionStringId\":{id}}}"));
 
             // Deletion is refused while a section, dynamic parameter or editable output column
             // still uses the connection.
