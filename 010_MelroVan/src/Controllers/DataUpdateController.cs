@@ -69,8 +69,12 @@ namespace MelroVan.Controllers
                 }
 
                 var report = uow.Repository.GetReport(reportId);
-                // Single throws when the sub-report is not part of this report. Unlike the other
-                // actions, this one does not resolve the root report's sub-reports.
+                // A report with a root report uses the root's sub-reports, as in the other actions.
+                if (report.RootReportId != null)
+                {
+                    report.SubReports = uow.Repository.GetReport(report.RootReportId.Value).SubReports;
+                }
+                // Single throws when the sub-report is not part of this report.
                 var subReport = report.SubReports.Single(x => x.Id == subReportId);
                 // Keys look like "table:field", for example "Orders:Qty", with the sub-report's
                 // import table and the column name as fallbacks. A duplicate key makes
