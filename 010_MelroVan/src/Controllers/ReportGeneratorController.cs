@@ -330,9 +330,10 @@ namespace MelroVan.Controllers
                 {
                     report = await reportService.LoadReportAsync((long)report.RootReportId);
                 }
-                await AddCurrentUserNameAndRolesParameters(mapper.Map<ParameterCollection<ReportParameter>>(model.Parameters));
+                var userParameters = new ParameterCollection<ReportParameter>();
+                await AddCurrentUserNameAndRolesParameters(userParameters);
                 EvaluateMacros(model.Parameters);
-                var parameters = mapper.Map<IEnumerable<ReportParameterForGeneration>>(model.Parameters);
+                var parameters = mapper.Map<IEnumerable<ReportParameterForGeneration>>(model.Parameters).Concat(mapper.Map<IEnumerable<ReportParameterForGeneration>>(userParameters)).ToList();
                 var userColumns = userColumnsService.GetUserColumns(model.ReportId, user.Name);
                 var userReportLayout = userReportService.GetUserReport(model.ReportId, user.Name).FirstOrDefault();
 
@@ -400,9 +401,10 @@ namespace MelroVan.Controllers
             try
             {
                 var report = await reportService.LoadReportAsync(model.ReportId);
-                await AddCurrentUserNameAndRolesParameters(mapper.Map<ParameterCollection<ReportParameter>>(model.Parameters));
+                var userParameters = new ParameterCollection<ReportParameter>();
+                await AddCurrentUserNameAndRolesParameters(userParameters);
                 EvaluateMacros(model.Parameters);
-                var parameters = mapper.Map<IEnumerable<ReportParameterForGeneration>>(model.Parameters);
+                var parameters = mapper.Map<IEnumerable<ReportParameterForGeneration>>(model.Parameters).Concat(mapper.Map<IEnumerable<ReportParameterForGeneration>>(userParameters)).ToList();
                 var userColumns = userColumnsService.GetUserColumns(model.ReportId, HttpContext.User.Identity.Name!);
                 var fileName = macroService.GetFileName(report.FileName!, report, parameters);
                 var tempFileName = GetTempFileName(report.Id, fileName, "xlsx");
@@ -447,9 +449,10 @@ namespace MelroVan.Controllers
             try
             {
                 var report = await reportService.LoadReportAsync(model.ReportId);
-                await AddCurrentUserNameAndRolesParameters(mapper.Map<ParameterCollection<ReportParameter>>(model.Parameters));
+                var userParameters = new ParameterCollection<ReportParameter>();
+                await AddCurrentUserNameAndRolesParameters(userParameters);
                 EvaluateMacros(model.Parameters);
-                var parameters = mapper.Map<IEnumerable<ReportParameterForGeneration>>(model.Parameters);
+                var parameters = mapper.Map<IEnumerable<ReportParameterForGeneration>>(model.Parameters).Concat(mapper.Map<IEnumerable<ReportParameterForGeneration>>(userParameters)).ToList();
                 var fileName = macroService.GetFileName(report.FileName!, report, parameters);
                 var userColumns = userColumnsService.GetUserColumns(model.ReportId, HttpContext.User.Identity.Name!);
 
@@ -484,6 +487,8 @@ namespace MelroVan.Controllers
         public async Task<ActionResult> SaveReport(ReportParametersViewModel model)
         {
             var currentUserName = HttpContext.User.Identity.Name;
+            if ((await reportService.LoadReportAsync(model.ReportId)).RootReportId != null && !await CanModifySavedReport(model.ReportId))
+                return Json(new { status = "fail", message = "You are not allowed to modify this report." });
             Report savedReport = await reportService.SaveReportAsync(
                         model.ReportId,
                         model.GeneratorId!,
@@ -503,6 +508,8 @@ namespace MelroVan.Controllers
         {
             try
             {
+                if (!await CanModifySavedReport(savedReportId))
+                    return Json(new { status = "fail", message = "You are not allowed to modify this report." });
                 await reportService.SetReportTitleAsync(savedReportId, title);
                 return Json(new { status = "success" });
             }
@@ -518,6 +525,8 @@ namespace MelroVan.Controllers
         {
             try
             {
+                if (!await CanModifySavedReport(savedReportId))
+                    return Json(new { status = "fail", message = "You are not allowed to modify this report." });
                 await reportService.SetReportFileNameAsync(savedReportId, fileName);
                 return Json(new { status = "success" });
             }
@@ -533,6 +542,8 @@ namespace MelroVan.Controllers
         {
             try
             {
+                if (!await CanModifySavedReport(savedReportId))
+                    return Json(new { success = false, message = "Error deleting the report." });
                 // A parent might have more than one schedule assigned
                 var taskNames = await reportService.DeleteSavedReportAsync(savedReportId);
 
@@ -549,6 +560,13 @@ namespace MelroVan.Controllers
             {
                 return Json(new { success = false, message = "Error deleting the report." });
             }
+        }
+
+        private async Task<bool> CanModifySavedReport(int savedReportId)
+        {
+            var user = await accessControlService.CreateUserFromIdentity(HttpContext.User.Identity);
+            var report = await reportService.LoadReportAsync(savedReportId);
+            return user.IsInRole("__admin") || string.Equals(report.Creator, user.Name, StringComparison.OrdinalIgnoreCase);
         }
 
 
