@@ -219,6 +219,7 @@ namespace MelroVan.Controllers
 
         [HttpPost]
         [Route("api/settings/fileupload/{tenantId}")]
+        [ServiceFilter(typeof(RestrictInDemoModeFilter))]
         public async Task<ApplySettingsResponse> UploadLogo(IFormFile formFile, IFormFile formFavicon, long? tenantId = null)
         {
             try
