@@ -30,6 +30,7 @@ namespace MelroVan.Controllers
         }
 
         [ServiceFilter(typeof(MelroVan.Infrastructure.RestrictInDemoModeFilter))]
+        [Authorize(Roles = "__admin")]
         public async Task<string> SyncLDAP()
         {
             try
