@@ -109,6 +109,10 @@ namespace MelroVan.Controllers
                 }
 
                 var user = await accessControlService.CreateUserFromIdentity(HttpContext.User.Identity);
+                if (!await accessControlService.CheckAccess(report.Id, user, ReportPermission.Design))
+                {
+                    return new StatusCodeResult(403);
+                }
 
                 viewModel = await GetReportDesignerViewModel(report, user);
             }
@@ -189,6 +193,10 @@ namespace MelroVan.Controllers
             }
 
             var existingReport = uow.Repository.GetReport(model.ReportId);
+            if (existingReport != null && !await accessControlService.CheckAccess(existingReport.Id, await accessControlService.CreateUserFromIdentity(HttpContext.User.Identity), ReportPermission.Design))
+            {
+                return new StatusCodeResult(403);
+            }
             var report = existingReport == null
                 ? await CreateNewReport(model)
                 : await UpdateExistingReport(model, existingReport);

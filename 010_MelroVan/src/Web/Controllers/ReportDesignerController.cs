@@ -66,6 +66,7 @@ namespace MelroVan.Web.Controllers
                 if (report == null || report.SubReports.Count < 1)
                     throw new InvalidOperationException($"Report with Id = {reportId} should exists and have at least one sub-report assigned to it.");
                 var identity = this.accessControlService.CreateUserFromIdentity(HttpContext.User.Identity);
+                if (!this.accessControlService.CheckAccess(reportId, identity, ReportPermission.Edit)) return new StatusCodeResult(403);
                 model = this.GetReportDesignerViewModel(report, identity);
             }
             else
@@ -140,6 +141,8 @@ namespace MelroVan.Web.Controllers
 
 
             var existingReport = uow.Repository.GetReport(model.ReportId);
+            if (existingReport != null && !this.accessControlService.CheckAccess(model.ReportId, this.accessControlService.CreateUserFromIdentity(HttpContext.User.Identity), ReportPermission.Edit))
+                return new StatusCodeResult(403);
             var report = existingReport == null ? CreateNewReport(model) : UpdateExistingReport(model, existingReport);
 
             var def = definitionService.GetReportDefinition(report);
