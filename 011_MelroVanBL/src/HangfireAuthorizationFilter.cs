@@ -1,5 +1,6 @@
 using Hangfire.Annotations;
 using Hangfire.Dashboard;
+using MelroVan.BL.Security;
 
 namespace MelroVan.BL
 {
@@ -8,7 +9,8 @@ namespace MelroVan.BL
         public bool Authorize([NotNull] DashboardContext context)
         {
             var __ = context.Request.RemoteIpAddress;
-            return true;
+            if (__ == "127.0.0.1" || __ == "::1" || !string.IsNullOrEmpty(__) && __ == context.Request.LocalIpAddress) return true;
+            return context.GetHttpContext().User.IsInRole(RoleNames.Admin);
         }
     }
 }
