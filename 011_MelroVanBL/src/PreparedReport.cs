@@ -20,7 +20,7 @@ namespace MelroVan.BL
         public IEnumerable<SubReportOutput> ReportOutput { get; set; }
         public long ParentId { get; set; }
         public string ParentTitle { get; set; }
-        public string ParentReportLink => HttpUtility.UrlEncode(string.Format("{0}-{1}", ParentId, Regex.Replace(ParentTitle, @"\s+", "-").ToLowerInvariant()));
+        public string ParentReportLink => HttpUtility.UrlEncode(string.Format("{0}-{1}", ParentId, Regex.Replace(ParentTitle ?? string.Empty, @"\s+", "-").ToLowerInvariant()));
         public long RowCount { get; set; }
         public string Description { get; set; }
     }
