@@ -221,16 +221,22 @@ namespace MelroVan.BL.Services
 						if (!workSheetOpenXmlReader.IsEndElement)
 						{
 							var columns = new Columns();
+							int sheetColumn = 0;
 							for (int i = 0; i < columnMappings.Count; ++i)
 							{
-								// Min and Max are one-based, so mapping index i covers sheet
-								// column i+1.
+								// Excluded columns write no cell, so they take no sheet column.
+								if (excludePredicate(columnMappings[i]))
+								{
+									continue;
+								}
+								// Min and Max are one-based and count only exported columns.
+								sheetColumn++;
 								if (columnMappings[i].IsHidden)
 								{
 									columns.AppendChild(new Column
 									{
-										Min = Convert.ToUInt32(i + 1),
-										Max = Convert.ToUInt32(i + 1),
+										Min = Convert.ToUInt32(sheetColumn),
+										Max = Convert.ToUInt32(sheetColumn),
 										Width = 0,
 										Hidden = true,
 										CustomWidth = true
@@ -399,6 +405,14 @@ namespace MelroVan.BL.Services
 				// The OLE Automation date is the day count as a double, written with the invariant
 				// culture so the decimal separator is always a dot.
 				return new CellValue(((DateTime)value).ToOADate().ToString(CultureInfo.InvariantCulture));
+			}
+			if (value is bool)
+			{
+				return new CellValue((bool)value ? "1" : "0");
+			}
+			if (value is int || value is long || value is float || value is double || value is decimal)
+			{
+				return new CellValue(((IFormattable)value).ToString(null, CultureInfo.InvariantCulture));
 			}
 
 			return new CellValue(value.ToString());
