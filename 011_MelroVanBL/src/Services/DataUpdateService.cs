@@ -86,10 +86,10 @@ namespace MelroVan.BL.Services
             foreach (var tableName in tableNames)
             {
                 // find all columns for current table and clean up the names
-                var columns = editTypes.Where(x => x.Key.StartsWith(tableName) && x.Key.Split(nameValueSplitter).Count() >= 2).ToDictionary(k => k.Key.Split(nameValueSplitter)[1], v => v.Value);
+                var columns = editTypes.Where(x => x.Key.StartsWith(tableName + ":") && x.Key.Split(nameValueSplitter).Count() >= 2).ToDictionary(k => k.Key.Split(nameValueSplitter)[1], v => v.Value);
 
                 // find all column keys for the current table
-                var columnKeys = keys.Where(key => key.StartsWith(tableName)).ToDictionary(k => k.Split(nameValueSplitter)[1], v => string.IsNullOrEmpty(formData[v].ToString()) ? formData["value"] : formData[v]);
+                var columnKeys = keys.Where(key => key.StartsWith(tableName + ":")).ToDictionary(k => k.Split(nameValueSplitter)[1], v => { var f = formData.ContainsKey(v) ? formData[v] : formData[v + "[]"]; return string.IsNullOrEmpty(f.ToString()) ? formData["value"] : f; });
                 foreach (var col in columns.Keys)
                 {
                     // DropDown values arrive protected and must be unprotected before they are
@@ -125,12 +125,12 @@ namespace MelroVan.BL.Services
             {
                 // find all values for current table
                 var fieldValuesForTable = fieldValues
-                    .Where(x => x.Key.StartsWith(tableName) && x.Key.Split(nameValueSplitter).Count() >= 2)
+                    .Where(x => x.Key.StartsWith(tableName + ":") && x.Key.Split(nameValueSplitter).Count() >= 2)
                     .ToDictionary(k => k.Key.Split(nameValueSplitter)[1], v => v.Value);
 
                 // find all types for current table
                 var fieldTypesForTable = fieldTypes
-                    .Where(x => x.Key.StartsWith(tableName) && x.Key.Split(nameValueSplitter).Count() >= 2)
+                    .Where(x => x.Key.StartsWith(tableName + ":") && x.Key.Split(nameValueSplitter).Count() >= 2)
                     .ToDictionary(k => k.Key.Split(nameValueSplitter)[1], v => v.Value);
 
                 if (isNewRow)
