@@ -91,7 +91,7 @@ namespace MelroVan.BL.Services
                     // Names match case-sensitively, and SingleOrDefault throws if two parameters
                     // share a name. Multi-valued parameters yield the whole Values collection;
                     // others yield Value[0].
-                    var parameter = parameters.SingleOrDefault(p => p.Name == objectProperty[1]);
+                    var parameter = parameters?.SingleOrDefault(p => p.Name == objectProperty[1]);
                     sourceObject = parameter == null ? null : (parameter.IsMultiValued ? (object)parameter.Values : parameter.Value[0]);
                 }
                 else
