@@ -46,7 +46,8 @@ namespace MelroVan.Controllers
         [HttpGet("current")]
         public async Task<UserViewModel> GetCurrentUser()
         {
-            return Request.HttpContext.User.Identity.IsAuthenticated ? await GetUser((await _userManager.FindByNameAsync(Request.HttpContext.User.Identity.Name)).Id) : null;
+            var user = Request.HttpContext.User.Identity.IsAuthenticated ? await _userManager.FindByNameAsync(Request.HttpContext.User.Identity.Name) : null;
+            return user != null ? await GetUser(user.Id) : null;
         }
 
         [HttpGet("{id}")]

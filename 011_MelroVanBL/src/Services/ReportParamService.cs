@@ -135,10 +135,9 @@ namespace MelroVan.BL.Services
             }
 
             var currentUser = context.User.Identity.Name;
-            var user = await _userManager.FindByNameAsync(currentUser);
-            // When no user matches the name, user is null here and is passed to GetRolesAsync as
-            // is.
-            var roles = (await _userManager.GetRolesAsync(user)).ToArray();
+            var user = currentUser != null ? await _userManager.FindByNameAsync(currentUser) : null;
+            // When no user matches the name, user is null here and no roles are looked up.
+            var roles = user != null ? (await _userManager.GetRolesAsync(user)).ToArray() : new string[0];
 
             // The tenant comes from the accessor's request host rather than from context; a host
             // with no tenant gives 0.
