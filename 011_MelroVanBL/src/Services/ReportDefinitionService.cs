@@ -101,7 +101,7 @@ namespace MelroVan.BL.Services
 
         private static void UpdateConnectionStringId(ReportParam param, IDictionary<long, long> connectionMapping)
         {
-            if (param.PossibleValues == null)
+            if (string.IsNullOrWhiteSpace(param.PossibleValues))
             {
                 return;
             }

@@ -98,7 +98,7 @@ namespace MelroVan.BL.Services
 
             foreach (var reportParam in reportParams)
             {
-                if (reportParam.PossibleValues != null)
+                if (!string.IsNullOrWhiteSpace(reportParam.PossibleValues))
                 {
                     try
                     {
