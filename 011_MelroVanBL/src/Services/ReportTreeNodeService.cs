@@ -206,6 +206,13 @@ namespace MelroVan.BL.Services
                 return false;
             }
 
+            // The new parent must not be the node itself or lie beneath it
+            for (var ancestor = parent; ancestor != null;
+                 ancestor = ancestor.ParentNodeId.HasValue ? _uow.Repository.GetById<ReportTreeNode>(ancestor.ParentNodeId.Value) : null)
+            {
+                if (ancestor.Id == node.Id) return false;
+            }
+
             // Get existing resource groups which need to be removed from the report acl
             var currentResourceGroups = GetResourceGroupsForNode(node.Id).ToList();
 
