@@ -307,7 +307,7 @@ namespace MelroVan.BL.Services
                     else
                     {
                         var preparedReport = await PrepareReportFile(schedule, report, Enumerable.Empty<ReportParameterForGeneration>(), "admin");
-                        if (!schedule.SendIfEmpty && preparedReport.RowCount == 0)
+                        if (!schedule.SendIfEmpty && preparedReport.Error == null && preparedReport.RowCount == 0)
                         {
                             exitCode = 0;
                         }
