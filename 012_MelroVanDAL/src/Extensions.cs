@@ -44,11 +44,20 @@ namespace MelroVan.DAL
             // If we do not then query the database using a key filter.
 
             var entityParameter = Expression.Parameter(typeof(TEntity), "x");
-            // The database fallback filters on a property named "Id" using only the first key
-            // value.
+            // The database fallback filters on every primary key property, matched against
+            // keyValues in key order.
+            Expression predicate = null;
+            for (var k = 0; k < key.Properties.Count; k++)
+            {
+                var keyProperty = key.Properties[k];
+                var equals = Expression.Equal(
+                    Expression.Call(typeof(EF), nameof(EF.Property), new[] { keyProperty.ClrType }, entityParameter, Expression.Constant(keyProperty.Name)),
+                    Expression.Constant(keyValues[k], keyProperty.ClrType));
+                predicate = predicate == null ? equals : Expression.AndAlso(predicate, equals);
+            }
             var expression =
                 Expression.Lambda<System.Func<TEntity, bool>>(
-                    Expression.Equal(Expression.Property(entityParameter, "Id"), Expression.Constant(keyValues[0])),
+                    predicate,
                     entityParameter);
             return set.Where<TEntity>(expression).FirstOrDefault();
         }
