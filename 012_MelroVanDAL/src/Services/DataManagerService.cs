@@ -76,7 +76,7 @@ namespace MelroVan.DAL.Services
                                         if (vals["IsEncrypted"]?.ToString() == "1")
                                         {
                                             ConnectionString oConnectionString = new ConnectionString() { Value = vals[x], IsEncrypted = true };
-                                            return "'" + protectorService.UnprotectConnectionStringValue(oConnectionString) + "'";
+                                            return "'" + protectorService.UnprotectConnectionStringValue(oConnectionString)?.Replace("'", "''") + "'";
                                         }
                                     }
                                     if (vals[x] == "0001-01-01 00:00:00")
