@@ -39,11 +39,11 @@ namespace MelroVan.DAL
 
 					if (!hasDollars)
 					{
-						sqlScript = Regex.Replace(sqlScript, @"\$(" + name + @")", "NULL");
+						sqlScript = Regex.Replace(sqlScript, @"\$(" + name + @")\b", "NULL");
 					}
 					else
 					{
-						sqlScript = Regex.Replace(sqlScript, @"\$\$(" + name + @")", "");
+						sqlScript = Regex.Replace(sqlScript, @"\$\$(" + name + @")\b", "");
 					}
 
 					continue;
@@ -55,12 +55,12 @@ namespace MelroVan.DAL
 				{
 					var vals = parameters[name].Select(p => "@" + p.ParameterName);
 					replacement = string.Join(", ", vals);
-					sqlScript = Regex.Replace(sqlScript, @"\$(" + name + @")", replacement);
+					sqlScript = Regex.Replace(sqlScript, @"\$(" + name + @")\b", replacement);
 				}
 				else
 				{
 					replacement = parameters[name].First().Value.ToString();
-					sqlScript = Regex.Replace(sqlScript, @"\$\$(" + name + @")", replacement);
+					sqlScript = Regex.Replace(sqlScript, @"\$\$(" + name + @")\b", replacement);
 				}
 			}
 
