@@ -24,15 +24,15 @@ namespace MelroVan.DAL
 
 		public void Rollback()
 		{
-			foreach (var entry in _dbContext.ChangeTracker.Entries().Where(x => x.State != EntityState.Unchanged))
+			foreach (var entry in _dbContext.ChangeTracker.Entries().Where(x => x.State != EntityState.Unchanged).ToList())
 			{
 				switch (entry.State)
 				{
 					case EntityState.Modified:
-						foreach (var propertyInfo in entry.Entity.GetType().GetProperties())
+						foreach (var property in entry.Properties)
 						{
-							var currentValue = entry.Property(propertyInfo.Name).OriginalValue;
-							entry.Property(propertyInfo.Name).CurrentValue = currentValue;
+							var currentValue = property.OriginalValue;
+							property.CurrentValue = currentValue;
 						}
 
 
