@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Korzh.EasyQuery;
 using Korzh.EasyQuery.Services;
@@ -97,6 +98,28 @@ public class CoreTests
             Assert.Same(q.Columns[0], q.SortedColumns.Single());
             Assert.Equal("5", q.Columns[1].Params.FindById("p1").Value);
         }
+    }
+
+    [Fact]
+    public void UnindentedXmlKeepsSubqueryAndQueryConstant()
+    {
+        var model = MakeModel();
+        var query = MakeQuery(model);
+        query.Root.Conditions.Insert(0, query.CreateSimpleCondition("Customer.Name", "Equal", new QueryExpr(model) { Query = MakeQuery(model) }));
+        query.Root.Conditions.Insert(1, query.CreateSimpleCondition("Customer.Name", "Equal", new ConstExpr(model, DataType.String, DataKind.Query, "q1")));
+        var xml = Regex.Replace(query.SaveToXmlString(), @">\s+<", "><");
+        var loaded = new Query(model);
+        loaded.LoadFromXmlString(xml);
+        Assert.Equal(xml, Regex.Replace(loaded.SaveToXmlString(), @">\s+<", "><"));
+    }
+
+    [Fact]
+    public void LookupListSkipsNullValues()
+    {
+        var rows = new[] { new { Name = "Bob" }, new { Name = (string)null }, new { Name = "Ann" } }.AsQueryable();
+        var editor = new CustomListValueEditor("e1", "LOOKUP:Customer.Name", "MENU") { Model = MakeModel() };
+        Assert.True(new LookupValueListResolver(_ => rows).TryGetValues(editor, out var list));
+        Assert.Equal(new[] { "Ann", "Bob" }, list.Select(i => i.text));
     }
 
     [Fact]
