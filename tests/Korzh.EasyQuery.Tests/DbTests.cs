@@ -250,6 +250,29 @@ public class DbTests
     }
 
     [Fact]
+    public void LazyCrossJoinAndCutAliases()
+    {
+        using (var connection = new SqliteConnection("Data Source=:memory:"))
+        {
+            // no link between the tables: a cross join, its ON clause left out under lazy joins
+            var model = LoadModel(connection, "");
+            model.Links.Clear();
+            var query = MakeQuery(model);
+            query.NoPathResolution = NoPathResolution.AddCrossJoins;
+            query.Options.LazyJoins = true;
+            Assert.Equal(new[] { "Ann=132.5", "Bob=132.5" }, Run(connection, query));
+
+            // two captions alike in their first 28 characters get two Oracle aliases
+            foreach (var column in query.Columns)
+                column.Caption = "CustomerNameWrittenInTheLongForm";
+            var builder = new SqlQueryBuilder(query);
+            builder.Formats.SetDefaultFormats(FormatType.Oracle);
+            Assert.True(builder.Build());
+            Assert.Equal(new[] { "CustomerNameWrittenInTheLong", "CustomerNameWrittenInTheLon2" }, query.Columns.Select(c => c.Alias));
+        }
+    }
+
+    [Fact]
     public void RefusedSqlServerAndOracleConnections()
     {
         var sqlServer = new SqlServerGate { ConnectionString = "Data Source=127.0.0.1,1;Initial Catalog=test;User ID=sa;Password=x;Connect Timeout=5" };
