@@ -273,6 +273,28 @@ public class DbTests
     }
 
     [Fact]
+    public void FormatsSwitchCompareAndRoundTrip()
+    {
+        var switched = new SqlFormats(FormatType.Oracle);
+        switched.SetDefaultFormats(FormatType.MySql);
+        Assert.Equal("@", switched.ParameterPrefix);
+        Assert.Equal(0, switched.MaxIdentLen);
+        Assert.NotEqual(new SqlFormats(FormatType.MySql), new SqlFormats(FormatType.MySql) { UseAsInFrom = false });
+
+        var oracle = new SqlFormats(FormatType.Oracle);
+        var xml = new StringWriter();
+        using (var writer = System.Xml.XmlWriter.Create(xml))
+            oracle.SaveToXmlWriter(writer, "Formats");
+        var loaded = new SqlFormats();
+        using (var reader = System.Xml.XmlReader.Create(new StringReader(xml.ToString())))
+        {
+            reader.MoveToContent();
+            loaded.LoadFromXmlReader(reader);
+        }
+        Assert.Equal(oracle, loaded);
+    }
+
+    [Fact]
     public void RefusedSqlServerAndOracleConnections()
     {
         var sqlServer = new SqlServerGate { ConnectionString = "Data Source=127.0.0.1,1;Initial Catalog=test;User ID=sa;Password=x;Connect Timeout=5" };
