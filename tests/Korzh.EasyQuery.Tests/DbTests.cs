@@ -295,6 +295,23 @@ public class DbTests
     }
 
     [Fact]
+    public void OffsetDateColumnAndModelFileWithoutDbParams()
+    {
+        var model = new DbModel();
+        using (var connection = new SqliteConnection("Data Source=:memory:"))
+        {
+            connection.Open();
+            Exec(connection, "CREATE TABLE visits (id INTEGER NOT NULL PRIMARY KEY, since DATETIMEOFFSET NOT NULL)");
+            model.LoadFromConnection(connection, new DbConnectionModelLoaderOptions());
+        }
+        Assert.Equal(DataType.DateTime, model.EntityRoot.FindAttribute(attr => attr.Expr == "since").DataType);
+        Assert.Equal(DataType.DateTime, SqlUtils.SqlServerTypeToDataType("datetimeoffset"));
+
+        model.DbParams.ConnectionString = "Data Source=visits.db";
+        Assert.DoesNotContain("visits.db", model.SaveToXmlString(ModelReadWriteOptions.All & ~ModelReadWriteOptions.DbParams));
+    }
+
+    [Fact]
     public void RefusedSqlServerAndOracleConnections()
     {
         var sqlServer = new SqlServerGate { ConnectionString = "Data Source=127.0.0.1,1;Initial Catalog=test;User ID=sa;Password=x;Connect Timeout=5" };
