@@ -37,6 +37,13 @@ namespace MelroVan.Tests
                 Assert.Equal("SqlReportGenerator", report.Generator.Name);
                 Assert.Equal("By region", Assert.Single(report.SubReports).Title);
                 Assert.Null(repository.GetById<Report>(reportId + 100));
+
+                // Rollback restores a changed report and forgets an added one.
+                report.Title = "Changed";
+                repository.Add(new Report { Title = "Draft", Creator = "admin", Generator = report.Generator });
+                new UnitOfWork(context, repository).Rollback();
+                Assert.Equal("Sales", report.Title);
+                Assert.Single(context.ChangeTracker.Entries<Report>());
             }
         }
 
