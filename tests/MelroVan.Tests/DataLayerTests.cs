@@ -62,6 +62,13 @@ namespace MelroVan.Tests
 
             Assert.Equal(new[] { "Region", "Amount" }, columns.Keys);
             Assert.Equal(new object[] { new object[] { "North", 10L }, new object[] { "North", 30L } }, rows);
+
+            // $Amount, left out, becomes NULL without touching $AmountMax.
+            var amountMax = executor.CreateParameter();
+            amountMax.ParameterName = "AmountMax";
+            amountMax.Value = 25;
+            executor.PrepareScript(connectionString, "select Amount from Sales where Amount >= coalesce($Amount, 0) and Amount <= $AmountMax order by Amount", new[] { amountMax }.ToLookup(p => p.ParameterName), "test");
+            Assert.Equal(new object[] { new object[] { 10L }, new object[] { 20L } }, executor.GetData().ToList());
         }
     }
 
