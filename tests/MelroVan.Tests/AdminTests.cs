@@ -238,9 +238,11 @@ namespace MelroVan.Tests
         public async Task DumpHoldsTheTablesAndRows()
         {
             var admin = await server.SignInAsync();
+            await SendAsync(admin, HttpMethod.Post, "/api/DataSources", new { Name = "Dump source", Provider = "Sqlite", IsAdvancedMode = true, Value = "Data Source=/tmp/o'brien.db" });
 
             var dump = await admin.GetStringAsync("/utils/dump");
 
+            Assert.Contains("'Data Source=/tmp/o''brien.db'", dump);
             Assert.Contains("DELETE FROM [AspNetUsers];", dump);
             Assert.Matches(@"INSERT INTO \[AspNetUsers\] \(.*\) VALUES \(.*'admin'", dump);
             Assert.Contains("INSERT INTO [ReportGenerator] ([Id], [Name], [Description]) VALUES ('1', 'SqlReportGenerator', null);", dump);
