@@ -74,11 +74,11 @@ public class DbTests
         return model.EntityRoot.FindAttribute(attr => attr.Caption == caption);
     }
 
-    static List<string> Run(DbConnection connection, DbQuery query)
+    static List<string> Run(DbConnection connection, DbQuery query, string extraColumns = "")
     {
         var builder = new SqlQueryBuilder(query);
         builder.Formats.SetDefaultFormats(DbGateFormat(connection));
-        Assert.True(builder.BuildSQL());
+        Assert.True(builder.BuildSQLEx(extraColumns, ""));
         var rows = new List<string>();
         using (var command = connection.CreateCommand())
         {
@@ -123,6 +123,11 @@ public class DbTests
         Assert.Equal(json, fromJson.SaveToJsonStringAsync().Result);
 
         Assert.Equal(new[] { "Ann=25.5", "Bob=7.0" }, Run(connection, MakeQuery(fromXml)));
+
+        // every column hidden: the extra columns alone make the select list
+        var extra = MakeQuery(fromXml);
+        foreach (var column in extra.Columns) column.IsHidden = true;
+        Assert.Equal(new[] { "3=32.5" }, Run(connection, extra, "COUNT(*), SUM(orders.amount)"));
     }
 
     [Fact]
