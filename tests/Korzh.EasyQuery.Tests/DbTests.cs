@@ -252,6 +252,10 @@ public class DbTests
             Assert.True(builder.Build());
             Assert.Equal(pair.Value, System.Text.RegularExpressions.Regex.Replace(builder.Result.SQL, @"\s+", " ").Trim());
         }
+
+        // a sub-query rendered without extras
+        var subQuery = new QueryExpr(model) { Query = MakeQuery(model) };
+        Assert.StartsWith("SELECT customersSQ1.name, SUM(ordersSQ1.amount)", subQuery.GetSqlExpr(new SqlFormats()));
     }
 
     [Fact]
