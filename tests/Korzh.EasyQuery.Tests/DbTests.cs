@@ -256,6 +256,11 @@ public class DbTests
         // a sub-query rendered without extras
         var subQuery = new QueryExpr(model) { Query = MakeQuery(model) };
         Assert.StartsWith("SELECT customersSQ1.name, SUM(ordersSQ1.amount)", subQuery.GetSqlExpr(new SqlFormats()));
+
+        // a switched link stays in both tables' links
+        var link = model.Links[0];
+        link.SwitchTables();
+        Assert.All(new[] { link.Table1, link.Table2 }, table => Assert.Contains(link, table.Links));
     }
 
     [Fact]
