@@ -196,7 +196,17 @@ public class DbTests
     {
         var cs = Env("TEST_MARIADB", "Server=127.0.0.1;Port=53306;Uid=test;Pwd=test;Database=test");
         using (var connection = FreshDatabase(cs, c => new MySqlConnection(c)))
+        {
             CheckModelAndQuery(connection, "");
+
+            // three links to customers, the last two on the same column: one alias per column
+            Exec(connection, "CREATE TABLE notes (id INTEGER NOT NULL PRIMARY KEY, author_id INTEGER NOT NULL, reader_id INTEGER NOT NULL, " +
+                "FOREIGN KEY (author_id) REFERENCES customers (id), FOREIGN KEY (reader_id) REFERENCES customers (id), " +
+                "FOREIGN KEY (reader_id) REFERENCES customers (id))");
+            var model = new DbModel();
+            model.LoadFromConnection(connection, new DbConnectionModelLoaderOptions());
+            Assert.Equal(4, model.Tables.Count);
+        }
     }
 
     [Fact]
