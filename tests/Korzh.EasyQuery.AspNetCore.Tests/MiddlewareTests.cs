@@ -90,6 +90,7 @@ public class MiddlewareTests : IClassFixture<MiddlewareTests.Host>
         await Send(HttpMethod.Put, "/queries/" + id, "{\"query\":" + Query(id, "UK orders") + "}");
         var list = (await Send(HttpMethod.Get, "/queries"))["queries"];
         Assert.Equal("UK orders", (string)list.Single(q => (string)q["id"] == id)["name"]);
+        Assert.Equal(list.Count(), (await Send(HttpMethod.Get, "/queries/"))["queries"].Count());
         Assert.Equal(2, (await Send(HttpMethod.Get, "/queries/" + id))["query"]["cols"].Count());
 
         // A sync keeps the query in the session and returns its SQL; the store keeps the saved one.
