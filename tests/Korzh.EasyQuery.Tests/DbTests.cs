@@ -206,7 +206,21 @@ public class DbTests
             var model = new DbModel();
             model.LoadFromConnection(connection, new DbConnectionModelLoaderOptions());
             Assert.Equal(4, model.Tables.Count);
+
+            // a value list read twice over the same connection
+            var resolver = new SqlValueListResolver(() => connection, null);
+            var countries = new SqlListValueEditor("countries", "SELECT DISTINCT country FROM customers ORDER BY 1");
+            for (var i = 0; i < 2; i++)
+            {
+                Assert.True(resolver.TryGetValues(countries, out var values));
+                Assert.Equal(new[] { "UK", "US" }, values.Select(item => item.id).ToArray());
+            }
         }
+
+        // a gate connected to another database gives the links of the database asked for
+        var gate = new MySqlGate { ConnectionString = cs };
+        Assert.Contains(gate.GetLinks(DbName, ""), link => link.Table1Name == "orders");
+        gate.Connection.Dispose();
     }
 
     [Fact]
