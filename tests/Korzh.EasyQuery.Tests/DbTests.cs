@@ -215,6 +215,20 @@ public class DbTests
                 Assert.True(resolver.TryGetValues(countries, out var values));
                 Assert.Equal(new[] { "UK", "US" }, values.Select(item => item.id).ToArray());
             }
+
+            // a row with a NULL time of day
+            using (var command = connection.CreateCommand())
+            {
+                command.CommandText = "SELECT CAST(NULL AS TIME)";
+                using (var reader = command.ExecuteReader())
+                {
+                    var result = new GdtDbResultSet(null);
+                    result.AddColumn("t", "t", reader.GetFieldType(0));
+                    reader.Read();
+                    result.AddRow(reader);
+                    Assert.Equal(DBNull.Value, Assert.Single(result.Rows).C[0].V);
+                }
+            }
         }
 
         // a gate connected to another database gives the links of the database asked for
