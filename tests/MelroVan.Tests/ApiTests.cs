@@ -82,6 +82,29 @@ namespace MelroVan.Tests
         }
 
         [Fact]
+        public async Task RowWithoutKeyOrWithANullFieldIsCreated()
+        {
+            var admin = await server.SignInAsync();
+            var resource = await CreateSalesApiAsync(admin);
+            var api = await ClientWithUserTokenAsync(admin, "admin");
+
+            Assert.Equal(HttpStatusCode.OK, (await api.PostAsync("/api/" + resource, Json(new { Region = "East", Amount = (string)null }))).StatusCode);
+            Assert.Equal("East", (string)JArray.Parse(await api.GetStringAsync($"/api/{resource}/4"))[0]["Region"]);
+        }
+
+        [Fact]
+        public async Task UsersTokenGetsNoTokenOfAnotherUser()
+        {
+            var admin = await server.SignInAsync();
+            var userName = "client" + Guid.NewGuid().ToString("N");
+            await admin.PostAsync("/api/Users", Json(new { UserName = userName, Email = userName + "@example.org", Password = "Client#2026" }));
+            var api = await ClientWithUserTokenAsync(admin, userName);
+
+            Assert.Equal(HttpStatusCode.Forbidden, (await api.PostAsync("/auth/accesstoken/admin", Json(new { }))).StatusCode);
+            Assert.Equal(HttpStatusCode.OK, (await api.PostAsync("/auth/accesstoken/" + userName, Json(new { }))).StatusCode);
+        }
+
+        [Fact]
         public async Task DocsPageNamesTheFields()
         {
             var admin = await server.SignInAsync();
