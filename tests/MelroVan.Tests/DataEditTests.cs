@@ -71,6 +71,24 @@ namespace MelroVan.Tests
         }
 
         [Fact]
+        public async Task PopupEditOfASavedReportUpdatesTheRowOfTheReport()
+        {
+            var admin = await server.SignInAsync();
+            var report = await CreateEditableReportAsync(admin, inlineEdit: false);
+            var saved = await PostAsync(admin, "/ReportGenerator/SaveReport", report, ("GeneratorId", "1"), ("ReportTitle", "My sales"));
+            var savedReport = new EditableReport { Id = (long)saved["userReportId"], SubReportId = report.SubReportId };
+
+            var result = await PostAsync(admin, "/DataUpdate/UpsertRowValues", savedReport, ("pkValue", "Sales:Id:2"), ("fieldData[Sales:Region]", "East"), ("fieldData[Sales:Amount]", "25"));
+
+            Assert.True((bool)result["success"], (string)result["message"]);
+            Assert.Equal(new[] { "North 30", "East 25", "North 10" }, ReadSales(report.ConnectionString));
+            using (var scope = server.Services.CreateScope())
+            {
+                Assert.Single(scope.ServiceProvider.GetRequiredService<IUnitOfWork>().Repository.GetReport(report.Id).SubReports);
+            }
+        }
+
+        [Fact]
         public async Task RowIsAddedFromTheInsertRowAndDeletedByItsButton()
         {
             var admin = await server.SignInAsync();
