@@ -138,6 +138,39 @@ namespace MelroVan.Tests
         }
 
         [Fact]
+        public async Task SavedReportOfAnotherUserIsNeitherRenamedNorDeleted()
+        {
+            var admin = await server.SignInAsync();
+            var reportId = await ReportSetup.CreateSalesReportAsync(admin);
+            var saved = JObject.Parse(await (await admin.PostAsync("/ReportGenerator/SaveReport", Form(reportId, "", "", ("ReportTitle", "Admin sales")))).Content.ReadAsStringAsync());
+            var savedId = ("savedReportId", ((long)saved["userReportId"]).ToString());
+            var other = await server.SignInNewUserAsync(admin, "other" + reportId);
+
+            var renamed = JObject.Parse(await (await other.PostAsync("/ReportGenerator/SetReportTitle", Form(savedId, ("title", "Other sales")))).Content.ReadAsStringAsync());
+            var resaved = JObject.Parse(await (await other.PostAsync("/ReportGenerator/SaveReport", Form((long)saved["userReportId"], "", "", ("ReportTitle", "Other sales")))).Content.ReadAsStringAsync());
+            var deleted = JObject.Parse(await (await other.PostAsync("/ReportGenerator/DeleteSavedReport", Form(savedId))).Content.ReadAsStringAsync());
+
+            Assert.Equal("fail", (string)renamed["status"]);
+            Assert.Equal("fail", (string)resaved["status"]);
+            Assert.False((bool)deleted["success"]);
+            Assert.Equal("Admin sales", await SavedTitleAsync(admin, reportId, (long)saved["userReportId"]));
+        }
+
+        [Fact]
+        public async Task ExportFileNameTakesTheCurrentUser()
+        {
+            var admin = await server.SignInAsync();
+            var reportId = await ReportSetup.CreateSalesReportAsync(admin);
+            var north = await ReportSetup.RegionOptionAsync(admin, reportId, "North");
+            var saved = JObject.Parse(await (await admin.PostAsync("/ReportGenerator/SaveReport", Form(reportId, north, "", ("ReportTitle", "My sales")))).Content.ReadAsStringAsync());
+            await admin.PostAsync("/ReportGenerator/SetReportFileName", Form(("savedReportId", (string)saved["userReportId"]), ("fileName", "Sales of ${Param.CURRENT_USER}")));
+
+            var export = await admin.PostAsync("/ReportGenerator/ExportToCsv", Form((long)saved["userReportId"], north));
+
+            Assert.Equal("Sales of admin.csv", export.Content.Headers.ContentDisposition.FileName);
+        }
+
+        [Fact]
         public async Task HiddenColumnStaysHiddenForTheUserUntilTheReportIsReset()
         {
             var admin = await server.SignInAsync();
