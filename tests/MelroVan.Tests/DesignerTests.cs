@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Net;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
@@ -63,6 +64,20 @@ namespace MelroVan.Tests
             var versions = VersionIds(reportId);
             var first = await Get(admin, "/ReportDesigner/DownloadReportVersion?reportDefinitionAuditId=" + versions[0]);
             Assert.Single(JObject.Parse(first)["Report"]["SubReports"]);
+        }
+
+        [Fact]
+        public async Task UserWithoutDesignPermissionGetsNoConfigurationAndSavesNothing()
+        {
+            var admin = await server.SignInAsync();
+            var reportId = await ReportSetup.CreateSalesReportAsync(admin);
+            var config = JObject.Parse(await Get(admin, "/ReportDesigner/GetReportConfiguration?reportId=" + reportId));
+            var user = await server.SignInNewUserAsync(admin, "designer" + reportId);
+            config["ReportTitle"] = "Renamed";
+
+            Assert.Equal(HttpStatusCode.Forbidden, (await user.GetAsync("/ReportDesigner/GetReportConfiguration?reportId=" + reportId)).StatusCode);
+            Assert.Equal(HttpStatusCode.Forbidden, (await user.PostAsync("/ReportDesigner/SaveReport", new StringContent(config.ToString(), Encoding.UTF8, "application/json"))).StatusCode);
+            Assert.Equal("Sales by region", (string)JObject.Parse(await Get(admin, "/ReportDesigner/GetReportConfiguration?reportId=" + reportId))["ReportTitle"]);
         }
 
         [Fact]
