@@ -169,6 +169,14 @@ namespace MelroVan.Tests
         }
 
         [Fact]
+        public async Task LdapSyncIsRefusedToAVisitorNotSignedIn()
+        {
+            var response = await server.CreateBrowser().GetAsync("/Utils/SyncLDAP");
+
+            Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
+        }
+
+        [Fact]
         public async Task SyncedLdapUserSignsInWithTheDirectoryPassword()
         {
             var admin = await server.SignInAsync();
