@@ -111,6 +111,16 @@ namespace MelroVan.Tests
             Assert.DoesNotContain(">10<", html);
         }
 
+        [Fact]
+        public async Task UnknownDataSourceGivesTheMessage()
+        {
+            var admin = await server.SignInAsync();
+
+            var dataSource = JObject.Parse(await admin.GetStringAsync("/api/DataSources/999999"));
+
+            Assert.StartsWith("Failed to decrypt the data source connection string.", (string)dataSource["errorMessage"]);
+        }
+
         private static async Task<JObject> Send(HttpClient client, HttpMethod method, string url, object body)
         {
             var request = new HttpRequestMessage(method, url) { Content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json") };
