@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -65,6 +66,28 @@ namespace MelroVan.Tests
             Assert.Contains("To: " + address, mail);
             Assert.Matches("South(,|</td><td[^>]*>)20", mail.Substring(mail.IndexOf(part)));
             Assert.DoesNotContain("North", mail);
+        }
+
+        [Fact]
+        public async Task JobRunOfAReportWithoutItsMandatoryValueMailsTheError()
+        {
+            var admin = await server.SignInAsync();
+            var address = await Mail.UseSinkAsync(admin);
+            var reportId = await ReportSetup.CreateSalesReportAsync(admin);
+            var scheduleId = await SaveScheduleAsync(admin, reportId, new { Kind = "Email", Format = "CSV", TriggerType = "Weekly", Time = "06:00", Days = new[] { "Monday" }, Subscribers = new[] { "admin" }, IsEnabled = true });
+
+            server.Services.GetRequiredService<IRecurringJobManagerV2>().TriggerJob(RecurringJob(scheduleId).Id);
+
+            Assert.Contains("not all mandatory parameters were supplied", await Mail.WaitForAsync("To: " + address));
+        }
+
+        [Fact]
+        public async Task JobDashboardIsForAnAdministratorOnly()
+        {
+            var admin = await server.SignInAsync();
+
+            Assert.Equal(HttpStatusCode.OK, (await admin.GetAsync("/hangfire")).StatusCode);
+            Assert.Equal(HttpStatusCode.Unauthorized, (await server.CreateBrowser().GetAsync("/hangfire")).StatusCode);
         }
 
         [Fact]
