@@ -116,6 +116,18 @@ namespace MelroVan.Tests
             Assert.DoesNotContain("\"ReportId\":" + reportId + ",", tree);
         }
 
+        [Fact]
+        public async Task FolderIsNotMovedIntoItsOwnSubfolder()
+        {
+            var admin = await server.SignInAsync();
+            var root = JObject.Parse(await Get(admin, "/ReportTree/GetReportTree?permission=Run&includeSavedReports=false"));
+            var folderId = -(long)(await PostForm(admin, "/ReportTree/CreateNode", ("parentNodeId", root["Id"]), ("title", "Outer")))["id"];
+            var subfolderId = -(long)(await PostForm(admin, "/ReportTree/CreateNode", ("parentNodeId", folderId), ("title", "Inner")))["id"];
+
+            Assert.False((bool)(await PostForm(admin, "/ReportTree/MoveNode", ("nodeId", -folderId), ("parentId", -subfolderId)))["success"]);
+            Assert.False((bool)(await PostForm(admin, "/ReportTree/MoveNode", ("nodeId", -folderId), ("parentId", -folderId)))["success"]);
+        }
+
         private long[] VersionIds(long reportId)
         {
             using (var scope = server.Services.CreateScope())
