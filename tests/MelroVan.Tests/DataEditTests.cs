@@ -109,6 +109,18 @@ namespace MelroVan.Tests
         }
 
         [Fact]
+        public async Task RowIsAddedWithTheValueOfAMultiValueField()
+        {
+            var admin = await server.SignInAsync();
+            var report = await CreateEditableReportAsync(admin, inlineEdit: true);
+
+            var inserted = await PostAsync(admin, "/DataUpdate/CreateRow", report, ("Sales:Region[]", "West"), ("Sales:Amount", "40"));
+
+            Assert.Equal("1 row inserted", (string)inserted["message"]);
+            Assert.Equal("West 40", ReadSales(report.ConnectionString).Last());
+        }
+
+        [Fact]
         public async Task UserWithoutDataEditIsRefused()
         {
             var admin = await server.SignInAsync();
