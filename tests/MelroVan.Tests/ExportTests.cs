@@ -52,6 +52,25 @@ namespace MelroVan.Tests
         }
 
         [Fact]
+        public async Task ExcelExportHidesTheHiddenColumnAfterAColumnTheUserHid()
+        {
+            var admin = await server.SignInAsync();
+            var reportId = await ReportSetup.CreateSalesReportAsync(admin);
+            var config = JObject.Parse(await admin.GetStringAsync("/ReportDesigner/GetReportConfiguration?reportId=" + reportId));
+            config["SubReports"][0]["OutputColumns"] = new JArray(JObject.FromObject(new { Name = "Amount", IsHidden = true }));
+            await ReportSetup.Send(admin, "/ReportDesigner/SaveReport", config);
+            await admin.PostAsync("/ReportGenerator/HideColumn", Form(("reportId", reportId.ToString()), ("subReportId", SubReportId(reportId).ToString()), ("columnName", "Region")));
+
+            var response = await PostFormAsync(admin, "/ReportGenerator/ExportToExcel", reportId, "North", "");
+
+            using (var document = SpreadsheetDocument.Open(new MemoryStream(await response.Content.ReadAsByteArrayAsync()), false))
+            {
+                var column = document.WorkbookPart.WorksheetParts.Single().Worksheet.Descendants<Column>().Single();
+                Assert.Equal((1u, 1u, true), (column.Min.Value, column.Max.Value, column.Hidden.Value));
+            }
+        }
+
+        [Fact]
         public async Task CsvExportOfOneSubReportIsAFileAndOfTwoAZip()
         {
             var admin = await server.SignInAsync();
