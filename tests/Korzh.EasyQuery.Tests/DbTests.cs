@@ -74,11 +74,11 @@ public class DbTests
         return model.EntityRoot.FindAttribute(attr => attr.Caption == caption);
     }
 
-    static List<string> Run(DbConnection connection, DbQuery query)
+    static List<string> Run(DbConnection connection, DbQuery query, string extraColumns = "")
     {
         var builder = new SqlQueryBuilder(query);
         builder.Formats.SetDefaultFormats(DbGateFormat(connection));
-        Assert.True(builder.BuildSQL());
+        Assert.True(builder.BuildSQLEx(extraColumns, ""));
         var rows = new List<string>();
         using (var command = connection.CreateCommand())
         {
@@ -123,6 +123,11 @@ public class DbTests
         Assert.Equal(json, fromJson.SaveToJsonStringAsync().Result);
 
         Assert.Equal(new[] { "Ann=25.5", "Bob=7.0" }, Run(connection, MakeQuery(fromXml)));
+
+        // every column hidden: the extra columns alone make the select list
+        var extra = MakeQuery(fromXml);
+        foreach (var column in extra.Columns) column.IsHidden = true;
+        Assert.Equal(new[] { "3=32.5" }, Run(connection, extra, "COUNT(*), SUM(orders.amount)"));
     }
 
     [Fact]
@@ -191,7 +196,45 @@ public class DbTests
     {
         var cs = Env("TEST_MARIADB", "Server=127.0.0.1;Port=53306;Uid=test;Pwd=test;Database=test");
         using (var connection = FreshDatabase(cs, c => new MySqlConnection(c)))
+        {
             CheckModelAndQuery(connection, "");
+
+            // three links to customers, the last two on the same column: one alias per column
+            Exec(connection, "CREATE TABLE notes (id INTEGER NOT NULL PRIMARY KEY, author_id INTEGER NOT NULL, reader_id INTEGER NOT NULL, " +
+                "FOREIGN KEY (author_id) REFERENCES customers (id), FOREIGN KEY (reader_id) REFERENCES customers (id), " +
+                "FOREIGN KEY (reader_id) REFERENCES customers (id))");
+            var model = new DbModel();
+            model.LoadFromConnection(connection, new DbConnectionModelLoaderOptions());
+            Assert.Equal(4, model.Tables.Count);
+
+            // a value list read twice over the same connection
+            var resolver = new SqlValueListResolver(() => connection, null);
+            var countries = new SqlListValueEditor("countries", "SELECT DISTINCT country FROM customers ORDER BY 1");
+            for (var i = 0; i < 2; i++)
+            {
+                Assert.True(resolver.TryGetValues(countries, out var values));
+                Assert.Equal(new[] { "UK", "US" }, values.Select(item => item.id).ToArray());
+            }
+
+            // a row with a NULL time of day
+            using (var command = connection.CreateCommand())
+            {
+                command.CommandText = "SELECT CAST(NULL AS TIME)";
+                using (var reader = command.ExecuteReader())
+                {
+                    var result = new GdtDbResultSet(null);
+                    result.AddColumn("t", "t", reader.GetFieldType(0));
+                    reader.Read();
+                    result.AddRow(reader);
+                    Assert.Equal(DBNull.Value, Assert.Single(result.Rows).C[0].V);
+                }
+            }
+        }
+
+        // a gate connected to another database gives the links of the database asked for
+        var gate = new MySqlGate { ConnectionString = cs };
+        Assert.Contains(gate.GetLinks(DbName, ""), link => link.Table1Name == "orders");
+        gate.Connection.Dispose();
     }
 
     [Fact]
@@ -247,6 +290,77 @@ public class DbTests
             Assert.True(builder.Build());
             Assert.Equal(pair.Value, System.Text.RegularExpressions.Regex.Replace(builder.Result.SQL, @"\s+", " ").Trim());
         }
+
+        // a sub-query rendered without extras
+        var subQuery = new QueryExpr(model) { Query = MakeQuery(model) };
+        Assert.StartsWith("SELECT customersSQ1.name, SUM(ordersSQ1.amount)", subQuery.GetSqlExpr(new SqlFormats()));
+
+        // a switched link stays in both tables' links
+        var link = model.Links[0];
+        link.SwitchTables();
+        Assert.All(new[] { link.Table1, link.Table2 }, table => Assert.Contains(link, table.Links));
+    }
+
+    [Fact]
+    public void LazyCrossJoinAndCutAliases()
+    {
+        using (var connection = new SqliteConnection("Data Source=:memory:"))
+        {
+            // no link between the tables: a cross join, its ON clause left out under lazy joins
+            var model = LoadModel(connection, "");
+            model.Links.Clear();
+            var query = MakeQuery(model);
+            query.NoPathResolution = NoPathResolution.AddCrossJoins;
+            query.Options.LazyJoins = true;
+            Assert.Equal(new[] { "Ann=132.5", "Bob=132.5" }, Run(connection, query));
+
+            // two captions alike in their first 28 characters get two Oracle aliases
+            foreach (var column in query.Columns)
+                column.Caption = "CustomerNameWrittenInTheLongForm";
+            var builder = new SqlQueryBuilder(query);
+            builder.Formats.SetDefaultFormats(FormatType.Oracle);
+            Assert.True(builder.Build());
+            Assert.Equal(new[] { "CustomerNameWrittenInTheLong", "CustomerNameWrittenInTheLon2" }, query.Columns.Select(c => c.Alias));
+        }
+    }
+
+    [Fact]
+    public void FormatsSwitchCompareAndRoundTrip()
+    {
+        var switched = new SqlFormats(FormatType.Oracle);
+        switched.SetDefaultFormats(FormatType.MySql);
+        Assert.Equal("@", switched.ParameterPrefix);
+        Assert.Equal(0, switched.MaxIdentLen);
+        Assert.NotEqual(new SqlFormats(FormatType.MySql), new SqlFormats(FormatType.MySql) { UseAsInFrom = false });
+
+        var oracle = new SqlFormats(FormatType.Oracle);
+        var xml = new StringWriter();
+        using (var writer = System.Xml.XmlWriter.Create(xml))
+            oracle.SaveToXmlWriter(writer, "Formats");
+        var loaded = new SqlFormats();
+        using (var reader = System.Xml.XmlReader.Create(new StringReader(xml.ToString())))
+        {
+            reader.MoveToContent();
+            loaded.LoadFromXmlReader(reader);
+        }
+        Assert.Equal(oracle, loaded);
+    }
+
+    [Fact]
+    public void OffsetDateColumnAndModelFileWithoutDbParams()
+    {
+        var model = new DbModel();
+        using (var connection = new SqliteConnection("Data Source=:memory:"))
+        {
+            connection.Open();
+            Exec(connection, "CREATE TABLE visits (id INTEGER NOT NULL PRIMARY KEY, since DATETIMEOFFSET NOT NULL)");
+            model.LoadFromConnection(connection, new DbConnectionModelLoaderOptions());
+        }
+        Assert.Equal(DataType.DateTime, model.EntityRoot.FindAttribute(attr => attr.Expr == "since").DataType);
+        Assert.Equal(DataType.DateTime, SqlUtils.SqlServerTypeToDataType("datetimeoffset"));
+
+        model.DbParams.ConnectionString = "Data Source=visits.db";
+        Assert.DoesNotContain("visits.db", model.SaveToXmlString(ModelReadWriteOptions.All & ~ModelReadWriteOptions.DbParams));
     }
 
     [Fact]

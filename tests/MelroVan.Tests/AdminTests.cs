@@ -169,6 +169,14 @@ namespace MelroVan.Tests
         }
 
         [Fact]
+        public async Task LdapSyncIsRefusedToAVisitorNotSignedIn()
+        {
+            var response = await server.CreateBrowser().GetAsync("/Utils/SyncLDAP");
+
+            Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
+        }
+
+        [Fact]
         public async Task SyncedLdapUserSignsInWithTheDirectoryPassword()
         {
             var admin = await server.SignInAsync();
@@ -238,9 +246,11 @@ namespace MelroVan.Tests
         public async Task DumpHoldsTheTablesAndRows()
         {
             var admin = await server.SignInAsync();
+            await SendAsync(admin, HttpMethod.Post, "/api/DataSources", new { Name = "Dump source", Provider = "Sqlite", IsAdvancedMode = true, Value = "Data Source=/tmp/o'brien.db" });
 
             var dump = await admin.GetStringAsync("/utils/dump");
 
+            Assert.Contains("'Data Source=/tmp/o''brien.db'", dump);
             Assert.Contains("DELETE FROM [AspNetUsers];", dump);
             Assert.Matches(@"INSERT INTO \[AspNetUsers\] \(.*\) VALUES \(.*'admin'", dump);
             Assert.Contains("INSERT INTO [ReportGenerator] ([Id], [Name], [Description]) VALUES ('1', 'SqlReportGenerator', null);", dump);

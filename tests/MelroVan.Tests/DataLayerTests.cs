@@ -37,6 +37,13 @@ namespace MelroVan.Tests
                 Assert.Equal("SqlReportGenerator", report.Generator.Name);
                 Assert.Equal("By region", Assert.Single(report.SubReports).Title);
                 Assert.Null(repository.GetById<Report>(reportId + 100));
+
+                // Rollback restores a changed report and forgets an added one.
+                report.Title = "Changed";
+                repository.Add(new Report { Title = "Draft", Creator = "admin", Generator = report.Generator });
+                new UnitOfWork(context, repository).Rollback();
+                Assert.Equal("Sales", report.Title);
+                Assert.Single(context.ChangeTracker.Entries<Report>());
             }
         }
 
@@ -55,6 +62,13 @@ namespace MelroVan.Tests
 
             Assert.Equal(new[] { "Region", "Amount" }, columns.Keys);
             Assert.Equal(new object[] { new object[] { "North", 10L }, new object[] { "North", 30L } }, rows);
+
+            // $Amount, left out, becomes NULL without touching $AmountMax.
+            var amountMax = executor.CreateParameter();
+            amountMax.ParameterName = "AmountMax";
+            amountMax.Value = 25;
+            executor.PrepareScript(connectionString, "select Amount from Sales where Amount >= coalesce($Amount, 0) and Amount <= $AmountMax order by Amount", new[] { amountMax }.ToLookup(p => p.ParameterName), "test");
+            Assert.Equal(new object[] { new object[] { 10L }, new object[] { 20L } }, executor.GetData().ToList());
         }
     }
 

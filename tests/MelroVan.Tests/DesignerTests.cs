@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Net;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
@@ -66,6 +67,20 @@ namespace MelroVan.Tests
         }
 
         [Fact]
+        public async Task UserWithoutDesignPermissionGetsNoConfigurationAndSavesNothing()
+        {
+            var admin = await server.SignInAsync();
+            var reportId = await ReportSetup.CreateSalesReportAsync(admin);
+            var config = JObject.Parse(await Get(admin, "/ReportDesigner/GetReportConfiguration?reportId=" + reportId));
+            var user = await server.SignInNewUserAsync(admin, "designer" + reportId);
+            config["ReportTitle"] = "Renamed";
+
+            Assert.Equal(HttpStatusCode.Forbidden, (await user.GetAsync("/ReportDesigner/GetReportConfiguration?reportId=" + reportId)).StatusCode);
+            Assert.Equal(HttpStatusCode.Forbidden, (await user.PostAsync("/ReportDesigner/SaveReport", new StringContent(config.ToString(), Encoding.UTF8, "application/json"))).StatusCode);
+            Assert.Equal("Sales by region", (string)JObject.Parse(await Get(admin, "/ReportDesigner/GetReportConfiguration?reportId=" + reportId))["ReportTitle"]);
+        }
+
+        [Fact]
         public async Task NumberParameterWithoutPossibleValuesGetsItsInput()
         {
             var admin = await server.SignInAsync();
@@ -99,6 +114,18 @@ namespace MelroVan.Tests
             var tree = await Get(admin, "/ReportTree/GetReportTree?permission=Run&includeSavedReports=false");
             Assert.DoesNotContain("Yearly " + reportId, tree);
             Assert.DoesNotContain("\"ReportId\":" + reportId + ",", tree);
+        }
+
+        [Fact]
+        public async Task FolderIsNotMovedIntoItsOwnSubfolder()
+        {
+            var admin = await server.SignInAsync();
+            var root = JObject.Parse(await Get(admin, "/ReportTree/GetReportTree?permission=Run&includeSavedReports=false"));
+            var folderId = -(long)(await PostForm(admin, "/ReportTree/CreateNode", ("parentNodeId", root["Id"]), ("title", "Outer")))["id"];
+            var subfolderId = -(long)(await PostForm(admin, "/ReportTree/CreateNode", ("parentNodeId", folderId), ("title", "Inner")))["id"];
+
+            Assert.False((bool)(await PostForm(admin, "/ReportTree/MoveNode", ("nodeId", -folderId), ("parentId", -subfolderId)))["success"]);
+            Assert.False((bool)(await PostForm(admin, "/ReportTree/MoveNode", ("nodeId", -folderId), ("parentId", -folderId)))["success"]);
         }
 
         private long[] VersionIds(long reportId)
