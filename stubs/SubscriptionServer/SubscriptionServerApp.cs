@@ -1,4 +1,4 @@
-// Stand-in for the vendor's subscription server, written from the project's caller (014's
+// Stand-in for the vendor's subscription server, written from the project's caller (MelroVan's
 // SubscriptionService). It holds no subscriptions, so it refuses every licence request, in the form
 // the caller reads as an error: a non-success status with a JSON body whose ExceptionMessage says why.
 
