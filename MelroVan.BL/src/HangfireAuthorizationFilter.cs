@@ -8,8 +8,8 @@ namespace MelroVan.BL
     {
         public bool Authorize([NotNull] DashboardContext context)
         {
-            var __ = context.Request.RemoteIpAddress;
-            if (__ == "127.0.0.1" || __ == "::1" || !string.IsNullOrEmpty(__) && __ == context.Request.LocalIpAddress) return true;
+            var remoteIpAddress = context.Request.RemoteIpAddress;
+            if (remoteIpAddress == "127.0.0.1" || remoteIpAddress == "::1" || !string.IsNullOrEmpty(remoteIpAddress) && remoteIpAddress == context.Request.LocalIpAddress) return true;
             return context.GetHttpContext().User.IsInRole(RoleNames.Admin);
         }
     }

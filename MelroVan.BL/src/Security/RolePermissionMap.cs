@@ -36,8 +36,7 @@ namespace MelroVan.BL.Security
             // shared map.
             if (!PermissionLookup.ContainsKey(role))
             {
-                IList<GlobalPermission> No_Permission = new List<GlobalPermission>();
-                return No_Permission;
+                return new List<GlobalPermission>();
             }
 
             // Known roles return the shared array itself; it is fixed-size, so adding to it

@@ -123,20 +123,20 @@ namespace MelroVan.Controllers
 
         public virtual async Task<ActionResult> Index()
         {
-            bool __adminRoleExists = await roleManager.RoleExistsAsync("__admin");
-            if (!__adminRoleExists) { await roleManager.CreateAsync(new IdentityRole("__admin")); }
+            bool adminRoleExists = await roleManager.RoleExistsAsync("__admin");
+            if (!adminRoleExists) { await roleManager.CreateAsync(new IdentityRole("__admin")); }
 
-            bool __run_anyRoleExists = await roleManager.RoleExistsAsync("__run_any");
-            if (!__run_anyRoleExists) { await roleManager.CreateAsync(new IdentityRole("__run_any")); }
+            bool runAnyRoleExists = await roleManager.RoleExistsAsync("__run_any");
+            if (!runAnyRoleExists) { await roleManager.CreateAsync(new IdentityRole("__run_any")); }
 
-            bool __view_anyRoleExists = await roleManager.RoleExistsAsync("__view_any");
-            if (!__view_anyRoleExists) { await roleManager.CreateAsync(new IdentityRole("__view_any")); }
+            bool viewAnyRoleExists = await roleManager.RoleExistsAsync("__view_any");
+            if (!viewAnyRoleExists) { await roleManager.CreateAsync(new IdentityRole("__view_any")); }
 
-            bool __developerRoleExists = await roleManager.RoleExistsAsync("__developer");
-            if (!__developerRoleExists) { await roleManager.CreateAsync(new IdentityRole("__developer")); }
+            bool developerRoleExists = await roleManager.RoleExistsAsync("__developer");
+            if (!developerRoleExists) { await roleManager.CreateAsync(new IdentityRole("__developer")); }
 
-            bool __schedulerRoleExists = await roleManager.RoleExistsAsync("__scheduler");
-            if (!__schedulerRoleExists) { await roleManager.CreateAsync(new IdentityRole("__scheduler")); }
+            bool schedulerRoleExists = await roleManager.RoleExistsAsync("__scheduler");
+            if (!schedulerRoleExists) { await roleManager.CreateAsync(new IdentityRole("__scheduler")); }
 
             UnitViewBag();
 

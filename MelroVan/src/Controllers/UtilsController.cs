@@ -17,15 +17,15 @@ namespace MelroVan.Controllers
     {
         private readonly ILdapHelper ldapHelper;
         private readonly IHttpContextAccessor accessor;
-        private readonly IDataManagerService dataManagerHelper;
+        private readonly IDataManagerService dataManagerService;
         public IConfigurationRoot Configuration { get; }
 
 
-        public UtilsController(IUnitOfWork uow, ILdapHelper ldapHelper, IHttpContextAccessor accessor, IDataManagerService dataManagerHelper, IConfigurationRoot configuration)
+        public UtilsController(IUnitOfWork uow, ILdapHelper ldapHelper, IHttpContextAccessor accessor, IDataManagerService dataManagerService, IConfigurationRoot configuration)
         {
             this.ldapHelper = ldapHelper;
             this.accessor = accessor;
-            this.dataManagerHelper = dataManagerHelper;
+            this.dataManagerService = dataManagerService;
             Configuration = configuration;
         }
 
@@ -49,7 +49,7 @@ namespace MelroVan.Controllers
         [Authorize(Roles = "__admin")]
         public FileResult ExportSQLiteDatabase()
         {
-            Stream stream = dataManagerHelper.ExportData(Configuration.GetSection("SystemSettings")["DatabaseConnectionString"]);
+            Stream stream = dataManagerService.ExportData(Configuration.GetSection("SystemSettings")["DatabaseConnectionString"]);
             stream.Position = 0;
             return File(stream, "text/plain", "MelroVan_data.sql");
         }
