@@ -27,9 +27,9 @@ namespace Korzh.EasyQuery
             {
                 if (e.Operators.IndexOf(op) >= 0)
                 {
-                    // An entry whose Type casts to 0 matches any data type and can shadow later
+                    // An entry whose Type is Unknown matches any data type and can shadow later
                     // type-specific entries.
-                    if (type == e.Type || (int) e.Type == 0)
+                    if (type == e.Type || e.Type == DataType.Unknown)
                     {
                         return e.Editor;
                     }

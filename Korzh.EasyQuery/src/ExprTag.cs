@@ -17,15 +17,15 @@ namespace Korzh.EasyQuery
         /// </summary>
         public static string TagToOldClassName(int tag) {
             switch (tag) {
-                case 1:
+                case Constant:
                     return "CONST";
-                case 2:
+                case EntityAttribute:
                     return "ENTATTR";
-                case 4:
+                case AggregateFunction:
                     return "AGGRFUNC";
-                case 3:
+                case ParentEntityAttribute:
                     return "PARENTENTATTR";
-                case 11:
+                case Query:
                     return "QUERY";
                 default:
                     return "EXPR";

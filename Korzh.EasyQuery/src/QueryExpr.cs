@@ -21,7 +21,7 @@ namespace Korzh.EasyQuery
 
         #region Properties
 
-        public override int Tag => 11;
+        public override int Tag => ExprTag.Query;
 
         protected override string TagToOldClassName(int tag)
         {

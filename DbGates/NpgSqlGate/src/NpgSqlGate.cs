@@ -234,7 +234,7 @@ namespace Korzh.EasyQuery.DbGates
                 command.CommandType = CommandType.Text;
                 // A null database name is bound as an empty string, so the parameter always has a
                 // value. No catalog then matches, and the result is empty.
-                command.Parameters.AddWithValue("dbName", (object)dbName ?? "");
+                command.Parameters.AddWithValue("dbName", dbName ?? "");
                 if (!String.IsNullOrEmpty(schemaName))
                     command.Parameters.AddWithValue("schemaName", schemaName);
                 using (var reader = command.ExecuteReader(CommandBehavior.Default))
@@ -325,7 +325,7 @@ namespace Korzh.EasyQuery.DbGates
             {
                 command.CommandText = sql;
                 command.CommandType = CommandType.Text;
-                command.Parameters.AddWithValue("dbName", (object)dbName ?? "");
+                command.Parameters.AddWithValue("dbName", dbName ?? "");
                 // Schema defaults to 'public', the same as in GetTableFieldsMap.
                 command.Parameters.AddWithValue("schemaName", !string.IsNullOrEmpty(schemaName) ? schemaName : "public");
                 using (var reader = command.ExecuteReader(CommandBehavior.Default))
@@ -412,7 +412,7 @@ namespace Korzh.EasyQuery.DbGates
             using (var command = Connection.CreateCommand())
             {
                 command.CommandText = sql;
-                command.Parameters.AddWithValue("dbName", (object)dbName ?? "");
+                command.Parameters.AddWithValue("dbName", dbName ?? "");
                 // A missing schema is bound as 'public', so the query always has a concrete schema
                 // to filter on.
                 command.Parameters.AddWithValue("schemaName", !string.IsNullOrEmpty(schemaName) ? schemaName : "public");

@@ -17,7 +17,7 @@ namespace Korzh.EasyQuery.Db
         {
             switch (tag)
             {
-                case 21: return new CustomSqlExpr(model);
+                case DbExprTag.CustomSql: return new CustomSqlExpr(model);
             }
             return null;
         }
@@ -61,7 +61,7 @@ namespace Korzh.EasyQuery.Db
         /// Must match the case in DbExpressionsCreator.Create, or saved expressions cannot be
         /// recreated by tag.
         /// </summary>
-        public override int Tag { get { return 21; } }
+        public override int Tag { get { return DbExprTag.CustomSql; } }
 
         protected override string TagToOldClassName(int tag)
         {

@@ -19,7 +19,7 @@ namespace Korzh.EasyQuery.Db {
             if(className == "CUSTOMSQL")  
                 return CustomSql; 
             else
-                return 0;
+                return ExprTag.Unknown;
         }
     }
 }

@@ -209,7 +209,7 @@ namespace Korzh.EasyQuery.Db
 
 
         protected override EntityAttr CreateEntityAttrCore(Entity entity, EntAttrKind kind) 
-            => new DbEntityAttr((Entity)entity, kind);
+            => new DbEntityAttr(entity, kind);
 
         public override Operator CreateNullOperator()
             => CreateOperator("NullOperator", Texts.Get("opNullOperatorCaption"), "{expr1} unrecognized {expr2}", Texts.Get("opNullOperatorFormat"));

@@ -388,7 +388,7 @@ namespace MelroVan.BL.Services
             var maxRetryAttemts = retryTimeout.Keys.Max();
             var query = _uow.Repository.Get<AuditLog>(x =>
                 x.ExitCode.HasValue &&
-                x.ExitCode != 0 &&
+                x.ExitCode != SuccessExitCode &&
                 x.FileName != null &&
                 x.RetryCount <= maxRetryAttemts);
             foreach (AuditLog auditLog in query)

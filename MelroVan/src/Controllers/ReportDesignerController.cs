@@ -163,11 +163,11 @@ namespace MelroVan.Controllers
                     ReportTitle = "New Report",
                     ParentTreeNodeId = parentTreeNodeId,
                     Parameters = new List<ReportParameter>(),
-                    GeneratorId = 1,
+                    GeneratorId = (long)ReportGeneratorId.SqlReportGenerator,
                     Generator = new ReportGenerator
                     {
                         Name = "SqlReportGenerator",
-                        Id = 1
+                        Id = (long)ReportGeneratorId.SqlReportGenerator
                     }
                 };
 
