@@ -521,8 +521,7 @@ namespace Korzh.EasyQuery.DbGates
         {
             // The adapter shares the gate's connection. During Fill, ADO.NET opens a closed
             // connection and closes it again afterwards.
-            var npgAdapter = new NpgsqlDataAdapter(sqlText, this.Connection);
-            return npgAdapter;
+            return new NpgsqlDataAdapter(sqlText, this.Connection);
         }
         #endregion
     }

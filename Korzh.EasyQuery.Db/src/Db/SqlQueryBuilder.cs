@@ -1140,8 +1140,7 @@ namespace Korzh.EasyQuery.Db
             // The flag is cleared before the FROM clause is built, because GenerateTableJoins sets
             // it. BuildSQLEx reads it only after this call.
             _hasSQL1Joins = false;
-            string result = GenerateTableJoins(Result.RootNode, null, null);
-            return result;
+            return GenerateTableJoins(Result.RootNode, null, null);
         }
 
         private string AddSql1LinkConditions(ResultTableNode resultNode)

@@ -55,8 +55,7 @@ namespace MelroVan.BL.Services
                 Version = DefinitionVersion
             };
 
-            var jsonDefinition = JsonConvert.SerializeObject(definition, Formatting.Indented, serializerSettings);
-            return jsonDefinition;
+            return JsonConvert.SerializeObject(definition, Formatting.Indented, serializerSettings);
         }
 
         public Report GetReport(string reportDefinition)

@@ -47,8 +47,7 @@ namespace MelroVan.Controllers
                 Schedules = viewModelItems,
                 AuthorisedUsers = users
             };
-            var result = new JsonNetResult { Data = scheduleViewModel };
-            return result;
+            return new JsonNetResult { Data = scheduleViewModel };
         }
 
         [HttpPost]
@@ -94,8 +93,7 @@ namespace MelroVan.Controllers
                 result = new FailureAlert<string>(e.Message);
             }
 
-            var jsonResult = new JsonNetResult { Data = result };
-            return jsonResult;
+            return new JsonNetResult { Data = result };
         }
     }
 }

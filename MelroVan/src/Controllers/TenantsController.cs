@@ -53,8 +53,7 @@ namespace MelroVan.Controllers
         {
             return await Task.Run(() =>
             {
-                var tenant = _dbContext.Tenant.SingleOrDefault(x => x.Id == id);
-                return tenant;
+                return _dbContext.Tenant.SingleOrDefault(x => x.Id == id);
             });
         }
 

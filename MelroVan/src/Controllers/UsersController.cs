@@ -74,8 +74,7 @@ namespace MelroVan.Controllers
             var appUser = _mapper.Map<ApplicationUser>(user);
             appUser.Id = Guid.NewGuid().ToString();
 
-            var identityResult = await _userManager.CreateAsync(appUser, user.Password);
-            return identityResult;
+            return await _userManager.CreateAsync(appUser, user.Password);
         }
 
         [HttpPut]

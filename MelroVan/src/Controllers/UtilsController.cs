@@ -35,8 +35,7 @@ namespace MelroVan.Controllers
         {
             try
             {
-                var result = await ldapHelper.SyncLdap();
-                return result;
+                return await ldapHelper.SyncLdap();
             }
             catch (Exception e)
             {
