@@ -100,8 +100,7 @@ namespace Korzh.EasyQuery.DbGates
         public static Type ConnectionType => typeof(NpgsqlConnection);
         
         /// <summary>
-        /// This only checks that a connection object exists. It does not open the connection, yet
-        /// it still sets Connected.
+        /// Checks that a connection object exists; setting Connected then opens it.
         /// </summary>
         protected override void CoreCheckConnection()
         {

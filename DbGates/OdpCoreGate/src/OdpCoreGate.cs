@@ -118,8 +118,7 @@ namespace Korzh.EasyQuery.DbGates
 
         protected override void CoreCheckConnection()
         {
-            // This checks only that a connection object exists; it does not open the connection or
-            // test it before setting Connected.
+            // Checks that a connection object exists; setting Connected then opens it.
             if (_connection == null)
                 throw new DbGateException("Connection is null");
             

@@ -771,7 +771,7 @@ namespace MelroVan.Controllers
                     {
                         string selectedValue = protectorService.UnprotectParameter(submittedParam.Value[0]);
                         //after report run, selected value should be set to how it appears in possiblevalues, 
-                        //to ensure first option reruns don't appear .Please See DevOps item #2237.
+                        //to ensure first option reruns don't appear.
                         foreach(var possibleValue in savedParam.PossibleValues.Values)
                         {
                             if(possibleValue.Value != null && protectorService.UnprotectParameter(possibleValue.Value.ToString()) == selectedValue)
