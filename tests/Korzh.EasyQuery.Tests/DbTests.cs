@@ -153,9 +153,9 @@ public class DbTests
 
     // Each target gets its own database, as the two targets' tests may run at once.
 #if NETCOREAPP
-    const string DbName = "eq14";
+    const string DbName = "eqtest";
 #else
-    const string DbName = "eq14_net48";
+    const string DbName = "eqtest_net48";
 #endif
 
     /// <summary>

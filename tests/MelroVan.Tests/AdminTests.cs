@@ -45,18 +45,18 @@ namespace MelroVan.Tests
         public async Task UserIsCreatedSignsInIsUpdatedAndDeleted()
         {
             var admin = await server.SignInAsync();
-            var created = await SendAsync(admin, HttpMethod.Post, "/api/Users", new { UserName = "user13", FullName = "User", Email = "user13@example.org", Password = "User#2026" });
-            await server.SignInAsync("user13", "User#2026");
-            var id = (string)JArray.Parse(await admin.GetStringAsync("/api/Users")).Single(u => (string)u["userName"] == "user13")["id"];
+            var created = await SendAsync(admin, HttpMethod.Post, "/api/Users", new { UserName = "newuser", FullName = "User", Email = "newuser@example.org", Password = "User#2026" });
+            await server.SignInAsync("newuser", "User#2026");
+            var id = (string)JArray.Parse(await admin.GetStringAsync("/api/Users")).Single(u => (string)u["userName"] == "newuser")["id"];
 
-            var updated = await SendAsync(admin, HttpMethod.Put, "/api/Users", new { Id = id, FullName = "User Thirteen", Email = "user13@example.org", Password = "User#2027", PasswordConfirmation = "User#2027", IsDeveloper = true, Roles = new[] { "Sales" } });
-            await server.SignInAsync("user13", "User#2027");
+            var updated = await SendAsync(admin, HttpMethod.Put, "/api/Users", new { Id = id, FullName = "New User", Email = "newuser@example.org", Password = "User#2027", PasswordConfirmation = "User#2027", IsDeveloper = true, Roles = new[] { "Sales" } });
+            await server.SignInAsync("newuser", "User#2027");
             var user = JObject.Parse(await admin.GetStringAsync("/api/Users/" + id));
             var deleted = await admin.DeleteAsync("/api/Users/" + id);
 
             Assert.True((bool)created["succeeded"]);
             Assert.True((bool)updated["succeeded"]);
-            Assert.Equal("User Thirteen", (string)user["fullName"]);
+            Assert.Equal("New User", (string)user["fullName"]);
             Assert.False((bool)user["isAdmin"]);
             Assert.True((bool)user["isDeveloper"]);
             Assert.Equal(new[] { "Sales" }, user["roles"].Select(r => (string)r));
@@ -68,10 +68,10 @@ namespace MelroVan.Tests
         public async Task TenantIsKeptButNotResolvedWithoutTheLicenceFeature()
         {
             var admin = await server.SignInAsync();
-            await SendAsync(admin, HttpMethod.Post, "/api/Tenants", new { Name = "Tenant 13", HostnamePattern = "localhost" });
-            var tenant = JArray.Parse(await admin.GetStringAsync("/api/Tenants")).Single(t => (string)t["name"] == "Tenant 13");
+            await SendAsync(admin, HttpMethod.Post, "/api/Tenants", new { Name = "Tenant A", HostnamePattern = "localhost" });
+            var tenant = JArray.Parse(await admin.GetStringAsync("/api/Tenants")).Single(t => (string)t["name"] == "Tenant A");
 
-            await SendAsync(admin, HttpMethod.Put, "/api/Tenants", new { Id = (long)tenant["id"], Name = "Tenant 13", HostnamePattern = "^localhost$" });
+            await SendAsync(admin, HttpMethod.Put, "/api/Tenants", new { Id = (long)tenant["id"], Name = "Tenant A", HostnamePattern = "^localhost$" });
             var stored = JObject.Parse(await admin.GetStringAsync("/api/Tenants/" + tenant["id"]));
             var current = await admin.GetAsync("/api/Tenants/current");
             var license = JObject.Parse(await admin.GetStringAsync("/api/License"));
@@ -107,7 +107,7 @@ namespace MelroVan.Tests
                 var key = "<License><Type>Standard</Type><Customer><Name>Made Up</Name></Customer><ProductFeatures><Feature name=\"Tenants\">true</Feature>"
                     + "<Feature name=\"Customization\">true</Feature><Feature name=\"Api\">true</Feature></ProductFeatures></License>";
                 await SendAsync(admin, HttpMethod.Post, "/api/settings?section=Reports", new { License = key });
-                await SendAsync(admin, HttpMethod.Post, "/api/Tenants", new { Name = "Tenant 23", HostnamePattern = "localhost" });
+                await SendAsync(admin, HttpMethod.Post, "/api/Tenants", new { Name = "Tenant B", HostnamePattern = "localhost" });
 
                 var current = await admin.GetAsync("/api/Tenants/current");
                 var license = JObject.Parse(await admin.GetStringAsync("/api/License"));
