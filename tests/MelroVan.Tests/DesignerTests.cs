@@ -67,7 +67,7 @@ namespace MelroVan.Tests
         }
 
         [Fact]
-        public async Task UserWithoutDesignPermissionGetsNoConfigurationAndSavesNothing()
+        public async Task UserWithoutDesignPermissionGetsNoConfigurationSavesNothingAndDownloadsNothing()
         {
             var admin = await server.SignInAsync();
             var reportId = await ReportSetup.CreateSalesReportAsync(admin);
@@ -77,6 +77,8 @@ namespace MelroVan.Tests
 
             Assert.Equal(HttpStatusCode.Forbidden, (await user.GetAsync("/ReportDesigner/GetReportConfiguration?reportId=" + reportId)).StatusCode);
             Assert.Equal(HttpStatusCode.Forbidden, (await user.PostAsync("/ReportDesigner/SaveReport", new StringContent(config.ToString(), Encoding.UTF8, "application/json"))).StatusCode);
+            Assert.Equal(HttpStatusCode.Forbidden, (await user.GetAsync("/ReportDesigner/DownloadReport?reportId=" + reportId)).StatusCode);
+            Assert.Equal(HttpStatusCode.Forbidden, (await user.GetAsync("/ReportDesigner/DownloadReportVersion?reportDefinitionAuditId=" + VersionIds(reportId)[0])).StatusCode);
             Assert.Equal("Sales by region", (string)JObject.Parse(await Get(admin, "/ReportDesigner/GetReportConfiguration?reportId=" + reportId))["ReportTitle"]);
         }
 

@@ -218,8 +218,13 @@ namespace MelroVan.Controllers
             return new AllowedGetJsonResult(new {id = report.Id, title = report.Title});
         }
 
-        public async Task<FileStreamResult> DownloadReport(int reportId)
+        public async Task<ActionResult> DownloadReport(int reportId)
         {
+            if (!await accessControlService.CheckAccess(reportId, await accessControlService.CreateUserFromIdentity(HttpContext.User.Identity), ReportPermission.Design))
+            {
+                return new StatusCodeResult(403);
+            }
+
             var report = await reportService.LoadReportAsync(reportId);
             report.SubReports.ForEach(subreport => { subreport.ConnectionString = null; });
             var fileContent = definitionService.GetReportDefinition(report);
@@ -276,12 +281,17 @@ namespace MelroVan.Controllers
             return new AllowedGetJsonResult(new {error = errors});
         }
 
-        public async Task<FileStreamResult> DownloadReportVersion(int reportDefinitionAuditId)
+        public async Task<ActionResult> DownloadReportVersion(int reportDefinitionAuditId)
         {
+            var logEntry =
+                uow.Repository.GetById<ReportDefinitionAuditLog>(reportDefinitionAuditId, reload: true);
+            if (!await accessControlService.CheckAccess(logEntry.ReportId ?? 0, await accessControlService.CreateUserFromIdentity(HttpContext.User.Identity), ReportPermission.Design))
+            {
+                return new StatusCodeResult(403);
+            }
+
             var fileStreamResult = await Task.Run(() =>
             {
-                var logEntry =
-                    uow.Repository.GetById<ReportDefinitionAuditLog>(reportDefinitionAuditId, reload: true);
                 var bytes = Encoding.UTF8.GetBytes(logEntry.ReportDefinition);
                 var result = new FileStreamResult(new MemoryStream(bytes), "application/json")
                 {

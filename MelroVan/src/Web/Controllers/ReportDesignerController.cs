@@ -154,8 +154,10 @@ namespace MelroVan.Web.Controllers
             return new AllowedGetJsonResult(new { ReportId = report.Id, ReportTitle = report.Title });
         }
 
-        public FileStreamResult DownloadReport(int reportId)
+        public ActionResult DownloadReport(int reportId)
         {
+            if (!this.accessControlService.CheckAccess(reportId, this.accessControlService.CreateUserFromIdentity(HttpContext.User.Identity), ReportPermission.Edit))
+                return new StatusCodeResult(403);
             Report report = this.reportService.LoadReport(reportId);
 
             // Cut off connection string as a security restriction.
@@ -206,9 +208,11 @@ namespace MelroVan.Web.Controllers
             return new AllowedGetJsonResult(new { Errors = errors });
         }
 
-        public FileStreamResult DownloadReportVersion(int reportDefinitionAuditId)
+        public ActionResult DownloadReportVersion(int reportDefinitionAuditId)
         {
             ReportDefinitionAuditLog auditLog = uow.Repository.GetById<ReportDefinitionAuditLog>(reportDefinitionAuditId);
+            if (!this.accessControlService.CheckAccess(auditLog.ReportId ?? 0, this.accessControlService.CreateUserFromIdentity(HttpContext.User.Identity), ReportPermission.Edit))
+                return new StatusCodeResult(403);
             var fileStreamResult = new FileStreamResult(new MemoryStream(Encoding.UTF8.GetBytes(auditLog.ReportDefinition)), "text/plain")
             {
                 FileDownloadName = $"Report_{auditLog.ReportId}_v_{auditLog.Id}.txt"
