@@ -35,7 +35,7 @@ namespace MelroVan.DAL.Models
 		public long? ReportScheduleId { get; set; }
 
 		[Column(TypeName = "smallint")]
-		public long RetryCount { get; set; }
+		public short RetryCount { get; set; }
 		public long? ExitCode { get; set; }
 
 		[ForeignKey(nameof(ReportId))]
