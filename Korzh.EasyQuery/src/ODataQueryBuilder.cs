@@ -288,13 +288,13 @@ namespace Korzh.EasyQuery {
         }
 
         /// <summary>
-        /// Both ends are inclusive, so a value exactly at the next period's start also matches,
-        /// e.g. midnight of the following day for Today.
+        /// The end is the next period's start and is exclusive, so e.g. midnight of the following
+        /// day does not match Today.
         /// </summary>
         private string Period(string left, DateTime start, DateTime end) {
             string startStr = string.Format("datetime'{0}'", start.ToString("yyyy-MM-ddTHH:mm:ssZ"));
             string endStr = string.Format("datetime'{0}'", end.ToString("yyyy-MM-ddTHH:mm:ssZ"));
-            return string.Format("({0} ge {1}) and ({0} le {2})", left, startStr, endStr);
+            return string.Format("({0} ge {1}) and ({0} lt {2})", left, startStr, endStr);
         }
     }
 

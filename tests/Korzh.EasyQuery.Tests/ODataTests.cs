@@ -3,15 +3,14 @@ using Xunit;
 
 public class ODataTests
 {
-    class Book { public string Title { get; set; } public int Pages { get; set; } }
+    class Book { public string Title { get; set; } public int Pages { get; set; } public System.DateTime Published { get; set; } }
     class Author { public string Surname { get; set; } public int Born { get; set; } }
 
-    [Fact]
-    public void NestedGroupKeepsItsParentheses()
+    static Query MakeQuery()
     {
         var model = new DataModel { ID = "books", Name = "Books" };
         model.AddDefaultOperators();
-        foreach (var (type, attrs) in new[] { (typeof(Book), new[] { ("Title", DataType.String), ("Pages", DataType.Int32) }),
+        foreach (var (type, attrs) in new[] { (typeof(Book), new[] { ("Title", DataType.String), ("Pages", DataType.Int32), ("Published", DataType.Date) }),
                                               (typeof(Author), new[] { ("Surname", DataType.String), ("Born", DataType.Int32) }) })
         {
             var ent = model.CreateEntity(model.EntityRoot);
@@ -26,7 +25,13 @@ public class ODataTests
                 attr.FillOperatorsWithDefaults(model);
             }
         }
-        var query = new Query(model);
+        return new Query(model);
+    }
+
+    [Fact]
+    public void NestedGroupKeepsItsParentheses()
+    {
+        var query = MakeQuery();
         query.Root.Conditions.Add(query.CreateSimpleCondition("Book.Pages", "GreaterThan", "300"));
         var group = query.AddConditionGroup();
         group.Linking = Condition.LinkType.Any;
@@ -35,5 +40,14 @@ public class ODataTests
 
         Assert.Equal("Pages gt 300 and ((Surname ge 'Tol') and (Surname lt 'Tom') or (Born ge 1800) and (Born le 1900))",
             new ODataQueryBuilder(query).Build());
+    }
+
+    [Fact]
+    public void DateWithinTodayExcludesNextDayStart()
+    {
+        var query = MakeQuery();
+        query.Model.Operators.Add(query.Model.CreateOperator(OperatorID.DateWithinToday, "is today", "{expr1}", "{expr1} [[is today]]"));
+        query.Root.Conditions.Add(query.CreateSimpleCondition("Book.Published", OperatorID.DateWithinToday, new string[0]));
+        Assert.Contains("(Published lt datetime'", new ODataQueryBuilder(query).Build());
     }
 }
