@@ -48,8 +48,8 @@ namespace Korzh.EasyQuery
         }
 
         /// <summary>
-        /// Set only when the XML held an SQL element and no query markup, in which case Value keeps
-        /// raw SQL text rather than query JSON.
+        /// Set when the XML held an SQL element and no query markup, or the JSON an "sql" property,
+        /// in which case Value keeps raw SQL text rather than query JSON.
         /// </summary>
         public bool IsPlainSql { get; private set; }
 
@@ -80,6 +80,7 @@ namespace Korzh.EasyQuery
             set
             {
                 // Stores the query as JSON content, and null clears it to an empty string.
+                IsPlainSql = false;
                 if (value != null)
                     this.Value = value.SaveToJsonString(QueryReadWriteOptions.Content);
                 else
@@ -166,10 +167,19 @@ namespace Korzh.EasyQuery
             WriteXmlTagStart(writer, tagName);
                 writer.WriteAttributeString("type", DataType.ToString());
                 writer.WriteAttributeString("text", Text);
-                WriteXmlTagStart(writer, "query");
-                    // Rebuilds the query from Value on each call; Value must therefore hold query
-                    // JSON.
-                    Query?.SaveToXmlWriter(writer, QueryReadWriteOptions.Content);
+                if (IsPlainSql)
+                {
+                    // Written back as read: Value holds the SQL element's inner XML.
+                    writer.WriteStartElement("SQL");
+                        writer.WriteRaw(Value);
+                }
+                else
+                {
+                    WriteXmlTagStart(writer, "query");
+                        // Rebuilds the query from Value on each call; Value must therefore hold
+                        // query JSON.
+                        Query?.SaveToXmlWriter(writer, QueryReadWriteOptions.Content);
+                }
                 writer.WriteEndElement();
             writer.WriteEndElement();
         }
@@ -190,6 +200,11 @@ namespace Korzh.EasyQuery
                     query.LoadFromJsonDict(pair.Value as JsonDict);
                     Value = query.SaveToJsonStringAsync(QueryReadWriteOptions.Content).Result;
                 }
+                else if (Utils.TextEq(pair.Key, "sql"))
+                {
+                    Value = pair.Value.ToString();
+                    IsPlainSql = true;
+                }
                 else if (Utils.TextEq(pair.Key, "text"))
                 {
                     // A nested object is not usable as display text, so it is replaced with an
@@ -204,6 +219,14 @@ namespace Korzh.EasyQuery
 
         protected override void SaveToJsonDictCore(JsonDict dict)
         {
+            dict.Add("dataType", DataType.ToString());
+            if (IsPlainSql)
+            {
+                dict.Add("sql", Value);
+                dict.Add("text", _text);
+                return;
+            }
+
             var query = CreateQuery();
             query.ID = null;
             // Blocks on the async load; an empty Value throws or fails here rather than producing
@@ -212,7 +235,6 @@ namespace Korzh.EasyQuery
           
             var queryDict = query.SaveToJsonDict();
 
-            dict.Add("dataType", DataType.ToString());
             dict.Add("value", queryDict);
             // Writes the backing field directly, bypassing any logic in the Text accessor.
             dict.Add("text", _text);
@@ -230,6 +252,10 @@ namespace Korzh.EasyQuery
                 case "txt":
                     string str = await reader.ReadAsStringAsync();
                     Text = str;
+                    break;
+                case "sql":
+                    Value = await reader.ReadAsStringAsync();
+                    IsPlainSql = true;
                     break;
                 case "query":
                     var query = CreateQuery();
@@ -252,6 +278,12 @@ namespace Korzh.EasyQuery
             await writer.WriteValueAsync((object)DataType);
             await writer.WritePropertyNameAsync("txt");
             await writer.WriteValueAsync(this._text);
+            if (IsPlainSql)
+            {
+                await writer.WritePropertyNameAsync("sql");
+                await writer.WriteValueAsync(Value);
+                return;
+            }
             await writer.WritePropertyNameAsync("query");
             // Writes the query as a nested object, mirroring the "query" case when reading.
             await this.Query.WriteToJsonAsync(writer, QueryReadWriteOptions.Content);

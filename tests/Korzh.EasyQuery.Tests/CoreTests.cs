@@ -114,6 +114,26 @@ public class CoreTests
     }
 
     [Fact]
+    public void PlainSqlSubquerySavesToXmlAndJson()
+    {
+        var model = MakeModel();
+        var query = new Query(model);
+        query.LoadFromXmlString("<Query id=\"q1\" name=\"\"><Conditions linking=\"All\"><Condition tag=\"1\" operator=\"Equal\">"
+            + "<Expr class=\"ENTATTR\" id=\"Customer.Name\" /><Expr class=\"QUERY\" type=\"String\" text=\"\"><SQL>SELECT Name FROM Vip</SQL></Expr>"
+            + "</Condition></Conditions></Query>");
+        var fromXml = new Query(model);
+        fromXml.LoadFromXmlString(query.SaveToXmlString());
+        var fromJson = new Query(model);
+        fromJson.LoadFromJsonString(query.SaveToJsonString());
+        foreach (var q in new[] { fromXml, fromJson })
+        {
+            var expr = (QueryExpr)q.Root.Conditions[0].Expressions[1];
+            Assert.True(expr.IsPlainSql);
+            Assert.Equal("SELECT Name FROM Vip", expr.Value);
+        }
+    }
+
+    [Fact]
     public void LookupListSkipsNullValues()
     {
         var rows = new[] { new { Name = "Bob" }, new { Name = (string)null }, new { Name = "Ann" } }.AsQueryable();
