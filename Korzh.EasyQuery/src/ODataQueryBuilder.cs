@@ -273,11 +273,10 @@ namespace Korzh.EasyQuery {
                     var dStartYear = Utils.GetSpecialDateValue(SpecialDateTime.FirstDayOfPrevYear, UseUtcTime);
                     var dEndYear = dStartYear.AddYears(1);
                     return Period(left, dStartYear, dEndYear);
-                // Null checks compare against an empty string.
                 case OperatorID.IsNull:
-                    return string.Format("{0} eq ''", left);
+                    return string.Format("{0} eq null", left);
                 case OperatorID.IsNotNull:
-                    return string.Format("{0} ne ''", left);
+                    return string.Format("{0} ne null", left);
                 case OperatorID.IsTrue:
                     return string.Format("{0} eq true", left);
                 case OperatorID.NotTrue:

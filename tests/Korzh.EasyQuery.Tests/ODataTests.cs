@@ -50,4 +50,12 @@ public class ODataTests
         query.Root.Conditions.Add(query.CreateSimpleCondition("Book.Published", OperatorID.DateWithinToday, new string[0]));
         Assert.Contains("(Published lt datetime'", new ODataQueryBuilder(query).Build());
     }
+
+    [Fact]
+    public void IsNullComparesWithNull()
+    {
+        var query = MakeQuery();
+        query.Root.Conditions.Add(query.CreateSimpleCondition("Book.Title", OperatorID.IsNull, new string[0]));
+        Assert.Equal("Title eq null", new ODataQueryBuilder(query).Build());
+    }
 }
