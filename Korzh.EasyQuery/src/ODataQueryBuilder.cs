@@ -39,11 +39,11 @@ namespace Korzh.EasyQuery {
         }
 
         /// <summary>
-        /// With no enabled root condition the previous ODataQuery is returned unchanged, null on a
-        /// fresh builder.
+        /// With no enabled root condition the result is null.
         /// </summary>
         public string Build() {
             Query.Validate();
+            _result.ODataQuery = null;
             if (Query.Root.Conditions.Any(c => c.Enabled)) {
                 _result.ODataQuery = ProcessConditionGroup(Query.Root);
             } 

@@ -58,4 +58,15 @@ public class ODataTests
         query.Root.Conditions.Add(query.CreateSimpleCondition("Book.Title", OperatorID.IsNull, new string[0]));
         Assert.Equal("Title eq null", new ODataQueryBuilder(query).Build());
     }
+
+    [Fact]
+    public void BuildWithAllConditionsDisabledGivesNoFilter()
+    {
+        var query = MakeQuery();
+        query.Root.Conditions.Add(query.CreateSimpleCondition("Book.Pages", "GreaterThan", "300"));
+        var builder = new ODataQueryBuilder(query);
+        builder.Build();
+        query.Root.Conditions[0].Enabled = false;
+        Assert.Null(builder.Build());
+    }
 }
