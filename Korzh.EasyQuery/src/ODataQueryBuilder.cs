@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text.RegularExpressions;
 
 namespace Korzh.EasyQuery {
@@ -152,17 +153,18 @@ namespace Korzh.EasyQuery {
                         }
                         return string.Format("guid'{0}'", gdRes.ToString());
                     } else if (valueType == typeof(DateTime)) {
-                        // Dates that are neither a macro nor parsable fall back to the current
-                        // time; the output is always formatted with a literal Z suffix.
-                        DateTime dtRes = DateTime.Now;
+                        // Dates that are neither a macro nor parsable throw, as bad numbers do;
+                        // the output always has a literal Z suffix, so a parsed value with an
+                        // offset is turned to UTC.
+                        DateTime dtRes;
                         if (Utils.MatchMacro(exprValue, out string macro)) {
                             dtRes = Utils.GetSpecialDateByName(macro, UseUtcTime);
                         }
                         else {                            
-                            if (DateTime.TryParse(exprValue, out var dtVal)) {
+                            if (DateTime.TryParse(exprValue, CultureInfo.CurrentCulture, DateTimeStyles.AdjustToUniversal, out var dtVal)) {
                                 dtRes = dtVal;
                             } else {
-                                dtRes = DateTime.Now;
+                                throw new FormatException("Invalid date value: " + exprValue);
                             }
                         }
                         return string.Format("datetime'{0}'", dtRes.ToString("yyyy-MM-ddTHH:mm:ssZ"));

@@ -60,6 +60,14 @@ public class ODataTests
     }
 
     [Fact]
+    public void UnparsableDateThrows()
+    {
+        var query = MakeQuery();
+        query.Root.Conditions.Add(query.CreateSimpleCondition("Book.Published", "Equal", "not a date"));
+        Assert.Throws<System.FormatException>(() => new ODataQueryBuilder(query).Build());
+    }
+
+    [Fact]
     public void BuildWithAllConditionsDisabledGivesNoFilter()
     {
         var query = MakeQuery();
