@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text.RegularExpressions;
 
 namespace Korzh.EasyQuery {
@@ -39,11 +40,11 @@ namespace Korzh.EasyQuery {
         }
 
         /// <summary>
-        /// With no enabled root condition the previous ODataQuery is returned unchanged, null on a
-        /// fresh builder.
+        /// With no enabled root condition the result is null.
         /// </summary>
         public string Build() {
             Query.Validate();
+            _result.ODataQuery = null;
             if (Query.Root.Conditions.Any(c => c.Enabled)) {
                 _result.ODataQuery = ProcessConditionGroup(Query.Root);
             } 
@@ -152,17 +153,18 @@ namespace Korzh.EasyQuery {
                         }
                         return string.Format("guid'{0}'", gdRes.ToString());
                     } else if (valueType == typeof(DateTime)) {
-                        // Dates that are neither a macro nor parsable fall back to the current
-                        // time; the output is always formatted with a literal Z suffix.
-                        DateTime dtRes = DateTime.Now;
+                        // Dates that are neither a macro nor parsable throw, as bad numbers do;
+                        // the output always has a literal Z suffix, so a parsed value with an
+                        // offset is turned to UTC.
+                        DateTime dtRes;
                         if (Utils.MatchMacro(exprValue, out string macro)) {
                             dtRes = Utils.GetSpecialDateByName(macro, UseUtcTime);
                         }
                         else {                            
-                            if (DateTime.TryParse(exprValue, out var dtVal)) {
+                            if (DateTime.TryParse(exprValue, CultureInfo.CurrentCulture, DateTimeStyles.AdjustToUniversal, out var dtVal)) {
                                 dtRes = dtVal;
                             } else {
-                                dtRes = DateTime.Now;
+                                throw new FormatException("Invalid date value: " + exprValue);
                             }
                         }
                         return string.Format("datetime'{0}'", dtRes.ToString("yyyy-MM-ddTHH:mm:ssZ"));
@@ -273,11 +275,10 @@ namespace Korzh.EasyQuery {
                     var dStartYear = Utils.GetSpecialDateValue(SpecialDateTime.FirstDayOfPrevYear, UseUtcTime);
                     var dEndYear = dStartYear.AddYears(1);
                     return Period(left, dStartYear, dEndYear);
-                // Null checks compare against an empty string.
                 case OperatorID.IsNull:
-                    return string.Format("{0} eq ''", left);
+                    return string.Format("{0} eq null", left);
                 case OperatorID.IsNotNull:
-                    return string.Format("{0} ne ''", left);
+                    return string.Format("{0} ne null", left);
                 case OperatorID.IsTrue:
                     return string.Format("{0} eq true", left);
                 case OperatorID.NotTrue:
@@ -288,13 +289,13 @@ namespace Korzh.EasyQuery {
         }
 
         /// <summary>
-        /// Both ends are inclusive, so a value exactly at the next period's start also matches,
-        /// e.g. midnight of the following day for Today.
+        /// The end is the next period's start and is exclusive, so e.g. midnight of the following
+        /// day does not match Today.
         /// </summary>
         private string Period(string left, DateTime start, DateTime end) {
             string startStr = string.Format("datetime'{0}'", start.ToString("yyyy-MM-ddTHH:mm:ssZ"));
             string endStr = string.Format("datetime'{0}'", end.ToString("yyyy-MM-ddTHH:mm:ssZ"));
-            return string.Format("({0} ge {1}) and ({0} le {2})", left, startStr, endStr);
+            return string.Format("({0} ge {1}) and ({0} lt {2})", left, startStr, endStr);
         }
     }
 
