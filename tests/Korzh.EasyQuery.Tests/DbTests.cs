@@ -344,6 +344,9 @@ public class DbTests
             loaded.LoadFromXmlReader(reader);
         }
         Assert.Equal(oracle, loaded);
+
+        // a query's XML keeps its formats beside its options
+        Assert.Contains("<Formats", new DbModel().CreateQuery().SaveToXmlString(QueryReadWriteOptions.All));
     }
 
     [Fact]

@@ -127,6 +127,7 @@ namespace Korzh.EasyQuery.Db
 
         protected override void SaveNodes(XmlWriter writer, QueryReadWriteOptions rwOptions)
         {
+            base.SaveNodes(writer, rwOptions);
             if (rwOptions.HasFlag(QueryReadWriteOptions.Options) || StoreOptions)
             {
                 _sqlOptions.SaveToXmlWriter(writer, "Options");
