@@ -291,6 +291,13 @@ public class DbTests
             Assert.Equal(pair.Value, System.Text.RegularExpressions.Regex.Replace(builder.Result.SQL, @"\s+", " ").Trim());
         }
 
+        // legacy paging without a row limit keeps the sort
+        var legacy = new SqlQueryBuilder(MakeQuery(model));
+        legacy.Formats.SetDefaultFormats(FormatType.MsSqlServer);
+        legacy.Formats.LegacyPaging = true;
+        Assert.True(legacy.Build());
+        Assert.EndsWith("ORDER BY customers.name", legacy.Result.SQL.Trim());
+
         // a sub-query rendered without extras
         var subQuery = new QueryExpr(model) { Query = MakeQuery(model) };
         Assert.StartsWith("SELECT customersSQ1.name, SUM(ordersSQ1.amount)", subQuery.GetSqlExpr(new SqlFormats()));

@@ -130,10 +130,10 @@ namespace Korzh.EasyQuery.Db
             if (!String.IsNullOrEmpty(HavingClause))
                 sqlBuilder.Append("HAVING " + HavingClause + eol);
 
-            if(!_builder.Formats.LegacyPaging) {
-                if (!String.IsNullOrEmpty(orderExpr))
-                    sqlBuilder.Append("ORDER BY " + orderExpr + eol);
+            if (!String.IsNullOrEmpty(orderExpr))
+                sqlBuilder.Append("ORDER BY " + orderExpr + eol);
 
+            if(!_builder.Formats.LegacyPaging) {
                 if (!string.IsNullOrEmpty(_builder.Extras.LimitClause))
                     sqlBuilder.Append("LIMIT " + _builder.Extras.LimitClause + eol);
             }
