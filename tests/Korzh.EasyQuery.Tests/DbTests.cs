@@ -107,13 +107,15 @@ public class DbTests
         Assert.False(AttrByCaption(model, "Id").UseInResult);
         Assert.IsType<SqlListValueEditor>(model.EntityRoot.FindAttribute(attr => attr.Expr == "customer_id").DefaultEditor);
 
-        // the model file keeps its DBParams, tables and links
+        // the model file keeps its DBParams, tables, links and operators' tables
         model.DbParams.ConnectionString = "cs";
         model.DbParams.GateClass = "gate";
+        ((DbOperator)model.Operators.FindByID("Equal")).Tables.Add(model.Tables.FindByAlias("customers"));
         var xml = model.SaveToXmlString();
         var fromXml = new DbModel();
         fromXml.LoadFromXmlString(xml);
         Assert.Equal("cs", fromXml.DbParams.ConnectionString);
+        Assert.Single(((DbOperator)fromXml.Operators.FindByID("Equal")).Tables);
         Assert.Equal(2, fromXml.Tables.Count);
         Assert.Single(fromXml.Links);
         Assert.Equal(xml, fromXml.SaveToXmlString());

@@ -20,7 +20,7 @@ namespace Korzh.EasyQuery.Db
                     var aliases = propValue.Split(',');
                     foreach(var alias in aliases)
                     {
-                        var table = op.Tables.FindByAlias(alias);
+                        var table = op.Model.Tables.FindByAlias(alias);
                         if (table != null)
                         {
                             op.Tables.Add(table);
