@@ -334,6 +334,30 @@ public class DbTests
     }
 
     [Fact]
+    public void AutoOuterJoinsLeaveModelLinks()
+    {
+        using (var connection = new SqliteConnection("Data Source=:memory:"))
+        {
+            // orders outer joined to customers, items inner joined to orders: the build joins items outer too
+            LoadModel(connection, "");
+            Exec(connection, "CREATE TABLE items (id INTEGER NOT NULL PRIMARY KEY, order_id INTEGER NOT NULL, FOREIGN KEY (order_id) REFERENCES orders (id))");
+            var model = new DbModel();
+            model.LoadFromConnection(connection, new DbConnectionModelLoaderOptions());
+            var orders = model.Links.First(link => link.ContainsTable(model.Tables.FindByAlias("customers")));
+            orders.LinkType = TableLinkType.Left;
+            var query = MakeQuery(model);
+            query.AddSimpleColumn(model.EntityRoot.FindAttribute(attr => attr.Expr == "order_id").ID, "Order");
+            var builder = new SqlQueryBuilder(query);
+            builder.Formats.AutoOuterJoins = true;
+            Assert.True(builder.Build());
+            Assert.DoesNotContain("INNER", builder.Result.SQL);
+
+            // the model's link stays inner for later queries
+            Assert.All(model.Links.Where(link => link != orders), link => Assert.Equal(TableLinkType.Inner, link.LinkType));
+        }
+    }
+
+    [Fact]
     public void FormatsSwitchCompareAndRoundTrip()
     {
         var switched = new SqlFormats(FormatType.Oracle);

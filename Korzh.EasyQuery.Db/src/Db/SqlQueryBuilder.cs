@@ -447,9 +447,11 @@ namespace Korzh.EasyQuery.Db
                 node2 = new ResultTableNode(table2);
                 resultNodes.Add(node2);
             }
-            if (Formats.AutoOuterJoins)
-                OuterLinkTypeIfNecessary(link, node1, node2);
+            // The node link holds this build's copy of the model link, so an outer type set
+            // here does not change the model.
             ResultTableNodeLink nodeLink = new ResultTableNodeLink(node1, node2, link);
+            if (Formats.AutoOuterJoins)
+                OuterLinkTypeIfNecessary(nodeLink.TableLink, node1, node2);
             node1.Links.Add(nodeLink);
             node2.Links.Add(nodeLink);
             return node2;
@@ -460,8 +462,7 @@ namespace Korzh.EasyQuery.Db
         /// </summary>
         protected virtual void OuterLinkTypeIfNecessary(TableLink link, ResultTableNode node1, ResultTableNode node2)
         {
-            // Only Inner links are changed. This writes to the shared TableLink, so the new type
-            // also holds for later builds that use the same model link.
+            // Only Inner links are changed, and the new type is written to the link given.
             if (link.LinkType != TableLinkType.Inner) return;
 
             var nodeLinkType = TableLinkType.Inner;
