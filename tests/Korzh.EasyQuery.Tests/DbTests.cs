@@ -410,6 +410,13 @@ public class DbTests
 #endif
     }
 
+    class ListResolver : SqlValueListResolver
+    {
+        public ListResolver(Func<DbConnection> connection) : base(connection, null) { }
+
+        public IEnumerable<ListItem> GetList(string sql, ListRequestOptions options) => GetListBySql(sql, options);
+    }
+
     [Fact]
     public void ManagerRunsQueryAndListsValues()
     {
@@ -448,6 +455,12 @@ public class DbTests
 
             manager.Model.Editors.Add(new SqlListValueEditor("countries", "SELECT DISTINCT country FROM customers ORDER BY 1"));
             Assert.Equal(new[] { "UK", "US" }, manager.GetValueList("shop", "countries").Select(item => item.id).ToArray());
+
+            // an extra param filters the whole WHERE of the list's SQL, OR and all
+            var request = new ListRequestOptions("shop", "countries") { Editor = manager.Model.Editors.FindByID("countries") as ListValueEditor };
+            request.ExtraParams = new Dictionary<string, string> { ["country"] = "UK" };
+            var list = new ListResolver(manager.GetConnection).GetList("SELECT name FROM customers WHERE id = 1 OR id = 3 ORDER BY 1", request);
+            Assert.Equal(new[] { "Ann" }, list.Select(item => item.id).ToArray());
             manager.GetConnection().Dispose();
         }
         finally

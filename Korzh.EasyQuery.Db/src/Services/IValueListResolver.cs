@@ -169,22 +169,39 @@ namespace Korzh.EasyQuery.Services
             if (!string.IsNullOrEmpty(extraCriterias))
             {
                 var upperSql           = sql.ToUpperInvariant();
-                // Matches the first "WHERE" anywhere, including inside a subquery or a longer
-                // word, and puts the new conditions right after it.
-                var whereKeywordIndex  = upperSql.IndexOf("WHERE", StringComparison.InvariantCultureIgnoreCase);
+                // The index of the first (or last) keyword found outside parentheses from the given
+                // index on, so a subquery's clauses are skipped; -1 if there is none.
+                int TopLevelIndexOf(int from, bool last, params string[] keywords)
+                {
+                    var found = -1;
+                    for (int i = from, depth = 0; i < upperSql.Length && (last || found < 0); i++)
+                    {
+                        if (upperSql[i] == '(') depth++;
+                        else if (upperSql[i] == ')') depth--;
+                        else if (depth == 0 && keywords.Any(keyword => string.CompareOrdinal(upperSql, i, keyword, 0, keyword.Length) == 0)) found = i;
+                    }
+                    return found;
+                }
+                // Matches the last "WHERE" outside parentheses, also inside a longer word, and puts
+                // the new conditions right after it.
+                var whereKeywordIndex  = TopLevelIndexOf(0, true, "WHERE");
                 if (whereKeywordIndex >= 0)
                 {
-                    // For example, "SELECT a FROM t WHERE x=1" becomes "... WHERE a=@p AND  x=1".
-                    sql = sql.Insert(whereKeywordIndex + "WHERE".Length, " " + extraCriterias + " AND ");
+                    // The old condition is put in parentheses, so an OR in it does not bind the new
+                    // conditions to its first term only. For example, "SELECT a FROM t WHERE x=1"
+                    // becomes "... WHERE a=@p AND ( x=1)".
+                    var whereEndIndex = TopLevelIndexOf(whereKeywordIndex, false, "GROUP BY", "HAVING", "ORDER BY", "LIMIT");
+                    sql = sql.Insert(whereEndIndex >= 0 ? whereEndIndex : sql.Length, ") ")
+                             .Insert(whereKeywordIndex + "WHERE".Length, " " + extraCriterias + " AND (");
                 }
                 else
                 {
-                    var groupByKeywordIndex = upperSql.IndexOf("GROUP BY", StringComparison.InvariantCultureIgnoreCase);
+                    var groupByKeywordIndex = TopLevelIndexOf(0, false, "GROUP BY");
                     if (groupByKeywordIndex < 0)
                     {
                         // With no GROUP BY, the WHERE is placed before ORDER BY; the variable
                         // holds either index.
-                        groupByKeywordIndex = upperSql.IndexOf("ORDER BY", StringComparison.InvariantCultureIgnoreCase);
+                        groupByKeywordIndex = TopLevelIndexOf(0, false, "ORDER BY");
                     }
                     if (groupByKeywordIndex >= 0)
                     {
