@@ -304,6 +304,11 @@ public class DbTests
         var subQuery = new QueryExpr(model) { Query = MakeQuery(model) };
         Assert.StartsWith("SELECT customersSQ1.name, SUM(ordersSQ1.amount)", subQuery.GetSqlExpr(new SqlFormats()));
 
+        // a custom SQL column made with no SQL uses no table
+        var custom = MakeQuery(model);
+        custom.Columns.Add(custom.CreateColumn(new CustomSqlColumnDescriptor("")));
+        Assert.Equal(2, custom.GetUsedTables().Count);
+
         // a switched link stays in both tables' links
         var link = model.Links[0];
         link.SwitchTables();

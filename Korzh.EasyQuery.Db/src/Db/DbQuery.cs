@@ -200,7 +200,7 @@ namespace Korzh.EasyQuery.Db
         private TableList GetUsedTablesForColumn(Column column)
         {
             TableList tableList = new TableList();
-            column.Expr.ExtractUsedTables(tableList);
+            column.Expr?.ExtractUsedTables(tableList);
             return tableList;
         }
 
