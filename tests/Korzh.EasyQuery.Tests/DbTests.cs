@@ -181,7 +181,17 @@ public class DbTests
     {
         var cs = Env("TEST_POSTGRES", "Host=127.0.0.1;Port=55432;Username=postgres;Database=test");
         using (var connection = FreshDatabase(cs, c => new NpgsqlConnection(c)))
+        {
             CheckModelAndQuery(connection, "");
+
+            // a table's fields: a column named as another table's foreign key is no key
+            Exec(connection, "CREATE TABLE visits (id INTEGER NOT NULL PRIMARY KEY, customer_id INTEGER NOT NULL, " +
+                "length DOUBLE PRECISION NOT NULL, since TIMESTAMP WITH TIME ZONE NOT NULL)");
+            DbGate fieldsGate = new NpgSqlGate();
+            fieldsGate.Connection = connection;
+            var fields = fieldsGate.GetFields(DbName, "", "visits");
+            Assert.Equal(new[] { "id" }, fields.Where(field => field.IsKey).Select(field => field.Name).ToArray());
+        }
         NpgsqlConnection.ClearAllPools();
 
         // a model that asks for a login: the gate asks its handler for the user

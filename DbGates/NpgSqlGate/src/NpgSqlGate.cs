@@ -302,8 +302,8 @@ namespace Korzh.EasyQuery.DbGates
                                   ON tc.table_catalog = t.table_catalog
                                   AND tc.table_schema = t.table_schema
                                   AND tc.table_name = t.table_name
-                                  AND tc.constraint_type = 'PRIMARY KEY'
-                                  OR tc.constraint_type = 'FOREIGN KEY'
+                                  AND (tc.constraint_type = 'PRIMARY KEY'
+                                  OR tc.constraint_type = 'FOREIGN KEY')
                              LEFT JOIN INFORMATION_SCHEMA.KEY_COLUMN_USAGE kcu
                              ON kcu.table_catalog = tc.table_catalog
                              AND kcu.table_schema = tc.table_schema
