@@ -184,13 +184,15 @@ public class DbTests
         {
             CheckModelAndQuery(connection, "");
 
-            // a table's fields: a column named as another table's foreign key is no key
+            // a table's fields: a column named as another table's foreign key is no key, and a double
+            // precision column is typed
             Exec(connection, "CREATE TABLE visits (id INTEGER NOT NULL PRIMARY KEY, customer_id INTEGER NOT NULL, " +
                 "length DOUBLE PRECISION NOT NULL, since TIMESTAMP WITH TIME ZONE NOT NULL)");
             DbGate fieldsGate = new NpgSqlGate();
             fieldsGate.Connection = connection;
             var fields = fieldsGate.GetFields(DbName, "", "visits");
             Assert.Equal(new[] { "id" }, fields.Where(field => field.IsKey).Select(field => field.Name).ToArray());
+            Assert.Equal(DataType.Float, fields.Single(field => field.Name == "length").FieldType);
         }
         NpgsqlConnection.ClearAllPools();
 
@@ -404,10 +406,11 @@ public class DbTests
         using (var connection = new SqliteConnection("Data Source=:memory:"))
         {
             connection.Open();
-            Exec(connection, "CREATE TABLE visits (id INTEGER NOT NULL PRIMARY KEY, since DATETIMEOFFSET NOT NULL)");
+            Exec(connection, "CREATE TABLE visits (id INTEGER NOT NULL PRIMARY KEY, since DATETIMEOFFSET NOT NULL, length DOUBLE PRECISION NOT NULL)");
             model.LoadFromConnection(connection, new DbConnectionModelLoaderOptions());
         }
         Assert.Equal(DataType.DateTime, model.EntityRoot.FindAttribute(attr => attr.Expr == "since").DataType);
+        Assert.Equal(DataType.Float, model.EntityRoot.FindAttribute(attr => attr.Expr == "length").DataType);
         Assert.Equal(DataType.DateTime, SqlUtils.SqlServerTypeToDataType("datetimeoffset"));
 
         model.DbParams.ConnectionString = "Data Source=visits.db";

@@ -26,7 +26,7 @@ namespace Korzh.EasyQuery.DbGates
         const string MEDIUMINT = "mediumint";
         const string INT8 = "int8";
         const string FLOAT = "float";
-        const string DOUBLE = "double";
+        const string DOUBLE = "double precision";
         const string REAL = "real";
         const string DECIMAL = "decimal";
         const string NUMERIC = "numeric";

@@ -294,6 +294,7 @@ namespace Korzh.EasyQuery.DbGates
             typeMap.Add("money", DataType.Currency);
             typeMap.Add("float", DataType.Float);
             typeMap.Add("real", DataType.Float);
+            typeMap.Add("double", DataType.Float);
 
             typeMap.Add("date", DataType.Date);
             typeMap.Add("datetime", DataType.DateTime);
