@@ -184,8 +184,8 @@ public class DbTests
         {
             CheckModelAndQuery(connection, "");
 
-            // a table's fields: a column named as another table's foreign key is no key, and a double
-            // precision column is typed
+            // a table's fields: a column named as another table's foreign key is no key, and double
+            // precision and timestamp with time zone columns are typed
             Exec(connection, "CREATE TABLE visits (id INTEGER NOT NULL PRIMARY KEY, customer_id INTEGER NOT NULL, " +
                 "length DOUBLE PRECISION NOT NULL, since TIMESTAMP WITH TIME ZONE NOT NULL)");
             DbGate fieldsGate = new NpgSqlGate();
@@ -193,6 +193,7 @@ public class DbTests
             var fields = fieldsGate.GetFields(DbName, "", "visits");
             Assert.Equal(new[] { "id" }, fields.Where(field => field.IsKey).Select(field => field.Name).ToArray());
             Assert.Equal(DataType.Float, fields.Single(field => field.Name == "length").FieldType);
+            Assert.Equal(DataType.DateTime, fields.Single(field => field.Name == "since").FieldType);
         }
         NpgsqlConnection.ClearAllPools();
 

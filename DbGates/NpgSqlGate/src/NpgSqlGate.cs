@@ -52,7 +52,7 @@ namespace Korzh.EasyQuery.DbGates
         const string TIMESTAMP = "timestamp";
 
         private const string TIMESTAMPWITHOUTTIMESOZE = "timestamp without time zone";
-        const string TIMESTAMPZ = "timestampz";
+        const string TIMESTAMPZ = "timestamp with time zone";
 
         const string UUID = "uuid";
         #endregion DataTypes
