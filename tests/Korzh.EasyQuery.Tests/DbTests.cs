@@ -107,13 +107,15 @@ public class DbTests
         Assert.False(AttrByCaption(model, "Id").UseInResult);
         Assert.IsType<SqlListValueEditor>(model.EntityRoot.FindAttribute(attr => attr.Expr == "customer_id").DefaultEditor);
 
-        // the model file keeps its DBParams, tables and links
+        // the model file keeps its DBParams, tables, links and operators' tables
         model.DbParams.ConnectionString = "cs";
         model.DbParams.GateClass = "gate";
+        ((DbOperator)model.Operators.FindByID("Equal")).Tables.Add(model.Tables.FindByAlias("customers"));
         var xml = model.SaveToXmlString();
         var fromXml = new DbModel();
         fromXml.LoadFromXmlString(xml);
         Assert.Equal("cs", fromXml.DbParams.ConnectionString);
+        Assert.Single(((DbOperator)fromXml.Operators.FindByID("Equal")).Tables);
         Assert.Equal(2, fromXml.Tables.Count);
         Assert.Single(fromXml.Links);
         Assert.Equal(xml, fromXml.SaveToXmlString());
@@ -179,7 +181,20 @@ public class DbTests
     {
         var cs = Env("TEST_POSTGRES", "Host=127.0.0.1;Port=55432;Username=postgres;Database=test");
         using (var connection = FreshDatabase(cs, c => new NpgsqlConnection(c)))
+        {
             CheckModelAndQuery(connection, "");
+
+            // a table's fields: a column named as another table's foreign key is no key, and double
+            // precision and timestamp with time zone columns are typed
+            Exec(connection, "CREATE TABLE visits (id INTEGER NOT NULL PRIMARY KEY, customer_id INTEGER NOT NULL, " +
+                "length DOUBLE PRECISION NOT NULL, since TIMESTAMP WITH TIME ZONE NOT NULL)");
+            DbGate fieldsGate = new NpgSqlGate();
+            fieldsGate.Connection = connection;
+            var fields = fieldsGate.GetFields(DbName, "", "visits");
+            Assert.Equal(new[] { "id" }, fields.Where(field => field.IsKey).Select(field => field.Name).ToArray());
+            Assert.Equal(DataType.Float, fields.Single(field => field.Name == "length").FieldType);
+            Assert.Equal(DataType.DateTime, fields.Single(field => field.Name == "since").FieldType);
+        }
         NpgsqlConnection.ClearAllPools();
 
         // a model that asks for a login: the gate asks its handler for the user
@@ -291,9 +306,21 @@ public class DbTests
             Assert.Equal(pair.Value, System.Text.RegularExpressions.Regex.Replace(builder.Result.SQL, @"\s+", " ").Trim());
         }
 
+        // legacy paging without a row limit keeps the sort
+        var legacy = new SqlQueryBuilder(MakeQuery(model));
+        legacy.Formats.SetDefaultFormats(FormatType.MsSqlServer);
+        legacy.Formats.LegacyPaging = true;
+        Assert.True(legacy.Build());
+        Assert.EndsWith("ORDER BY customers.name", legacy.Result.SQL.Trim());
+
         // a sub-query rendered without extras
         var subQuery = new QueryExpr(model) { Query = MakeQuery(model) };
         Assert.StartsWith("SELECT customersSQ1.name, SUM(ordersSQ1.amount)", subQuery.GetSqlExpr(new SqlFormats()));
+
+        // a custom SQL column made with no SQL uses no table
+        var custom = MakeQuery(model);
+        custom.Columns.Add(custom.CreateColumn(new CustomSqlColumnDescriptor("")));
+        Assert.Equal(2, custom.GetUsedTables().Count);
 
         // a switched link stays in both tables' links
         var link = model.Links[0];
@@ -325,6 +352,30 @@ public class DbTests
     }
 
     [Fact]
+    public void AutoOuterJoinsLeaveModelLinks()
+    {
+        using (var connection = new SqliteConnection("Data Source=:memory:"))
+        {
+            // orders outer joined to customers, items inner joined to orders: the build joins items outer too
+            LoadModel(connection, "");
+            Exec(connection, "CREATE TABLE items (id INTEGER NOT NULL PRIMARY KEY, order_id INTEGER NOT NULL, FOREIGN KEY (order_id) REFERENCES orders (id))");
+            var model = new DbModel();
+            model.LoadFromConnection(connection, new DbConnectionModelLoaderOptions());
+            var orders = model.Links.First(link => link.ContainsTable(model.Tables.FindByAlias("customers")));
+            orders.LinkType = TableLinkType.Left;
+            var query = MakeQuery(model);
+            query.AddSimpleColumn(model.EntityRoot.FindAttribute(attr => attr.Expr == "order_id").ID, "Order");
+            var builder = new SqlQueryBuilder(query);
+            builder.Formats.AutoOuterJoins = true;
+            Assert.True(builder.Build());
+            Assert.DoesNotContain("INNER", builder.Result.SQL);
+
+            // the model's link stays inner for later queries
+            Assert.All(model.Links.Where(link => link != orders), link => Assert.Equal(TableLinkType.Inner, link.LinkType));
+        }
+    }
+
+    [Fact]
     public void FormatsSwitchCompareAndRoundTrip()
     {
         var switched = new SqlFormats(FormatType.Oracle);
@@ -344,6 +395,9 @@ public class DbTests
             loaded.LoadFromXmlReader(reader);
         }
         Assert.Equal(oracle, loaded);
+
+        // a query's XML keeps its formats beside its options
+        Assert.Contains("<Formats", new DbModel().CreateQuery().SaveToXmlString(QueryReadWriteOptions.All));
     }
 
     [Fact]
@@ -353,10 +407,11 @@ public class DbTests
         using (var connection = new SqliteConnection("Data Source=:memory:"))
         {
             connection.Open();
-            Exec(connection, "CREATE TABLE visits (id INTEGER NOT NULL PRIMARY KEY, since DATETIMEOFFSET NOT NULL)");
+            Exec(connection, "CREATE TABLE visits (id INTEGER NOT NULL PRIMARY KEY, since DATETIMEOFFSET NOT NULL, length DOUBLE PRECISION NOT NULL)");
             model.LoadFromConnection(connection, new DbConnectionModelLoaderOptions());
         }
         Assert.Equal(DataType.DateTime, model.EntityRoot.FindAttribute(attr => attr.Expr == "since").DataType);
+        Assert.Equal(DataType.Float, model.EntityRoot.FindAttribute(attr => attr.Expr == "length").DataType);
         Assert.Equal(DataType.DateTime, SqlUtils.SqlServerTypeToDataType("datetimeoffset"));
 
         model.DbParams.ConnectionString = "Data Source=visits.db";
@@ -372,6 +427,13 @@ public class DbTests
         var oracle = new OdpCoreGate { ConnectionString = "Data Source=127.0.0.1:1/test;User Id=test;Password=x;Connection Timeout=5" };
         Assert.Throws<Oracle.ManagedDataAccess.Client.OracleException>(() => oracle.GetDatabases());
 #endif
+    }
+
+    class ListResolver : SqlValueListResolver
+    {
+        public ListResolver(Func<DbConnection> connection) : base(connection, null) { }
+
+        public IEnumerable<ListItem> GetList(string sql, ListRequestOptions options) => GetListBySql(sql, options);
     }
 
     [Fact]
@@ -412,6 +474,12 @@ public class DbTests
 
             manager.Model.Editors.Add(new SqlListValueEditor("countries", "SELECT DISTINCT country FROM customers ORDER BY 1"));
             Assert.Equal(new[] { "UK", "US" }, manager.GetValueList("shop", "countries").Select(item => item.id).ToArray());
+
+            // an extra param filters the whole WHERE of the list's SQL, OR and all
+            var request = new ListRequestOptions("shop", "countries") { Editor = manager.Model.Editors.FindByID("countries") as ListValueEditor };
+            request.ExtraParams = new Dictionary<string, string> { ["country"] = "UK" };
+            var list = new ListResolver(manager.GetConnection).GetList("SELECT name FROM customers WHERE id = 1 OR id = 3 ORDER BY 1", request);
+            Assert.Equal(new[] { "Ann" }, list.Select(item => item.id).ToArray());
             manager.GetConnection().Dispose();
         }
         finally

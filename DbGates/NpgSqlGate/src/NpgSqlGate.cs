@@ -26,7 +26,7 @@ namespace Korzh.EasyQuery.DbGates
         const string MEDIUMINT = "mediumint";
         const string INT8 = "int8";
         const string FLOAT = "float";
-        const string DOUBLE = "double";
+        const string DOUBLE = "double precision";
         const string REAL = "real";
         const string DECIMAL = "decimal";
         const string NUMERIC = "numeric";
@@ -52,7 +52,7 @@ namespace Korzh.EasyQuery.DbGates
         const string TIMESTAMP = "timestamp";
 
         private const string TIMESTAMPWITHOUTTIMESOZE = "timestamp without time zone";
-        const string TIMESTAMPZ = "timestampz";
+        const string TIMESTAMPZ = "timestamp with time zone";
 
         const string UUID = "uuid";
         #endregion DataTypes
@@ -302,8 +302,8 @@ namespace Korzh.EasyQuery.DbGates
                                   ON tc.table_catalog = t.table_catalog
                                   AND tc.table_schema = t.table_schema
                                   AND tc.table_name = t.table_name
-                                  AND tc.constraint_type = 'PRIMARY KEY'
-                                  OR tc.constraint_type = 'FOREIGN KEY'
+                                  AND (tc.constraint_type = 'PRIMARY KEY'
+                                  OR tc.constraint_type = 'FOREIGN KEY')
                              LEFT JOIN INFORMATION_SCHEMA.KEY_COLUMN_USAGE kcu
                              ON kcu.table_catalog = tc.table_catalog
                              AND kcu.table_schema = tc.table_schema

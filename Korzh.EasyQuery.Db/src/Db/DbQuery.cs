@@ -127,6 +127,7 @@ namespace Korzh.EasyQuery.Db
 
         protected override void SaveNodes(XmlWriter writer, QueryReadWriteOptions rwOptions)
         {
+            base.SaveNodes(writer, rwOptions);
             if (rwOptions.HasFlag(QueryReadWriteOptions.Options) || StoreOptions)
             {
                 _sqlOptions.SaveToXmlWriter(writer, "Options");
@@ -199,7 +200,7 @@ namespace Korzh.EasyQuery.Db
         private TableList GetUsedTablesForColumn(Column column)
         {
             TableList tableList = new TableList();
-            column.Expr.ExtractUsedTables(tableList);
+            column.Expr?.ExtractUsedTables(tableList);
             return tableList;
         }
 
